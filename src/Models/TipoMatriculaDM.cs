@@ -1,0 +1,8 @@
+namespace Zenmevo.PrestadoresAPI.Models
+{
+    public enum TipoMatriculaDM
+    {
+        Nacional = 1,
+        Provincial = 2,
+    }
+}
