@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Web.Http;
 
 namespace Zenmevo.PrestadoresAPI.Controllers.Agendas

@@ -1,7 +1,6 @@
 using log4net;
 using Zenmevo.PrestadoresAPI.Utilities;
 using Zenmevo.Webfeel.Application;
-using Zenmevo.Webfeel.Application.Helpers;
 using System;
 using System.Data;
 using System.Data.Common;

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Linq;
+using Dapper;
+using Zenmevo.Webfeel.Application.Services;
+using Zenmevo.Webfeel.Models;
+
+namespace Zenmevo.Webfeel.Application.Repositories
+{
+    /// <summary>Consultas sobre la conexión y la transacción del DBContext.</summary>
+    public abstract class RepositoryBase
+    {
+        protected readonly DBContext dbContext;
+
+        protected RepositoryBase(DBContext dbContext)
+        {
+            this.dbContext = dbContext;
+        }
+
+        /// <summary>Roles con los datos de su persona; las columnas se llaman como las propiedades de EntityRole/PersonRole.</summary>
+        protected const string SelectRoles = @"SELECT er.EntRoleID, er.EntityID, er.RoleID, CAST(er.ConsolidatedXML AS nvarchar(max)) AS ConsolidatedXml, er.DateFrom, er.DateTo,
+ p.Names, p.FatherSurname, p.SurNames, p.DOB, p.Sex AS Sexo
+ FROM EntityRole er LEFT JOIN Person p ON p.EntityID = er.EntityID ";
+
+        /// <summary>El valor de texto de un XPath simple dentro de una columna XML.</summary>
+        protected static string XmlValue(string column, string xpath) =>
+            column + ".value('(" + xpath.Replace("'", "''") + "/text())[1]', 'nvarchar(200)')";
+
+        protected List<T> Query<T>(string sql, object param = null) =>
+            dbContext.Connection.Query<T>(sql, param, dbContext.Transaction).ToList();
+
+        protected int Execute(string sql, object param = null) =>
+            dbContext.Connection.Execute(sql, param, dbContext.Transaction);
+
+        protected T ExecuteScalar<T>(string sql, object param = null) =>
+            dbContext.Connection.ExecuteScalar<T>(sql, param, dbContext.Transaction);
+
+        /// <summary>Roles de un tipo, con sus datos leídos del XML.</summary>
+        protected List<T> QueryRoles<T>(string where, object param = null) where T : EntityRole
+        {
+            var roles = Query<T>(SelectRoles + where, param);
+            roles.ForEach(r => r.ReadXml());
+            return roles;
+        }
+    }
+}

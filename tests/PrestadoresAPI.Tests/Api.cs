@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Web.Hosting;
+using System.Threading.Tasks;
+using Dapper;
+using Microsoft.Owin.Hosting;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zenmevo.PrestadoresAPI;
+using Zenmevo.Webfeel.Application.Services;
+
+namespace PrestadoresAPI.Tests
+{
+    /// <summary>Starts the SQL Server stand-in on a fresh data folder and the program's Startup over HTTPS, once for all tests.</summary>
+    public sealed class Api : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        private readonly List<Process> processes = new List<Process>();
+        private IDisposable app;
+        public readonly Uri BaseUrl = new Uri(ConfigurationManager.AppSettings["ApiUrl"]);
+        public HttpClient Http { get; private set; }
+
+        public Api()
+        {
+            try { Start(); }
+            catch { Dispose(); throw; }
+        }
+
+        private void Start()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "prestadores-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            int sqlPort = int.Parse(new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["webfeelHC"].ConnectionString).DataSource.Split(',')[1]);
+            Start(Path.Combine(Root, "stubs/SqlServer/bin/Release/net10.0/SqlServer.dll"), $"--port {sqlPort} --data {data} --schemas {Path.Combine(Root, "db")}");
+            UseProgramFolder();
+            WebApp.EnsureCertificate(BaseUrl.Port);
+            app = WebApp.Start<Startup>(BaseUrl.ToString());
+            Http = Client(BaseUrl);
+        }
+
+        /// <summary>
+        /// Sets the program folder as Program.Main does. In the AppDomain that xunit creates, Mono's web hosting then swaps
+        /// the configuration system for one that loses this domain's config file, so the original one is put back.
+        /// </summary>
+        private static void UseProgramFolder()
+        {
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            object original = configSystem.GetValue(null);
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            _ = HostingEnvironment.ApplicationPhysicalPath;
+            configSystem.SetValue(null, original);
+        }
+
+        public static HttpClient Client(Uri baseUrl) =>
+            new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true, AllowAutoRedirect = false }) { BaseAddress = baseUrl };
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "db"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        /// <summary>Starts a stand-in with dotnet and waits for its "listening" line.</summary>
+        private void Start(string dll, string args)
+        {
+            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true });
+            processes.Add(process);
+            var ready = Task.Run(() => { string line; while ((line = process.StandardOutput.ReadLine()) != null) if (line.Contains("listening")) return true; return false; });
+            if (!ready.Wait(TimeSpan.FromSeconds(60)) || !ready.Result) throw new InvalidOperationException(dll + " did not start");
+        }
+
+        public SqlConnection Db(string name = "webfeelHC") =>
+            new SqlConnection(ConfigurationManager.ConnectionStrings[name].ConnectionString);
+
+        /// <summary>Creates a person with a user role (or a web-user role) and any other roles; returns the EntityID.</summary>
+        public string CreateUser(string alias, string password, int userRole = 998, params int[] otherRoles)
+        {
+            string entityId = Guid.NewGuid().ToString();
+            string tag = userRole == 999 ? "UsuarioWeb" : "Usuario";
+            using (var db = Db())
+            {
+                db.Execute("INSERT INTO Entity (EntityID) VALUES (@entityId)", new { entityId });
+                db.Execute("INSERT INTO Person (EntityID, Names, SurNames, Sex, DOB) VALUES (@entityId, @alias, 'Test', 'F', '1980-05-01')", new { entityId, alias });
+                db.Execute("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, @userRole, @xml)",
+                    new { entityId, userRole, xml = $"<{tag}><Alias>{alias}</Alias><Clave>{SecurityService.HashPassword(password)}</Clave><Email>{alias}@test.local</Email></{tag}>" });
+                foreach (int role in otherRoles)
+                    db.Execute("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, @role, '<Rol/>')", new { entityId, role });
+            }
+            return entityId;
+        }
+
+        public async Task<HttpResponseMessage> PostToken(string user, string password, string clientId = null, string codPrestador = null, string query = "", HttpClient client = null)
+        {
+            var form = new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = user, ["password"] = password };
+            if (clientId != null) form["client_id"] = clientId;
+            if (codPrestador != null) form["cod_prestador"] = codPrestador;
+            return await (client ?? Http).PostAsync("Token" + query, new FormUrlEncodedContent(form));
+        }
+
+        public async Task<string> Token(string user, string password, string clientId = null, string codPrestador = null)
+        {
+            var response = await PostToken(user, password, clientId, codPrestador);
+            string body = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode) throw new InvalidOperationException("/Token answered " + (int)response.StatusCode + ": " + body);
+            return (string)JObject.Parse(body)["access_token"];
+        }
+
+        public async Task<HttpResponseMessage> Get(string path, string token)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, path);
+            if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            return await Http.SendAsync(request);
+        }
+
+        public void Dispose()
+        {
+            app?.Dispose();
+            foreach (var process in processes.Where(p => !p.HasExited)) process.Kill();
+        }
+    }
+
+    [CollectionDefinition("api")]
+    public class ApiCollection : ICollectionFixture<Api> { }
+}
