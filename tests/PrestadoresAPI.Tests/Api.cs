@@ -26,6 +26,8 @@ namespace PrestadoresAPI.Tests
         private IDisposable app;
         public readonly Uri BaseUrl = new Uri(ConfigurationManager.AppSettings["ApiUrl"]);
         public HttpClient Http { get; private set; }
+        /// <summary>The outside-services stand-in: GET _received?host=NAME and GET _mail read back what it was sent.</summary>
+        public Uri Services { get; private set; }
 
         public Api()
         {
@@ -39,6 +41,9 @@ namespace PrestadoresAPI.Tests
             Directory.CreateDirectory(data);
             int sqlPort = int.Parse(new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["webfeelHC"].ConnectionString).DataSource.Split(',')[1]);
             Start(Path.Combine(Root, "stubs/SqlServer/bin/Release/net10.0/SqlServer.dll"), $"--port {sqlPort} --data {data} --schemas {Path.Combine(Root, "db")}");
+            Services = new Uri(new Uri(ConfigurationManager.AppSettings["HLServer.RemoteAddress"]).GetLeftPart(UriPartial.Authority));
+            string smtpPort = ConfigurationManager.AppSettings["WebUserActivation.EmailConfig"].Split(',')[1];
+            Start(Path.Combine(Root, "stubs/Services/bin/Release/net10.0/Services.dll"), $"--port {Services.Port} --smtp-port {smtpPort} --data {data}");
             UseProgramFolder();
             WebApp.EnsureCertificate(BaseUrl.Port);
             app = WebApp.Start<Startup>(BaseUrl.ToString());
