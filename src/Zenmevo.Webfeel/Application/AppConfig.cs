@@ -39,11 +39,20 @@ namespace Zenmevo.Webfeel.Application
         public int? ActTypeIDAttestation => WebfeelSettings.ActTypeIDAttestation;
         public bool UseCatalogMWAlfabeta => WebfeelSettings.UseCatalogMWAlfabeta;
 
+        private ExternalIO.ExternalIOFactory externalIOFactory;
+
+        /// <summary>La fábrica de servicios de sistemas externos que nombran los settings.</summary>
+        public ExternalIO.ExternalIOFactory ExternalIOFactory => externalIOFactory ?? (externalIOFactory = ExternalIO.ExternalIOFactory.Create(WebfeelSettings));
+
+        /// <summary>Si la aplicación trabaja con los sistemas externos de las empresas.</summary>
+        public bool HayExternalIO => !string.IsNullOrWhiteSpace(WebfeelSettings?.ExternalIOFactoryType);
+
         public void Set(IDbConnectionFactory dbConnectionFactory, string empresa, string appKey, WebfeelSettings settings, IDbConnectionFactory authorizationdbConnectionFactory)
         {
             DbConnectionFactory = dbConnectionFactory;
             WebfeelSettings = settings;
             AuthorizationdbConnectionFactory = authorizationdbConnectionFactory;
+            externalIOFactory = null;
         }
     }
 
