@@ -54,3 +54,37 @@ CREATE TABLE Motivo (
     Descripcion NVARCHAR(200) NOT NULL,
     Tipo NVARCHAR(20) NOT NULL
 );
+
+-- Actos (registro de contactos, J37): un contacto es un Act con sus datos en XMLData, sus participaciones (paciente, usuario),
+-- sus estados anteriores como actos relacionados en ActRelation, y un número de solicitud tomado de Counter.
+CREATE TABLE Act (
+    ActID NVARCHAR(50) NOT NULL PRIMARY KEY,
+    ActTypeID INT NOT NULL,
+    ActMood INT NULL,
+    ActDateFrom DATETIME NULL,
+    XSDPath NVARCHAR(200) NULL,
+    CreationDT DATETIME NOT NULL DEFAULT GETDATE(),
+    LastUpdateDT DATETIME NULL,
+    XMLData XML NULL
+);
+CREATE INDEX IX_Act_ActTypeID ON Act (ActTypeID);
+
+CREATE TABLE Participation (
+    ActID NVARCHAR(50) NOT NULL,
+    EntRoleID INT NOT NULL,
+    ParticipationType INT NOT NULL
+);
+CREATE INDEX IX_Participation_EntRoleID ON Participation (EntRoleID);
+CREATE INDEX IX_Participation_ActID ON Participation (ActID);
+
+CREATE TABLE ActRelation (
+    ActID NVARCHAR(50) NOT NULL,
+    RelatedActID NVARCHAR(50) NOT NULL,
+    RelationTypeID INT NOT NULL
+);
+CREATE INDEX IX_ActRelation_ActID ON ActRelation (ActID);
+
+CREATE TABLE Counter (
+    CounterID INT NOT NULL PRIMARY KEY,
+    Value INT NOT NULL
+);

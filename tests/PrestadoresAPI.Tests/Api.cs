@@ -125,6 +125,15 @@ namespace PrestadoresAPI.Tests
             return await Http.SendAsync(request);
         }
 
+        /// <summary>Sends a request with a JSON body (when given) and the bearer token.</summary>
+        public async Task<HttpResponseMessage> Send(HttpMethod method, string path, string token, object body = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            if (body != null) request.Content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+            if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            return await Http.SendAsync(request);
+        }
+
         public void Dispose()
         {
             app?.Dispose();

@@ -40,8 +40,14 @@ namespace Zenmevo.Webfeel.Models
         public void SetXmlValue(string xpath, string value)
         {
             if (string.IsNullOrWhiteSpace(xpath) || value == null) return;
+            ConsolidatedXml = SetXmlValue(ParseConsolidatedXml, xpath, value).ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>Guarda un valor en un XPath simple (/A/B/C) del documento (o de uno nuevo), creando los elementos que falten.</summary>
+        public static XDocument SetXmlValue(XDocument doc, string xpath, string value)
+        {
             var names = xpath.Trim('/').Split('/');
-            var doc = string.IsNullOrWhiteSpace(ConsolidatedXml) ? new XDocument(new XElement(names[0])) : XDocument.Parse(ConsolidatedXml);
+            doc = doc ?? new XDocument(new XElement(names[0]));
             XElement current = doc.Root;
             foreach (var name in names.Skip(1))
             {
@@ -50,7 +56,7 @@ namespace Zenmevo.Webfeel.Models
                 current = next;
             }
             current.Value = value;
-            ConsolidatedXml = doc.ToString(SaveOptions.DisableFormatting);
+            return doc;
         }
     }
 
