@@ -22,6 +22,7 @@ static class SqlFunctions
         c.CreateFunction("year", (object d) => D(d)?.Year, true);
         c.CreateFunction("month", (object d) => D(d)?.Month, true);
         c.CreateFunction("day", (object d) => D(d)?.Day, true);
+        c.CreateFunction("serverproperty", (object p) => "EngineEdition".Equals(p as string, StringComparison.OrdinalIgnoreCase) ? 3L : (long?)null, true); // 3: Enterprise (EF6 asks whether it is Azure)
     }
 
     static DateTime? D(object o) => o is string s && DateTime.TryParse(s, Inv, DateTimeStyles.None, out var d) ? d : null;

@@ -17,6 +17,16 @@ sealed class Sql
     public string Unmask(string s) => PhRx.Replace(s, m => "'" + Lits[int.Parse(m.Groups[1].Value)].Replace("'", "''") + "'");
     public string LitValue(string placeholder) { var m = PhRx.Match(placeholder); return m.Success ? Lits[int.Parse(m.Groups[1].Value)] : null; }
 
+    /// <summary>T-SQL needs no ';' between statements: EF6 sends INSERT … VALUES (…) or UPDATE … with, on the next line, the
+    /// SELECT that reads back store-generated columns. A SELECT that starts a line at depth 0 there begins a new statement.</summary>
+    static IEnumerable<string> ReadBack(string st)
+    {
+        if (!Regex.IsMatch(st, @"^\s*(?:INSERT\b[\s\S]*\bVALUES\s*\(|UPDATE\b)", RegexOptions.IgnoreCase)) return new[] { st };
+        var m = Regex.Matches(st, @"^[ \t]*SELECT\b", RegexOptions.Multiline | RegexOptions.IgnoreCase)
+            .FirstOrDefault(x => st[..x.Index].Count(c => c == '(') == st[..x.Index].Count(c => c == ')'));
+        return m == null ? new[] { st } : new[] { st[..m.Index], st[m.Index..] };
+    }
+
     /// <summary>Splits masked text into statements: on ';' and on lines holding only GO. With GO lines, a CREATE PROCEDURE
     /// runs to the end of its GO chunk (as in T-SQL); without them it ends at the next ';'.</summary>
     public static List<string> Split(string masked)
@@ -26,7 +36,7 @@ sealed class Sql
         foreach (var c in chunks)
         {
             if (chunks.Length > 1 && Rewriter.IsCreateProc(c)) { list.Add(c.Trim()); continue; }
-            list.AddRange(c.Split(';').Select(x => x.Trim()).Where(x => x.Length > 0));
+            list.AddRange(c.Split(';').SelectMany(ReadBack).Select(x => x.Trim()).Where(x => x.Length > 0));
         }
         return list;
     }
@@ -51,6 +61,7 @@ static class Rewriter
     public static string Rewrite(Sql sql, string s, out string[] hints)
     {
         s = Names(s);
+        s = R(s, @"^\s*INSERT\s+(?!INTO\b)", "INSERT INTO ");
         s = R(s, $@"\s*\bWITH\s*\(\s*(?:{Hints})(?:\s*,\s*(?:{Hints}))*\s*\)", "");
         s = R(s, @"\bOPTION\s*\(\s*(?:RECOMPILE|MAXDOP\s+\d+|FAST\s+\d+)\s*\)", "");
         s = Top(s);
