@@ -53,14 +53,21 @@ namespace Owin
                 });
                 Thread.CurrentPrincipal = owinRequest.User;
 
-                using (var response = await invoker.SendAsync(request, CancellationToken.None))
+                try
                 {
-                    var owinResponse = ctx.Response;
-                    owinResponse.StatusCode = (int)response.StatusCode;
-                    owinResponse.ReasonPhrase = response.ReasonPhrase;
-                    var headers = response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers);
-                    foreach (var header in headers) owinResponse.Headers.SetValues(header.Key, header.Value.ToArray());
-                    if (response.Content != null) await response.Content.CopyToAsync(owinResponse.Body);
+                    using (var response = await invoker.SendAsync(request, CancellationToken.None))
+                    {
+                        var owinResponse = ctx.Response;
+                        owinResponse.StatusCode = (int)response.StatusCode;
+                        owinResponse.ReasonPhrase = response.ReasonPhrase;
+                        var headers = response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers);
+                        foreach (var header in headers) owinResponse.Headers.SetValues(header.Key, header.Value.ToArray());
+                        if (response.Content != null) await response.Content.CopyToAsync(owinResponse.Body);
+                    }
+                }
+                finally
+                {
+                    request.DisposeRequestResources(); // the controllers of the request (and what they dispose), as the Katana adapter does
                 }
             }
         }

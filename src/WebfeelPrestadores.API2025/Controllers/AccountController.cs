@@ -12,7 +12,6 @@ using Microsoft.Owin.Security.DataHandler.Encoder;
 using Microsoft.Owin.Security.OAuth;
 using Zenmevo.Webfeel;
 using Zenmevo.Webfeel.Application;
-using Zenmevo.Webfeel.Application.AppConfig;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.TurnosAG2019.Security.Repository;
 using Newtonsoft.Json;
@@ -22,7 +21,6 @@ using System.IO;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Documentos.Storage;
 using Zenmevo.Webfeel.Application.Services.Security;
 
 namespace Zenmevo.TurnosAG2019.Security.Controllers

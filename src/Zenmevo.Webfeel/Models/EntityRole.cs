@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using Newtonsoft.Json.Linq;
 using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Application.Config;
 using Zenmevo.Webfeel.Models.Entities;
@@ -60,8 +61,8 @@ namespace Zenmevo.Webfeel.Models
         public string Names { get; set; }
         public string FatherSurname { get; set; }
         public string SurNames { get; set; }
-        public DateTime? DOB { get; set; }
-        public string Sex { get; set; }
+        public DateTime DOB { get; set; }
+        public string Sexo { get; set; }
     }
 
     public class Usuario : PersonRole
@@ -139,6 +140,8 @@ namespace Zenmevo.Webfeel.Models
         public string CUIT { get; set; }
         public string Email { get; set; }
         public string ProvinciaID { get; set; }
+        /// <summary>Datos que manda el sistema externo al registrarlo (p. ej. ExternalID); no se guardan en el XML.</summary>
+        public JObject ExtraInfo { get; set; }
 
         public override void ReadXml()
         {
@@ -172,6 +175,41 @@ namespace Zenmevo.Webfeel.Models
         }
     }
 
+    public class Profesional : PersonRole
+    {
+        public Profesional() { RoleID = (int)Roles.Profesional; }
+
+        public string MatriculaTipo { get; set; }
+        public string MatriculaNro { get; set; }
+
+        public static Profesional NewFromAgendable(Agendable agendable) => new Profesional
+        {
+            EntityID = agendable.EntityID,
+            Names = agendable.Names,
+            FatherSurname = agendable.FatherSurname,
+            SurNames = agendable.SurNames,
+            DOB = agendable.DOB,
+            Sexo = agendable.Sexo,
+            MatriculaTipo = agendable.MatriculaTipo,
+            MatriculaNro = agendable.MatriculaNro
+        };
+
+        public override void ReadXml()
+        {
+            var def = Definitions.Profesional;
+            if (def == null) return;
+            MatriculaTipo = GetXmlValue(def.MatriculaTipo);
+            MatriculaNro = GetXmlValue(def.MatriculaNro);
+        }
+
+        public override void WriteXml()
+        {
+            var def = Definitions.Profesional;
+            SetXmlValue(def.MatriculaTipo, MatriculaTipo);
+            SetXmlValue(def.MatriculaNro, MatriculaNro);
+        }
+    }
+
     public class Sede : EntityRole
     {
         public Sede() { RoleID = (int)Roles.Sede; }
@@ -180,6 +218,8 @@ namespace Zenmevo.Webfeel.Models
         public string RazonSocial { get; set; }
         public string Telefono { get; set; }
         public string Email { get; set; }
+        /// <summary>Código de la sede en el sistema externo que la registra.</summary>
+        public string ExternalID { get; set; }
 
         public override void ReadXml()
         {

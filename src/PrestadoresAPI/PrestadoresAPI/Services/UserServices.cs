@@ -10,7 +10,6 @@ using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.DTOs;
 using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.Enums;
 

@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.Application.Repositories
 {
@@ -40,6 +42,24 @@ namespace Zenmevo.Webfeel.Application.Repositories
             var roles = Query<T>(SelectRoles + where, param);
             roles.ForEach(r => r.ReadXml());
             return roles;
+        }
+
+        /// <summary>El rol de ese tipo de la entidad, vigente o no.</summary>
+        protected T GetRole<T>(string entityID, Roles role) where T : EntityRole =>
+            QueryRoles<T>("WHERE er.RoleID = @role AND er.EntityID = @entityID", new { role = (int)role, entityID }).FirstOrDefault();
+
+        /// <summary>Crea la fila Entity si todavía no existe.</summary>
+        protected void EnsureEntity(string entityID) =>
+            Execute("INSERT INTO Entity (EntityID) SELECT @entityID WHERE NOT EXISTS (SELECT 1 FROM Entity WHERE EntityID = @entityID)", new { entityID });
+
+        /// <summary>Guarda un rol nuevo con sus datos escritos en el XML (y su entidad, con un EntityID nuevo si no tiene); le asigna el EntRoleID.</summary>
+        protected void InsertRole(EntityRole role)
+        {
+            role.EntityID = role.EntityID ?? Guid.NewGuid().ToString();
+            EnsureEntity(role.EntityID);
+            role.WriteXml();
+            role.EntRoleID = ExecuteScalar<int>("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) OUTPUT INSERTED.EntRoleID VALUES (@EntityID, @RoleID, @ConsolidatedXml)",
+                new { role.EntityID, role.RoleID, role.ConsolidatedXml });
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
         public EmpresaSedesRepository EmpresaSedes => new EmpresaSedesRepository(dbContext);
     }
 
-    public class UsersRepository : RepositoryBase
+    public partial class UsersRepository : RepositoryBase
     {
         public UsersRepository(DBContext dbContext) : base(dbContext) { }
 
@@ -39,7 +39,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
                 new { role = (int)Roles.Usuario, sistemaEntityID, externalID, roles = roles.Select(r => (int)r).ToList() });
     }
 
-    public class AgendablesRepository : RepositoryBase
+    public partial class AgendablesRepository : RepositoryBase
     {
         public AgendablesRepository(DBContext dbContext) : base(dbContext) { }
 
@@ -50,7 +50,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
                 new { role = (int)Roles.Agendable, sistemaEntityID, externalID });
     }
 
-    public class EntityRelationRepository : RepositoryBase
+    public partial class EntityRelationRepository : RepositoryBase
     {
         public EntityRelationRepository(DBContext dbContext) : base(dbContext) { }
 
@@ -75,7 +75,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
         }
     }
 
-    public class EmpresasRepository : RepositoryBase
+    public partial class EmpresasRepository : RepositoryBase
     {
         public EmpresasRepository(DBContext dbContext) : base(dbContext) { }
 

@@ -10,22 +10,37 @@ namespace Zenmevo.Webfeel.Application.Services
     {
         public UsuarioService(DBContext dbContext) : base(dbContext) { }
 
-        public Usuario GetUserByAlias(string alias) =>
-            alias == null || AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions?.Usuario == null ? null :
-            QueryRoles<Usuario>("WHERE er.RoleID = @role AND er.DateTo IS NULL AND " +
-                XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.Usuario.Alias) + " = @alias",
-                new { role = (int)Roles.Usuario, alias }).FirstOrDefault();
+        private UsersRepository Users => new UsersRepository(dbContext);
+
+        public Usuario GetUserByAlias(string alias) => Users.GetByAlias(alias).FirstOrDefault();
 
         public Usuario GetWebUserByAlias(string alias) =>
-            alias == null || AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions?.UsuarioWeb == null ? null :
-            QueryRoles<UsuarioWeb>("WHERE er.RoleID = @role AND er.DateTo IS NULL AND " +
-                XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.UsuarioWeb.Alias) + " = @alias",
-                new { role = (int)Roles.Guest, alias }).FirstOrDefault();
+            Users.GetByAlias<UsuarioWeb>(Roles.Guest, AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions?.UsuarioWeb?.Alias, alias).FirstOrDefault();
 
         public Usuario GetUserThenWebUserByAlias(string alias) => GetUserByAlias(alias) ?? GetWebUserByAlias(alias);
 
         public Usuario GetByID(int entRoleID) =>
             QueryRoles<Usuario>("WHERE er.EntRoleID = @entRoleID AND er.RoleID = @role", new { entRoleID, role = (int)Roles.Usuario }).FirstOrDefault();
+
+        /// <summary>Da de alta el rol de usuario (con HashedPassword ya calculado) y su persona si no existe.</summary>
+        public Usuario CrearUsuario(Usuario usuario) => Crear(usuario);
+
+        public UsuarioWeb CrearUsuarioWeb(UsuarioWeb usuarioWeb) => Crear(usuarioWeb);
+
+        /// <summary>El alias no puede estar tomado por otro usuario ni usuario web; la clave en texto plano no se devuelve.</summary>
+        private T Crear<T>(T usuario) where T : Usuario
+        {
+            if (string.IsNullOrWhiteSpace(usuario.Alias))
+                throw new BusinessException(Textos.FaltanCompletarDatosObligatorios);
+            if (GetUserThenWebUserByAlias(usuario.Alias) != null)
+                throw new BusinessException(Textos.UsuarioYaExiste);
+            var persons = new PersonsRepository(dbContext);
+            if (usuario.EntityID == null || persons.Get(usuario.EntityID) == null)
+                persons.Create(usuario);
+            Users.InsertAsync(usuario).GetAwaiter().GetResult();
+            usuario.Clave = null;
+            return usuario;
+        }
     }
 
     /// <summary>Profesionales que ingresan a la aplicación de prestadores.</summary>
