@@ -54,3 +54,61 @@ CREATE TABLE Motivo (
     Descripcion NVARCHAR(200) NOT NULL,
     Tipo NVARCHAR(20) NOT NULL
 );
+
+-- Feriados: los globales no tienen sede, especialidad ni agendable.
+CREATE TABLE Feriado (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    Fecha DATETIME NOT NULL,
+    Descripcion NVARCHAR(200) NULL,
+    IDSede INT NULL,
+    IDEspecialidad INT NULL,
+    IDAgendable INT NULL
+);
+CREATE INDEX IX_Feriado_Fecha ON Feriado (Fecha);
+
+CREATE TABLE Prestacion (
+    EntityID NVARCHAR(50) NOT NULL PRIMARY KEY,
+    Code INT NULL,
+    Description NVARCHAR(200) NULL
+);
+
+-- Agendas: de una sede (EntRoleID); sus participantes (agendables y especialidades, por EntRoleID), prestaciones y esquemas.
+CREATE TABLE Agenda (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    IDSede INT NOT NULL,
+    DateFrom DATETIME NOT NULL,
+    DateTo DATETIME NULL
+);
+
+CREATE TABLE AgendaParticipante (
+    IDAgenda INT NOT NULL,
+    EntRoleID INT NOT NULL,
+    PRIMARY KEY (IDAgenda, EntRoleID)
+);
+
+CREATE TABLE AgendaPrestacion (
+    IDAgenda INT NOT NULL,
+    IDPrestacion NVARCHAR(50) NOT NULL,
+    PRIMARY KEY (IDAgenda, IDPrestacion)
+);
+
+-- Lugares de una sede; Tipo: Consultorio, Recepcion o Puesto.
+CREATE TABLE EspacioFisico (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    IDSede INT NOT NULL,
+    Tipo NVARCHAR(20) NOT NULL,
+    Codigo NVARCHAR(50) NULL,
+    Descripcion NVARCHAR(200) NULL
+);
+
+CREATE TABLE Esquema (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    IDAgenda INT NOT NULL,
+    DiaSemana INT NOT NULL,
+    HoraDesde TIME NOT NULL,
+    HoraHasta TIME NOT NULL,
+    Frecuencia INT NOT NULL,
+    DateFrom DATETIME NOT NULL,
+    DateTo DATETIME NULL,
+    IDEspacioFisico INT NULL
+);

@@ -180,6 +180,7 @@ namespace Zenmevo.Webfeel.Models
         public string RazonSocial { get; set; }
         public string Telefono { get; set; }
         public string Email { get; set; }
+        public System.Collections.Generic.IEnumerable<string> EmpresaEntityIDs { get; set; }
 
         public override void ReadXml()
         {

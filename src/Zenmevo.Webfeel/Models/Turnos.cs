@@ -20,6 +20,40 @@ namespace Zenmevo.Webfeel.Models.Turnos
     }
 }
 
+namespace Zenmevo.Webfeel.Models.Turnos
+{
+    /// <summary>Un lugar de la sede: un consultorio, una recepción o un puesto de recepción.</summary>
+    public class EspacioFisico
+    {
+        public int ID { get; set; }
+        public string Codigo { get; set; }
+        public string Descripcion { get; set; }
+        public string Tipo { get; set; }
+    }
+
+    /// <summary>Los espacios físicos de una sede, por tipo.</summary>
+    public class EspacioFisicoRecepPuesto
+    {
+        public List<EspacioFisico> Consultorios { get; set; }
+        public List<EspacioFisico> Recepciones { get; set; }
+        public List<EspacioFisico> Puestos { get; set; }
+    }
+
+    /// <summary>Un horario semanal de una agenda, en un espacio físico de su sede.</summary>
+    public class Esquema
+    {
+        public int ID { get; set; }
+        public int IDAgenda { get; set; }
+        public int DiaSemana { get; set; }
+        public TimeSpan HoraDesde { get; set; }
+        public TimeSpan HoraHasta { get; set; }
+        public int Frecuencia { get; set; }
+        public DateTime DateFrom { get; set; }
+        public DateTime? DateTo { get; set; }
+        public EspacioFisico EspacioFisico { get; set; }
+    }
+}
+
 namespace Zenmevo.Webfeel.Models.Turnos.DTOs
 {
     /// <summary>Reglas que aplican a una cita.</summary>

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
 
-using Zenmevo.Webfeel.Application.AppConfig;
+using static Zenmevo.Webfeel.Application.AppConfig;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Models;
-using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.PrestadoresAPI.Controllers.Coberturas
 {

@@ -7,7 +7,7 @@ using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services.Turnos;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
-using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.PrestadoresAPI.Models;
 
 namespace Zenmevo.PrestadoresAPI.Controllers.Maestros

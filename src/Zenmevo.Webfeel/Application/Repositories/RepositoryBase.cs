@@ -3,6 +3,7 @@ using System.Linq;
 using Dapper;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.Application.Repositories
 {
@@ -41,5 +42,24 @@ namespace Zenmevo.Webfeel.Application.Repositories
             roles.ForEach(r => r.ReadXml());
             return roles;
         }
+
+        /// <summary>Roles de ese tipo que cumplen la condición (sobre er. y p.; puede terminar en ORDER BY).</summary>
+        protected List<T> QueryRole<T>(Roles role, string condition = null, object param = null) where T : EntityRole
+        {
+            var parameters = new DynamicParameters(param);
+            parameters.Add("role", (int)role);
+            return QueryRoles<T>("WHERE er.RoleID = @role" + (string.IsNullOrEmpty(condition) ? "" : " AND " + condition), parameters);
+        }
+
+        /// <summary>Intercalación explícita para comparar ids de texto entre tablas, cuando UseCollate la pide.</summary>
+        protected static string Collate(bool useCollate) => useCollate ? " COLLATE SQL_Latin1_General_CP1_CI_AS" : "";
+
+        /// <summary>SELECT de la columna de las agendas abiertas (o vigentes en @fechaHora) que son de la sede @sede y tienen
+        /// de participantes a @especialidad y @agendable, según los filtros que se den.</summary>
+        protected static string Agendas(string columna, bool porFecha, int? sede, int? especialidad, int? agendable) =>
+            "SELECT a." + columna + " FROM Agenda a WHERE " + (porFecha ? "a.DateFrom <= @fechaHora AND (a.DateTo IS NULL OR a.DateTo >= @fechaHora)" : "(a.DateTo IS NULL OR a.DateTo >= CAST(GETDATE() AS date))")
+            + (sede != null ? " AND a.IDSede = @sede" : "")
+            + (especialidad != null ? " AND a.ID IN (SELECT IDAgenda FROM AgendaParticipante WHERE EntRoleID = @especialidad)" : "")
+            + (agendable != null ? " AND a.ID IN (SELECT IDAgenda FROM AgendaParticipante WHERE EntRoleID = @agendable)" : "");
     }
 }

@@ -39,7 +39,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
                 new { role = (int)Roles.Usuario, sistemaEntityID, externalID, roles = roles.Select(r => (int)r).ToList() });
     }
 
-    public class AgendablesRepository : RepositoryBase
+    public partial class AgendablesRepository : RepositoryBase
     {
         public AgendablesRepository(DBContext dbContext) : base(dbContext) { }
 
@@ -50,7 +50,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
                 new { role = (int)Roles.Agendable, sistemaEntityID, externalID });
     }
 
-    public class EntityRelationRepository : RepositoryBase
+    public partial class EntityRelationRepository : RepositoryBase
     {
         public EntityRelationRepository(DBContext dbContext) : base(dbContext) { }
 
@@ -83,7 +83,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
             QueryRoles<Empresa>("WHERE er.RoleID = @role AND er.EntityID = @entityID", new { role = (int)Roles.Empresa, entityID }).FirstOrDefault();
     }
 
-    public class EmpresaSedesRepository : RepositoryBase
+    public partial class EmpresaSedesRepository : RepositoryBase
     {
         public EmpresaSedesRepository(DBContext dbContext) : base(dbContext) { }
 
