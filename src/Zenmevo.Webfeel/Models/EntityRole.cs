@@ -226,6 +226,7 @@ namespace Zenmevo.Webfeel.Models
         public string Email { get; set; }
         /// <summary>Código de la sede en el sistema externo que la registra.</summary>
         public string ExternalID { get; set; }
+        public System.Collections.Generic.IEnumerable<string> EmpresaEntityIDs { get; set; }
 
         public override void ReadXml()
         {

@@ -81,8 +81,6 @@ namespace Zenmevo.Webfeel.Application.Repositories
     {
         public ProfesionalesRepository(DBContext dbContext) : base(dbContext) { }
 
-        public Profesional Get(string entityID, Roles role) => GetRole<Profesional>(entityID, role);
-
         public Task InsertAsync(Profesional profesional)
         {
             InsertRole(profesional);
@@ -120,11 +118,4 @@ namespace Zenmevo.Webfeel.Application.Repositories
         public void Insert(Empresa empresa) => InsertRole(empresa);
     }
 
-    public partial class EntityRelationRepository
-    {
-        public void Insert(EntityRelation relation) =>
-            relation.IdRelation = ExecuteScalar<int>(@"INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, DateFrom, DateTo, XMLData)
- OUTPUT INSERTED.IdRelation VALUES (@EntityID, @RolID, @EntityRelatedID, @RolRelatedID, @RelationTypeName, ISNULL(@DateFrom, GETDATE()), @DateTo, @XMLData)",
-                new { relation.EntityID, relation.RolID, relation.EntityRelatedID, relation.RolRelatedID, relation.RelationTypeName, relation.DateFrom, relation.DateTo, relation.XMLData });
-    }
 }

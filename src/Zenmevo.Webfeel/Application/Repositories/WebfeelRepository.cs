@@ -83,7 +83,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
             QueryRoles<Empresa>("WHERE er.RoleID = @role AND er.EntityID = @entityID", new { role = (int)Roles.Empresa, entityID }).FirstOrDefault();
     }
 
-    public class EmpresaSedesRepository : RepositoryBase
+    public partial class EmpresaSedesRepository : RepositoryBase
     {
         public EmpresaSedesRepository(DBContext dbContext) : base(dbContext) { }
 

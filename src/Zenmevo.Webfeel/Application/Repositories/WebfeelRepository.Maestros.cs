@@ -1,0 +1,7 @@
+namespace Zenmevo.Webfeel.Application.Repositories
+{
+    public partial class WebfeelRepository
+    {
+        public Especialidades Especialidades => new Especialidades(dbContext);
+    }
+}
