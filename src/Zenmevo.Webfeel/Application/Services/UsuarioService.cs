@@ -22,6 +22,12 @@ namespace Zenmevo.Webfeel.Application.Services
                 XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.UsuarioWeb.Alias) + " = @alias",
                 new { role = (int)Roles.Guest, alias }).FirstOrDefault();
 
+        public Usuario GetUserByEmail(string email) =>
+            string.IsNullOrWhiteSpace(email) || AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions?.Usuario?.Email == null ? null :
+            QueryRoles<Usuario>("WHERE er.RoleID = @role AND er.DateTo IS NULL AND LOWER(" +
+                XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.Usuario.Email) + ") = LOWER(@email)",
+                new { role = (int)Roles.Usuario, email = email.Trim() }).FirstOrDefault();
+
         public Usuario GetUserThenWebUserByAlias(string alias) => GetUserByAlias(alias) ?? GetWebUserByAlias(alias);
 
         public Usuario GetByID(int entRoleID) =>
@@ -39,5 +45,8 @@ namespace Zenmevo.Webfeel.Application.Services
         }
 
         public Usuario GetByAlias(string alias) => new UsuarioService(dbContext).GetUserByAlias(alias);
+
+        /// <summary>El usuario activo con ese e-mail (sin distinguir mayúsculas), para el ingreso con una cuenta externa.</summary>
+        public Usuario GetByEmail(string email) => new UsuarioService(dbContext).GetUserByEmail(email);
     }
 }
