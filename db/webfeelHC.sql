@@ -54,3 +54,12 @@ CREATE TABLE Motivo (
     Descripcion NVARCHAR(200) NOT NULL,
     Tipo NVARCHAR(20) NOT NULL
 );
+
+CREATE TABLE GenericKey (
+    GenericKeyID INT IDENTITY(1,1) PRIMARY KEY,
+    KeyField NVARCHAR(100) NOT NULL,
+    KeyValue NVARCHAR(200) NOT NULL,
+    TargetType INT NOT NULL,
+    TargetId NVARCHAR(50) NOT NULL
+);
+CREATE INDEX IX_GenericKey_KeyField_KeyValue ON GenericKey (KeyField, KeyValue);

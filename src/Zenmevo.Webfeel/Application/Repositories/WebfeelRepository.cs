@@ -101,5 +101,8 @@ namespace Zenmevo.Webfeel.Application.Repositories
         /// <summary>Todos los roles de la entidad, vigentes o no.</summary>
         public List<PersonRole> GetRoles(string entityID) =>
             QueryRoles<PersonRole>("WHERE er.EntityID = @entityID ORDER BY er.RoleID", new { entityID });
+
+        public T Get<T>(int entRoleID) where T : EntityRole =>
+            QueryRoles<T>("WHERE er.EntRoleID = @entRoleID", new { entRoleID }).FirstOrDefault();
     }
 }
