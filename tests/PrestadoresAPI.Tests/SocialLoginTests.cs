@@ -63,7 +63,7 @@ namespace PrestadoresAPI.Tests
                 Assert.Equal(HttpStatusCode.OK, (await api.Get("api/Motivos/GetMotivosCita", answer["access_token"])).StatusCode);
                 Assert.Equal(new[] { (medico, "SocialExitoso", "Google-Exitoso") }, Audit(medico));
 
-                // the external cookie served once: it is deleted with the token's redirect
+                // the external cookie served once: it is deleted with the token's redirect, and without it there is no login
                 var again = await browser.GetAsync($"auth/callback?returnUrl={Uri.EscapeDataString(Front)}&loginProvider=Google");
                 Assert.Equal(Front + "?oauth_error=access_denied", again.Headers.Location.ToString());
             }
@@ -93,12 +93,11 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task ProviderErrorsAndAMissingCookieEndInTheErrorBranches()
+        public async Task ProviderErrorsAndUnsupportedProvidersEndInTheErrorBranches()
         {
             int desconocidos = Audit("DESCONOCIDO").Count;
             using (var browser = Api.Client(api.BaseUrl))
             {
-                Assert.Equal(Front + "?oauth_error=access_denied", (await browser.GetAsync($"auth/callback?returnUrl={Uri.EscapeDataString(Front)}&loginProvider=Google")).Headers.Location.ToString());
                 Assert.Equal(Front + "?oauth_error=server_error", (await browser.GetAsync($"auth/callback?returnUrl={Uri.EscapeDataString(Front)}&loginProvider=Microsoft&error=server_error")).Headers.Location.ToString());
                 Assert.Equal(HttpStatusCode.BadRequest, (await browser.GetAsync($"auth/external/facebook?returnUrl={Uri.EscapeDataString(Front)}")).StatusCode);
 
@@ -107,7 +106,7 @@ namespace PrestadoresAPI.Tests
                 Assert.Equal(HttpStatusCode.InternalServerError, yahoo.StatusCode);
                 Assert.Contains("OIDC Yahoo error: IDX20803", await yahoo.Content.ReadAsStringAsync());
             }
-            Assert.Equal(new[] { "Google-AccesoDenegado", "Microsoft-ErrorProveedor", "Yahoo-ErrorProveedor" }, Audit("DESCONOCIDO").Skip(desconocidos).Select(a => a.Motivo));
+            Assert.Equal(new[] { "Microsoft-ErrorProveedor", "Yahoo-ErrorProveedor" }, Audit("DESCONOCIDO").Skip(desconocidos).Select(a => a.Motivo));
         }
 
         [Fact]
