@@ -17,6 +17,12 @@ namespace Zenmevo.Webfeel.Application.Services
         public Usuario GetWebUserByAlias(string alias) =>
             Users.GetByAlias<UsuarioWeb>(Roles.Guest, AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions?.UsuarioWeb?.Alias, alias).FirstOrDefault();
 
+        public Usuario GetUserByEmail(string email) =>
+            string.IsNullOrWhiteSpace(email) || AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions?.Usuario?.Email == null ? null :
+            QueryRoles<Usuario>("WHERE er.RoleID = @role AND er.DateTo IS NULL AND LOWER(" +
+                XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.Usuario.Email) + ") = LOWER(@email)",
+                new { role = (int)Roles.Usuario, email = email.Trim() }).FirstOrDefault();
+
         public Usuario GetUserThenWebUserByAlias(string alias) => GetUserByAlias(alias) ?? GetWebUserByAlias(alias);
 
         public Usuario GetByID(int entRoleID) =>
@@ -54,5 +60,8 @@ namespace Zenmevo.Webfeel.Application.Services
         }
 
         public Usuario GetByAlias(string alias) => new UsuarioService(dbContext).GetUserByAlias(alias);
+
+        /// <summary>El usuario activo con ese e-mail (sin distinguir mayúsculas), para el ingreso con una cuenta externa.</summary>
+        public Usuario GetByEmail(string email) => new UsuarioService(dbContext).GetUserByEmail(email);
     }
 }
