@@ -88,3 +88,56 @@ CREATE TABLE Counter (
     CounterID INT NOT NULL PRIMARY KEY,
     Value INT NOT NULL
 );
+
+-- Reclamos (J25, J26): la fila de cada cita en el data warehouse de citas, con la cobertura y el plan (EntityID), el afiliado,
+-- el prestador (EntRoleID), el número de bono y las respuestas de autorización en XMLData; los bonos con sus prácticas,
+-- y los costos de copago de cada plan (EntRoleID) por práctica (o para todas, sin IDPrestacion).
+CREATE TABLE DWCitas (
+    IDCita INT NOT NULL PRIMARY KEY,
+    IDClient NVARCHAR(50) NULL,
+    IDPlan NVARCHAR(50) NULL,
+    NroAfiliado NVARCHAR(50) NULL,
+    ProviderID INT NULL,
+    idTransaccion INT NULL,
+    NroFactura INT NULL,
+    NroAutorizacion NVARCHAR(50) NULL,
+    XMLData XML NULL
+);
+
+CREATE TABLE Prestacion (
+    EntityID NVARCHAR(50) NOT NULL PRIMARY KEY,
+    Code INT NULL,
+    Description NVARCHAR(200) NULL
+);
+
+CREATE TABLE Bono (
+    NroBono INT IDENTITY(1,1) PRIMARY KEY,
+    IDCita INT NOT NULL,
+    Fecha DATETIME NOT NULL,
+    CondIVA NVARCHAR(50) NULL,
+    IDControlFinanciador NVARCHAR(50) NULL,
+    NroCola NVARCHAR(50) NULL,
+    CodServicio NVARCHAR(50) NULL,
+    IDCobertura INT NULL,
+    IvaPaciente NVARCHAR(50) NULL,
+    CuitCuil NVARCHAR(20) NULL
+);
+CREATE INDEX IX_Bono_IDCita ON Bono (IDCita);
+
+CREATE TABLE BonoPrestacion (
+    NroBono INT NOT NULL,
+    PrestacionID NVARCHAR(50) NOT NULL,
+    PrestacionCode INT NOT NULL,
+    Cantidad DECIMAL(18,2) NOT NULL,
+    CostoUnitario DECIMAL(18,2) NULL,
+    Copago DECIMAL(18,2) NULL
+);
+
+CREATE TABLE CopagoPlan (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    IDPlan INT NOT NULL,
+    IDPrestacion NVARCHAR(50) NULL,
+    Costo DECIMAL(18,2) NOT NULL,
+    DateFrom DATETIME NULL,
+    DateTo DATETIME NULL
+);

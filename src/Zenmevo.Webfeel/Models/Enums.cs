@@ -17,6 +17,7 @@ namespace Zenmevo.Webfeel.Models.Enums
         Cobertura = 600,
         Plan = 601,
         ObraSocial = 602,
+        Prestador = 610,
         Webservice = 700,
         FENROLOR = 701,
         OperacionesFenrolorClinicas = 702,

@@ -14,6 +14,7 @@ using System.Xml.XPath;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Application.Services.HLServer;
 using Zenmevo.Webfeel.Models;
+using Zenmevo.PrestadoresAPI.Services;
 
 namespace Zenmevo.PrestadoresAPI.Controllers.Claims
 {

@@ -802,6 +802,12 @@ namespace Zenmevo.PrestadoresAPI.Services
 
 
 
+        /// <summary>Limita la consulta de autorizaciones a lo que el usuario (EntityID) puede ver: sus pedidos y los de los prestadores que facturan por él, por sus empresas o por las sedes de ellas.</summary>
+        public System.Threading.Tasks.Task<Zenmevo.NoPos.Models.Operation.QueryCriteria> AdjustQueryCriteriaByUser(Zenmevo.NoPos.Models.Operation.QueryCriteria criteria)
+        {
+            criteria.ProviderIDs = new WebfeelRepository(webfeelDBContext).Prestadores.GetByUsuario(criteria.UserID).Select(p => p.EntRoleID).ToList();
+            return System.Threading.Tasks.Task.FromResult(criteria);
+        }
     }
 
 

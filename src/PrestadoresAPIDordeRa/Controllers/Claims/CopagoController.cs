@@ -1,6 +1,5 @@
 using Zenmevo.PrestadoresAPI.Models.Claims;
 using Zenmevo.Webfeel.Application.Services.Turnos;
-using Zenmevo.Webfeel.Core;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;

@@ -29,7 +29,7 @@ namespace Zenmevo.Webfeel.Application.Services
     }
 
     /// <summary>Profesionales que ingresan a la aplicación de prestadores.</summary>
-    public class PrestadorServices
+    public partial class PrestadorServices
     {
         private readonly DBContext dbContext;
 

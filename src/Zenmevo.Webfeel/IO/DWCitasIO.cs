@@ -1,0 +1,65 @@
+using System.Data.SqlClient;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Dapper;
+
+namespace Zenmevo.Webfeel.IO.Turnos
+{
+    /// <summary>La fila de una cita en el data warehouse de citas: cobertura (IDClient) y plan (IDPlan) por EntityID, afiliado,
+    /// prestador (EntRoleID), transacción, número de factura o bono, número de autorización y las respuestas en XMLData.</summary>
+    public class DWCita
+    {
+        public int IDCita { get; set; }
+        public string IDClient { get; set; }
+        public string IDPlan { get; set; }
+        public string NroAfiliado { get; set; }
+        public int? ProviderID { get; set; }
+        public int idTransaccion { get; set; }
+        public int? NroFactura { get; set; }
+        public string NroAutorizacion { get; set; }
+        public string XMLData { get; set; }
+    }
+
+    public class DWCitasIO
+    {
+        private readonly SqlConnection connection;
+        private readonly SqlTransaction transaction;
+
+        public DWCitasIO(SqlConnection connection, SqlTransaction transaction)
+        {
+            this.connection = connection;
+            this.transaction = transaction;
+        }
+
+        private const string Select = "SELECT IDCita, IDClient, IDPlan, NroAfiliado, ProviderID, idTransaccion, NroFactura, NroAutorizacion, CAST(XMLData AS nvarchar(max)) AS XMLData FROM DWCitas WHERE IDCita = @idCita";
+
+        public async Task<DWCita> Get(int idCita) =>
+            (await connection.QueryAsync<DWCita>(Select, new { idCita }, transaction).ConfigureAwait(false)).FirstOrDefault();
+
+        /// <summary>Guarda en la fila de la cita (la crea si falta) el número de factura y el de autorización que no sean null, y
+        /// pasa a su XMLData los atributos y elementos de la raíz de xml, que reemplazan a los del mismo nombre.</summary>
+        public void Update(int idCita, int? nroFactura, string nroAutorizacion, XDocument xml)
+        {
+            var cita = connection.Query<DWCita>(Select, new { idCita }, transaction).FirstOrDefault();
+            var param = new { idCita, nroFactura, nroAutorizacion, xml = Merge(cita?.XMLData, xml) };
+            if (cita == null)
+                connection.Execute("INSERT INTO DWCitas (IDCita, NroFactura, NroAutorizacion, XMLData) VALUES (@idCita, @nroFactura, @nroAutorizacion, @xml)", param, transaction);
+            else
+                connection.Execute(@"UPDATE DWCitas SET NroFactura = ISNULL(@nroFactura, NroFactura), NroAutorizacion = ISNULL(@nroAutorizacion, NroAutorizacion),
+ XMLData = @xml WHERE IDCita = @idCita", param, transaction);
+        }
+
+        private static string Merge(string actual, XDocument xml)
+        {
+            if (xml?.Root == null) return actual;
+            if (string.IsNullOrWhiteSpace(actual)) return xml.ToString(SaveOptions.DisableFormatting);
+            var root = XDocument.Parse(actual).Root;
+            foreach (var attribute in xml.Root.Attributes()) root.SetAttributeValue(attribute.Name, attribute.Value);
+            var nuevos = xml.Root.Elements().ToList();
+            root.Elements().Where(e => nuevos.Any(n => n.Name == e.Name)).Remove();
+            root.Add(nuevos);
+            return root.ToString(SaveOptions.DisableFormatting);
+        }
+    }
+}
