@@ -45,9 +45,21 @@ namespace PrestadoresAPI.Tests
             string smtpPort = ConfigurationManager.AppSettings["WebUserActivation.EmailConfig"].Split(',')[1];
             Start(Path.Combine(Root, "stubs/Services/bin/Release/net10.0/Services.dll"), $"--port {Services.Port} --smtp-port {smtpPort} --data {data}");
             UseProgramFolder();
-            WebApp.EnsureCertificate(BaseUrl.Port);
-            app = WebApp.Start<Startup>(BaseUrl.ToString());
             Http = Client(BaseUrl);
+            for (int attempt = 0; ; attempt++)
+            {
+                WebApp.EnsureCertificate(BaseUrl.Port);
+                app = WebApp.Start<Startup>(BaseUrl.ToString());
+                try { Http.GetAsync("api/Version/GetVersionBuildInfo").Wait(); break; }
+                catch (AggregateException) when (attempt < 3)
+                {
+                    // now and then makecert writes a key that Mono's listener cannot use: make the certificate again
+                    app.Dispose();
+                    string certs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+                    File.Delete(Path.Combine(certs, BaseUrl.Port + ".cer"));
+                    File.Delete(Path.Combine(certs, BaseUrl.Port + ".pvk"));
+                }
+            }
         }
 
         /// <summary>
