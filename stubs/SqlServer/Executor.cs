@@ -306,7 +306,8 @@ sealed class Exec
         "bit" => Col.Bit,
         "decimal" or "numeric" or "money" or "smallmoney" or "float" or "real" or "double" => Col.Float,
         "date" or "datetime" or "datetime2" or "smalldatetime" or "datetimeoffset" => Col.Date,
-        "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext" or "xml" or "uniqueidentifier" or "sysname" or "time" => Col.Text,
+        "time" => Col.Time,
+        "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext" or "xml" or "uniqueidentifier" or "sysname" => Col.Text,
         "binary" or "varbinary" or "image" or "blob" => Col.Bin,
         _ => null,
     };
@@ -324,6 +325,7 @@ sealed class Exec
             Col.Bit => v switch { long l => l != 0, double d => d != 0, string s => s.Trim() == "1" || s.Trim().Equals("true", StringComparison.OrdinalIgnoreCase), _ => false },
             Col.Float => System.Convert.ToDouble(v, Inv),
             Col.Date => v is string ds ? DateTime.Parse(ds, Inv) : throw new FormatException($"'{v}' is not a date"),
+            Col.Time => TimeSpan.Parse(System.Convert.ToString(v, Inv), Inv),
             Col.Text => v is byte[] b ? Encoding.UTF8.GetString(b) : System.Convert.ToString(v, Inv),
             _ => v as byte[] ?? Encoding.UTF8.GetBytes(System.Convert.ToString(v, Inv)),
         };
@@ -340,6 +342,7 @@ sealed class Exec
             Col.Float => System.Convert.ToDouble(v, Inv),
             Col.Text => v is byte[] ? v : System.Convert.ToString(v, Inv),
             Col.Date => v is string s && DateTime.TryParse(s, Inv, DateTimeStyles.None, out var dt) ? SqlStandIn.Rpc.DateText(dt) : v,
+            Col.Time => v is string s && TimeSpan.TryParse(s, Inv, out var ts) ? ts.ToString("hh\\:mm\\:ss\\.fffffff", Inv) : v,
             _ => v,
         };
     }

@@ -61,7 +61,7 @@ sealed class Rd
 }
 
 /// <summary>Result column kinds that the stand-in sends.</summary>
-enum Col { Int4, Int8, Bit, Float, Date, Text, Bin }
+enum Col { Int4, Int8, Bit, Float, Date, Time, Text, Bin }
 
 /// <summary>Builds a tabular-result message token by token.</summary>
 sealed class Tokens
@@ -116,6 +116,7 @@ sealed class Tokens
                 case Col.Bit: B(0x68); B(1); break;
                 case Col.Float: B(0x6D); B(8); break;
                 case Col.Date: B(0x2A); B(7); break;
+                case Col.Time: B(0x29); B(7); break;
                 case Col.Text: B(0xE7); U16(0xFFFF); Bytes(Collation); break;
                 case Col.Bin: B(0xA5); U16(0xFFFF); break;
             }
@@ -145,6 +146,9 @@ sealed class Tokens
             case Col.Date:
                 var d = (DateTime)v; long t = d.TimeOfDay.Ticks; int days = (int)(d.Date.Ticks / TimeSpan.TicksPerDay);
                 B(8); for (int i = 0; i < 5; i++) B((int)(t >> (8 * i))); B(days); B(days >> 8); B(days >> 16);
+                break;
+            case Col.Time:
+                long tt = ((TimeSpan)v).Ticks; B(5); for (int i = 0; i < 5; i++) B((int)(tt >> (8 * i)));
                 break;
         }
     }
