@@ -54,3 +54,79 @@ CREATE TABLE Motivo (
     Descripcion NVARCHAR(200) NOT NULL,
     Tipo NVARCHAR(20) NOT NULL
 );
+
+-- Agendas (J10): una sede, sus agendables y especialidades, vigente de DateFrom a DateTo; Web = se ofrece en el portal.
+CREATE TABLE Agenda (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    SedeID INT NOT NULL,
+    DateFrom DATETIME NOT NULL,
+    DateTo DATETIME NULL,
+    Web BIT NOT NULL DEFAULT 1,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
+);
+
+CREATE TABLE AgendaAgendable (
+    AgendaID INT NOT NULL,
+    AgendableID INT NOT NULL,
+    PRIMARY KEY (AgendaID, AgendableID)
+);
+CREATE INDEX IX_AgendaAgendable_AgendableID ON AgendaAgendable (AgendableID);
+
+CREATE TABLE AgendaEspecialidad (
+    AgendaID INT NOT NULL,
+    EspecialidadID INT NOT NULL,
+    PRIMARY KEY (AgendaID, EspecialidadID)
+);
+
+-- Esquemas (J11): turnos de Frecuencia minutos entre HoraDesde y HoraHasta un día de la semana (1 domingo .. 7 sábado).
+CREATE TABLE Esquema (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    AgendaID INT NOT NULL,
+    DiaSemana INT NOT NULL,
+    HoraDesde TIME NOT NULL,
+    HoraHasta TIME NOT NULL,
+    Frecuencia INT NOT NULL,
+    DateFrom DATETIME NOT NULL,
+    DateTo DATETIME NULL,
+    EspacioFisicoID INT NULL,
+    TurnoAcordado BIT NOT NULL DEFAULT 0,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
+);
+CREATE INDEX IX_Esquema_AgendaID ON Esquema (AgendaID);
+
+-- Recesos (J12): días y horario en que una agenda no da turnos.
+CREATE TABLE Receso (
+    IDReceso INT IDENTITY(1,1) PRIMARY KEY,
+    AgendaID INT NOT NULL,
+    IDSede INT NOT NULL,
+    IDProfesional INT NOT NULL,
+    IDEspecialidad INT NULL,
+    FechaDesde DATETIME NOT NULL,
+    FechaHasta DATETIME NOT NULL,
+    HoraDesde TIME NOT NULL,
+    HoraHasta TIME NOT NULL,
+    MotivoID NVARCHAR(20) NULL,
+    Observacion NVARCHAR(500) NULL,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
+);
+CREATE INDEX IX_Receso_AgendaID ON Receso (AgendaID);
+
+-- Citas (turnos dados) de una agenda, en el horario de uno de sus esquemas.
+CREATE TABLE Cita (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    AgendaID INT NOT NULL,
+    EsquemaID INT NULL,
+    Fecha DATETIME NOT NULL,
+    Hora TIME NOT NULL,
+    PacienteID INT NULL,
+    Estado NVARCHAR(2) NULL,
+    FechaHora_Estado DATETIME NULL,
+    Sobreturno BIT NOT NULL DEFAULT 0,
+    TurnoAcordado BIT NOT NULL DEFAULT 0,
+    Observacion NVARCHAR(500) NULL,
+    Usuario NVARCHAR(100) NULL
+);
+CREATE INDEX IX_Cita_AgendaID ON Cita (AgendaID, Fecha);

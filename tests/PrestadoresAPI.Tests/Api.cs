@@ -102,6 +102,17 @@ namespace PrestadoresAPI.Tests
             return entityId;
         }
 
+        /// <summary>Creates an entity with one role (a site, an agendable, a specialty ...); returns the EntRoleID.</summary>
+        public int CreateRole(int roleId, string xml = "<Rol/>")
+        {
+            string entityId = Guid.NewGuid().ToString();
+            using (var db = Db())
+            {
+                db.Execute("INSERT INTO Entity (EntityID) VALUES (@entityId)", new { entityId });
+                return db.ExecuteScalar<int>("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, @roleId, @xml); SELECT CAST(SCOPE_IDENTITY() AS int)", new { entityId, roleId, xml });
+            }
+        }
+
         public async Task<HttpResponseMessage> PostToken(string user, string password, string clientId = null, string codPrestador = null, string query = "", HttpClient client = null)
         {
             var form = new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = user, ["password"] = password };
@@ -123,6 +134,24 @@ namespace PrestadoresAPI.Tests
             var request = new HttpRequestMessage(HttpMethod.Get, path);
             if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             return await Http.SendAsync(request);
+        }
+
+        /// <summary>Sends a request with a bearer token and, when given, a JSON body.</summary>
+        public async Task<HttpResponseMessage> Send(HttpMethod method, string path, string token, object body = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            if (body != null) request.Content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+            return await Http.SendAsync(request);
+        }
+
+        /// <summary>Sends a request and reads the JSON answer, failing on an error status.</summary>
+        public async Task<JToken> Json(HttpMethod method, string path, string token, object body = null)
+        {
+            var response = await Send(method, path, token, body);
+            string text = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode) throw new InvalidOperationException(path + " answered " + (int)response.StatusCode + ": " + text);
+            return text.Length == 0 ? null : JToken.Parse(text);
         }
 
         public void Dispose()

@@ -14,6 +14,7 @@ namespace Zenmevo.Webfeel.Models.Enums
         ProfesionalAsociado = 404,
         ProfesionalMatriculado = 405,
         ProfesionalSalud = 406,
+        Especialidad = 500,
         Cobertura = 600,
         Plan = 601,
         ObraSocial = 602,

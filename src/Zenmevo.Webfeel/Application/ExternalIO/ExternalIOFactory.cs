@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using Zenmevo.Webfeel.Application.ExternalIO.Services;
+using Zenmevo.Webfeel.Application.Repositories.Turnos;
 using Zenmevo.Webfeel.Application.Services;
+using Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.Webfeel.Application.ExternalIO
 {
@@ -45,5 +48,12 @@ namespace Zenmevo.Webfeel.Application.ExternalIO.Services
         {
             this.dbContext = dbContext;
         }
+
+        /// <summary>Si las especialidades que el agendable puede atender en la sede las dice el sistema externo; sin él, puede atender todas.</summary>
+        public virtual bool HayQueBuscarEspecialidadesDisponibles(int sedeID, int agendableID) => false;
+
+        /// <summary>Especialidades que el agendable atiende en la sede, según sus agendas vigentes.</summary>
+        public virtual IEnumerable<Especialidad> GetEspecialidadesDisponiblesBySedeAgendable(int sedeID, int agendableID) =>
+            new AgendasRepository(dbContext).GetParticipantes(sedeID, null, agendableID, false, true, null).Especialidades;
     }
 }

@@ -41,6 +41,12 @@ namespace Zenmevo.Webfeel.Application.Services
             Transaction = null;
         }
 
+        public void RollbackTransaction()
+        {
+            Transaction?.Rollback();
+            Transaction = null;
+        }
+
         public void Dispose()
         {
             Transaction?.Dispose();
