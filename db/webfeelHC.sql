@@ -130,3 +130,43 @@ CREATE TABLE Cita (
     Usuario NVARCHAR(100) NULL
 );
 CREATE INDEX IX_Cita_AgendaID ON Cita (AgendaID, Fecha);
+
+-- Reglas de turnos (J13): de un tipo (Schema), para un efector, especialidad y sede (NULL = todos), vigentes de FechaDesde a FechaHasta.
+CREATE TABLE Regla (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    [Schema] NVARCHAR(100) NOT NULL,
+    Descripcion NVARCHAR(200) NULL,
+    Mensaje NVARCHAR(500) NULL,
+    Parametros NVARCHAR(MAX) NULL,
+    EfectorID INT NULL,
+    EspecialidadID INT NULL,
+    SedeID INT NULL,
+    FechaDesde DATETIME NOT NULL,
+    FechaHasta DATETIME NULL,
+    Bloqueante BIT NOT NULL DEFAULT 1,
+    Activa BIT NOT NULL DEFAULT 1,
+    ProcesoExterno BIT NOT NULL DEFAULT 0,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
+);
+
+-- Versiones anteriores de cada regla.
+CREATE TABLE ReglaHistorico (
+    IDHistorico INT IDENTITY(1,1) PRIMARY KEY,
+    ReglaID INT NOT NULL,
+    [Schema] NVARCHAR(100) NOT NULL,
+    Descripcion NVARCHAR(200) NULL,
+    Mensaje NVARCHAR(500) NULL,
+    Parametros NVARCHAR(MAX) NULL,
+    EfectorID INT NULL,
+    EspecialidadID INT NULL,
+    SedeID INT NULL,
+    FechaDesde DATETIME NOT NULL,
+    FechaHasta DATETIME NULL,
+    Bloqueante BIT NOT NULL,
+    Activa BIT NOT NULL,
+    ProcesoExterno BIT NOT NULL,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL
+);
+CREATE INDEX IX_ReglaHistorico_ReglaID ON ReglaHistorico (ReglaID);

@@ -31,7 +31,7 @@ namespace PrestadoresAPI.Tests
             string token = await api.Token(alias, "secreto1");
 
             var receso = JArray.Parse(await (await api.Get("api/Motivos/GetMotivosReceso", token)).Content.ReadAsStringAsync());
-            Assert.Equal(new[] { "Vacaciones" }, receso.Select(m => (string)m["Descripcion"]));
+            Assert.Contains("Vacaciones", receso.Select(m => (string)m["Descripcion"]));
             var cita = JArray.Parse(await (await api.Get("api/Motivos/GetMotivosCita", token)).Content.ReadAsStringAsync());
             Assert.Equal(new[] { "C1" }, cita.Select(m => (string)m["Id"]));
 

@@ -25,5 +25,7 @@ namespace Zenmevo.Webfeel.Models.Turnos.DTOs
     /// <summary>Reglas que aplican a una cita.</summary>
     public class ReglasCitaDTO
     {
+        public int CitaID { get; set; }
+        public List<Regla> Reglas { get; set; }
     }
 }
