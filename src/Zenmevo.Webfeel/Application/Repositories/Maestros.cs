@@ -111,8 +111,8 @@ UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherS
         /// <summary>Los espacios de la sede de la agenda del esquema; soloDisponibles quita los consultorios que otro esquema
         /// ocupa el mismo día de la semana en horas y fechas que se superponen.</summary>
         public EspacioFisicoRecepPuesto GetConsultoriosByEsquema(Esquema esquema, bool soloDisponibles, bool useCollate = false) =>
-            PorTipo(Query<EspacioFisico>(Espacios + "IDSede = (SELECT IDSede FROM Agenda WHERE ID = @IDAgenda)" + (soloDisponibles ? @" AND ID NOT IN (SELECT e.IDEspacioFisico FROM Esquema e
- WHERE e.ID <> @ID AND e.IDEspacioFisico IS NOT NULL AND e.DiaSemana = @DiaSemana AND e.HoraDesde < @HoraHasta AND e.HoraHasta > @HoraDesde
+            PorTipo(Query<EspacioFisico>(Espacios + "IDSede = (SELECT SedeID FROM Agenda WHERE ID = @IDAgenda)" + (soloDisponibles ? @" AND ID NOT IN (SELECT e.EspacioFisicoID FROM Esquema e
+ WHERE e.ID <> @ID AND e.EspacioFisicoID IS NOT NULL AND e.DiaSemana = @DiaSemana AND e.HoraDesde < @HoraHasta AND e.HoraHasta > @HoraDesde
  AND (e.DateTo IS NULL OR e.DateTo >= @DateFrom)" + (esquema.DateTo == null ? "" : " AND e.DateFrom <= @DateTo") + ")" : "") + " ORDER BY Codigo",
                 new { esquema.IDAgenda, esquema.ID, esquema.DiaSemana, esquema.HoraDesde, esquema.HoraHasta, esquema.DateFrom, esquema.DateTo }));
 
@@ -217,7 +217,7 @@ UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherS
         /// <summary>Las prestaciones de las agendas que cumplen los filtros (vigentes en fechaHora, si se da); sin filtros, todas.</summary>
         public Task<IEnumerable<Prestacion>> GetFilterPrestaciones(int? sedeID, int? especialidadID, int? agendableID, DateTime? fechaHora, bool useCollate = false) =>
             sedeID == null && especialidadID == null && agendableID == null && fechaHora == null ? GetAll()
-            : QueryAsync(Select + "WHERE EntityID" + Collate(useCollate) + " IN (SELECT IDPrestacion FROM AgendaPrestacion WHERE IDAgenda IN ("
+            : QueryAsync(Select + "WHERE EntityID" + Collate(useCollate) + " IN (SELECT PrestacionID FROM AgendaPrestacion WHERE AgendaID IN ("
                 + Agendas("ID", fechaHora != null, sedeID, especialidadID, agendableID) + "))",
                 new { sede = sedeID, especialidad = especialidadID, agendable = agendableID, fechaHora });
 

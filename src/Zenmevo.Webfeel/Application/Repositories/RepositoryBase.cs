@@ -72,12 +72,15 @@ namespace Zenmevo.Webfeel.Application.Repositories
         /// <summary>Intercalación explícita para comparar ids de texto entre tablas, cuando UseCollate la pide.</summary>
         protected static string Collate(bool useCollate) => useCollate ? " COLLATE SQL_Latin1_General_CP1_CI_AS" : "";
 
-        /// <summary>SELECT de la columna de las agendas abiertas (o vigentes en @fechaHora) que son de la sede @sede y tienen
-        /// de participantes a @especialidad y @agendable, según los filtros que se den.</summary>
+        /// <summary>SELECT de la columna de las agendas abiertas (o vigentes en @fechaHora) con los filtros que se den.</summary>
         protected static string Agendas(string columna, bool porFecha, int? sede, int? especialidad, int? agendable) =>
             "SELECT a." + columna + " FROM Agenda a WHERE " + (porFecha ? "a.DateFrom <= @fechaHora AND (a.DateTo IS NULL OR a.DateTo >= @fechaHora)" : "(a.DateTo IS NULL OR a.DateTo >= CAST(GETDATE() AS date))")
-            + (sede != null ? " AND a.IDSede = @sede" : "")
-            + (especialidad != null ? " AND a.ID IN (SELECT IDAgenda FROM AgendaParticipante WHERE EntRoleID = @especialidad)" : "")
-            + (agendable != null ? " AND a.ID IN (SELECT IDAgenda FROM AgendaParticipante WHERE EntRoleID = @agendable)" : "");
+            + FiltrosAgenda(sede, especialidad, agendable);
+
+        /// <summary>Condición sobre la agenda a: es de la sede @sede y tiene a @especialidad y a @agendable, según los filtros que se den.</summary>
+        protected static string FiltrosAgenda(int? sede, int? especialidad, int? agendable) =>
+            (sede != null ? " AND a.SedeID = @sede" : "")
+            + (especialidad != null ? " AND a.ID IN (SELECT AgendaID FROM AgendaEspecialidad WHERE EspecialidadID = @especialidad)" : "")
+            + (agendable != null ? " AND a.ID IN (SELECT AgendaID FROM AgendaAgendable WHERE AgendableID = @agendable)" : "");
     }
 }

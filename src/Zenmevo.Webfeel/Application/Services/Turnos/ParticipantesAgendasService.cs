@@ -12,7 +12,7 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
     /// participante deja los que comparten con él una agenda abierta; withAgendas deja sólo los que están en alguna.
     /// Sin datosCompletos, cada uno va sólo con su id y su descripción.
     /// </summary>
-    public class ParticipantesAgendasService : RepositoryBase
+    public partial class ParticipantesAgendasService : RepositoryBase
     {
         public ParticipantesAgendasService(DBContext dbContext) : base(dbContext) { }
 
@@ -22,14 +22,14 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
             var agendables = QueryRole<Agendable>(Roles.Agendable, "er.DateTo IS NULL"
                 + (empresas == null ? "" : " AND " + AgendablesRepository.DeEmpresas(useCollate))
                 + (agendable == null ? "" : " AND er.EntRoleID = @agendable")
-                + EnAgendas(withAgendas || sede != null || especialidad != null, sede, especialidad, null)
+                + EnAgendas("Agendable", withAgendas || sede != null || especialidad != null, sede, especialidad, null)
                 + " ORDER BY p.SurNames, p.Names", new { empresas, agendable, sede, especialidad });
             return datosCompletos ? agendables : agendables.Select(a => new Agendable { EntRoleID = a.EntRoleID, Description = a.FullName }).ToList();
         }
 
         public IEnumerable<Especialidad> GetEspecialidades(bool withAgendas, int? sede = null, int? agendable = null, bool datosCompletos = false)
         {
-            var especialidades = QueryRole<Especialidad>(Roles.Especialidad, "er.DateTo IS NULL" + EnAgendas(withAgendas || sede != null || agendable != null, sede, null, agendable),
+            var especialidades = QueryRole<Especialidad>(Roles.Especialidad, "er.DateTo IS NULL" + EnAgendas("Especialidad", withAgendas || sede != null || agendable != null, sede, null, agendable),
                 new { sede, agendable }).OrderBy(e => e.Description);
             return datosCompletos ? especialidades.ToList() : especialidades.Select(e => new Especialidad { EntRoleID = e.EntRoleID, Description = e.Description }).ToList();
         }
@@ -42,7 +42,7 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
                 + (loggedEmpresaEntityIDs == null ? "" : " AND " + SedeRepository.DeEmpresas(useCollate))
                 + (entityRoleId == null ? "" : " AND er.EntityID" + Collate(useCollate) + @" IN (SELECT rel.EntityID FROM EntityRelation rel WHERE rel.RelationType = 'SedeAgendable'
  AND rel.EntityRelatedID = (SELECT ag.EntityID FROM EntityRole ag WHERE ag.EntRoleID = @entityRoleId))")
-                + (withAgendas || roleEspecialidadId != null || agendable != null ? " AND er.EntRoleID IN (" + Agendas("IDSede", false, null, roleEspecialidadId, agendable) + ")" : ""),
+                + (withAgendas || roleEspecialidadId != null || agendable != null ? " AND er.EntRoleID IN (" + Agendas("SedeID", false, null, roleEspecialidadId, agendable) + ")" : ""),
                 new { empresas = loggedEmpresaEntityIDs, especialidad = roleEspecialidadId, agendable, entityRoleId }).OrderBy(s => s.Description);
             return datosCompletos ? sedes.ToList() : sedes.Select(s => new Sede { EntRoleID = s.EntRoleID, EntityID = s.EntityID, Description = s.Description }).ToList();
         }
@@ -50,8 +50,8 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
         public IEnumerable<Prestacion> GetPrestaciones(DateTime? fechaHora = null, int? sedeID = null, int? especialidadID = null, int? agendableID = null, bool useCollate = false) =>
             new PrestacionesRepository(dbContext).GetFilterPrestaciones(sedeID, especialidadID, agendableID, fechaHora, useCollate).GetAwaiter().GetResult();
 
-        /// <summary>Condición: el rol (er.) participa de alguna agenda abierta con esos filtros.</summary>
-        private static string EnAgendas(bool filtrar, int? sede, int? especialidad, int? agendable) => !filtrar ? ""
-            : " AND er.EntRoleID IN (SELECT ap.EntRoleID FROM AgendaParticipante ap WHERE ap.IDAgenda IN (" + Agendas("ID", false, sede, especialidad, agendable) + "))";
+        /// <summary>Condición: el rol (er.) participa, como Agendable o Especialidad, de alguna agenda abierta con esos filtros.</summary>
+        private static string EnAgendas(string participante, bool filtrar, int? sede, int? especialidad, int? agendable) => !filtrar ? ""
+            : $" AND er.EntRoleID IN (SELECT v.{participante}ID FROM Agenda{participante} v WHERE v.AgendaID IN (" + Agendas("ID", false, sede, especialidad, agendable) + "))";
     }
 }
