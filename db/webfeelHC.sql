@@ -120,24 +120,34 @@ CREATE TABLE Prestacion (
     Description NVARCHAR(200) NULL
 );
 
--- Agendas: de una sede (EntRoleID); sus participantes (agendables y especialidades, por EntRoleID), prestaciones y esquemas.
+-- Agendas (J10): una sede, sus agendables, especialidades y prestaciones, vigente de DateFrom a DateTo; Web = se ofrece en el portal.
 CREATE TABLE Agenda (
     ID INT IDENTITY(1,1) PRIMARY KEY,
-    IDSede INT NOT NULL,
+    SedeID INT NOT NULL,
     DateFrom DATETIME NOT NULL,
-    DateTo DATETIME NULL
+    DateTo DATETIME NULL,
+    Web BIT NOT NULL DEFAULT 1,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
 );
 
-CREATE TABLE AgendaParticipante (
-    IDAgenda INT NOT NULL,
-    EntRoleID INT NOT NULL,
-    PRIMARY KEY (IDAgenda, EntRoleID)
+CREATE TABLE AgendaAgendable (
+    AgendaID INT NOT NULL,
+    AgendableID INT NOT NULL,
+    PRIMARY KEY (AgendaID, AgendableID)
+);
+CREATE INDEX IX_AgendaAgendable_AgendableID ON AgendaAgendable (AgendableID);
+
+CREATE TABLE AgendaEspecialidad (
+    AgendaID INT NOT NULL,
+    EspecialidadID INT NOT NULL,
+    PRIMARY KEY (AgendaID, EspecialidadID)
 );
 
 CREATE TABLE AgendaPrestacion (
-    IDAgenda INT NOT NULL,
-    IDPrestacion NVARCHAR(50) NOT NULL,
-    PRIMARY KEY (IDAgenda, IDPrestacion)
+    AgendaID INT NOT NULL,
+    PrestacionID NVARCHAR(50) NOT NULL,
+    PRIMARY KEY (AgendaID, PrestacionID)
 );
 
 -- Lugares de una sede; Tipo: Consultorio, Recepcion o Puesto.
@@ -149,17 +159,98 @@ CREATE TABLE EspacioFisico (
     Descripcion NVARCHAR(200) NULL
 );
 
+-- Esquemas (J11): turnos de Frecuencia minutos entre HoraDesde y HoraHasta un día de la semana (1 domingo .. 7 sábado).
 CREATE TABLE Esquema (
     ID INT IDENTITY(1,1) PRIMARY KEY,
-    IDAgenda INT NOT NULL,
+    AgendaID INT NOT NULL,
     DiaSemana INT NOT NULL,
     HoraDesde TIME NOT NULL,
     HoraHasta TIME NOT NULL,
     Frecuencia INT NOT NULL,
     DateFrom DATETIME NOT NULL,
     DateTo DATETIME NULL,
-    IDEspacioFisico INT NULL
+    EspacioFisicoID INT NULL,
+    TurnoAcordado BIT NOT NULL DEFAULT 0,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
 );
+CREATE INDEX IX_Esquema_AgendaID ON Esquema (AgendaID);
+
+-- Recesos (J12): días y horario en que una agenda no da turnos.
+CREATE TABLE Receso (
+    IDReceso INT IDENTITY(1,1) PRIMARY KEY,
+    AgendaID INT NOT NULL,
+    IDSede INT NOT NULL,
+    IDProfesional INT NOT NULL,
+    IDEspecialidad INT NULL,
+    FechaDesde DATETIME NOT NULL,
+    FechaHasta DATETIME NOT NULL,
+    HoraDesde TIME NOT NULL,
+    HoraHasta TIME NOT NULL,
+    MotivoID NVARCHAR(20) NULL,
+    Observacion NVARCHAR(500) NULL,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
+);
+CREATE INDEX IX_Receso_AgendaID ON Receso (AgendaID);
+
+-- Citas (turnos dados) de una agenda, en el horario de uno de sus esquemas.
+CREATE TABLE Cita (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    AgendaID INT NOT NULL,
+    EsquemaID INT NULL,
+    Fecha DATETIME NOT NULL,
+    Hora TIME NOT NULL,
+    PacienteID INT NULL,
+    Estado NVARCHAR(2) NULL,
+    FechaHora_Estado DATETIME NULL,
+    Sobreturno BIT NOT NULL DEFAULT 0,
+    TurnoAcordado BIT NOT NULL DEFAULT 0,
+    Observacion NVARCHAR(500) NULL,
+    Usuario NVARCHAR(100) NULL
+);
+CREATE INDEX IX_Cita_AgendaID ON Cita (AgendaID, Fecha);
+
+-- Reglas de turnos (J13): de un tipo (Schema), para un efector, especialidad y sede (NULL = todos), vigentes de FechaDesde a FechaHasta.
+CREATE TABLE Regla (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    [Schema] NVARCHAR(100) NOT NULL,
+    Descripcion NVARCHAR(200) NULL,
+    Mensaje NVARCHAR(500) NULL,
+    Parametros NVARCHAR(MAX) NULL,
+    EfectorID INT NULL,
+    EspecialidadID INT NULL,
+    SedeID INT NULL,
+    FechaDesde DATETIME NOT NULL,
+    FechaHasta DATETIME NULL,
+    Bloqueante BIT NOT NULL DEFAULT 1,
+    Activa BIT NOT NULL DEFAULT 1,
+    ProcesoExterno BIT NOT NULL DEFAULT 0,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL DEFAULT GETDATE()
+);
+
+-- Versiones anteriores de cada regla.
+CREATE TABLE ReglaHistorico (
+    IDHistorico INT IDENTITY(1,1) PRIMARY KEY,
+    ReglaID INT NOT NULL,
+    [Schema] NVARCHAR(100) NOT NULL,
+    Descripcion NVARCHAR(200) NULL,
+    Mensaje NVARCHAR(500) NULL,
+    Parametros NVARCHAR(MAX) NULL,
+    EfectorID INT NULL,
+    EspecialidadID INT NULL,
+    SedeID INT NULL,
+    FechaDesde DATETIME NOT NULL,
+    FechaHasta DATETIME NULL,
+    Bloqueante BIT NOT NULL,
+    Activa BIT NOT NULL,
+    ProcesoExterno BIT NOT NULL,
+    Usuario NVARCHAR(100) NULL,
+    FechaModificacion DATETIME NOT NULL
+);
+CREATE INDEX IX_ReglaHistorico_ReglaID ON ReglaHistorico (ReglaID);
+
 CREATE TABLE GenericKey (
     GenericKeyID INT IDENTITY(1,1) PRIMARY KEY,
     KeyField NVARCHAR(100) NOT NULL,

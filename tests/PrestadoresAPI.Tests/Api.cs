@@ -114,6 +114,17 @@ namespace PrestadoresAPI.Tests
             return entityId;
         }
 
+        /// <summary>Creates an entity (with a person when names are given) with one role (a site, an agendable, a specialty ...) valid since 2020; returns the EntRoleID.</summary>
+        public int CreateRole(int roleId, string xml = "<Rol/>", string names = null, DateTime? dateTo = null, string entityId = null)
+        {
+            entityId = entityId ?? Guid.NewGuid().ToString();
+            using (var db = Db())
+                return db.ExecuteScalar<int>(@"INSERT INTO Entity (EntityID) VALUES (@entityId);
+INSERT INTO Person (EntityID, Names, SurNames) SELECT @entityId, @names, 'Test' WHERE @names IS NOT NULL;
+INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML, DateFrom, DateTo) OUTPUT INSERTED.EntRoleID VALUES (@entityId, @roleId, @xml, '2020-01-01', @dateTo)",
+                    new { entityId, roleId, xml, names, dateTo });
+        }
+
         public async Task<HttpResponseMessage> PostToken(string user, string password, string clientId = null, string codPrestador = null, string query = "", HttpClient client = null)
         {
             var form = new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = user, ["password"] = password };
@@ -144,6 +155,15 @@ namespace PrestadoresAPI.Tests
             if (body != null) request.Content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
             if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             return await Http.SendAsync(request);
+        }
+
+        /// <summary>Sends a request and reads the JSON answer, failing on an error status.</summary>
+        public async Task<JToken> Json(HttpMethod method, string path, string token, object body = null)
+        {
+            var response = await Send(method, path, token, body);
+            string text = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode) throw new InvalidOperationException(path + " answered " + (int)response.StatusCode + ": " + text);
+            return text.Length == 0 ? null : JToken.Parse(text);
         }
 
         public void Dispose()

@@ -38,20 +38,6 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public List<EspacioFisico> Recepciones { get; set; }
         public List<EspacioFisico> Puestos { get; set; }
     }
-
-    /// <summary>Un horario semanal de una agenda, en un espacio físico de su sede.</summary>
-    public class Esquema
-    {
-        public int ID { get; set; }
-        public int IDAgenda { get; set; }
-        public int DiaSemana { get; set; }
-        public TimeSpan HoraDesde { get; set; }
-        public TimeSpan HoraHasta { get; set; }
-        public int Frecuencia { get; set; }
-        public DateTime DateFrom { get; set; }
-        public DateTime? DateTo { get; set; }
-        public EspacioFisico EspacioFisico { get; set; }
-    }
 }
 
 namespace Zenmevo.Webfeel.Models.Turnos.DTOs
@@ -59,5 +45,7 @@ namespace Zenmevo.Webfeel.Models.Turnos.DTOs
     /// <summary>Reglas que aplican a una cita.</summary>
     public class ReglasCitaDTO
     {
+        public int CitaID { get; set; }
+        public List<Regla> Reglas { get; set; }
     }
 }
