@@ -54,3 +54,43 @@ CREATE TABLE Motivo (
     Descripcion NVARCHAR(200) NOT NULL,
     Tipo NVARCHAR(20) NOT NULL
 );
+
+CREATE TABLE Act (
+    ActID NVARCHAR(50) NOT NULL PRIMARY KEY,
+    ActDateFrom DATETIME NULL,
+    ActMood INT NOT NULL DEFAULT 10,
+    ActTypeID INT NOT NULL,
+    XSDPath NVARCHAR(200) NULL,
+    CreationDT DATETIME NOT NULL DEFAULT GETDATE(),
+    LastUpdateDT DATETIME NOT NULL DEFAULT GETDATE(),
+    XMLData XML NULL
+);
+CREATE INDEX IX_Act_ActTypeID ON Act (ActTypeID);
+
+CREATE TABLE Participation (
+    ActID NVARCHAR(50) NOT NULL,
+    EntRoleID INT NOT NULL,
+    ParticipationType INT NOT NULL
+);
+CREATE INDEX IX_Participation_EntRoleID ON Participation (EntRoleID);
+CREATE INDEX IX_Participation_ActID ON Participation (ActID);
+
+-- Planes odontológicos de los beneficiarios, por credencial; los lee el procedimiento de WebfeelSettings.SPInfoPlanOdontologico.
+CREATE TABLE InfoPlanOdontologico (
+    Credencial NVARCHAR(30) NOT NULL,
+    CodBeneficiario NVARCHAR(20) NOT NULL,
+    Plano NVARCHAR(100) NOT NULL,
+    Situacao NVARCHAR(30) NOT NULL,
+    DataInicio DATETIME NOT NULL,
+    DataFim DATETIME NULL,
+    Carencia NVARCHAR(200) NULL
+);
+GO
+CREATE PROCEDURE SPInfoPlanOdontologico @Credencial NVARCHAR(30), @CodBeneficiario NVARCHAR(20)
+AS
+BEGIN
+    SELECT Credencial, CodBeneficiario, Plano, Situacao, DataInicio, DataFim, Carencia
+    FROM InfoPlanOdontologico WHERE Credencial = @Credencial AND CodBeneficiario = @CodBeneficiario
+    ORDER BY DataInicio DESC
+END
+GO

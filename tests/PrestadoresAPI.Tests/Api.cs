@@ -11,6 +11,7 @@ using System.Web.Hosting;
 using System.Threading.Tasks;
 using Dapper;
 using Microsoft.Owin.Hosting;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zenmevo.PrestadoresAPI;
@@ -123,6 +124,38 @@ namespace PrestadoresAPI.Tests
             var request = new HttpRequestMessage(HttpMethod.Get, path);
             if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             return await Http.SendAsync(request);
+        }
+
+        public async Task<HttpResponseMessage> Send(HttpMethod method, string path, string token, object body = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            if (body != null) request.Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+            return await Http.SendAsync(request);
+        }
+
+        /// <summary>Adds a role (to a new entity unless one is given) with that ConsolidatedXML; returns its EntRoleID.</summary>
+        public int CreateRole(int roleId, string xml, string entityId = null)
+        {
+            using (var db = Db())
+            {
+                if (entityId == null) db.Execute("INSERT INTO Entity (EntityID) VALUES (@entityId)", new { entityId = entityId = Guid.NewGuid().ToString() });
+                return db.ExecuteScalar<int>("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, @roleId, @xml); SELECT CAST(SCOPE_IDENTITY() AS int)", new { entityId, roleId, xml });
+            }
+        }
+
+        /// <summary>Creates a patient with a DNI and a new coverage through api/Patient/Crear; returns the created patient.</summary>
+        public async Task<JObject> CreatePatient(string dni, string surNames = "Paciente", object xmlData = null)
+        {
+            int cobertura = CreateRole(600, "<Cobertura><Description>Cobertura de prueba</Description></Cobertura>");
+            var response = await Send(HttpMethod.Post, "api/Patient/Crear", null, new
+            {
+                Names = "Ana", SurNames = surNames, Sexo = "F", DOB = "1990-02-03", Email = dni + "@paciente.local", TelefonoCelular = "1144440000",
+                Documentos = new[] { new { Type = "DNI", Value = dni } }, Coberturas = new[] { new { FinanciadorID = cobertura, NroAfiliado = "AF-" + dni } }, XMLData = xmlData
+            });
+            var result = JObject.Parse(await response.Content.ReadAsStringAsync());
+            if (!(bool)result["success"]) throw new InvalidOperationException("Crear: " + result);
+            return (JObject)result["contenido"];
         }
 
         public void Dispose()

@@ -35,6 +35,7 @@ namespace Zenmevo.Webfeel.Models.Enums
         PrestacionMedica,
         SedeAgendable,
         SistemaExternoAgendable,
+        SistemaExternoPaciente,
         SistemaExternoProfesional,
         SistemaExternoSede,
         UsuarioPermisoEmpresa

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Linq;
 
 namespace Zenmevo.Webfeel.Models
@@ -15,10 +16,21 @@ namespace Zenmevo.Webfeel.Models
     public class Cobertura : EntityRole
     {
         public string Description { get; set; }
+        public List<Plan> Planes { get; set; }
 
         public override void ReadXml() => Description = GetXmlValue(Definitions.Cobertura?.Description);
 
         public override void WriteXml() => SetXmlValue(Definitions.Cobertura?.Description, Description);
+    }
+
+    /// <summary>Plan de una cobertura: la cobertura es la organización (/Plan/Organizacion) del plan.</summary>
+    public class Plan : EntityRole
+    {
+        public string Description { get; set; }
+
+        public override void ReadXml() => Description = GetXmlValue(Definitions.Plan?.Description);
+
+        public override void WriteXml() => SetXmlValue(Definitions.Plan?.Description, Description);
     }
 
     /// <summary>Un acto clínico o administrativo; sus datos van en XMLData.</summary>

@@ -81,6 +81,9 @@ namespace Zenmevo.Webfeel.Application.Repositories
 
         public Empresa Get(string entityID) =>
             QueryRoles<Empresa>("WHERE er.RoleID = @role AND er.EntityID = @entityID", new { role = (int)Roles.Empresa, entityID }).FirstOrDefault();
+
+        public List<Empresa> GetAll() =>
+            QueryRoles<Empresa>("WHERE er.RoleID = @role AND er.DateTo IS NULL ORDER BY er.EntRoleID", new { role = (int)Roles.Empresa });
     }
 
     public class EmpresaSedesRepository : RepositoryBase
