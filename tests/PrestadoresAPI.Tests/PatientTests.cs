@@ -72,5 +72,137 @@ namespace PrestadoresAPI.Tests
             var relations = await Json(await api.Get("api/Patient/GetPatientRelations?entityId=" + created["EntityID"], token));
             Assert.Equal((string)made["EntityID"], (string)relations.Single()["EntityRelatedID"], StringComparer.OrdinalIgnoreCase);
         }
+
+        [Fact]
+        public async Task CreationRefusesRepeatedDocumentsAndCoveragesAndRequiresACoverageAndAUser()
+        {
+            string dni = Dni();
+            var first = await api.CreatePatient(dni);
+            int cobertura = api.CreateRole(600, "<Cobertura><Description>Otra</Description></Cobertura>");
+            object Doc(string value) => new { Type = "DNI", Value = value };
+            object Cob() => new { FinanciadorID = cobertura };
+            var cases = new (object Body, string Message)[]
+            {
+                (new { Names = "B", Documentos = new[] { Doc(dni) }, Coberturas = new[] { Cob() } }, "ya se encuentra registrado"),
+                (new { Names = "B", Documentos = new[] { Doc("1" + dni), Doc("1" + dni) }, Coberturas = new[] { Cob() } }, "documentos duplicados"),
+                (new { Names = "B", Documentos = new[] { Doc("2" + dni) }, Coberturas = new[] { Cob(), Cob() } }, "misma cobertura"),
+                (new { Names = "B", Documentos = new[] { Doc("3" + dni) } }, "al menos una cobertura"),
+            };
+            foreach (var (body, message) in cases)
+            {
+                var result = await Json(await api.Send(HttpMethod.Post, "api/Patient/Crear", null, body));
+                Assert.Equal("ERROR", ((Zenmevo.Webfeel.Application.Resultado.Estado)(int)result["estado"]).ToString());
+                Assert.Contains(message, (string)result["mensaje"]);
+            }
+            using (var db = api.Db())
+                Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(1) FROM Person WHERE Names = 'B'"));
+
+            string alias = "web" + dni;
+            api.CreateUser(alias, "clave1", 999);
+            string webToken = await api.Token(alias, "clave1");
+            var refused = await Json(await api.Send(HttpMethod.Post, "api/Patient/Post", webToken, new { Documentos = new[] { Doc("4" + dni) }, Coberturas = new[] { Cob() } }));
+            Assert.Equal("Usuario no autorizado.", (string)refused["mensaje"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", webToken, new { Documentos = new[] { Doc(dni) } })).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", await UserToken(), new { Documentos = new[] { Doc(dni), Doc("5" + dni) } })).StatusCode);
+            Assert.Equal("Usuario no autorizado.", (string)(await Json(await api.Send(HttpMethod.Put, "api/Patient/Put", webToken, new { EntRoleID = (int)first["EntRoleID"] })))["mensaje"]);
+        }
+
+        [Fact]
+        public async Task FetchFromEnfokeWritesEachPatientOnceAndRefreshesChangedData()
+        {
+            var request = new { tipoDocumento = "DNI", numeroDocumento = 30111222L };
+            var first = await Json(await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, request));
+            Assert.Equal(1, (int)first["inserted"]);
+            int id = (int)first["ids"][0];
+            using (var db = api.Db())
+                db.Execute("UPDATE Person SET Names = 'Cambiado' WHERE EntityID = (SELECT EntityID FROM EntityRole WHERE EntRoleID = @id)", new { id });
+
+            var again = await Json(await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, request));
+            Assert.Equal(new[] { id }, again["ids"].Select(i => (int)i));
+            var found = await Json(await api.Get("api/Patient/Search?NroDoc=30111222&TipoDoc=DNI", null));
+            Assert.Equal(("Lucía", "lucia.fernandez@correo.local", "5001"), ((string)found.Single()["Names"], (string)found[0]["Email"], (string)found[0]["XMLData"]["ACT"]["DadosPessoais"]["EGESID"]));
+            var received = JArray.Parse(await api.Http.GetStringAsync(new Uri(api.Services, "_received?host=hlserver")));
+            Assert.Equal(30111222L, (long)JObject.Parse((string)received.Last["body"])["numeroDocumento"]);
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "PAS", numeroDocumento = 1 })).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "DNI", numeroDocumento = 0 })).StatusCode);
+        }
+
+        [Fact]
+        public async Task ClinicSystemsImportExportAndShowThePatient()
+        {
+            string dni = Dni(), socio = "S" + dni, token = await UserToken();
+            var sgh = new System.Data.SqlClient.SqlConnectionStringBuilder(api.Db().ConnectionString) { InitialCatalog = "SGH" }.ConnectionString;
+            int empresa = api.CreateRole(990, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>");
+            string empresaID, coberturaID;
+            using (var db = api.Db())
+            {
+                empresaID = db.ExecuteScalar<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @empresa", new { empresa });
+                int cobertura = api.CreateRole(600, "<Cobertura><Description>OSDE</Description></Cobertura>");
+                coberturaID = db.ExecuteScalar<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @cobertura", new { cobertura });
+                int plan = api.CreateRole(601, $"<Plan><Description>Plan 210</Description><Organizacion>{cobertura}</Organizacion></Plan>");
+                string planID = db.ExecuteScalar<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @plan", new { plan });
+                foreach (var (related, role, code) in new[] { (coberturaID, 600, "77"), (planID, 601, "P210") })
+                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES (@empresaID, 990, @related, @role, 'SistemaExternoAgendable', @xml)",
+                        new { empresaID, related, role, xml = $"<EntityRelation><ExternalID>{code}</ExternalID></EntityRelation>" });
+            }
+            using (var db = new System.Data.SqlClient.SqlConnection(sgh))
+                db.Execute("INSERT INTO PACIENTES (tipo_doc, nro_doc, nombre, apellido, sexo, cobertura_id, planes, nro_afiliado, nro_socio) VALUES ('DNI', @dni, 'Juan', 'Externo', 'M', 77, 'P210', 'A-77', @socio)", new { dni, socio });
+            try
+            {
+                var imported = await Json(await api.Get("api/Patient/ImportPatient?NroDoc=" + dni, token));
+                Assert.Equal(("Externo", dni), ((string)imported["SurNames"], (string)imported["Documentos"][0]["Value"]));
+                var bySocio = await Json(await api.Send(HttpMethod.Post, "api/Socios/ImportByDocument?nroSoc=" + socio, null));
+                Assert.Equal((int)imported["EntRoleID"], (int)bySocio["EntRoleID"]);
+                var patient = await Json(await api.Get("api/Patient/Get?EntRoleID=" + imported["EntRoleID"], token));
+                Assert.Equal(("OSDE", "Plan 210", "A-77"), ((string)patient["Coberturas"][0]["Financiador"]["Description"], (string)patient["PlanDescrip"], (string)patient["Coberturas"][0]["NroAfiliado"]));
+
+                var clinicas = await Json(await api.Get("api/Patient/GetPacienteClinicas?pacID=" + imported["EntRoleID"], token));
+                var clinica = clinicas.Single(c => (int)c["Empresa"]["EntRoleID"] == empresa);
+                Assert.Equal(("77", "Plan 210"), ((string)clinica["Paciente"]["cobertura_id"], (string)clinica["MapeoCobertura"]["Planes"][0]["Description"]));
+                Assert.Equal(coberturaID, (string)clinica["MapeoCobertura"]["EntityID"], StringComparer.OrdinalIgnoreCase);
+                Assert.NotNull(clinica["Relacion"]);
+
+                string nuevo = Dni();
+                var created = await api.CreatePatient(nuevo, "Exportado");
+                await Json(await api.Send(HttpMethod.Put, "api/Patient/Put", token, new { EntRoleID = (int)created["EntRoleID"], Names = "Renombrada", SurNames = "Exportado" }));
+                var export = await Json(await api.Get("api/Patient/ExportPatient?pacID=" + created["EntRoleID"], token));
+                Assert.Equal(((string)created["EntityID"], null), ((string)export["contenido"]["EntityID"], (string)export["mensaje"]));
+                using (var db = new System.Data.SqlClient.SqlConnection(sgh))
+                    Assert.Equal("Renombrada", db.QuerySingle<string>("SELECT nombre FROM PACIENTES WHERE nro_doc = @nuevo", new { nuevo }));
+                Assert.Equal(HttpStatusCode.BadRequest, (await api.Get("api/Patient/ImportPatient?NroDoc=1" + dni, token)).StatusCode);
+            }
+            finally
+            {
+                using (var db = api.Db()) db.Execute("UPDATE EntityRole SET DateTo = GETDATE() WHERE EntRoleID = @empresa", new { empresa });
+            }
+        }
+
+        [Fact]
+        public async Task LatestDeclarationsAndDentalPlanInfo()
+        {
+            string token = await UserToken();
+            int id = (int)(await api.CreatePatient(Dni()))["EntRoleID"];
+            using (var db = api.Db())
+                foreach (var (act, type, date) in new[] { ("ds-old-" + id, 10620, "2024-01-01"), ("ds-new-" + id, 10620, "2024-06-01"), ("covid-" + id, 10621, "2024-03-01") })
+                {
+                    db.Execute("INSERT INTO Act (ActID, ActTypeID, CreationDT, LastUpdateDT, XMLData) VALUES (@act, @type, @date, @date, '<ACT><Respuesta>si</Respuesta></ACT>')", new { act, type, date });
+                    db.Execute("INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@act, @id, 10)", new { act, id });
+                }
+            Assert.Equal("ds-new-" + id, (string)(await Json(await api.Get("api/Patient/GetLatestDS?paciente=" + id, token)))["ActID"]);
+            Assert.Equal("covid-" + id, (string)(await Json(await api.Get($"api/Patient/GetLatestByActType?paciente={id}&ActTypeID=10621", null)))["ActID"]);
+            var dsc = await Json(await api.Get("api/Patient/GetLatestDSC?EntRolId=" + id, null));
+            Assert.Equal(new DateTime(2024, 3, 1), (DateTime)dsc["fechaCargaFormulario"]);
+            var none = await api.Get("api/Patient/GetLatestDSC?EntRolId=" + (id + 100000), null);
+            Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
+            Assert.Contains("No se encontro ninguna declaración", await none.Content.ReadAsStringAsync());
+
+            using (var db = api.Db())
+                db.Execute("INSERT INTO InfoPlanOdontologico (Credencial, CodBeneficiario, Plano, Situacao, DataInicio) VALUES (@c, '01', 'Odonto Total', 'Ativo', '2023-01-01')", new { c = "C-" + id });
+            var plan = await Json(await api.Get($"api/Patient/GetPlanInfo?Credencial=C-{id}&CodBeneficiario=01", token));
+            Assert.Equal(("Odonto Total", "Ativo"), ((string)plan.Single()["Plano"], (string)plan[0]["Situacao"]));
+            Assert.Empty(await Json(await api.Get($"api/Patient/GetPlanInfo?Credencial=C-{id}&CodBeneficiario=02", token)));
+            Assert.Equal("25", (string)await Json(await api.Send(HttpMethod.Post, "api/Patient/Esperar?tiempo=25", token)));
+        }
     }
 }

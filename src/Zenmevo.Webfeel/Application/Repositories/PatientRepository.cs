@@ -150,7 +150,7 @@ INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@ActID, 
             if (ExecuteScalar<int>(@"SELECT COUNT(1) FROM EntityRelation rel WHERE rel.EntityID = @empresaEntityID AND rel.EntityRelatedID = @EntityID AND rel.RelationType = @tipo AND "
                 + XmlValue("rel.XMLData", "/EntityRelation/ExternalID") + " = @externalID", relacion) == 0)
                 Execute(@"INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, DateFrom, XMLData)
- VALUES (@empresaEntityID, @rol, @EntityID, @RoleID, @tipo, GETDATE(), @xml)", relacion);
+ VALUES (@empresaEntityID, @rol, @EntityID, @RoleID, @tipo, CAST(GETDATE() AS date), @xml)", relacion);
         }
 
         /// <summary>El último acto de ese tipo en que participa el paciente.</summary>
