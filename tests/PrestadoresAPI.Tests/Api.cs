@@ -134,14 +134,31 @@ namespace PrestadoresAPI.Tests
             return await Http.SendAsync(request);
         }
 
-        /// <summary>Adds a role (to a new entity unless one is given) with that ConsolidatedXML; returns its EntRoleID.</summary>
+        /// <summary>A new user's bearer token.</summary>
+        public async Task<string> UserToken()
+        {
+            string alias = "usr" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            CreateUser(alias, "clave1");
+            return await Token(alias, "clave1");
+        }
+
+        /// <summary>The JSON of a successful answer.</summary>
+        public static async Task<JToken> Json(HttpResponseMessage response)
+        {
+            string body = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode) throw new InvalidOperationException((int)response.StatusCode + " " + body);
+            return JToken.Parse(body);
+        }
+
+        /// <summary>The last request the services stand-in got for that host.</summary>
+        public async Task<JToken> Received(string host) => JArray.Parse(await Http.GetStringAsync(new Uri(Services, "_received?host=" + host))).Last;
+
+        /// <summary>Adds a role with that ConsolidatedXML to the entity (created when missing, new when not given); returns its EntRoleID.</summary>
         public int CreateRole(int roleId, string xml, string entityId = null)
         {
             using (var db = Db())
-            {
-                if (entityId == null) db.Execute("INSERT INTO Entity (EntityID) VALUES (@entityId)", new { entityId = entityId = Guid.NewGuid().ToString() });
-                return db.ExecuteScalar<int>("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, @roleId, @xml); SELECT CAST(SCOPE_IDENTITY() AS int)", new { entityId, roleId, xml });
-            }
+                return db.ExecuteScalar<int>(@"INSERT INTO Entity (EntityID) SELECT @entityId WHERE NOT EXISTS (SELECT 1 FROM Entity WHERE EntityID = @entityId);
+INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, @roleId, @xml); SELECT CAST(SCOPE_IDENTITY() AS int)", new { entityId = entityId ?? Guid.NewGuid().ToString(), roleId, xml });
         }
 
         /// <summary>Creates a patient with a DNI and a new coverage through api/Patient/Crear; returns the created patient.</summary>

@@ -18,23 +18,13 @@ namespace PrestadoresAPI.Tests
 
         public PatientMessagingTests(Api api) { this.api = api; }
 
-        private async Task<string> UserToken()
-        {
-            string alias = "msg" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            api.CreateUser(alias, "clave1");
-            return await api.Token(alias, "clave1");
-        }
-
-        private async Task<JToken> Received(string host) =>
-            JArray.Parse(await api.Http.GetStringAsync(new Uri(api.Services, "_received?host=" + host))).Last;
-
         [Fact]
         public async Task SmsGoesThroughTheGatewayWhichMayRefuseIt()
         {
-            string token = await UserToken();
+            string token = await api.UserToken();
             var sent = await api.Send(HttpMethod.Post, "api/Patient/SendSms", token, new { Telefono = "5511987654321", Mensaje = "Su turno es mañana" });
             Assert.True((bool)JObject.Parse(await sent.Content.ReadAsStringAsync())["sucesso"]);
-            Assert.Equal("Su turno es mañana", (string)JObject.Parse((string)(await Received("sms"))["body"])["mensagem"]);
+            Assert.Equal("Su turno es mañana", (string)JObject.Parse((string)(await api.Received("sms"))["body"])["mensagem"]);
             Assert.Equal(HttpStatusCode.BadGateway, (await api.Send(HttpMethod.Post, "api/Patient/SendSms", token, new { Telefono = "12ab", Mensaje = "x" })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/SendSms", token, new { Telefono = "5511987654321" })).StatusCode);
         }
@@ -42,13 +32,13 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task NewDocumentsArePushedToThePatientsAppByMemberNumber()
         {
-            string token = await UserToken(), dni = new Random().Next(10000000, 99999999).ToString();
+            string token = await api.UserToken(), dni = new Random().Next(10000000, 99999999).ToString();
             int withNumber = (int)(await api.CreatePatient(dni, xmlData: new { ACT = new { DadosPessoais = new { Operadora_Matricula = "0012345678901" } } }))["EntRoleID"];
             int without = (int)(await api.CreatePatient("1" + dni))["EntRoleID"];
 
             var response = await api.Send(HttpMethod.Post, "api/Notificaciones/DocumentoCreado", token, new { ActId = "a1", PatientEntRoleID = withNumber, DocumentType = "Receta" });
             Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
-            var push = JObject.Parse((string)(await Received("pad"))["body"]);
+            var push = JObject.Parse((string)(await api.Received("pad"))["body"]);
             var settings = ConfigurationManager.AppSettings;
             Assert.Equal("0012345678", (string)push["targetClientId"]);
             Assert.Equal("https://127.0.0.1:44301/unit?unit=" + NotificacionesServices.Encrypt("0012345678", settings["Notifications.EncryptKey"], settings["Notifications.EncryptIV"]), (string)push["element"]["redirectUrl"]);
@@ -70,7 +60,7 @@ namespace PrestadoresAPI.Tests
         {
             var address = JObject.Parse(await (await api.Get("api/Cep/Get?cep=25755030", null)).Content.ReadAsStringAsync());
             Assert.Equal("Rua das Flores, Itaipava, Petrópolis RJ", $"{address["tpCalle"]} {address["calle"]}, {address["barrio"]}, {address["ciudad"]} {address["uf"]}");
-            Assert.Equal("prestadores", (string)(await Received("cep"))["headers"]["x-login"]);
+            Assert.Equal("prestadores", (string)(await api.Received("cep"))["headers"]["x-login"]);
             foreach (var (cep, message) in new[] { ("99999999", "CEP não encontrado"), ("123", "Ocorreu um erro: BadRequest") })
             {
                 var response = await api.Get("api/Cep/Get?cep=" + cep, null);

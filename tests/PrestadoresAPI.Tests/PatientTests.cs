@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -19,28 +20,14 @@ namespace PrestadoresAPI.Tests
 
         private static string Dni() => new Random().Next(10000000, 99999999).ToString();
 
-        private async Task<string> UserToken()
-        {
-            string alias = "usr" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            api.CreateUser(alias, "clave1");
-            return await api.Token(alias, "clave1");
-        }
-
-        private async Task<JToken> Json(HttpResponseMessage response)
-        {
-            string body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + body);
-            return JToken.Parse(body);
-        }
-
         [Fact]
         public async Task PatientsAreCreatedReadSearchedAndUpdated()
         {
-            string token = await UserToken(), dni = Dni(), surname = "Zq" + dni;
+            string token = await api.UserToken(), dni = Dni(), surname = "Zq" + dni;
             var created = await api.CreatePatient(dni, surname);
             int id = (int)created["EntRoleID"];
 
-            var patient = await Json(await api.Get("api/Patient/Get?EntRoleID=" + id, token));
+            var patient = await Api.Json(await api.Get("api/Patient/Get?EntRoleID=" + id, token));
             Assert.Equal(dni, (string)patient["Documentos"][0]["Value"]);
             Assert.Equal("Cobertura de prueba", (string)patient["Coberturas"][0]["Financiador"]["Description"]);
             Assert.Equal(dni + "@paciente.local", (string)patient["Email"]);
@@ -49,27 +36,27 @@ namespace PrestadoresAPI.Tests
             int cobertura = (int)patient["Coberturas"][0]["FinanciadorID"];
             foreach (var query in new[] { "NroDoc=" + dni + "&TipoDoc=dni", "NroDoc=" + dni + "&Sexo=Fem", $"fullName=x&SurNames={surname}&Names=An",
                 "IdCobertura=" + cobertura, "NroAfiliado=AF-" + dni, "NroDoc=" + dni + "&DOB=1990-02-03" })
-                Assert.Equal(new[] { id }, (await Json(await api.Get("api/Patient/Search?" + query, null))).Select(p => (int)p["EntRoleID"]));
+                Assert.Equal(new[] { id }, (await Api.Json(await api.Get("api/Patient/Search?" + query, null))).Select(p => (int)p["EntRoleID"]));
             foreach (var query in new[] { "NroDoc=" + dni + "&Sexo=M", $"fullName=x&SurNames={surname}&Names=Bea", "NroDoc=" + dni + "&DOB=1990-02-04" })
-                Assert.Empty(await Json(await api.Get("api/Patient/Search?" + query, null)));
+                Assert.Empty(await Api.Json(await api.Get("api/Patient/Search?" + query, null)));
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Get("api/Patient/Search?Names=Ana", null)).StatusCode);
-            Assert.Single(await Json(await api.Get("api/Patient/SearchAnonymous?NroDoc=" + dni, null)));
+            Assert.Single(await Api.Json(await api.Get("api/Patient/SearchAnonymous?NroDoc=" + dni, null)));
 
-            var put = await Json(await api.Send(HttpMethod.Put, "api/Patient/Put", token, new { EntRoleID = id, Names = "Ana María", SurNames = surname, Sexo = "F", DOB = "1990-02-03", Email = "nuevo@paciente.local" }));
+            var put = await Api.Json(await api.Send(HttpMethod.Put, "api/Patient/Put", token, new { EntRoleID = id, Names = "Ana María", SurNames = surname, Sexo = "F", DOB = "1990-02-03", Email = "nuevo@paciente.local" }));
             Assert.True((bool)put["success"]);
-            patient = await Json(await api.Get("api/Patient/Get?EntRoleID=" + id, token));
+            patient = await Api.Json(await api.Get("api/Patient/Get?EntRoleID=" + id, token));
             Assert.Equal(new[] { "Ana María", "nuevo@paciente.local", dni }, new[] { (string)patient["Names"], (string)patient["Email"], (string)patient["Documentos"][0]["Value"] });
 
-            var found = await Json(await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", token, new { Documentos = new[] { new { Type = "DNI", Value = dni } } }));
+            var found = await Api.Json(await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", token, new { Documentos = new[] { new { Type = "DNI", Value = dni } } }));
             Assert.Equal(id, (int)found["EntRoleID"]);
             string other = Dni();
-            var made = await Json(await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", token, new { Names = "Luis", SurNames = "Nuevo", Documentos = new[] { new { Type = "DNI", Value = other } }, Coberturas = new[] { new { FinanciadorID = cobertura } } }));
-            Assert.Single(await Json(await api.Get("api/Patient/Search?NroDoc=" + other, null)));
+            var made = await Api.Json(await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", token, new { Names = "Luis", SurNames = "Nuevo", Documentos = new[] { new { Type = "DNI", Value = other } }, Coberturas = new[] { new { FinanciadorID = cobertura } } }));
+            Assert.Single(await Api.Json(await api.Get("api/Patient/Search?NroDoc=" + other, null)));
             Assert.NotEqual(id, (int)made["EntRoleID"]);
 
             using (var db = api.Db())
                 db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@a, 10, @b, 10, 'Familiar')", new { a = (string)created["EntityID"], b = (string)made["EntityID"] });
-            var relations = await Json(await api.Get("api/Patient/GetPatientRelations?entityId=" + created["EntityID"], token));
+            var relations = await Api.Json(await api.Get("api/Patient/GetPatientRelations?entityId=" + created["EntityID"], token));
             Assert.Equal((string)made["EntityID"], (string)relations.Single()["EntityRelatedID"], StringComparer.OrdinalIgnoreCase);
         }
 
@@ -90,7 +77,7 @@ namespace PrestadoresAPI.Tests
             };
             foreach (var (body, message) in cases)
             {
-                var result = await Json(await api.Send(HttpMethod.Post, "api/Patient/Crear", null, body));
+                var result = await Api.Json(await api.Send(HttpMethod.Post, "api/Patient/Crear", null, body));
                 Assert.Equal("ERROR", ((Zenmevo.Webfeel.Application.Resultado.Estado)(int)result["estado"]).ToString());
                 Assert.Contains(message, (string)result["mensaje"]);
             }
@@ -100,29 +87,28 @@ namespace PrestadoresAPI.Tests
             string alias = "web" + dni;
             api.CreateUser(alias, "clave1", 999);
             string webToken = await api.Token(alias, "clave1");
-            var refused = await Json(await api.Send(HttpMethod.Post, "api/Patient/Post", webToken, new { Documentos = new[] { Doc("4" + dni) }, Coberturas = new[] { Cob() } }));
+            var refused = await Api.Json(await api.Send(HttpMethod.Post, "api/Patient/Post", webToken, new { Documentos = new[] { Doc("4" + dni) }, Coberturas = new[] { Cob() } }));
             Assert.Equal("Usuario no autorizado.", (string)refused["mensaje"]);
             Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", webToken, new { Documentos = new[] { Doc(dni) } })).StatusCode);
-            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", await UserToken(), new { Documentos = new[] { Doc(dni), Doc("5" + dni) } })).StatusCode);
-            Assert.Equal("Usuario no autorizado.", (string)(await Json(await api.Send(HttpMethod.Put, "api/Patient/Put", webToken, new { EntRoleID = (int)first["EntRoleID"] })))["mensaje"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", await api.UserToken(), new { Documentos = new[] { Doc(dni), Doc("5" + dni) } })).StatusCode);
+            Assert.Equal("Usuario no autorizado.", (string)(await Api.Json(await api.Send(HttpMethod.Put, "api/Patient/Put", webToken, new { EntRoleID = (int)first["EntRoleID"] })))["mensaje"]);
         }
 
         [Fact]
         public async Task FetchFromEnfokeWritesEachPatientOnceAndRefreshesChangedData()
         {
             var request = new { tipoDocumento = "DNI", numeroDocumento = 30111222L };
-            var first = await Json(await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, request));
+            var first = await Api.Json(await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, request));
             Assert.Equal(1, (int)first["inserted"]);
             int id = (int)first["ids"][0];
             using (var db = api.Db())
                 db.Execute("UPDATE Person SET Names = 'Cambiado' WHERE EntityID = (SELECT EntityID FROM EntityRole WHERE EntRoleID = @id)", new { id });
 
-            var again = await Json(await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, request));
+            var again = await Api.Json(await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, request));
             Assert.Equal(new[] { id }, again["ids"].Select(i => (int)i));
-            var found = await Json(await api.Get("api/Patient/Search?NroDoc=30111222&TipoDoc=DNI", null));
+            var found = await Api.Json(await api.Get("api/Patient/Search?NroDoc=30111222&TipoDoc=DNI", null));
             Assert.Equal(("Lucía", "lucia.fernandez@correo.local", "5001"), ((string)found.Single()["Names"], (string)found[0]["Email"], (string)found[0]["XMLData"]["ACT"]["DadosPessoais"]["EGESID"]));
-            var received = JArray.Parse(await api.Http.GetStringAsync(new Uri(api.Services, "_received?host=hlserver")));
-            Assert.Equal(30111222L, (long)JObject.Parse((string)received.Last["body"])["numeroDocumento"]);
+            Assert.Equal(30111222L, (long)JObject.Parse((string)(await api.Received("hlserver"))["body"])["numeroDocumento"]);
 
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "PAS", numeroDocumento = 1 })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "DNI", numeroDocumento = 0 })).StatusCode);
@@ -131,44 +117,38 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task ClinicSystemsImportExportAndShowThePatient()
         {
-            string dni = Dni(), socio = "S" + dni, token = await UserToken();
-            var sgh = new System.Data.SqlClient.SqlConnectionStringBuilder(api.Db().ConnectionString) { InitialCatalog = "SGH" }.ConnectionString;
-            int empresa = api.CreateRole(990, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>");
-            string empresaID, coberturaID;
+            string dni = Dni(), socio = "S" + dni, token = await api.UserToken();
+            var sgh = new SqlConnectionStringBuilder(api.Db().ConnectionString) { InitialCatalog = "SGH" }.ConnectionString;
+            string empresaID = Guid.NewGuid().ToString(), coberturaID = Guid.NewGuid().ToString(), planID = Guid.NewGuid().ToString();
+            int empresa = api.CreateRole(990, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>", empresaID);
+            api.CreateRole(600, "<Cobertura><Description>OSDE</Description></Cobertura>", coberturaID);
+            api.CreateRole(601, $"<Plan><Description>Plan 210</Description><Organizacion>{coberturaID}</Organizacion></Plan>", planID);
             using (var db = api.Db())
-            {
-                empresaID = db.ExecuteScalar<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @empresa", new { empresa });
-                int cobertura = api.CreateRole(600, "<Cobertura><Description>OSDE</Description></Cobertura>");
-                coberturaID = db.ExecuteScalar<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @cobertura", new { cobertura });
-                int plan = api.CreateRole(601, $"<Plan><Description>Plan 210</Description><Organizacion>{cobertura}</Organizacion></Plan>");
-                string planID = db.ExecuteScalar<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @plan", new { plan });
                 foreach (var (related, role, code) in new[] { (coberturaID, 600, "77"), (planID, 601, "P210") })
                     db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES (@empresaID, 990, @related, @role, 'SistemaExternoAgendable', @xml)",
                         new { empresaID, related, role, xml = $"<EntityRelation><ExternalID>{code}</ExternalID></EntityRelation>" });
-            }
-            using (var db = new System.Data.SqlClient.SqlConnection(sgh))
+            using (var db = new SqlConnection(sgh))
                 db.Execute("INSERT INTO PACIENTES (tipo_doc, nro_doc, nombre, apellido, sexo, cobertura_id, planes, nro_afiliado, nro_socio) VALUES ('DNI', @dni, 'Juan', 'Externo', 'M', 77, 'P210', 'A-77', @socio)", new { dni, socio });
             try
             {
-                var imported = await Json(await api.Get("api/Patient/ImportPatient?NroDoc=" + dni, token));
+                var imported = await Api.Json(await api.Get("api/Patient/ImportPatient?NroDoc=" + dni, token));
                 Assert.Equal(("Externo", dni), ((string)imported["SurNames"], (string)imported["Documentos"][0]["Value"]));
-                var bySocio = await Json(await api.Send(HttpMethod.Post, "api/Socios/ImportByDocument?nroSoc=" + socio, null));
+                var bySocio = await Api.Json(await api.Send(HttpMethod.Post, "api/Socios/ImportByDocument?nroSoc=" + socio, null));
                 Assert.Equal((int)imported["EntRoleID"], (int)bySocio["EntRoleID"]);
-                var patient = await Json(await api.Get("api/Patient/Get?EntRoleID=" + imported["EntRoleID"], token));
+                var patient = await Api.Json(await api.Get("api/Patient/Get?EntRoleID=" + imported["EntRoleID"], token));
                 Assert.Equal(("OSDE", "Plan 210", "A-77"), ((string)patient["Coberturas"][0]["Financiador"]["Description"], (string)patient["PlanDescrip"], (string)patient["Coberturas"][0]["NroAfiliado"]));
 
-                var clinicas = await Json(await api.Get("api/Patient/GetPacienteClinicas?pacID=" + imported["EntRoleID"], token));
+                var clinicas = await Api.Json(await api.Get("api/Patient/GetPacienteClinicas?pacID=" + imported["EntRoleID"], token));
                 var clinica = clinicas.Single(c => (int)c["Empresa"]["EntRoleID"] == empresa);
                 Assert.Equal(("77", "Plan 210"), ((string)clinica["Paciente"]["cobertura_id"], (string)clinica["MapeoCobertura"]["Planes"][0]["Description"]));
-                Assert.Equal(coberturaID, (string)clinica["MapeoCobertura"]["EntityID"], StringComparer.OrdinalIgnoreCase);
-                Assert.NotNull(clinica["Relacion"]);
+                Assert.Equal((coberturaID, empresaID), ((string)clinica["MapeoCobertura"]["EntityID"], (string)clinica["Relacion"]["EntityID"]));
 
                 string nuevo = Dni();
                 var created = await api.CreatePatient(nuevo, "Exportado");
-                await Json(await api.Send(HttpMethod.Put, "api/Patient/Put", token, new { EntRoleID = (int)created["EntRoleID"], Names = "Renombrada", SurNames = "Exportado" }));
-                var export = await Json(await api.Get("api/Patient/ExportPatient?pacID=" + created["EntRoleID"], token));
+                await Api.Json(await api.Send(HttpMethod.Put, "api/Patient/Put", token, new { EntRoleID = (int)created["EntRoleID"], Names = "Renombrada", SurNames = "Exportado" }));
+                var export = await Api.Json(await api.Get("api/Patient/ExportPatient?pacID=" + created["EntRoleID"], token));
                 Assert.Equal(((string)created["EntityID"], null), ((string)export["contenido"]["EntityID"], (string)export["mensaje"]));
-                using (var db = new System.Data.SqlClient.SqlConnection(sgh))
+                using (var db = new SqlConnection(sgh))
                     Assert.Equal("Renombrada", db.QuerySingle<string>("SELECT nombre FROM PACIENTES WHERE nro_doc = @nuevo", new { nuevo }));
                 Assert.Equal(HttpStatusCode.BadRequest, (await api.Get("api/Patient/ImportPatient?NroDoc=1" + dni, token)).StatusCode);
             }
@@ -181,7 +161,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task LatestDeclarationsAndDentalPlanInfo()
         {
-            string token = await UserToken();
+            string token = await api.UserToken();
             int id = (int)(await api.CreatePatient(Dni()))["EntRoleID"];
             using (var db = api.Db())
                 foreach (var (act, type, date) in new[] { ("ds-old-" + id, 10620, "2024-01-01"), ("ds-new-" + id, 10620, "2024-06-01"), ("covid-" + id, 10621, "2024-03-01") })
@@ -189,9 +169,9 @@ namespace PrestadoresAPI.Tests
                     db.Execute("INSERT INTO Act (ActID, ActTypeID, CreationDT, LastUpdateDT, XMLData) VALUES (@act, @type, @date, @date, '<ACT><Respuesta>si</Respuesta></ACT>')", new { act, type, date });
                     db.Execute("INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@act, @id, 10)", new { act, id });
                 }
-            Assert.Equal("ds-new-" + id, (string)(await Json(await api.Get("api/Patient/GetLatestDS?paciente=" + id, token)))["ActID"]);
-            Assert.Equal("covid-" + id, (string)(await Json(await api.Get($"api/Patient/GetLatestByActType?paciente={id}&ActTypeID=10621", null)))["ActID"]);
-            var dsc = await Json(await api.Get("api/Patient/GetLatestDSC?EntRolId=" + id, null));
+            Assert.Equal("ds-new-" + id, (string)(await Api.Json(await api.Get("api/Patient/GetLatestDS?paciente=" + id, token)))["ActID"]);
+            Assert.Equal("covid-" + id, (string)(await Api.Json(await api.Get($"api/Patient/GetLatestByActType?paciente={id}&ActTypeID=10621", null)))["ActID"]);
+            var dsc = await Api.Json(await api.Get("api/Patient/GetLatestDSC?EntRolId=" + id, null));
             Assert.Equal(new DateTime(2024, 3, 1), (DateTime)dsc["fechaCargaFormulario"]);
             var none = await api.Get("api/Patient/GetLatestDSC?EntRolId=" + (id + 100000), null);
             Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
@@ -199,10 +179,10 @@ namespace PrestadoresAPI.Tests
 
             using (var db = api.Db())
                 db.Execute("INSERT INTO InfoPlanOdontologico (Credencial, CodBeneficiario, Plano, Situacao, DataInicio) VALUES (@c, '01', 'Odonto Total', 'Ativo', '2023-01-01')", new { c = "C-" + id });
-            var plan = await Json(await api.Get($"api/Patient/GetPlanInfo?Credencial=C-{id}&CodBeneficiario=01", token));
+            var plan = await Api.Json(await api.Get($"api/Patient/GetPlanInfo?Credencial=C-{id}&CodBeneficiario=01", token));
             Assert.Equal(("Odonto Total", "Ativo"), ((string)plan.Single()["Plano"], (string)plan[0]["Situacao"]));
-            Assert.Empty(await Json(await api.Get($"api/Patient/GetPlanInfo?Credencial=C-{id}&CodBeneficiario=02", token)));
-            Assert.Equal("25", (string)await Json(await api.Send(HttpMethod.Post, "api/Patient/Esperar?tiempo=25", token)));
+            Assert.Empty(await Api.Json(await api.Get($"api/Patient/GetPlanInfo?Credencial=C-{id}&CodBeneficiario=02", token)));
+            Assert.Equal("25", (string)await Api.Json(await api.Send(HttpMethod.Post, "api/Patient/Esperar?tiempo=25", token)));
         }
     }
 }

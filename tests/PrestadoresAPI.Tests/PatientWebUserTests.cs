@@ -46,7 +46,7 @@ namespace PrestadoresAPI.Tests
         {
             string dni = new Random().Next(10000000, 99999999).ToString();
             var patient = await api.CreatePatient(dni);
-            var found = JObject.Parse(await (await api.Get($"api/Patient/RegistrationSearch?NroDoc={dni}&TipoDoc=DNI", null)).Content.ReadAsStringAsync());
+            var found = await Api.Json(await api.Get($"api/Patient/RegistrationSearch?NroDoc={dni}&TipoDoc=DNI", null));
             Assert.Equal((int)patient["EntRoleID"], (int)found["EntRoleID"]);
 
             var (alias, email) = await Register(dni);

@@ -29,32 +29,34 @@ namespace Zenmevo.Webfeel.Models
         /// <summary>Escribe los datos en el XML antes de guardar.</summary>
         public virtual void WriteXml() { }
 
-        public string GetXmlValue(string xpath) =>
-            string.IsNullOrWhiteSpace(ConsolidatedXml) ? null : GetXmlValue(XDocument.Parse(ConsolidatedXml), xpath);
-
-        public static string GetXmlValue(XDocument doc, string xpath) =>
-            string.IsNullOrWhiteSpace(xpath) ? null : doc?.XPathSelectElement(xpath)?.Value;
+        public string GetXmlValue(string xpath)
+        {
+            if (string.IsNullOrWhiteSpace(xpath) || string.IsNullOrWhiteSpace(ConsolidatedXml)) return null;
+            var element = XDocument.Parse(ConsolidatedXml).XPathSelectElement(xpath);
+            return element?.Value;
+        }
 
         /// <summary>Guarda un valor en un XPath simple (/A/B/C), creando los elementos que falten.</summary>
         public void SetXmlValue(string xpath, string value)
         {
             if (string.IsNullOrWhiteSpace(xpath) || value == null) return;
-            var doc = string.IsNullOrWhiteSpace(ConsolidatedXml) ? new XDocument(new XElement(xpath.Trim('/').Split('/')[0])) : XDocument.Parse(ConsolidatedXml);
-            SetXmlValue(doc, xpath, value);
-            ConsolidatedXml = doc.ToString(SaveOptions.DisableFormatting);
+            ConsolidatedXml = SetXmlValue(ParseConsolidatedXml, xpath, value).ToString(SaveOptions.DisableFormatting);
         }
 
-        public static void SetXmlValue(XDocument doc, string xpath, string value)
+        /// <summary>Guarda un valor en un XPath simple (/A/B/C) del documento (o de uno nuevo), creando los elementos que falten.</summary>
+        public static XDocument SetXmlValue(XDocument doc, string xpath, string value)
         {
-            if (string.IsNullOrWhiteSpace(xpath) || value == null) return;
+            var names = xpath.Trim('/').Split('/');
+            doc = doc ?? new XDocument(new XElement(names[0]));
             XElement current = doc.Root;
-            foreach (var name in xpath.Trim('/').Split('/').Skip(1))
+            foreach (var name in names.Skip(1))
             {
                 var next = current.Element(name);
                 if (next == null) current.Add(next = new XElement(name));
                 current = next;
             }
             current.Value = value;
+            return doc;
         }
     }
 

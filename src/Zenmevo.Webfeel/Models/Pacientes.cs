@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
+using System.Xml.XPath;
 using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Application.Config;
 using Zenmevo.Webfeel.Models.Entities;
@@ -19,10 +18,13 @@ namespace Zenmevo.Webfeel.Models
 
     /// <summary>
     /// Rol Paciente de una persona. Sus datos personales viven en el último acto de tipo ActTypeIdDatosPersonales en que participa
-    /// como paciente (XMLData), en los XPaths de DatosPersonalesXmlPaths: documento, mail, celular y cobertura.
+    /// como paciente (XMLData), en los XPaths de DatosPersonalesXmlPaths: documento, mail, celular y cobertura; el documento
+    /// también queda consolidado en el XML del rol, donde se lo busca.
     /// </summary>
-    public class Paciente : PersonRole
+    public partial class Paciente : PersonRole
     {
+        public const string TipoDocumentoXPath = "/Paciente/TipoDocumento", NumeroDocumentoXPath = "/Paciente/NumeroDocumento";
+
         public Paciente() : this(Roles.Paciente) { }
 
         public Paciente(Roles role) { RoleID = (int)role; }
@@ -36,7 +38,6 @@ namespace Zenmevo.Webfeel.Models
         public int PlanERID => Coberturas?.FirstOrDefault()?.PlanID ?? 0;
         public string PlanDescrip => Coberturas?.FirstOrDefault()?.Plan?.Description;
 
-        [JsonConverter(typeof(XmlNodeConverter))]
         public XDocument XMLData { get; set; }
 
         /// <summary>El XML del acto de datos personales tal como sale de la base.</summary>
@@ -48,9 +49,9 @@ namespace Zenmevo.Webfeel.Models
         {
             var p = Paths;
             XMLData = XMLData ?? new XDocument(new XElement("ACT"));
-            string Get(string xpath) => GetXmlValue(XMLData, xpath);
-            var nroDoc = Get(p.NroDoc);
-            Documentos = nroDoc == null ? new List<GenericIdentifier>() : new List<GenericIdentifier> { new GenericIdentifier { Type = Get(p.TipoDoc), Value = nroDoc } };
+            string Get(string xpath) => string.IsNullOrWhiteSpace(xpath) ? null : XMLData.XPathSelectElement(xpath)?.Value;
+            var nroDoc = GetXmlValue(NumeroDocumentoXPath) ?? Get(p.NroDoc);
+            Documentos = nroDoc == null ? new List<GenericIdentifier>() : new List<GenericIdentifier> { new GenericIdentifier { Type = GetXmlValue(TipoDocumentoXPath) ?? Get(p.TipoDoc), Value = nroDoc } };
             Email = Get(p.Mail);
             TelefonoCelular = Get(p.TelefonoCelular);
             Coberturas = int.TryParse(Get(p.Cobertura), out int cobertura)
@@ -58,7 +59,7 @@ namespace Zenmevo.Webfeel.Models
                 : new List<CoberturaPaciente>();
         }
 
-        /// <summary>Pasa documento, contacto y cobertura (la primera de cada lista) al XML del acto de datos personales.</summary>
+        /// <summary>Pasa documento, contacto y cobertura (la primera de cada lista) al XML del acto de datos personales, y el documento al del rol.</summary>
         public override void WriteXml()
         {
             var p = Paths;
@@ -67,7 +68,9 @@ namespace Zenmevo.Webfeel.Models
             var cob = Coberturas?.FirstOrDefault();
             foreach (var (xpath, value) in new[] { (p.TipoDoc, doc?.Type), (p.NroDoc, doc?.Value), (p.Mail, Email), (p.TelefonoCelular, TelefonoCelular),
                 (p.Cobertura, cob?.FinanciadorID?.ToString()), (p.Planes, cob?.PlanID?.ToString()), (p.Afiliado, cob?.NroAfiliado) })
-                SetXmlValue(XMLData, xpath, value);
+                if (!string.IsNullOrWhiteSpace(xpath) && value != null) SetXmlValue(XMLData, xpath, value);
+            SetXmlValue(TipoDocumentoXPath, doc?.Type);
+            SetXmlValue(NumeroDocumentoXPath, doc?.Value);
         }
     }
 

@@ -35,7 +35,7 @@ SELECT CAST(SCOPE_IDENTITY() AS int)", new { role.EntityID, role.RoleID, role.Co
     }
 
     /// <summary>Pacientes (roles Paciente y PacientePreexistente) con su último acto de datos personales.</summary>
-    public class PatientRepository : PersonRolesRepositoryBase
+    public partial class PatientRepository : PersonRolesRepositoryBase
     {
         public PatientRepository(DBContext dbContext) : base(dbContext) { }
 
@@ -77,19 +77,21 @@ SELECT CAST(SCOPE_IDENTITY() AS int)", new { role.EntityID, role.RoleID, role.Co
 
         /// <summary>
         /// Busca pacientes por documento, cobertura, afiliado, sexo, fecha de nacimiento y nombre; fullName es "apellido-nombre"
-        /// (cada parte es un prefijo, vacía = sin filtro). soloActivos deja sólo los roles vigentes.
+        /// (cada parte es un prefijo, vacía = sin filtro). soloActivos deja sólo los roles vigentes; castEntroleString y cleverDm
+        /// no cambian esta consulta. La búsqueda por cita necesita las tablas de turnos, que esta base todavía no tiene.
         /// </summary>
         public List<Paciente> Search(string nroDoc = null, string tipoDoc = null, int? idCita = null, int? idCobertura = null, string nroAfiliado = null,
             string fullName = null, string sexo = null, int pageSize = 100, bool soloActivos = true, bool castEntroleString = false, bool cleverDm = false, DateTime? fechaNacimiento = null)
         {
+            if (idCita != null) throw new NotSupportedException("La búsqueda de pacientes por cita no está disponible.");
             var p = Paths;
             string Xml(string xpath) => XmlValue("a.XMLData", xpath);
             var nombre = (fullName ?? "").Split(new[] { '-' }, 2);
             var surNames = nombre[0].Trim();
             var names = nombre.Length > 1 ? nombre[1].Trim() : "";
             var where = new List<string>();
-            if (!string.IsNullOrWhiteSpace(nroDoc)) where.Add(Xml(p.NroDoc) + " = @nroDoc");
-            if (!string.IsNullOrWhiteSpace(tipoDoc)) where.Add("UPPER(" + Xml(p.TipoDoc) + ") = UPPER(@tipoDoc)");
+            if (!string.IsNullOrWhiteSpace(nroDoc)) where.Add(XmlValue("er.ConsolidatedXML", Paciente.NumeroDocumentoXPath) + " = @nroDoc");
+            if (!string.IsNullOrWhiteSpace(tipoDoc)) where.Add("UPPER(" + XmlValue("er.ConsolidatedXML", Paciente.TipoDocumentoXPath) + ") = UPPER(@tipoDoc)");
             if (idCobertura != null) where.Add(Xml(p.Cobertura) + " = @cobertura");
             if (!string.IsNullOrWhiteSpace(nroAfiliado)) where.Add(Xml(p.Afiliado) + " = @nroAfiliado");
             if (surNames != "") where.Add("p.SurNames LIKE @surNames");
@@ -110,13 +112,13 @@ SELECT CAST(SCOPE_IDENTITY() AS int)", new { role.EntityID, role.RoleID, role.Co
             InsertPerson(paciente);
             paciente.ConsolidatedXml = paciente.ConsolidatedXml ?? "<Paciente />";
             paciente.DateTo = null;
+            paciente.WriteXml();
             InsertRole(paciente);
             InsertActoDatos(paciente, usuarioEntRoleID);
         }
 
         private void InsertActoDatos(Paciente paciente, int? usuarioEntRoleID)
         {
-            paciente.WriteXml();
             paciente.ActID = Guid.NewGuid().ToString();
             Execute(@"INSERT INTO Act (ActID, ActDateFrom, ActMood, ActTypeID, XSDPath, CreationDT, LastUpdateDT, XMLData) VALUES (@ActID, GETDATE(), 10, @actType, 'Pacientes.xsd', GETDATE(), GETDATE(), @xml);
 INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@ActID, @EntRoleID, @paciente)",
@@ -129,14 +131,15 @@ INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@ActID, 
         /// <summary>Actualiza la persona y el XML de su acto de datos personales (lo crea si no tenía).</summary>
         public void Update(Paciente paciente, int? usuarioEntRoleID)
         {
-            Execute("UPDATE Person SET Names = @Names, SurNames = @SurNames, DOB = @DOB, Sex = @Sexo WHERE EntityID = @EntityID",
-                new { paciente.Names, paciente.SurNames, DOB = paciente.DOB == default(DateTime) ? (DateTime?)null : paciente.DOB, paciente.Sexo, paciente.EntityID });
+            paciente.WriteXml();
+            Execute(@"UPDATE Person SET Names = @Names, SurNames = @SurNames, DOB = @DOB, Sex = @Sexo WHERE EntityID = @EntityID;
+UPDATE EntityRole SET ConsolidatedXML = @ConsolidatedXml WHERE EntRoleID = @EntRoleID",
+                new { paciente.Names, paciente.SurNames, DOB = paciente.DOB == default(DateTime) ? (DateTime?)null : paciente.DOB, paciente.Sexo, paciente.EntityID, paciente.ConsolidatedXml, paciente.EntRoleID });
             if (paciente.ActID == null)
             {
                 InsertActoDatos(paciente, usuarioEntRoleID);
                 return;
             }
-            paciente.WriteXml();
             Execute("UPDATE Act SET XMLData = @xml, LastUpdateDT = GETDATE() WHERE ActID = @ActID", new { xml = Xml(paciente), paciente.ActID });
         }
 
@@ -234,11 +237,11 @@ INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@ActID, 
             this.campoDescripcion = campoDescripcion;
         }
 
-        /// <summary>Planes de la cobertura (su organización, PlanOrganizationXmlPath) que el sistema externo identifica con ese código.</summary>
+        /// <summary>Planes de la cobertura (su EntityID es la organización del plan, PlanOrganizationXmlPath) que el sistema externo identifica con ese código.</summary>
         public List<Plan> GetByExternalID(string externalID, int coberturaEntRoleID, string sistemaEntityID)
         {
-            var planes = QueryRoles<Plan>(CoberturasRepository.WhereExternalID + " AND " + XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.Plan.Organizacion) + " = @cobertura",
-                new { role = (int)Roles.Plan, sistemaEntityID, externalID, cobertura = coberturaEntRoleID.ToString() });
+            var planes = QueryRoles<Plan>(CoberturasRepository.WhereExternalID + " AND " + XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.Plan.Organizacion)
+                + " = (SELECT c.EntityID FROM EntityRole c WHERE c.EntRoleID = @coberturaEntRoleID)", new { role = (int)Roles.Plan, sistemaEntityID, externalID, coberturaEntRoleID });
             planes.ForEach(p => p.Description = p.Description ?? p.GetXmlValue("/*/" + campoDescripcion));
             return planes;
         }

@@ -47,6 +47,7 @@ namespace Zenmevo.Webfeel.Application.Services
             paciente.EntityID = actual.EntityID;
             paciente.ActID = actual.ActID;
             paciente.XMLData = paciente.XMLData ?? actual.XMLData;
+            paciente.ConsolidatedXml = paciente.ConsolidatedXml ?? actual.ConsolidatedXml;
             paciente.Documentos = paciente.Documentos ?? actual.Documentos;
             paciente.Coberturas = paciente.Coberturas ?? actual.Coberturas;
             Validar(paciente);
