@@ -164,7 +164,7 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, @r
         /// <summary>Creates a patient with a DNI and a new coverage through api/Patient/Crear; returns the created patient.</summary>
         public async Task<JObject> CreatePatient(string dni, string surNames = "Paciente", object xmlData = null)
         {
-            int cobertura = CreateRole(600, "<Cobertura><Description>Cobertura de prueba</Description></Cobertura>");
+            int cobertura = CreateRole(600, "<Cobertura><DENOMINACION>Cobertura de prueba</DENOMINACION></Cobertura>");
             var response = await Send(HttpMethod.Post, "api/Patient/Crear", null, new
             {
                 Names = "Ana", SurNames = surNames, Sexo = "F", DOB = "1990-02-03", Email = dni + "@paciente.local", TelefonoCelular = "1144440000",

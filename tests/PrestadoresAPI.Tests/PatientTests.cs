@@ -65,7 +65,7 @@ namespace PrestadoresAPI.Tests
         {
             string dni = Dni();
             var first = await api.CreatePatient(dni);
-            int cobertura = api.CreateRole(600, "<Cobertura><Description>Otra</Description></Cobertura>");
+            int cobertura = api.CreateRole(600, "<Cobertura><DENOMINACION>Otra</DENOMINACION></Cobertura>");
             object Doc(string value) => new { Type = "DNI", Value = value };
             object Cob() => new { FinanciadorID = cobertura };
             var cases = new (object Body, string Message)[]
@@ -121,8 +121,8 @@ namespace PrestadoresAPI.Tests
             var sgh = new SqlConnectionStringBuilder(api.Db().ConnectionString) { InitialCatalog = "SGH" }.ConnectionString;
             string empresaID = Guid.NewGuid().ToString(), coberturaID = Guid.NewGuid().ToString(), planID = Guid.NewGuid().ToString();
             int empresa = api.CreateRole(990, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>", empresaID);
-            api.CreateRole(600, "<Cobertura><Description>OSDE</Description></Cobertura>", coberturaID);
-            api.CreateRole(601, $"<Plan><Description>Plan 210</Description><Organizacion>{coberturaID}</Organizacion></Plan>", planID);
+            api.CreateRole(600, "<Cobertura><DENOMINACION>OSDE</DENOMINACION></Cobertura>", coberturaID);
+            api.CreateRole(601, $"<Plan><PLAN>Plan 210</PLAN><Organizacion>{coberturaID}</Organizacion></Plan>", planID);
             using (var db = api.Db())
                 foreach (var (related, role, code) in new[] { (coberturaID, 600, "77"), (planID, 601, "P210") })
                     db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES (@empresaID, 990, @related, @role, 'SistemaExternoAgendable', @xml)",
