@@ -290,3 +290,23 @@ CREATE TABLE CopagoPlan (
     DateFrom DATETIME NULL,
     DateTo DATETIME NULL
 );
+
+-- Planes odontológicos de los beneficiarios, por credencial; los lee el procedimiento de WebfeelSettings.SPInfoPlanOdontologico.
+CREATE TABLE InfoPlanOdontologico (
+    Credencial NVARCHAR(30) NOT NULL,
+    CodBeneficiario NVARCHAR(20) NOT NULL,
+    Plano NVARCHAR(100) NOT NULL,
+    Situacao NVARCHAR(30) NOT NULL,
+    DataInicio DATETIME NOT NULL,
+    DataFim DATETIME NULL,
+    Carencia NVARCHAR(200) NULL
+);
+GO
+CREATE PROCEDURE SPInfoPlanOdontologico @Credencial NVARCHAR(30), @CodBeneficiario NVARCHAR(20)
+AS
+BEGIN
+    SELECT Credencial, CodBeneficiario, Plano, Situacao, DataInicio, DataFim, Carencia
+    FROM InfoPlanOdontologico WHERE Credencial = @Credencial AND CodBeneficiario = @CodBeneficiario
+    ORDER BY DataInicio DESC
+END
+GO

@@ -80,8 +80,7 @@ namespace PrestadoresAPI.Tests
         private static object Pedido(((string Entity, int Id) Cobertura, (string Entity, int Id) Plan) cobertura, string afiliado, params object[] practicas) =>
             new { HealthCoverageID = cobertura.Cobertura.Id, HealthPlanID = cobertura.Plan.Id, ProviderID = 1, PatientID = 1, AffiliateNumber = afiliado, UserID = "usuario-claims", Prestaciones = practicas };
 
-        private async Task<string> UltimoEnviado() =>
-            (string)JArray.Parse(await api.Http.GetStringAsync(new Uri(api.Services, "_received?host=hlserver"))).Last()["body"];
+        private async Task<string> UltimoEnviado() => (string)(await api.Received("hlserver"))["body"];
 
         [Fact]
         public async Task AuthorizesAndKeepsTheAnswerOnTheAppointment()

@@ -37,6 +37,7 @@ namespace Zenmevo.Webfeel.Models.Enums
         PrestacionMedica,
         SedeAgendable,
         SistemaExternoAgendable,
+        SistemaExternoPaciente,
         SistemaExternoProfesional,
         SistemaExternoSede,
         UsuarioPermisoEmpresa

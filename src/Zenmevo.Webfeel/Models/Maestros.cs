@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Linq;
 using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Models.Enums;
@@ -21,6 +22,7 @@ namespace Zenmevo.Webfeel.Models
         public Cobertura() { RoleID = (int)Roles.Cobertura; }
 
         public string Description { get; set; }
+        public List<Plan> Planes { get; set; }
         public string RazonSocial { get; set; }
         public string Cuit { get; set; }
         public string Direccion { get; set; }

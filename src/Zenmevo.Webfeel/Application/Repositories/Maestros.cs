@@ -160,9 +160,11 @@ UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherS
         public List<T> GetByEntityID(string entityID) => Where("er.EntityID = @entityID", new { entityID });
 
         /// <summary>Los que el sistema externo conoce por ese código.</summary>
-        public List<T> GetByExternalID(string externalID, string sistemaEntityID) =>
-            Where("er.EntityID IN (SELECT rel.EntityRelatedID FROM EntityRelation rel WHERE rel.EntityID = @sistemaEntityID AND rel.RolRelatedID = @role AND "
-                + XmlValue("rel.XMLData", "/EntityRelation/ExternalID") + " = @externalID)", new { externalID, sistemaEntityID });
+        public List<T> GetByExternalID(string externalID, string sistemaEntityID) => Where(PorExternalID, new { externalID, sistemaEntityID });
+
+        /// <summary>Condición: el sistema @sistemaEntityID conoce al rol (er.) por el código @externalID.</summary>
+        protected static readonly string PorExternalID = "er.EntityID IN (SELECT rel.EntityRelatedID FROM EntityRelation rel WHERE rel.EntityID = @sistemaEntityID AND rel.RolRelatedID = @role AND "
+            + XmlValue("rel.XMLData", "/EntityRelation/ExternalID") + " = @externalID)";
 
         /// <summary>Los vigentes algún día del rango cuya descripción contiene el texto buscado.</summary>
         protected List<T> SearchWhere(string query, RangoFechas rango, string condition = null, object param = null)
@@ -191,13 +193,19 @@ UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherS
         /// <summary>coberturaId: sólo los planes de esa cobertura; incluyeInfoCobertura: cada plan con su cobertura (el EntityID).</summary>
         public IEnumerable<Plan> Search(string query, bool incluyeInfoCobertura, int? coberturaId, RangoFechas rangoFechas)
         {
-            var planes = SearchWhere(query, rangoFechas, coberturaId == null ? null
-                : XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.Plan.Organizacion) + " = (SELECT c.EntityID FROM EntityRole c WHERE c.EntRoleID = @coberturaId)",
-                new { coberturaId });
+            var planes = SearchWhere(query, rangoFechas, coberturaId == null ? null : DeCobertura, new { coberturaId });
             if (incluyeInfoCobertura)
                 planes.ForEach(p => p.Cobertura = p.Organizacion == null ? null : new Cobertura { EntityID = p.Organizacion });
             return planes;
         }
+
+        /// <summary>Los planes de la cobertura que el sistema externo conoce por ese código.</summary>
+        public List<Plan> GetByExternalID(string externalID, int coberturaEntRoleID, string sistemaEntityID) =>
+            Where(PorExternalID + " AND " + DeCobertura, new { externalID, sistemaEntityID, coberturaId = coberturaEntRoleID });
+
+        /// <summary>Condición: el plan (er.) es de la cobertura @coberturaId (su organización es el EntityID de la cobertura).</summary>
+        private static string DeCobertura =>
+            XmlValue("er.ConsolidatedXML", AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions.Plan.Organizacion) + " = (SELECT c.EntityID FROM EntityRole c WHERE c.EntRoleID = @coberturaId)";
     }
 
     /// <summary>Las prácticas de la tabla Prestacion.</summary>

@@ -52,14 +52,14 @@ namespace Zenmevo.Webfeel.Application.Repositories
         protected void EnsureEntity(string entityID) =>
             Execute("INSERT INTO Entity (EntityID) SELECT @entityID WHERE NOT EXISTS (SELECT 1 FROM Entity WHERE EntityID = @entityID)", new { entityID });
 
-        /// <summary>Guarda un rol nuevo con sus datos escritos en el XML (y su entidad, con un EntityID nuevo si no tiene); le asigna el EntRoleID.</summary>
+        /// <summary>Guarda un rol nuevo con sus datos escritos en el XML y su DateTo (y su entidad, con un EntityID nuevo si no tiene); le asigna el EntRoleID.</summary>
         protected void InsertRole(EntityRole role)
         {
             role.EntityID = role.EntityID ?? Guid.NewGuid().ToString();
             EnsureEntity(role.EntityID);
             role.WriteXml();
-            role.EntRoleID = ExecuteScalar<int>("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) OUTPUT INSERTED.EntRoleID VALUES (@EntityID, @RoleID, @ConsolidatedXml)",
-                new { role.EntityID, role.RoleID, role.ConsolidatedXml });
+            role.EntRoleID = ExecuteScalar<int>("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML, DateTo) OUTPUT INSERTED.EntRoleID VALUES (@EntityID, @RoleID, @ConsolidatedXml, @DateTo)",
+                new { role.EntityID, role.RoleID, role.ConsolidatedXml, role.DateTo });
         }
         /// <summary>Roles de ese tipo que cumplen la condición (sobre er. y p.; puede terminar en ORDER BY).</summary>
         protected List<T> QueryRole<T>(Roles role, string condition = null, object param = null) where T : EntityRole
