@@ -25,13 +25,9 @@ using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Application.Messaging;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
-using Zenmevo.Webfeel.Application.Utils;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.ACT;
-using Zenmevo.Webfeel.Models.Act;
 using Zenmevo.Webfeel.Models.DTO;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Utils;
 using Zenmevo.PrestadoresAPI.Controllers.Acts;
 
 namespace Zenmevo.PrestadoresAPI.Services
@@ -1046,7 +1042,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             // EntityRelatedID = EntityID
             // RolRelatedID = 10 (paciente)
             var relation = relRepo
-                .Get(entityRoleID: null, rolID: 403, entityRelatedID: entityId, rolRelatedID: 10, relationType: null)
+                .Get(entityID: null, rolID: 403, entityRelatedID: entityId, rolRelatedID: 10, relationType: null)
                 .FirstOrDefault();
             if (relation == null)
                 throw new Exception("No se encontró EntityRelation con esos parámetros");

@@ -1,13 +1,6 @@
-using AutoMapper;
 using Dapper;
-using Zenmevo.Interop.Common.Model;
-using Zenmevo.PDFGenerator;
 using Zenmevo.PrestadoresAPI.Clients;
 using Zenmevo.PrestadoresAPI.Controllers.Acts;
-using Zenmevo.PrestadoresAPI.Controllers.Mail;
-using Zenmevo.PrestadoresAPI.Controllers.Usuarios;
-using Zenmevo.PrestadoresAPI.Helpers;
-using Zenmevo.PrestadoresAPI.Mappers;
 using Zenmevo.PrestadoresAPI.Models;
 using Zenmevo.Webfeel;
 using Zenmevo.Webfeel.Application;
@@ -15,7 +8,6 @@ using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Renglones;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -28,8 +20,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using static Zenmevo.PrestadoresAPI.Controllers.Turnos.AgendaController;
-using Mail = Zenmevo.PrestadoresAPI.Controllers.Mail;
 
 namespace Zenmevo.PrestadoresAPI.Services
 {

@@ -1,10 +1,6 @@
 using FuzzySharp;
-using Zenmevo.Helpers;
 using Zenmevo.PrestadoresAPI.Clients;
 using Zenmevo.PrestadoresAPI.Controllers.Acts;
-using Zenmevo.PrestadoresAPI.Controllers.Mail;
-using Zenmevo.PrestadoresAPI.Controllers.Usuarios;
-using Zenmevo.PrestadoresAPI.Helpers;
 using Zenmevo.PrestadoresAPI.Models;
 using Zenmevo.Webfeel;
 using Zenmevo.Webfeel.Application;
@@ -13,7 +9,6 @@ using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Application.Services.Turnos;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Entities.RedConfianza;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -26,9 +21,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using static Zenmevo.PrestadoresAPI.Controllers.Acts.ActsController;
-using static Zenmevo.PrestadoresAPI.Controllers.Turnos.AgendaController;
-using static Zenmevo.PrestadoresAPI.Integrations.LegacyIntegrationController;
-using Mail = Zenmevo.PrestadoresAPI.Controllers.Mail;
 
 namespace Zenmevo.PrestadoresAPI.Services
 {

@@ -1,4 +1,3 @@
-using Zenmevo.PDFGenerator;
 using Zenmevo.Webfeel;
 using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Application.Messaging;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Linq;
 using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Models.Enums;
@@ -120,17 +121,34 @@ namespace Zenmevo.Webfeel.Models
         }
     }
 
-    /// <summary>Un acto clínico o administrativo; sus datos van en XMLData.</summary>
+    /// <summary>Un acto clínico o administrativo; sus datos van en XMLData, escrito según el esquema XSDPath.</summary>
     public class Act
     {
+        /// <summary>Los nombres con que se da el modo de un acto.</summary>
+        public static class ActMoodType
+        {
+            public const Models.ActMoodType Evento = Models.ActMoodType.EventOccurrence;
+            public const Models.ActMoodType IsEventOccurenceInformation = Models.ActMoodType.EventOccurrence;
+        }
+
+        public int ID { get; set; }
         public string ActID { get; set; }
         public int ActTypeID { get; set; }
-        public int ActMood { get; set; }
+        public Models.ActMoodType ActMood { get; set; }
         public DateTime? ActDateFrom { get; set; }
         public DateTime? CreationDT { get; set; }
-        public DateTime? LastUpdateDT { get; set; }
+        public DateTime LastUpdateDT { get; set; }
         public string XSDPath { get; set; }
         public XDocument XMLData { get; set; }
+        public List<Participation> Participation { get; set; }
+        public ActType ActType { get; set; }
+
+        /// <summary>Un acto nuevo, con su ActID y creado ahora.</summary>
+        public static Act NewAct(int actTypeID = 0, Models.ActMoodType actMood = Models.ActMoodType.EventOccurrence)
+        {
+            var now = DateTime.Now;
+            return new Act { ActID = Guid.NewGuid().ToString(), ActTypeID = actTypeID, ActMood = actMood, CreationDT = now, LastUpdateDT = now, Participation = new List<Participation>() };
+        }
     }
 }
 

@@ -5,6 +5,7 @@ using Dapper;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel.Models.General;
 
 namespace Zenmevo.Webfeel.Application.Repositories
 {
@@ -35,6 +36,22 @@ namespace Zenmevo.Webfeel.Application.Repositories
 
         protected T ExecuteScalar<T>(string sql, object param = null) =>
             dbContext.Connection.ExecuteScalar<T>(sql, param, dbContext.Transaction);
+
+        /// <summary>Hace el trabajo en la transacción del DBContext; si no había una, la abre y la confirma al terminar.</summary>
+        protected void InTransaction(Action work)
+        {
+            bool propia = dbContext.Transaction == null;
+            dbContext.BeginTransaction();
+            work();
+            if (propia) dbContext.CommitTransaction();
+        }
+
+        /// <summary>Una página (desde la fila start, hasta limit filas) de "SELECT columns fromWhere ORDER BY orderBy", con el total.</summary>
+        protected PagedList<T> Page<T>(string columns, string fromWhere, string orderBy, object param, int start, int limit) => new PagedList<T>
+        {
+            Total = ExecuteScalar<int>("SELECT COUNT(1) " + fromWhere, param),
+            Items = Query<T>("SELECT " + columns + " " + fromWhere + " ORDER BY " + orderBy + " OFFSET " + Math.Max(0, start) + " ROWS FETCH NEXT " + Math.Max(1, limit) + " ROWS ONLY", param)
+        };
 
         /// <summary>Roles de un tipo, con sus datos leídos del XML.</summary>
         protected List<T> QueryRoles<T>(string where, object param = null) where T : EntityRole

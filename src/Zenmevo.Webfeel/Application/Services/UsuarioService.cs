@@ -6,7 +6,7 @@ using Zenmevo.Webfeel.Models.Enums;
 namespace Zenmevo.Webfeel.Application.Services
 {
     /// <summary>Usuarios del sistema (rol Usuario) y usuarios web del portal (rol Guest), buscados por su alias en el XML del rol.</summary>
-    public class UsuarioService : RepositoryBase
+    public partial class UsuarioService : RepositoryBase
     {
         public UsuarioService(DBContext dbContext) : base(dbContext) { }
 

@@ -1,9 +1,7 @@
 using Zenmevo.PrestadoresAPI.Controllers.Acts;
 using Zenmevo.PrestadoresAPI.Models;
-using Zenmevo.PrestadoresAPI.Repositories;
 using Zenmevo.PrestadoresAPI.Services;
 using Zenmevo.Webfeel.Application;
-using Zenmevo.Webfeel.Application.Filter;
 using Zenmevo.Webfeel.Application.Messaging;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
@@ -317,7 +315,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Acts
                 var result = await ImagesService.QueryDataSecure(DNI, request.accession_number);
 
                 // Retornar el resultado en formato JSON o lo que prefieras
-                return Ok(result.QueryData);
+                return Ok(result.token);
             }
             catch (Webfeel.BusinessException ex)
             {
@@ -340,7 +338,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Acts
             int DNI = int.TryParse(request.patientDni, out var d) ? d : 0;
             string flag = "true";
             var result = await ImagesService.RefreshTokenAsync(DNI, flag);
-            var accessToken = result.NewToken;
+            var accessToken = result.token;
 
             return Ok(accessToken);
         }
