@@ -76,7 +76,7 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
         private string PreviousVersion(string actId)
         {
             using (var db = api.Db())
-                return db.QuerySingle<string>("SELECT RelatedActID FROM ActRelation WHERE ActID = @actId AND RelationTypeID = 2", new { actId });
+                return db.QueryFirst<string>("SELECT r.RelatedActID FROM ActRelation r JOIN Act a ON a.ActID = r.RelatedActID WHERE r.ActID = @actId AND r.RelationTypeID = 2 ORDER BY a.ID", new { actId });
         }
 
         [Fact]
@@ -94,11 +94,13 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
             Assert.Equal(problem, (string)(await Ok(HttpMethod.Get, "api/Problem/GetByAct?ActID=" + actId, token)).Single()["Code"]);
 
             await Ok(HttpMethod.Put, $"api/SoapNote/PutAsync?actID={actId}&paciente={patient}&usuario={user}", token,
-                new { Subjective = "Tos que mejora", Medicaments = new[] { new { GenericName = "paracetamol", Quantity = 1 } } });
+                new { Subjective = "Tos que mejora", Medicaments = new[] { new { GenericName = "paracetamol", Quantity = 1 } }, Problems = new object[0] });
             note = await Ok(HttpMethod.Get, "api/SoapNote?actID=" + actId, token);
             Assert.Equal("Tos que mejora", (string)note["Subjective"]);
             Assert.Equal("paracetamol", (string)note["Medicaments"].Single()["GenericName"]);
             Assert.Empty(note["Problems"]);
+            await Ok(HttpMethod.Put, $"api/SoapNote/PutAsync?actID={actId}&paciente={patient}&usuario={user}", token, new { Subjective = "Tos que mejora" });
+            Assert.Single((await Ok(HttpMethod.Get, "api/SoapNote?actID=" + actId, token))["Medicaments"]);
 
             string previous = PreviousVersion(actId);
             Assert.Equal("Tos de tres días", (string)(await Ok(HttpMethod.Get, "api/Acts/Get?actID=" + previous, token))["XMLData"]["ACT"]["Subjective"]);

@@ -22,10 +22,12 @@ namespace Zenmevo.Webfeel.Application.Services
         public Task<IEnumerable<Problem>> GetByAct(string actID) =>
             Task.FromResult<IEnumerable<Problem>>(Query<Problem>(Select + "WHERE ActID = @actID ORDER BY CreationDT", new { actID }));
 
-        /// <summary>Los problemas del acto pasan a ser los de la lista; el texto de los que sólo traen su código sale del catálogo CIE.</summary>
+        /// <summary>Los problemas del acto pasan a ser los de la lista (sin lista, quedan como estaban); el texto de los que sólo
+        /// traen su código sale del catálogo CIE.</summary>
         public async Task InsertActProblemList(IEnumerable<Problem> problems, string actID, int paciente)
         {
-            var lista = (problems ?? Enumerable.Empty<Problem>()).ToList();
+            if (problems == null) return;
+            var lista = problems.ToList();
             if (lista.Any(p => string.IsNullOrWhiteSpace(p?.Code) && string.IsNullOrWhiteSpace(p?.Text)))
                 throw new BusinessException(Textos.FaltanCompletarDatosObligatorios);
             var catalogo = (await new ProblemCatalogRepository(dbContext).Get(lista.Where(p => string.IsNullOrWhiteSpace(p.Text)).Select(p => p.Code)))
@@ -75,10 +77,12 @@ namespace Zenmevo.Webfeel.Application.Services
 
         public Task<IEnumerable<Medicament>> GetByAct(string actID, bool useCollate) => Task.FromResult(DelManual(IO.GetByAct(actID, useCollate)));
 
-        /// <summary>Los medicamentos del acto pasan a ser los de la lista; cada uno con su código del manual o su nombre.</summary>
+        /// <summary>Los medicamentos del acto pasan a ser los de la lista (sin lista, quedan como estaban); cada uno con su código
+        /// del manual o su nombre.</summary>
         public Task InsertActMedicamentList(IEnumerable<Medicament> medicaments, string actID, int paciente)
         {
-            var lista = (medicaments ?? Enumerable.Empty<Medicament>()).ToList();
+            if (medicaments == null) return Task.CompletedTask;
+            var lista = medicaments.ToList();
             if (lista.Any(m => new[] { m?.codingAlfabeta, m?.text, m?.GenericName }.All(string.IsNullOrWhiteSpace)))
                 throw new BusinessException(Textos.FaltanCompletarDatosObligatorios);
             IO.ReplaceByAct(actID, paciente, lista);

@@ -107,10 +107,10 @@ namespace Zenmevo.Webfeel.Application.Services.Acts
             var files = elementos.Select(e => new Files
             {
                 ID = int.TryParse(e.Element("DBID")?.Value, out int id) ? id : (int?)null,
-                FileName = e.Element("FileName")?.Value,
-                FileDesc = e.Element("FileDesc")?.Value,
-                ContentType = e.Element("ContentType")?.Value,
-                TipoArchivo = e.Element("TipoArchivo")?.Value
+                FileName = Valor(e, "FileName"),
+                FileDesc = Valor(e, "FileDesc"),
+                ContentType = Valor(e, "ContentType"),
+                TipoArchivo = Valor(e, "TipoArchivo")
             }).ToList();
             if (files.Any(f => f.ID != null))
                 using (var ctx = new DBContext())
@@ -121,6 +121,8 @@ namespace Zenmevo.Webfeel.Application.Services.Acts
                     }
             return files;
         }
+
+        private static string Valor(XElement file, string nombre) => string.IsNullOrEmpty(file.Element(nombre)?.Value) ? null : file.Element(nombre).Value;
 
         /// <summary>El XML del acto de un archivo ya guardado en tblFiles.</summary>
         public static XDocument FilesToActo(Files file) => new XDocument(new XElement("ACT", new XElement("Files", new XElement("File",
