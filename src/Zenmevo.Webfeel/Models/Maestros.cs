@@ -122,17 +122,34 @@ namespace Zenmevo.Webfeel.Models
         }
     }
 
-    /// <summary>Un acto clínico o administrativo; sus datos van en XMLData.</summary>
+    /// <summary>Un acto clínico o administrativo; sus datos van en XMLData, escrito según el esquema XSDPath.</summary>
     public class Act
     {
+        /// <summary>Los nombres con que se da el modo de un acto.</summary>
+        public static class ActMoodType
+        {
+            public const Webfeel.Models.ActMoodType Evento = Webfeel.Models.ActMoodType.EventOccurrence;
+            public const Webfeel.Models.ActMoodType IsEventOccurenceInformation = Webfeel.Models.ActMoodType.EventOccurrence;
+        }
+
+        public int ID { get; set; }
         public string ActID { get; set; }
         public int ActTypeID { get; set; }
-        public int ActMood { get; set; }
+        public Webfeel.Models.ActMoodType ActMood { get; set; }
         public DateTime? ActDateFrom { get; set; }
         public DateTime? CreationDT { get; set; }
-        public DateTime? LastUpdateDT { get; set; }
+        public DateTime LastUpdateDT { get; set; }
         public string XSDPath { get; set; }
         public XDocument XMLData { get; set; }
+        public List<Participation> Participation { get; set; }
+        public ActType ActType { get; set; }
+
+        /// <summary>Un acto nuevo, con su ActID y creado ahora.</summary>
+        public static Act NewAct(int actTypeID = 0, Webfeel.Models.ActMoodType actMood = Webfeel.Models.ActMoodType.EventOccurrence)
+        {
+            var now = DateTime.Now;
+            return new Act { ActID = Guid.NewGuid().ToString(), ActTypeID = actTypeID, ActMood = actMood, CreationDT = now, LastUpdateDT = now, Participation = new List<Participation>() };
+        }
     }
 }
 

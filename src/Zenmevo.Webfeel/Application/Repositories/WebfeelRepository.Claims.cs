@@ -8,7 +8,6 @@ namespace Zenmevo.Webfeel.Application.Repositories
 {
     public partial class WebfeelRepository
     {
-        public CoberturasRepository Coberturas => new CoberturasRepository(dbContext, "DENOMINACION");
         public PlanesRepository Planes => new PlanesRepository(dbContext, "PLAN");
         public PrestadoresRepository Prestadores => new PrestadoresRepository(dbContext);
     }

@@ -13,16 +13,6 @@ using Zenmevo.Webfeel.Models;
 namespace Zenmevo.Webfeel.Application.Services
 {
     /// <summary>Servicio que trabaja sobre la conexión (y la transacción) del DBContext del pedido.</summary>
-    public abstract class ServiceWithDbContext
-    {
-        protected readonly DBContext dbContext;
-
-        protected ServiceWithDbContext(DBContext dbContext)
-        {
-            this.dbContext = dbContext;
-        }
-    }
-
     /// <summary>Alta y actualización de pacientes con sus reglas, sus declaraciones, su plan y los SMS.</summary>
     public class PatientService : ServiceWithDbContext
     {
