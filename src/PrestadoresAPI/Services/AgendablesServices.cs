@@ -6,7 +6,6 @@ using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Application.Services.Turnos;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Entities.RedConfianza;
 using Zenmevo.Webfeel.Models.Security;
 using System;
 using System.Collections.Generic;
@@ -27,7 +26,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 if (soloConAgendas)
                 {
                     var participantesService = new ParticipantesAgendasService(dbContext);
-                    var entRoleIdsConAgendas = participantesService.Get(turnoID: null, entRoleType: null, tipoPrestador: null, tipoAgendable: null, puedeOperar: null, entRoleId: null, vigenciaRestringida: false, includeEliminados: false, LoggedUserEmpresas)
+                    var entRoleIdsConAgendas = participantesService.Get(null, null, null, null, null, null, false, false, LoggedUserEmpresas)
                                                                      .Agendables.Select(a => a.EntRoleID);
                     agendables = agendableRepo.GetMany(entRoleIdsConAgendas);
                 }
