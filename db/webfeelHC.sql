@@ -326,7 +326,8 @@ INSERT INTO ActType (ActTypeID, ActTypeDesc, ActTypeSchema) VALUES
     (3, N'Remisión', 'File.xsd'), (134, N'Constancia', 'File.xsd'), (106371, N'Derivación', 'File.xsd'),
     (10636, N'Teleconsulta: nota de seguimiento', 'TeleConsulta_Seguimiento_V1.xsd'),
     (106375, N'Teleconsulta: nota de seguimiento', 'TeleConsulta_Seguimiento_V1.xsd'),
-    (106374, N'Imágenes de estudios', NULL);
+    (106374, N'Imágenes de estudios', NULL), (106380, N'Orden', NULL), (106381, N'Orden de laboratorio', NULL),
+    (106382, N'Receta', NULL), (106383, N'Indicación', NULL);
 
 -- Los tipos de acto que puede registrar cada rol (api/Acts/GetAvailableActs).
 CREATE TABLE ActTypeRole (
@@ -381,3 +382,11 @@ CREATE TABLE tblFiles (
     Data VARBINARY(MAX) NULL,
     ExternalId INT NULL
 );
+
+-- Catálogo de análisis de laboratorio que se piden en las órdenes (api/Ordenes/GetAnalisis).
+CREATE TABLE Analisis (
+    ID INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Codigo NVARCHAR(20) NOT NULL,
+    Descripcion NVARCHAR(200) NOT NULL
+);
+INSERT INTO Analisis (Codigo, Descripcion) VALUES (N'HEM', N'Hemograma completo'), (N'GLU', N'Glucemia'), (N'COL', N'Colesterol total'), (N'ORI', N'Orina completa');

@@ -6,10 +6,10 @@ using System.Threading.Tasks;
 
 namespace Zenmevo.Webfeel.Application.Messaging
 {
-    /// <summary>Envía mails por SMTP con la configuración de EmailSettings; si EmailForzado tiene direcciones, van a ellas.</summary>
+    /// <summary>Envía mails por SMTP con la configuración de EmailSettings; si EmailForzado tiene direcciones, van a ellas; los adjuntos son archivos.</summary>
     public static class EmailSender
     {
-        public static async Task SendAsync(EmailSenderConfig config, string remitente, string destinatario, string asunto, string cuerpoHtml)
+        public static async Task SendAsync(EmailSenderConfig config, string remitente, string destinatario, string asunto, string cuerpoHtml, IEnumerable<string> adjuntos = null)
         {
             var forzados = AppConfig.Instance.WebfeelSettings?.EmailForzado;
             using (var client = new SmtpClient(config.Host.URL, config.Host.Port) { EnableSsl = config.Host.SSL, DeliveryMethod = SmtpDeliveryMethod.Network })
@@ -17,6 +17,8 @@ namespace Zenmevo.Webfeel.Application.Messaging
             {
                 foreach (var to in forzados != null && forzados.Count > 0 ? forzados : new List<string> { destinatario })
                     mail.To.Add(to);
+                foreach (var file in adjuntos ?? new string[0])
+                    mail.Attachments.Add(new Attachment(file));
                 if (!string.IsNullOrEmpty(config.Credenciales?.User))
                     client.Credentials = new NetworkCredential(config.Credenciales.User, config.Credenciales.Pass);
                 await client.SendMailAsync(mail).ConfigureAwait(false);

@@ -9,7 +9,7 @@ namespace Zenmevo.Webfeel.Models
     /// <summary>El modo de un acto (HL7): hoy sólo actos ocurridos.</summary>
     public enum ActMoodType { EventOccurrence = 10 }
 
-    public class ActType
+    public partial class ActType
     {
         public int ActTypeID { get; set; }
         public string ActTypeDesc { get; set; }
@@ -104,6 +104,14 @@ namespace Zenmevo.Webfeel.Models
         public int Quantity { get; set; }
         public bool ProlongedTreatment { get; set; }
         public DateTime? CreationDT { get; set; }
+        /// <summary>Los datos del medicamento con los nombres del manual farmacéutico que usa la receta electrónica.</summary>
+        public int? RecetarCantidad => Quantity;
+        public string COD_ITEM => codingAlfabeta;
+        public string PrincipioAct_Code => GenericName;
+        public int Adherence => ProlongedTreatment ? 1 : 0;
+        public string COD_BARRA { get; set; }
+        public string CD_MONODROGA { get; set; }
+        public string TROQUEL { get; set; }
     }
 
     /// <summary>Un medicamento del manual farmacéutico.</summary>
@@ -132,13 +140,6 @@ namespace Zenmevo.Webfeel.Models
         public string Descripcion { get; set; }
     }
 
-    /// <summary>Una indicación de uso de un medicamento del manual (CodItem).</summary>
-    public class Indicacion
-    {
-        public int ID { get; set; }
-        public string CodItem { get; set; }
-        public string Descripcion { get; set; }
-    }
 
     /// <summary>Un archivo de la historia clínica: sus datos en tblFiles (Data en base64 o BinaryData) y su descripción en un acto.</summary>
     public class Files
@@ -150,6 +151,17 @@ namespace Zenmevo.Webfeel.Models
         public string TipoArchivo { get; set; }
         public string Data { get; set; }
         public byte[] BinaryData { get; set; }
+    }
+}
+
+namespace Zenmevo.Webfeel.Models.General
+{
+    /// <summary>Una indicación de uso de un medicamento del manual (CodItem).</summary>
+    public class Indicacion
+    {
+        public int ID { get; set; }
+        public string CodItem { get; set; }
+        public string Descripcion { get; set; }
     }
 }
 

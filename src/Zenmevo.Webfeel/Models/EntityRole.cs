@@ -149,6 +149,12 @@ namespace Zenmevo.Webfeel.Models
         /// <summary>Datos que manda el sistema externo al registrarlo (p. ej. ExternalID); no se guardan en el XML.</summary>
         public JObject ExtraInfo { get; set; }
 
+        private string matriculaNacional, matriculaProvincial;
+        private bool EsNacional => MatriculaTipo == "1" || MatriculaTipo == "MN" || string.Equals(MatriculaTipo, "Nacional", StringComparison.OrdinalIgnoreCase);
+        /// <summary>La matrícula nacional (la de MatriculaNro si es de tipo nacional) y la provincial (si no lo es).</summary>
+        public string MatriculaNacionalNro { get => matriculaNacional ?? (EsNacional ? MatriculaNro : null); set => matriculaNacional = value; }
+        public string MatriculaProvincialNro { get => matriculaProvincial ?? (EsNacional ? null : MatriculaNro); set => matriculaProvincial = value; }
+
         public override void ReadXml()
         {
             var def = Definitions.Agendable;
@@ -227,9 +233,11 @@ namespace Zenmevo.Webfeel.Models
         /// <summary>Código de la sede en el sistema externo que la registra.</summary>
         public string ExternalID { get; set; }
         public System.Collections.Generic.IEnumerable<string> EmpresaEntityIDs { get; set; }
+        public Domicilio Domicilio { get; set; } = new Domicilio();
 
         public override void ReadXml()
         {
+            Domicilio = new Domicilio { Direccion = GetXmlValue(Domicilio.DireccionXPath), Localidad = GetXmlValue(Domicilio.LocalidadXPath) };
             var def = Definitions.Sede;
             if (def == null) return;
             Description = GetXmlValue(def.Description);
@@ -246,6 +254,14 @@ namespace Zenmevo.Webfeel.Models
             SetXmlValue(def.Telefono, Telefono);
             SetXmlValue(def.Email, Email);
         }
+    }
+
+    /// <summary>El domicilio de una sede, en su XML.</summary>
+    public class Domicilio
+    {
+        public const string DireccionXPath = "/Sede/Domicilio/Direccion", LocalidadXPath = "/Sede/Domicilio/Localidad";
+        public string Direccion { get; set; }
+        public string Localidad { get; set; }
     }
 
     public class Empresa : EntityRole

@@ -37,6 +37,7 @@ namespace Zenmevo.Webfeel.Models
         public string TelefonoCelular { get; set; }
         public int PlanERID => Coberturas?.FirstOrDefault()?.PlanID ?? 0;
         public string PlanDescrip => Coberturas?.FirstOrDefault()?.Plan?.Description;
+        public int Edad => DOB == default ? 0 : DateTime.Today.Year - DOB.Year - (DOB.Date > DateTime.Today.AddYears(-(DateTime.Today.Year - DOB.Year)) ? 1 : 0);
 
         public XDocument XMLData { get; set; }
 

@@ -17,7 +17,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
     }
 
     /// <summary>Los actos (tabla Act) con sus participaciones y su tipo.</summary>
-    public class ActRepository : RepositoryBase
+    public partial class ActRepository : RepositoryBase
     {
         public ActRepository(DBContext dbContext) : base(dbContext) { }
 

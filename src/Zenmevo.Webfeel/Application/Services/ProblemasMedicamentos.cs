@@ -77,6 +77,9 @@ namespace Zenmevo.Webfeel.Application.Services
 
         public Task<IEnumerable<Medicament>> GetByAct(string actID, bool useCollate) => Task.FromResult(DelManual(IO.GetByAct(actID, useCollate)));
 
+        /// <summary>Los medicamentos del acto tal como se indicaron (código, motivo), para la receta electrónica.</summary>
+        public IEnumerable<Medicament> GetByActForPrescription(string actID) => IO.GetByAct(actID, false);
+
         /// <summary>Los medicamentos del acto pasan a ser los de la lista (sin lista, quedan como estaban); cada uno con su código
         /// del manual o su nombre.</summary>
         public Task InsertActMedicamentList(IEnumerable<Medicament> medicaments, string actID, int paciente)
