@@ -206,10 +206,85 @@ CREATE TABLE Cita (
     FechaHora_Estado DATETIME NULL,
     Sobreturno BIT NOT NULL DEFAULT 0,
     TurnoAcordado BIT NOT NULL DEFAULT 0,
-    Observacion NVARCHAR(500) NULL,
-    Usuario NVARCHAR(100) NULL
+    Observacion NVARCHAR(MAX) NULL,
+    Usuario NVARCHAR(100) NULL,
+    Origen NVARCHAR(100) NULL,
+    -- dada por encima de las reglas de turnos: con avisos (FueraRango) o con un código de excepción
+    CodigoExcepcion NVARCHAR(50) NULL,
+    FueraRango BIT NOT NULL DEFAULT 0,
+    -- motivo de cancelación (Motivo de tipo Cita)
+    MotivoID NVARCHAR(20) NULL,
+    IdSesion INT NULL
 );
 CREATE INDEX IX_Cita_AgendaID ON Cita (AgendaID, Fecha);
+CREATE INDEX IX_Cita_PacienteID ON Cita (PacienteID);
+
+-- Citas (J18): sus prácticas (Prestacion.EntityID) y los mensajes de su seguimiento.
+CREATE TABLE CitaPrestacion (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    IDCita INT NOT NULL,
+    PrestacionID NVARCHAR(50) NOT NULL,
+    Cantidad INT NOT NULL DEFAULT 1,
+    NroAfiliado NVARCHAR(50) NULL
+);
+CREATE INDEX IX_CitaPrestacion_IDCita ON CitaPrestacion (IDCita);
+
+CREATE TABLE CitaMensaje (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    IDCita INT NOT NULL,
+    Fecha DATETIME NOT NULL,
+    Usuario NVARCHAR(100) NULL,
+    Mensaje NVARCHAR(MAX) NOT NULL
+);
+CREATE INDEX IX_CitaMensaje_IDCita ON CitaMensaje (IDCita);
+
+-- Log de las operaciones de turnos (las que registra la API y las que envía el turnero).
+CREATE TABLE LogTurnos (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    Fecha DATETIME NOT NULL,
+    IdCita INT NULL,
+    Usuario NVARCHAR(100) NULL,
+    Aplicacion NVARCHAR(100) NULL,
+    Metodo NVARCHAR(100) NULL,
+    IdSede INT NULL,
+    IdPaciente INT NULL,
+    IdAgendable INT NULL,
+    FechaTurno NVARCHAR(30) NULL,
+    Estado NVARCHAR(20) NULL,
+    Mensaje NVARCHAR(MAX) NULL,
+    Oficina NVARCHAR(50) NULL
+);
+
+-- Cola de la recepción de cada sede (Estado: 0 en cola, 1 llamado por el médico, 2 atendido); Letra + Numero es el número del turno del día.
+CREATE TABLE RecepcionCola (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdSede INT NOT NULL,
+    IdRecepcion INT NULL,
+    IdEspacioFisico INT NULL,
+    IdCita INT NULL,
+    IdPaciente INT NULL,
+    Servicio NVARCHAR(100) NULL,
+    Letra NVARCHAR(5) NULL,
+    Numero INT NOT NULL,
+    Estado INT NOT NULL,
+    FechaGenerado DATETIME NOT NULL,
+    FechaEstado DATETIME NOT NULL,
+    ExtraInfo NVARCHAR(MAX) NULL
+);
+CREATE INDEX IX_RecepcionCola_IdCita ON RecepcionCola (IdCita);
+
+-- Sesiones periódicas de un paciente en una agenda (Periodicidad S semanal, Q quincenal, M mensual).
+CREATE TABLE Sesion (
+    IdSesion INT IDENTITY(1,1) PRIMARY KEY,
+    AgendaID INT NOT NULL,
+    PacienteID INT NOT NULL,
+    DiaSemana INT NOT NULL,
+    Hora TIME NOT NULL,
+    VigenciaDesde DATETIME NOT NULL,
+    VigenciaHasta DATETIME NOT NULL,
+    Periodicidad NCHAR(1) NOT NULL DEFAULT 'S',
+    Activa BIT NOT NULL DEFAULT 1
+);
 
 -- Reglas de turnos (J13): de un tipo (Schema), para un efector, especialidad y sede (NULL = todos), vigentes de FechaDesde a FechaHasta.
 CREATE TABLE Regla (

@@ -33,6 +33,8 @@ namespace Zenmevo.Webfeel.Models
         public bool? UsaPad { get; set; }
         public bool? EsCopago { get; set; }
         public bool? TieneExcepcion { get; set; }
+        /// <summary>La condición de la cobertura frente al IVA, como la pide el financiador en la elegibilidad.</summary>
+        public int? EsGravado => IDCondicionIVA;
 
         public override void ReadXml()
         {

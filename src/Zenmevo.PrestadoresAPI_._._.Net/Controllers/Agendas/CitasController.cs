@@ -1,4 +1,3 @@
-using Zenmevo.Webfeel.Web;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -22,7 +21,6 @@ using Zenmevo.NoPos.Application.Services;
 using Zenmevo.NoPos.Models.Operation;
 using log4net;
 using Zenmevo.PrestadoresAPI.Models;
-using Zenmevo.Webfeel.Web.Controllers;
 using Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Application.Services.HLServer;
 

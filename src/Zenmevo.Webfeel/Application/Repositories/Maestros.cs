@@ -211,6 +211,11 @@ UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherS
 
         public Task<IEnumerable<Prestacion>> GetAll() => QueryAsync(Select);
 
+        /// <summary>Las primeras (por código) que tienen el texto en la descripción y ese código, si se dan.</summary>
+        public Task<IEnumerable<Prestacion>> Search(int top, string texto, int? code) =>
+            QueryAsync(Select.Replace("SELECT", "SELECT TOP (@top)") + "WHERE (@texto IS NULL OR Description LIKE @like) AND (@code IS NULL OR Code = @code) ORDER BY Code, EntityID",
+                new { top, texto, like = "%" + texto + "%", code });
+
         /// <summary>where: la cláusula WHERE, sobre las columnas de Prestacion.</summary>
         public Task<IEnumerable<Prestacion>> GetAllWithWhere(string where) => QueryAsync(Select + where);
 

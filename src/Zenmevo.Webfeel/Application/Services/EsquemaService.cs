@@ -118,16 +118,6 @@ namespace Zenmevo.Webfeel.Application.Services
             return resultado;
         });
 
-        private Resultado Operar(Action trabajo)
-        {
-            try
-            {
-                EnTransaccion(() => { trabajo(); return 0; });
-                return Ok();
-            }
-            catch (BusinessException ex) { return Error(ex.Message); }
-        }
-
         private static object Parametros(Esquema e, string usuario) => new
         {
             e.ID, e.IDAgenda, e.DiaSemana, e.HoraDesde, e.HoraHasta, e.Frecuencia, e.DateFrom, e.DateTo, espacio = e.EspacioFisico?.ID, e.TurnoAcordado, usuario

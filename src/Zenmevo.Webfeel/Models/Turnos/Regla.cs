@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 
 namespace Zenmevo.Webfeel.Models.Turnos
 {
@@ -16,7 +17,8 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public int? SedeID { get; set; }
         public DateTime FechaDesde { get; set; }
         public DateTime? FechaHasta { get; set; }
-        /// <summary>Si impide dar el turno (si no, sólo avisa).</summary>
+        /// <summary>Si impide dar el turno (si no, sólo avisa); va y viene siempre en el JSON, que omite los valores por defecto, para poder darlo en false.</summary>
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool Bloqueante { get; set; } = true;
         public bool Activa { get; set; } = true;
         public bool ProcesoExterno { get; set; }

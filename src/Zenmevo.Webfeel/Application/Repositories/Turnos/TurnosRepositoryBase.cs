@@ -48,10 +48,10 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
  e.EspacioFisicoID AS ID FROM Esquema e WHERE " + where + " ORDER BY e.DiaSemana, e.HoraDesde, e.ID",
                 (e, ef) => { e.EspacioFisico = ef; return e; }, param, dbContext.Transaction, splitOn: "ID").ToList();
 
-        /// <summary>Citas (alias c) que cumplen la condición.</summary>
-        protected List<Cita> Citas(string where, object param = null) =>
-            Query<Cita>(@"SELECT c.ID, c.AgendaID, c.EsquemaID, c.Fecha, c.Hora, c.PacienteID, c.Estado, c.FechaHora_Estado, c.Sobreturno, c.TurnoAcordado, c.Observacion, c.Usuario
- FROM Cita c WHERE " + where + " ORDER BY c.Fecha, c.Hora", param);
+        /// <summary>Citas (alias c) que cumplen la condición, en ese orden (con paginación, si se agrega).</summary>
+        protected List<Cita> Citas(string where, object param = null, string orden = "c.Fecha, c.Hora") =>
+            Query<Cita>(@"SELECT c.ID, c.AgendaID, c.EsquemaID, c.Fecha, c.Hora, c.PacienteID, c.Estado, c.FechaHora_Estado, c.Sobreturno, c.TurnoAcordado, c.Observacion, c.Usuario,
+ c.Origen, c.CodigoExcepcion, c.FueraRango, c.MotivoID, c.IdSesion FROM Cita c WHERE " + where + " ORDER BY " + orden, param);
 
         /// <summary>Citas (alias c) que ocupan su turno (no suspendidas ni movidas) y cumplen la condición.</summary>
         protected List<Cita> CitasActivas(string where, object param = null)
@@ -77,6 +77,17 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
                 if (propia) dbContext.RollbackTransaction();
                 throw;
             }
+        }
+
+        /// <summary>Hace el trabajo en una transacción; un BusinessException vuelve como error.</summary>
+        protected Resultado Operar(Action trabajo)
+        {
+            try
+            {
+                EnTransaccion(() => { trabajo(); return 0; });
+                return Ok();
+            }
+            catch (BusinessException ex) { return Error(ex.Message); }
         }
 
         protected static Resultado Ok()

@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Zenmevo.Webfeel.Application.Repositories.Turnos;
+using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Models.Turnos.DTOs;
 
 namespace Zenmevo.Webfeel.Application.Services.Turnos
@@ -13,13 +16,24 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
         public ReglasCitaDTO GetReglasCita(int citaID, bool useCollate = false)
         {
             var cita = Citas("c.ID = @citaID", new { citaID }).SingleOrDefault() ?? throw new BusinessException(Textos.CitaNoEncontrada);
-            var agenda = GetAgenda(cita.AgendaID);
-            return new ReglasCitaDTO
-            {
-                CitaID = citaID,
-                Reglas = new ReglasRepository(dbContext).GetAplicables(cita.Fecha, agenda.Sede.EntRoleID,
-                    agenda.Agendables.Select(a => a.EntRoleID).ToList(), agenda.Especialidades.Select(e => e.EntRoleID).ToList()),
-            };
+            return new ReglasCitaDTO { CitaID = citaID, Reglas = GetReglas(GetAgenda(cita.AgendaID), cita.Fecha) };
         }
+
+        internal List<Regla> GetReglas(Agenda agenda, DateTime fecha) =>
+            new ReglasRepository(dbContext).GetAplicables(fecha, agenda.Sede.EntRoleID, agenda.Agendables.Select(a => a.EntRoleID).ToList(), agenda.Especialidades.Select(e => e.EntRoleID).ToList());
+
+        /// <summary>
+        /// Las reglas que valen para dar un turno de la agenda ese día: si alguna lo impide y no hay código de excepción, ReglaBusinessException
+        /// con todas las que lo impiden; si no, las que aplican, como avisos.
+        /// </summary>
+        internal List<ReglaAplicada> Check(Agenda agenda, DateTime fecha, string codigoExcepcion)
+        {
+            var reglas = GetReglas(agenda, fecha);
+            var impiden = reglas.Where(r => r.Bloqueante).Select(Aplicada).ToList();
+            if (impiden.Count > 0 && string.IsNullOrWhiteSpace(codigoExcepcion)) throw new ReglaBusinessException(impiden);
+            return reglas.Select(Aplicada).ToList();
+        }
+
+        private static ReglaAplicada Aplicada(Regla r) => new ReglaAplicada { Mensaje = r.Mensaje ?? r.Descripcion };
     }
 }
