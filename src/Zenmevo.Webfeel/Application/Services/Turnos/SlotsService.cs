@@ -51,7 +51,7 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
         /// </summary>
         internal List<Slot> Slots(Agenda agenda, DateTime dia, bool acordados, bool incluirRecesos)
         {
-            dia = dia.Date;
+            dia = new DateTime(dia.Year, dia.Month, dia.Day);
             var esquemas = Esquemas("e.AgendaID = @ID", new { agenda.ID }).Where(e => e.Incluye(dia, e.HoraDesde) && (acordados || !e.TurnoAcordado)).ToList();
             var citas = CitasActivas("c.AgendaID = @ID AND c.Fecha = @dia", new { agenda.ID, dia });
             var recesos = new RecesosRepository(dbContext).GetRecesosByAgenda(agenda.ID, dia, dia).ToList();
