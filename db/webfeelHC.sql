@@ -153,13 +153,14 @@ CREATE TABLE AgendaPrestacion (
     PRIMARY KEY (AgendaID, PrestacionID)
 );
 
--- Lugares de una sede; Tipo: Consultorio, Recepcion o Puesto.
+-- Lugares de una sede; Tipo: Consultorio, Recepcion o Puesto (de la recepción IDRecepcion).
 CREATE TABLE EspacioFisico (
     ID INT IDENTITY(1,1) PRIMARY KEY,
     IDSede INT NOT NULL,
     Tipo NVARCHAR(20) NOT NULL,
     Codigo NVARCHAR(50) NULL,
-    Descripcion NVARCHAR(200) NULL
+    Descripcion NVARCHAR(200) NULL,
+    IDRecepcion INT NULL
 );
 
 -- Esquemas (J11): turnos de Frecuencia minutos entre HoraDesde y HoraHasta un día de la semana (1 domingo .. 7 sábado).
@@ -258,23 +259,37 @@ CREATE TABLE LogTurnos (
     Oficina NVARCHAR(50) NULL
 );
 
--- Cola de la recepción de cada sede (Estado: 0 en cola, 1 llamado por el médico, 2 atendido); Letra + Numero es el número del turno del día.
+-- Sala de espera (J20-J22): los números de la cola de cada sede (Letra y Numero por día), con su paciente, su cita, la recepción
+-- (o el espacio físico, en la demanda espontánea) y el puesto o consultorio que lo llamó, y cada estado por el que pasó cada número.
 CREATE TABLE RecepcionCola (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     IdSede INT NOT NULL,
     IdRecepcion INT NULL,
     IdEspacioFisico INT NULL,
-    IdCita INT NULL,
+    IdPuesto INT NULL,
     IdPaciente INT NULL,
-    Servicio NVARCHAR(100) NULL,
+    IdCita INT NULL,
     Letra NVARCHAR(5) NULL,
     Numero INT NOT NULL,
-    Estado INT NOT NULL,
+    Servicio NVARCHAR(100) NULL,
+    Estado NVARCHAR(30) NOT NULL,
     FechaGenerado DATETIME NOT NULL,
     FechaEstado DATETIME NOT NULL,
+    Usuario NVARCHAR(100) NULL,
     ExtraInfo NVARCHAR(MAX) NULL
 );
+CREATE INDEX IX_RecepcionCola_IdSede ON RecepcionCola (IdSede, FechaGenerado);
 CREATE INDEX IX_RecepcionCola_IdCita ON RecepcionCola (IdCita);
+
+CREATE TABLE RecepcionColaHistorico (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdColaItem INT NOT NULL,
+    Estado NVARCHAR(30) NOT NULL,
+    FechaEstado DATETIME NOT NULL,
+    IdPuesto INT NULL,
+    Usuario NVARCHAR(100) NULL
+);
+CREATE INDEX IX_RecepcionColaHistorico_IdColaItem ON RecepcionColaHistorico (IdColaItem);
 
 -- Sesiones periódicas de un paciente en una agenda (Periodicidad S semanal, Q quincenal, M mensual).
 CREATE TABLE Sesion (
@@ -465,3 +480,29 @@ CREATE TABLE Analisis (
     Descripcion NVARCHAR(200) NOT NULL
 );
 INSERT INTO Analisis (Codigo, Descripcion) VALUES (N'HEM', N'Hemograma completo'), (N'GLU', N'Glucemia'), (N'COL', N'Colesterol total'), (N'ORI', N'Orina completa');
+
+-- Adjuntos de las citas (J21): archivos que el profesional (por su matrícula) deja en la cita de un paciente.
+CREATE TABLE CitaAdjunto (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    IDCita INT NOT NULL,
+    IDPaciente INT NOT NULL,
+    TipoMatricula NVARCHAR(20) NULL,
+    NroMatricula NVARCHAR(50) NULL,
+    FileName NVARCHAR(260) NOT NULL,
+    FileDesc NVARCHAR(500) NULL,
+    ContentType NVARCHAR(100) NULL,
+    TipoArchivo NVARCHAR(50) NULL,
+    Data VARBINARY(MAX) NOT NULL,
+    Usuario NVARCHAR(100) NULL,
+    Fecha DATETIME NOT NULL DEFAULT GETDATE()
+);
+CREATE INDEX IX_CitaAdjunto_IDCita ON CitaAdjunto (IDCita);
+
+-- Actos de las citas (J23, J24): el consentimiento de videoconsulta y la atestación de asistencia de cada cita.
+CREATE TABLE CitaAct (
+    IDCita INT NOT NULL,
+    ActID NVARCHAR(50) NOT NULL,
+    CONSTRAINT PK_CitaAct PRIMARY KEY (IDCita, ActID)
+);
+INSERT INTO ActType (ActTypeID, ActTypeDesc, ActTypeSchema) VALUES
+    (102, N'Consentimiento de videoconsulta', 'DisclaimerVideoConsulta.xsd'), (103, N'Atestación de asistencia', 'Attestation.xsd');

@@ -66,11 +66,11 @@ namespace PrestadoresAPI.Tests
             await t.Json(Post, $"api/Citas/UpdateObservaciones?IDCita={id}", new { Observaciones = "Otra" });
             Assert.Equal("Otra", Sql<string>("SELECT Observacion FROM Cita WHERE ID = @id", new { id }));
 
-            Sql<int>("INSERT INTO RecepcionCola (IdSede, IdCita, Numero, Estado, FechaGenerado, FechaEstado) VALUES (@Sede, @id, 1, 0, GETDATE(), GETDATE())", new { t.Sede, id });
+            Sql<int>("INSERT INTO RecepcionCola (IdSede, IdCita, Numero, Estado, FechaGenerado, FechaEstado) VALUES (@Sede, @id, 1, 'EnCola', GETDATE(), GETDATE())", new { t.Sede, id });
             var transferir = new { idCitaVieja = id, cita = Slot(agenda, "10:00:00"), observacion = "Pide otro horario" };
             Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(Post, "api/Citas/Transferir", t.Token, transferir)).StatusCode);
             int nueva = (int)(await api.Json(Post, "api/Citas/Transferir", await Efector(), transferir))["contenido"]["ID"];
-            Assert.Equal(("M", 2, "C", paciente), (Estado(id), Sql<int>("SELECT Estado FROM RecepcionCola WHERE IdCita = @id", new { id }), Estado(nueva), Sql<int>("SELECT PacienteID FROM Cita WHERE ID = @nueva", new { nueva })));
+            Assert.Equal(("M", "AtendidoOK", "C", paciente), (Estado(id), Sql<string>("SELECT Estado FROM RecepcionCola WHERE IdCita = @id", new { id }), Estado(nueva), Sql<int>("SELECT PacienteID FROM Cita WHERE ID = @nueva", new { nueva })));
             Assert.Equal(Sql<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @cobertura", new { cobertura }), Sql<string>("SELECT IDClient FROM DWCitas WHERE IDCita = @nueva", new { nueva }));
 
             Assert.Contains(motivo, (await t.Json(Get, "api/Motivos/GetMotivosCita")).Select(m => (string)m["Id"]));

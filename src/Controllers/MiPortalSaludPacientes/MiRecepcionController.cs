@@ -43,7 +43,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.MiPortalSaludPacientes {
 				desde = DateTime.Now.AddHours(-1),//Menores a la hora actual no se muestran
 				hasta = DateTime.Today.AddDays(1).AddMilliseconds(-1),
 				idPaciente = l_loggedPerson.EntRoleID,
-				excluirEstadosCita = Models.Turnos.Cita.EstadosCitasUnicas,
+				excluirEstadosCita = Webfeel.Models.Turnos.Cita.EstadosCitasUnicas,
 				TraerDatos = TraerDatos.SOLO_TURNO_Y_PACIENTES,
 				idSede = IdSede
 			};

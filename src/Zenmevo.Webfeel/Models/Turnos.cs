@@ -29,6 +29,9 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public string Codigo { get; set; }
         public string Descripcion { get; set; }
         public string Tipo { get; set; }
+        /// <summary>De un puesto: la recepción a la que pertenece; de una recepción: sus puestos.</summary>
+        public int? IDRecepcion { get; set; }
+        public List<EspacioFisico> Puestos { get; set; }
     }
 
     /// <summary>Los espacios físicos de una sede, por tipo.</summary>

@@ -1,4 +1,3 @@
-using Zenmevo.Webfeel.Web;
 using System;
 using System.Configuration;
 using System.Net.Http;

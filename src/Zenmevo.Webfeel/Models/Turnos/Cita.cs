@@ -24,7 +24,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
     /// Un turno dado en una agenda, en el horario de uno de sus esquemas. Estado: R reservada, null dada, C confirmada, A atendida,
     /// O horario ocupado (bloqueado, sin paciente), S suspendida (cancelada), M movida a otra cita.
     /// </summary>
-    public class Cita : Slot
+    public partial class Cita : Slot
     {
         /// <summary>Estados de las citas que ya no ocupan su turno: suspendida y movida.</summary>
         public static readonly List<string> EstadosLiberados = new List<string> { "S", "M" };

@@ -12,7 +12,10 @@ namespace Zenmevo.Webfeel.Models.Turnos
         DatosPersonales = 1,
         /// <summary>La cobertura del paciente (la de su última cita que la registra).</summary>
         DatosPaciente = 2,
-        Sesiones = 4
+        Sesiones = 4,
+        /// <summary>Los nombres con que piden los datos del paciente el portal y la recepción.</summary>
+        SOLO_TURNO_Y_PACIENTES = DatosPersonales,
+        CamposAdicionalesYDatosPaciente = DatosPersonales | DatosPaciente
     }
 
     /// <summary>SoloParticular: sólo las citas dadas fuera de las reglas de turnos, que el paciente paga como particular.</summary>
@@ -129,6 +132,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
     [Flags]
     public enum TraerDatosSesiones
     {
+        SOLO_SESIONES_Y_PACIENTES = 0,
         DatosPersonales = 1,
         DatosPaciente = 2
     }
@@ -143,31 +147,6 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public bool SoloActivas { get; set; }
         public TraerDatosSesiones TraerDatos { get; set; }
         public int ActTypeIDDatosPersonales { get; set; }
-    }
-
-    public enum RecepcionColaEstado
-    {
-        EnCola,
-        LlamadoPorMedico,
-        AtendidoOK
-    }
-
-    /// <summary>Un turno de la cola de la recepción de una sede: por una cita o de demanda espontánea, con su número (Letra + Numero).</summary>
-    public class RecepcionColaItem
-    {
-        public int Id { get; set; }
-        public int IdSede { get; set; }
-        public int? IdRecepcion { get; set; }
-        public int? IdEspacioFisico { get; set; }
-        public int? IdCita { get; set; }
-        public int? IdPaciente { get; set; }
-        public string Servicio { get; set; }
-        public string Letra { get; set; }
-        public int Numero { get; set; }
-        public RecepcionColaEstado Estado { get; set; }
-        public DateTime FechaGenerado { get; set; }
-        public DateTime FechaEstado { get; set; }
-        public string ExtraInfo { get; set; }
     }
 }
 

@@ -1,4 +1,5 @@
 using Zenmevo.PrestadoresAPI.Models;
+using Zenmevo.Webfeel;
 using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Repositories.Turnos;

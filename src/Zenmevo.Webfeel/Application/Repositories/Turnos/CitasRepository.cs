@@ -12,7 +12,7 @@ using Zenmevo.Webfeel.Models.Turnos.DTOs;
 namespace Zenmevo.Webfeel.Application.Repositories.Turnos
 {
     /// <summary>Citas con su agenda, prácticas, seguimiento y paciente; la cobertura de cada una está en su fila de DWCitas.</summary>
-    public class CitasRepository : TurnosRepositoryBase
+    public partial class CitasRepository : TurnosRepositoryBase
     {
         public CitasRepository(DBContext dbContext) : base(dbContext) { }
 

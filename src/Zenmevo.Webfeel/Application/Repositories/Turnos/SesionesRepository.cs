@@ -10,7 +10,7 @@ using Zenmevo.Webfeel.Models.Turnos;
 namespace Zenmevo.Webfeel.Application.Repositories.Turnos
 {
     /// <summary>Sesiones periódicas de los pacientes.</summary>
-    public class SesionesRepository : RepositoryBase
+    public partial class SesionesRepository : RepositoryBase
     {
         public SesionesRepository(DBContext dbContext) : base(dbContext) { }
 

@@ -7,7 +7,7 @@ using Zenmevo.Webfeel.Models.Turnos;
 namespace Zenmevo.Webfeel.Application.Services.Turnos
 {
     /// <summary>Dar, confirmar, transferir, cancelar y cambiar de estado las citas.</summary>
-    public class CitasService : TurnosRepositoryBase
+    public partial class CitasService : TurnosRepositoryBase
     {
         public CitasService(DBContext dbContext) : base(dbContext) { }
 

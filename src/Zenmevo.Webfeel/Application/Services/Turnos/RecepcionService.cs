@@ -1,12 +1,13 @@
-using System.Linq;
 using Zenmevo.Webfeel.Application.ExternalIO.Services;
-using Zenmevo.Webfeel.Application.Repositories;
-using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models.Turnos;
 
 namespace Zenmevo.Webfeel.Application.Services.Turnos
 {
-    /// <summary>La cola de la recepción de las sedes.</summary>
+    /// <summary>
+    /// La sala de espera de las sedes: da números (tickets de recepción, demanda espontánea, check-in de citas), los puestos de
+    /// recepción y los médicos los llaman y atienden (ver RecepcionColaEstado), y la recepción confirma o cancela sus citas.
+    /// También guarda los archivos adjuntos de las citas.
+    /// </summary>
     public partial class RecepcionService
     {
         private readonly DBContext dbContext;
@@ -18,26 +19,23 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
             this.externalServices = externalServices;
         }
 
-        /// <summary>Un turno de demanda espontánea (sin cita) en la cola de la sede, para el espacio físico si se da.</summary>
-        public void DemandaEspontanea(RecepcionColaItem turno, string nroDoc, EspacioFisico espacio)
+        /// <summary>Da un número en la cola de una recepción de la sede; el paciente, si no viene, se busca por documento (nroDoc).</summary>
+        public void NuevoTurnoRecepcion(RecepcionColaItem item, string idGuestPersonNotLogged, int idRecepcion)
         {
-            turno.IdEspacioFisico = espacio?.ID;
-            Encolar(turno, nroDoc);
+            if (Recepciones.GetEspacio(item.IdSede, idRecepcion, "Recepcion") == null) throw new BusinessException("La recepción no es de la sede.");
+            item.IdRecepcion = idRecepcion;
+            Nuevo(item, idGuestPersonNotLogged);
         }
 
-        /// <summary>Un turno en la cola de una recepción; idGuestPersonNotLogged: el documento de quien lo pide sin estar identificado.</summary>
-        public void NuevoTurnoRecepcion(RecepcionColaItem turno, string idGuestPersonNotLogged, int idRecepcion)
+        /// <summary>Da un número a un paciente sin cita (demanda espontánea), para el espacio físico de la sede que se dé.</summary>
+        public void DemandaEspontanea(RecepcionColaItem item, string nroDoc, EspacioFisico espacio)
         {
-            turno.IdRecepcion = idRecepcion;
-            Encolar(turno, idGuestPersonNotLogged);
-        }
-
-        /// <summary>Sin paciente, lo busca por el documento.</summary>
-        private void Encolar(RecepcionColaItem turno, string nroDoc)
-        {
-            if (turno.IdPaciente == null && !string.IsNullOrWhiteSpace(nroDoc))
-                turno.IdPaciente = new PatientRepository(dbContext).Search(nroDoc).FirstOrDefault()?.EntRoleID;
-            new RecepcionColaIO(dbContext.Connection, dbContext.Transaction).Insert(turno);
+            if (espacio != null)
+            {
+                if (Recepciones.GetEspacio(item.IdSede, espacio.ID, null) == null) throw new BusinessException("El espacio físico no es de la sede.");
+                item.IdEspacioFisico = espacio.ID;
+            }
+            Nuevo(item, nroDoc);
         }
     }
 }
