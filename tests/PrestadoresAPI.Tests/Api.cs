@@ -23,6 +23,7 @@ namespace PrestadoresAPI.Tests
     {
         public static readonly string Root = FindRoot();
         private readonly List<Process> processes = new List<Process>();
+        private string data;
         private IDisposable app;
         public readonly Uri BaseUrl = new Uri(ConfigurationManager.AppSettings["ApiUrl"]);
         public HttpClient Http { get; private set; }
@@ -37,7 +38,7 @@ namespace PrestadoresAPI.Tests
 
         private void Start()
         {
-            string data = Path.Combine(Path.GetTempPath(), "prestadores-tests-" + Guid.NewGuid().ToString("N"));
+            data = Path.Combine(Path.GetTempPath(), "prestadores-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(data);
             int sqlPort = int.Parse(new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["webfeelHC"].ConnectionString).DataSource.Split(',')[1]);
             Start(Path.Combine(Root, "stubs/SqlServer/bin/Release/net10.0/SqlServer.dll"), $"--port {sqlPort} --data {data} --schemas {Path.Combine(Root, "db")}");
@@ -193,7 +194,8 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML, DateFrom, DateTo) OUT
         public void Dispose()
         {
             app?.Dispose();
-            foreach (var process in processes.Where(p => !p.HasExited)) process.Kill();
+            foreach (var process in processes.Where(p => !p.HasExited)) { process.Kill(); process.WaitForExit(); }
+            if (data != null && Directory.Exists(data)) Directory.Delete(data, true);
         }
     }
 
