@@ -49,6 +49,46 @@ CREATE TABLE AuditoriaCambios (
     Motivo NVARCHAR(100) NULL
 );
 
+-- Red de Confianza (J33): la invitación del médico al paciente (el token del link guardado como su SHA-256) y la auditoría de cada evento.
+CREATE TABLE RedConfianzaInvitaciones (
+    Id BIGINT IDENTITY(1,1) PRIMARY KEY,
+    TokenHash BINARY(32) NOT NULL,
+    MedicoEntRoleID INT NOT NULL,
+    PacienteEntRoleID INT NOT NULL,
+    FechaCreacionUtc DATETIME2 NOT NULL,
+    FechaExpiracionUtc DATETIME2 NOT NULL,
+    FechaRespuestaUtc DATETIME2 NULL,
+    Estado NVARCHAR(20) NOT NULL,
+    IntentosFallidos INT NOT NULL DEFAULT 0,
+    Canal NVARCHAR(20) NULL
+);
+CREATE UNIQUE INDEX IX_RedConfianzaInvitaciones_TokenHash ON RedConfianzaInvitaciones (TokenHash);
+CREATE INDEX IX_RedConfianzaInvitaciones_Par ON RedConfianzaInvitaciones (MedicoEntRoleID, PacienteEntRoleID);
+
+CREATE TABLE RedConfianzaAuditoria (
+    Id BIGINT IDENTITY(1,1) PRIMARY KEY,
+    TipoEvento NVARCHAR(20) NOT NULL,
+    FechaHora DATETIME2 NOT NULL,
+    MedicoEntRoleID INT NULL,
+    MedicoEntityID NVARCHAR(50) NULL,
+    MedicoNombre NVARCHAR(200) NULL,
+    MedicoApellido NVARCHAR(200) NULL,
+    MedicoDNI NVARCHAR(20) NULL,
+    MedicoMN NVARCHAR(20) NULL,
+    MedicoMP NVARCHAR(20) NULL,
+    MedicoCodSisa NVARCHAR(30) NULL,
+    MedicoCodEges NVARCHAR(30) NULL,
+    MedicoEmail NVARCHAR(200) NULL,
+    PacienteEntRoleID INT NULL,
+    PacienteNombreApellido NVARCHAR(200) NULL,
+    PacienteDNI NVARCHAR(20) NULL,
+    PacienteEmail NVARCHAR(200) NULL,
+    Canal NVARCHAR(30) NULL,
+    IP NVARCHAR(45) NULL,
+    UserAgent NVARCHAR(500) NULL,
+    Resultado NVARCHAR(20) NULL
+);
+
 CREATE TABLE Motivo (
     Id NVARCHAR(20) NOT NULL PRIMARY KEY,
     Descripcion NVARCHAR(200) NOT NULL,

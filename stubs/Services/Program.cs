@@ -29,7 +29,7 @@ app.MapGet("/_received", (string host) => Stub.Log(host));
 app.MapDelete("/_received", (string host) => { Stub.Clear(host); return Results.NoContent(); });
 
 // One file per outside host: a static class whose Map(app) maps its routes under "/<host>/"; add it to this list.
-Action<WebApplication>[] hosts = { Mail.Map, Cid.Map, SignIn.Map, HLServerAutorizacion.Map, HLServerEnfoke.Map, Cep.Map, Sms.Map, Pad.Map };
+Action<WebApplication>[] hosts = { Mail.Map, Cid.Map, SignIn.Map, HLServerAutorizacion.Map, HLServerEnfoke.Map, HLServerImagenes.Map, WhatsApp.Map, Backoffice.Map, Cep.Map, Sms.Map, Pad.Map };
 foreach (var map in hosts) map(app);
 
 await app.StartAsync();

@@ -10,7 +10,11 @@ using Zenmevo.Webfeel.Models;
 namespace Zenmevo.Webfeel.Application.Services
 {
     /// <summary>El servicio de los tokens de las imágenes de estudios del paciente, que la aplicación da al visor.</summary>
-    public interface IImagesTokenService { }
+    public interface IImagesTokenService
+    {
+        /// <summary>Un token nuevo del visor para el estudio del paciente ("true": para todos sus estudios), guardado en su acto.</summary>
+        System.Threading.Tasks.Task<(string token, DateTime fechaGeneracion)> RefreshTokenAsync(int entRoleID, string studyId);
+    }
 }
 
 namespace Zenmevo.Webfeel.Application.Services.Acts
