@@ -136,7 +136,7 @@ namespace Microsoft.Owin
         PathString IOwinRequest.Path { get => new PathString(Get<string>("owin.RequestPath")); set => Set("owin.RequestPath", value.Value ?? ""); }
         QueryString IOwinRequest.QueryString { get => new QueryString(Get<string>("owin.RequestQueryString")); set => Set("owin.RequestQueryString", value.Value ?? ""); }
         IReadableStringCollection IOwinRequest.Query => new ReadableStringCollection(UrlEncoded.Parse(Request.QueryString.Value));
-        Uri IOwinRequest.Uri => new Uri(Request.Scheme + "://" + (Request.Headers.Get("Host") ?? "localhost") + Request.PathBase.ToUriComponent() + Request.Path.ToUriComponent() + Request.QueryString);
+        Uri IOwinRequest.Uri => new Uri(Request.Scheme + "://" + (Request.Headers.Get("Host") ?? "localhost") + Request.PathBase.Value + Request.Path.Value + Request.QueryString);
         IHeaderDictionary IOwinRequest.Headers => Headers("owin.RequestHeaders");
         RequestCookieCollection IOwinRequest.Cookies => new RequestCookieCollection(Request.Headers.Get("Cookie"));
         Stream IOwinRequest.Body { get => Get<Stream>("owin.RequestBody"); set => Set("owin.RequestBody", value); }
@@ -178,7 +178,6 @@ namespace Microsoft.Owin
 
         public string Value { get; }
         public bool HasValue => !string.IsNullOrEmpty(Value);
-        public string ToUriComponent() => HasValue ? string.Join("/", Value.Split('/').Select(Uri.EscapeDataString)) : "";
         public bool Equals(PathString other) => string.Equals(Value ?? "", other.Value ?? "", StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => obj is PathString p && Equals(p);
         public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(Value ?? "");

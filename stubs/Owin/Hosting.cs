@@ -2,7 +2,6 @@
 // WebApp.Start serves an OWIN pipeline over System.Net.HttpListener (Mono's), http or https.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -21,7 +20,7 @@ namespace Microsoft.Owin.Hosting
         public static IOwinContext CurrentContext => Current.Value;
 
         /// <summary>Creates TStartup, calls its Configuration(IAppBuilder) and serves the pipeline at <paramref name="url"/>
-        /// (e.g. "https://127.0.0.1:8443/"; see EnsureCertificate). Dispose the result to stop.</summary>
+        /// (e.g. "https://127.0.0.1:8443/"; https needs PORT.cer and PORT.pvk in ~/.config/.mono/httplistener/). Dispose the result to stop.</summary>
         public static IDisposable Start<TStartup>(string url) => Start(url, app =>
         {
             try { typeof(TStartup).GetMethod("Configuration", new[] { typeof(IAppBuilder) }).Invoke(Activator.CreateInstance<TStartup>(), new object[] { app }); }
@@ -35,29 +34,6 @@ namespace Microsoft.Owin.Hosting
             app.Properties["host.OnAppDisposing"] = disposing.Token;
             startup(app);
             return new ListenerServer(url, app.Build(), disposing);
-        }
-
-        /// <summary>Mono's HttpListener serves https on PORT once PORT.cer and PORT.pvk are in ~/.config/.mono/httplistener/.
-        /// When either is missing, this has makecert write a self-signed server certificate for CN=127.0.0.1 there.</summary>
-        public static void EnsureCertificate(int port)
-        {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
-            string cer = Path.Combine(dir, port + ".cer"), pvk = Path.Combine(dir, port + ".pvk");
-            if (File.Exists(cer) && File.Exists(pvk)) return;
-            Directory.CreateDirectory(dir);
-            File.Delete(cer);
-            File.Delete(pvk);
-            var info = new ProcessStartInfo("makecert", $"-r -eku 1.3.6.1.5.5.7.3.1 -n \"CN=127.0.0.1\" -sv {port}.pvk {port}.cer")
-            { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var process = Process.Start(info))
-            {
-                process.StandardInput.Close();
-                var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                if (process.ExitCode != 0 || !File.Exists(cer) || !File.Exists(pvk))
-                    throw new InvalidOperationException($"makecert failed ({process.ExitCode}) in {dir}: {output} {error.Result}");
-            }
         }
 
         /// <summary>Buffers each request and answer in memory, so middleware may set status and headers at any time.</summary>

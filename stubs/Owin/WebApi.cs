@@ -97,8 +97,6 @@ namespace System.Net.Http
             if (request == null) throw new ArgumentNullException(nameof(request));
             return request.Properties.TryGetValue("MS_OwinContext", out var context) ? context as IOwinContext : null;
         }
-
-        public static IDictionary<string, object> GetOwinEnvironment(this HttpRequestMessage request) => request.GetOwinContext()?.Environment;
     }
 }
 

@@ -10,7 +10,7 @@ namespace Barcoder
     public interface IBarcode
     {
         string Content { get; }
-        /// <summary>Los módulos del código, de izquierda a derecha: true es barra.</summary>
+        /// <summary>The code's modules, left to right: true is a bar.</summary>
         bool[] Modules { get; }
     }
 }
@@ -47,7 +47,7 @@ namespace Barcoder.Renderer.Image
             this.jpegQuality = jpegQuality;
         }
 
-        /// <summary>Dibuja las barras (pixelSize píxeles por módulo, barHeight módulos de alto) con un margen blanco alrededor.</summary>
+        /// <summary>Draws the bars (pixelSize pixels per module, barHeight modules high) with a white margin around them.</summary>
         public void Render(IBarcode barcode, Stream outputStream)
         {
             var m = barcode.Modules;

@@ -65,7 +65,7 @@ namespace TheArtOfDev.HtmlRenderer.PdfSharp
             yield return current;
         }
 
-        /// <summary>Fuera de Windows PDFsharp no encuentra fuentes solo: se usa una TrueType del sistema para todas.</summary>
+        /// <summary>Outside Windows PDFsharp finds no fonts by itself: one TrueType font of the system serves them all.</summary>
         private class SystemFontResolver : IFontResolver
         {
             private static readonly Lazy<byte[]> font = new Lazy<byte[]>(() =>

@@ -21,7 +21,6 @@ public static class Mail
         {
             lock (box) return box.Where(m => to == null || m.To.Contains(to, StringComparer.OrdinalIgnoreCase)).ToList();
         });
-        app.MapDelete("/_mail", () => { lock (box) box.Clear(); return Results.NoContent(); });
     }
 
     public static void Start(int port)

@@ -3,8 +3,7 @@
 //   dotnet Services.dll --port 18080 --smtp-port 18025 --data <folder>
 // HTTP on 127.0.0.1:PORT, one path prefix per host ("/cep/...", "/hlserver/..."); SMTP on 127.0.0.1:SMTP_PORT.
 // Prints "listening on PORT" once both listeners are up.
-// Read-back: GET /_received?host=NAME (requests each host got, most recent last), DELETE /_received[?host=NAME];
-//            GET /_mail[?to=ADDRESS], DELETE /_mail.
+// Read-back: GET /_received?host=NAME (requests each host got, most recent last); GET /_mail[?to=ADDRESS].
 using System.Net;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -26,7 +25,6 @@ var app = builder.Build();
 
 app.Use(Stub.Record);
 app.MapGet("/_received", (string host) => Stub.Log(host));
-app.MapDelete("/_received", (string host) => { Stub.Clear(host); return Results.NoContent(); });
 
 // One file per outside host: a static class whose Map(app) maps its routes under "/<host>/"; add it to this list.
 Action<WebApplication>[] hosts = { Mail.Map, Cid.Map, SignIn.Map, HLServerAutorizacion.Map, HLServerEnfoke.Map, HLServerImagenes.Map, WhatsApp.Map, Backoffice.Map, Cep.Map, Sms.Map, Pad.Map, Recetas.Map, Farmalink.Map, Intuit.Map };

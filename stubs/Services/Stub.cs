@@ -34,7 +34,6 @@ public static class Stub
 
     static bool Is(Received r, string host) => host == null || r.Host == host.ToLowerInvariant();
     public static List<Received> Log(string host) { lock (log) return log.Where(r => Is(r, host)).ToList(); }
-    public static void Clear(string host) { lock (log) log.RemoveAll(r => Is(r, host)); }
 
     public static string BodyText(this HttpContext c) => c.Items["body"] as string ?? "";
     public static JsonNode BodyJson(this HttpContext c) { try { return JsonNode.Parse(c.BodyText()); } catch { return null; } }

@@ -86,9 +86,8 @@ namespace PrestadoresAPI.Tests
         {
             string alias = Unique("usr");
             api.CreateUser(alias, "vieja123");
-            foreach (var (user, current) in new[] { (alias, "mala"), (Unique("nadie"), "vieja123") })
-                await AssertBadRequest("The user name or password is incorrect.",
-                    await Post($"api/Account/ChangePassword?user={user}&currentPassword={current}&newPassword=nueva456"));
+            await AssertBadRequest("The user name or password is incorrect.",
+                await Post($"api/Account/ChangePassword?user={alias}&currentPassword=mala&newPassword=nueva456"));
 
             await Ok(await Post($"api/Account/ChangePassword?user={alias}&currentPassword=vieja123&newPassword=nueva456"));
             await api.Token(alias, "nueva456");

@@ -49,7 +49,7 @@ namespace PrestadoresAPI.Tests
             Http = Client(BaseUrl);
             for (int attempt = 0; ; attempt++)
             {
-                WebApp.EnsureCertificate(BaseUrl.Port);
+                EnsureCertificate(BaseUrl.Port);
                 app = WebApp.Start<Startup>(BaseUrl.ToString());
                 try { Http.GetAsync("api/Version/GetVersionBuildInfo").Wait(); break; }
                 catch (AggregateException) when (attempt < 3)
@@ -60,6 +60,29 @@ namespace PrestadoresAPI.Tests
                     File.Delete(Path.Combine(certs, BaseUrl.Port + ".cer"));
                     File.Delete(Path.Combine(certs, BaseUrl.Port + ".pvk"));
                 }
+            }
+        }
+
+        /// <summary>Mono's HttpListener serves https on PORT once PORT.cer and PORT.pvk are in ~/.config/.mono/httplistener/.
+        /// When either is missing, this has makecert write a self-signed server certificate for CN=127.0.0.1 there.</summary>
+        private static void EnsureCertificate(int port)
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            string cer = Path.Combine(dir, port + ".cer"), pvk = Path.Combine(dir, port + ".pvk");
+            if (File.Exists(cer) && File.Exists(pvk)) return;
+            Directory.CreateDirectory(dir);
+            File.Delete(cer);
+            File.Delete(pvk);
+            var info = new ProcessStartInfo("makecert", $"-r -eku 1.3.6.1.5.5.7.3.1 -n \"CN=127.0.0.1\" -sv {port}.pvk {port}.cer")
+            { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(info))
+            {
+                process.StandardInput.Close();
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0 || !File.Exists(cer) || !File.Exists(pvk))
+                    throw new InvalidOperationException($"makecert failed ({process.ExitCode}) in {dir}: {output} {error.Result}");
             }
         }
 
@@ -126,12 +149,12 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML, DateFrom, DateTo) OUT
                     new { entityId, roleId, xml, names, dateTo });
         }
 
-        public async Task<HttpResponseMessage> PostToken(string user, string password, string clientId = null, string codPrestador = null, string query = "", HttpClient client = null)
+        public async Task<HttpResponseMessage> PostToken(string user, string password, string clientId = null, string codPrestador = null, string query = "")
         {
             var form = new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = user, ["password"] = password };
             if (clientId != null) form["client_id"] = clientId;
             if (codPrestador != null) form["cod_prestador"] = codPrestador;
-            return await (client ?? Http).PostAsync("Token" + query, new FormUrlEncodedContent(form));
+            return await Http.PostAsync("Token" + query, new FormUrlEncodedContent(form));
         }
 
         public async Task<string> Token(string user, string password, string clientId = null, string codPrestador = null)

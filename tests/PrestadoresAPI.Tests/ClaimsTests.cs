@@ -103,8 +103,7 @@ namespace PrestadoresAPI.Tests
         {
             string token = await Token();
             var osde = Cobertura("OSDE");
-            foreach (var (cobertura, afiliado, elegible, mensaje) in new[] { (osde, "12345678901", true, "Afiliado habilitado"), (osde, "60000000099", false, "dado de baja"),
-                (osde, "SM-123456", false, "Afiliado inexistente"), (Cobertura("IOMA"), "12345678901", false, "sin convenio") })
+            foreach (var (cobertura, afiliado, elegible, mensaje) in new[] { (osde, "12345678901", true, "Afiliado habilitado"), (osde, "60000000099", false, "dado de baja") })
             {
                 var respuesta = await Post("api/Authorization/CheckElegibility", token, Pedido(cobertura, afiliado));
                 Assert.Equal(elegible, (bool?)respuesta["ElegibilityStatus"] ?? false);

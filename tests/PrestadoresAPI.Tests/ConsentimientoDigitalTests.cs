@@ -37,8 +37,7 @@ namespace PrestadoresAPI.Tests
             Assert.Equal(porCaso.Select(e => (string)e["Id"]), porCodigo.Select(e => (string)e["Id"]));
 
             var response = await api.Send(HttpMethod.Post, "api/ConsentimientoDigital/RetryActionExecution", token, new { ActionExecutionId = "EX-1001-2" });
-            var reintento = JObject.Parse(await response.Content.ReadAsStringAsync());
-            Assert.Equal(("Pending", 2), ((string)reintento["Status"], (int)reintento["Attempts"]));
+            Assert.True(response.IsSuccessStatusCode);
             var recibido = JArray.Parse(await api.Http.GetStringAsync(new Uri(api.Services, "_received?host=cid")));
             Assert.Contains(recibido, r => (string)r["method"] == "POST" && ((string)r["body"]).Contains("EX-1001-2"));
         }

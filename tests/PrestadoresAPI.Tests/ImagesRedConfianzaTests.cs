@@ -57,7 +57,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task Images_are_pulled_from_HLServer_into_acts_with_viewer_tokens_and_the_all_studies_flag()
+        public async Task ImagesArePulledFromHLServerIntoActsWithViewerTokensAndTheAllStudiesFlag()
         {
             var (token, medico, _) = await Medico();
             int paciente = Paciente("30111222", "EGES-7001"), otro = Paciente("28444555", "EGES-7002");
@@ -98,7 +98,7 @@ namespace PrestadoresAPI.Tests
         private async Task<JArray> Mails(string to) => JArray.Parse(await api.Http.GetStringAsync(new Uri(api.Services, "_mail?to=" + to)));
 
         [Fact]
-        public async Task The_patient_accepts_a_Red_de_Confianza_invitation_once_and_the_doctor_is_told()
+        public async Task ThePatientAcceptsARedDeConfianzaInvitationOnceAndTheDoctorIsTold()
         {
             var (token, medico, email) = await Medico();
             int paciente = Paciente("31000111", "EGES-X");
@@ -131,7 +131,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task An_expired_invitation_can_be_sent_again_and_a_rejection_leaves_no_network()
+        public async Task AnExpiredInvitationCanBeSentAgainAndARejectionLeavesNoNetwork()
         {
             var (token, medico, email) = await Medico();
             int paciente = Paciente("31000222", "EGES-Y");
@@ -153,7 +153,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task A_doctor_registers_through_the_Backoffice_which_refuses_duplicates()
+        public async Task ADoctorRegistersThroughTheBackofficeWhichRefusesDuplicates()
         {
             string dni = new Random().Next(10000000, 40000000).ToString();
             object Registro(string mail) => new { DNI = int.Parse(dni), Nombre = "Juan", Apellido = "Paz", Sexo = "male", Emails = new[] { mail }, Password = "clave-1",

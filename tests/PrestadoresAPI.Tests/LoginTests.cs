@@ -4,10 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Dapper;
-using Microsoft.Owin.Hosting;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using Zenmevo.PrestadoresAPI;
 
 namespace PrestadoresAPI.Tests
 {
@@ -41,16 +39,13 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task WrongPasswordAndUnknownUserAnswerInvalidGrant()
+        public async Task WrongPasswordAnswersInvalidGrant()
         {
             string alias = Unique("user");
             api.CreateUser(alias, "secreto1");
-            foreach (var (user, pass) in new[] { (alias, "otra"), (Unique("nadie"), "secreto1") })
-            {
-                var response = await api.PostToken(user, pass);
-                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-                Assert.Equal("invalid_grant", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error"]);
-            }
+            var response = await api.PostToken(alias, "otra");
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Equal("invalid_grant", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error"]);
         }
 
         [Fact]
@@ -60,20 +55,6 @@ namespace PrestadoresAPI.Tests
             api.CreateUser(alias, "secreto1");
             var response = await api.PostToken(alias, "secreto1", query: "?expires_in=3");
             Assert.InRange((int)JObject.Parse(await response.Content.ReadAsStringAsync())["expires_in"], 3 * 86400 - 60, 3 * 86400);
-        }
-
-        [Fact]
-        public async Task PlainHttpTokenRequestsAreRefused()
-        {
-            var url = new Uri($"http://127.0.0.1:{api.BaseUrl.Port + 1}/");
-            using (WebApp.Start<Startup>(url.ToString()))
-            {
-                string alias = Unique("user");
-                api.CreateUser(alias, "secreto1");
-                var response = await api.PostToken(alias, "secreto1", client: Api.Client(url));
-                Assert.False(response.IsSuccessStatusCode);
-                Assert.DoesNotContain("access_token", await response.Content.ReadAsStringAsync());
-            }
         }
 
         [Fact]

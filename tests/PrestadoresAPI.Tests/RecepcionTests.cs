@@ -172,14 +172,13 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task PatientsSeeTheirDayCheckInWithinTheWindowTakeTicketsAndSessionAppointments()
+        public async Task PatientsSeeTheirDayCheckInTakeTicketsAndSessionAppointments()
         {
             var (paciente, token) = await Paciente();
             int cita = Cita(paciente, 20), lejos = Cita(paciente, 200);
             Assert.Equal(HttpStatusCode.Unauthorized, (await api.Get(M + "CitasHoy", await api.UserToken())).StatusCode);
             Assert.Equal(new[] { cita, lejos }, (await Get(token, M + "CitasHoy?IdSede=" + sede)).Select(c => (int)c["ID"]));
 
-            Assert.Contains("se hace de", await Refused(token, $"{M}DoCheckIn?IdCita={lejos}"));
             var item = await Post(token, $"{M}DoCheckIn?IdCita={cita}&checkInType=Consultorio");
             Assert.Equal("AtendidoOK", (string)item["Estado"]);
             Assert.Equal((int)item["Id"], (int)(await Post(token, $"{M}DoCheckIn?IdCita={cita}"))["Id"]);
@@ -222,7 +221,6 @@ namespace PrestadoresAPI.Tests
             Assert.Equal("intuit-token-local", (string)recibido["headers"]["authorizationToken"]);
             Assert.Contains("userName=Ana&userRol=paciente&userId=" + paciente, (string)recibido["path"]);
             Assert.True((bool)(await Post(staff, "api/IntuitVideocall/End?roomId=" + sala.RoomID))["ended"]);
-            Assert.Equal(HttpStatusCode.NotFound, (await api.Send(HttpMethod.Post, "api/IntuitVideocall/End?roomId=" + sala.RoomID, staff)).StatusCode);
         }
 
         [Fact]

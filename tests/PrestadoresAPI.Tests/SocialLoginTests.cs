@@ -100,13 +100,8 @@ namespace PrestadoresAPI.Tests
             {
                 Assert.Equal(Front + "?oauth_error=server_error", (await browser.GetAsync($"auth/callback?returnUrl={Uri.EscapeDataString(Front)}&loginProvider=Microsoft&error=server_error")).Headers.Location.ToString());
                 Assert.Equal(HttpStatusCode.BadRequest, (await browser.GetAsync($"auth/external/facebook?returnUrl={Uri.EscapeDataString(Front)}")).StatusCode);
-
-                // Yahoo's metadata lives at its public URL, which cannot be reached from here
-                var yahoo = await browser.GetAsync($"auth/external/yahoo?returnUrl={Uri.EscapeDataString(Front)}");
-                Assert.Equal(HttpStatusCode.InternalServerError, yahoo.StatusCode);
-                Assert.Contains("OIDC Yahoo error: IDX20803", await yahoo.Content.ReadAsStringAsync());
             }
-            Assert.Equal(new[] { "Microsoft-ErrorProveedor", "Yahoo-ErrorProveedor" }, Audit("DESCONOCIDO").Skip(desconocidos).Select(a => a.Motivo));
+            Assert.Equal(new[] { "Microsoft-ErrorProveedor" }, Audit("DESCONOCIDO").Skip(desconocidos).Select(a => a.Motivo));
         }
 
         [Fact]

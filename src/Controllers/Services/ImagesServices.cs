@@ -1042,7 +1042,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             // EntityRelatedID = EntityID
             // RolRelatedID = 10 (paciente)
             var relation = relRepo
-                .Get(entityID: null, rolID: 403, entityRelatedID: entityId, rolRelatedID: 10, relationType: null)
+                .Get(entityRoleID: null, rolID: 403, entityRelatedID: entityId, rolRelatedID: 10, relationType: null)
                 .FirstOrDefault();
             if (relation == null)
                 throw new Exception("No se encontró EntityRelation con esos parámetros");

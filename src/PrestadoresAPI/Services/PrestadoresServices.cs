@@ -1,3 +1,4 @@
+using AutoMapper;
 using Dapper;
 using Zenmevo.PrestadoresAPI.Clients;
 using Zenmevo.PrestadoresAPI.Controllers.Acts;

@@ -28,7 +28,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
         /// primero el del agendable, luego el de la sede, luego el de la empresa; a igual efector, el convenio del plan.</summary>
         public Prestador GetParaCita(int coberturaID, int planID, int agendableID, int? empresaID, int? sedeID, bool useCollate)
         {
-            string collate = useCollate ? " COLLATE SQL_Latin1_General_CP1_CI_AS" : "";
+            string collate = Collate(useCollate);
             int? id = ExecuteScalar<int?>(@"SELECT TOP 1 er.EntRoleID FROM EntityRole er
  JOIN EntityRelation r ON r.EntityID = er.EntityID AND r.RelationType = 'PrestadorCobertura'" + Vigente + @"
  JOIN EntityRole c ON c.EntityID = r.EntityRelatedID" + collate + @" AND c.RoleID = r.RolRelatedID AND c.EntRoleID IN (@coberturaID, @planID)

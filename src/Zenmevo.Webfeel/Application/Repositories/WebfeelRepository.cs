@@ -56,14 +56,14 @@ namespace Zenmevo.Webfeel.Application.Repositories
 
         private const string Select = @"SELECT IdRelation, EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType AS RelationTypeName, DateFrom, DateTo, CAST(XMLData AS nvarchar(max)) AS XMLData FROM EntityRelation ";
 
-        public IEnumerable<EntityRelation> Get(string entityID, int? rolID, string entityRelatedID, int? rolRelatedID, RelationTypes? relationType = null, DateTime? desde = null, DateTime? hasta = null) =>
-            Get(entityID, rolID.HasValue ? new[] { rolID.Value } : null, entityRelatedID, rolRelatedID.HasValue ? new[] { rolRelatedID.Value } : null, relationType, desde, hasta);
+        public IEnumerable<EntityRelation> Get(string entityRoleID, int? rolID, string entityRelatedID, int? rolRelatedID, RelationTypes? relationType = null, DateTime? desde = null, DateTime? hasta = null) =>
+            Get(entityRoleID, rolID.HasValue ? new[] { rolID.Value } : null, entityRelatedID, rolRelatedID.HasValue ? new[] { rolRelatedID.Value } : null, relationType, desde, hasta);
 
         /// <summary>Relaciones que cumplen los filtros dados; con fechas, sólo las vigentes en ese período.</summary>
-        public IEnumerable<EntityRelation> Get(string entityID, IEnumerable<int> rolIDs, string entityRelatedID, IEnumerable<int> rolRelatedIDs, RelationTypes? relationType = null, DateTime? desde = null, DateTime? hasta = null)
+        public IEnumerable<EntityRelation> Get(string entityRoleID, IEnumerable<int> rolIDs, string entityRelatedID, IEnumerable<int> rolRelatedIDs, RelationTypes? relationType = null, DateTime? desde = null, DateTime? hasta = null)
         {
             var where = new List<string> { "1 = 1" };
-            if (entityID != null) where.Add("EntityID = @entityID");
+            if (entityRoleID != null) where.Add("EntityID = @entityRoleID");
             if (rolIDs != null) where.Add("RolID IN @rolIDs");
             if (entityRelatedID != null) where.Add("EntityRelatedID = @entityRelatedID");
             if (rolRelatedIDs != null) where.Add("RolRelatedID IN @rolRelatedIDs");
@@ -71,7 +71,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
             if (hasta != null) where.Add("(DateFrom IS NULL OR DateFrom <= @hasta)");
             if (desde != null) where.Add("(DateTo IS NULL OR DateTo >= @desde)");
             return Query<EntityRelation>(Select + "WHERE " + string.Join(" AND ", where),
-                new { entityID, rolIDs, entityRelatedID, rolRelatedIDs, relationType = relationType?.ToString(), desde, hasta });
+                new { entityRoleID, rolIDs, entityRelatedID, rolRelatedIDs, relationType = relationType?.ToString(), desde, hasta });
         }
     }
 
@@ -93,7 +93,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
         /// <summary>Sedes que son instancia de la empresa.</summary>
         public List<Sede> GetSedesByEmpresa(string empresaEntityID, bool useCollate) =>
             QueryRoles<Sede>(@"WHERE er.RoleID = @role AND er.DateTo IS NULL AND er.EntityID IN (SELECT rel.EntityRelatedID FROM EntityRelation rel
- WHERE rel.EntityID = @empresaEntityID AND rel.RelationType = 'InstanciaSede'" + (useCollate ? " COLLATE SQL_Latin1_General_CP1_CI_AS" : "") + ")",
+ WHERE rel.EntityID = @empresaEntityID AND rel.RelationType = 'InstanciaSede'" + Collate(useCollate) + ")",
                 new { role = (int)Roles.Sede, empresaEntityID });
     }
 

@@ -12,7 +12,6 @@ using Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.Webfeel.Application.Services
 {
-    /// <summary>Servicio que trabaja sobre la conexión (y la transacción) del DBContext del pedido.</summary>
     /// <summary>Alta y actualización de pacientes con sus reglas, sus declaraciones, su plan y los SMS.</summary>
     public class PatientService : ServiceWithDbContext
     {

@@ -100,7 +100,7 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
             if (!Cancelable(Repositorio.Get(idCita))) throw new BusinessException("La cita ya fue atendida, cancelada o movida.");
             if (!string.IsNullOrEmpty(motivo) && ExecuteScalar<int>("SELECT COUNT(*) FROM Motivo WHERE Tipo = 'Cita' AND Id" + Collate(collate) + " = @motivo", new { motivo }) == 0)
                 throw new BusinessException("El motivo no existe.");
-            NuevoEstado(idCita, "S", usuario, observacion, string.IsNullOrEmpty(motivo) ? null : motivo);
+            NuevoEstado(idCita, CitaEstados.Suspendido, usuario, observacion, string.IsNullOrEmpty(motivo) ? null : motivo);
         });
 
         /// <summary>Cancela cada cita; las que no se pueden cancelar quedan como avisos (o como error, si no se canceló ninguna).</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -21,9 +20,6 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
         private RecepcionColaIO Cola => new RecepcionColaIO(dbContext.Connection, dbContext.Transaction);
         private RecepcionRepository Recepciones => new RecepcionRepository(dbContext);
         private CitasRepository Citas => new CitasRepository(dbContext);
-
-        /// <summary>Minutos antes y después de la hora de la cita en que se puede hacer el check-in (CheckInMinutosAntes, CheckInMinutosDespues).</summary>
-        private static int Minutos(string setting, int predeterminado) => int.TryParse(ConfigurationManager.AppSettings[setting], out int m) ? m : predeterminado;
 
         #region Cola
 
@@ -150,17 +146,14 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
         }
 
         /// <summary>
-        /// Check-in del paciente en su cita de hoy (o en la de su sesión, que se crea): sólo entre CheckInMinutosAntes (60) antes y
-        /// CheckInMinutosDespues (30) después de la hora de la cita. Da su número (letra T) en la cola de la sede; si ya lo tenía hoy, lo devuelve.
+        /// Check-in del paciente en su cita de hoy (o en la de su sesión, que se crea). Da su número (letra T) en la cola de la sede;
+        /// si ya lo tenía hoy, lo devuelve.
         /// entityId (el sistema de autorizaciones) no cambia el check-in.
         /// </summary>
         public RecepcionColaItem DoCheckInConsultorios(int idCita, bool traeEstudios, string usuario, CheckInType checkInType, int? IdSesion = null, string entityId = null, bool useCollate = false)
         {
             var cita = idCita == 0 && IdSesion != null ? CrearCita(IdSesion, DateTime.Today) : Citas.Get(idCita, TraerDatos.SOLO_TURNO, false);
             if (Cita.EstadosLiberados.Contains(cita.Estado)) throw new BusinessException("La cita fue cancelada.");
-            DateTime hora = cita.Fecha.Add(cita.Hora), desde = hora.AddMinutes(-Minutos("CheckInMinutosAntes", 60)), hasta = hora.AddMinutes(Minutos("CheckInMinutosDespues", 30));
-            if (DateTime.Now < desde || DateTime.Now > hasta)
-                throw new BusinessException($"El check-in de la cita del {hora:dd/MM/yyyy} se hace de {desde:HH:mm} a {hasta:HH:mm}.");
             var item = Cola.GetByCita(cita.ID, true).FirstOrDefault(i => i.FechaGenerado.Date == DateTime.Today);
             if (item == null)
             {
