@@ -121,8 +121,8 @@ namespace PrestadoresAPI.Tests
             {
                 Assert.Equal(new[] { 200, 403, 998 }, db.Query<int>("SELECT RoleID FROM EntityRole WHERE EntityID = @entityId ORDER BY RoleID", new { entityId }));
                 Assert.Contains("<Nro_Matricula>1234</Nro_Matricula>", db.QuerySingle<string>("SELECT CAST(ConsolidatedXML AS nvarchar(max)) FROM EntityRole WHERE EntityID = @entityId AND RoleID = 403", new { entityId }));
-                empresa = db.QuerySingle<string>("SELECT EntityID FROM EntityRelation WHERE EntityRelatedID = @entityId AND RelationType = 'SedeAgendable' AND RolID = 990", new { entityId });
-                Assert.Equal("Luis " + (string)agendable["SurNames"], db.QuerySingle<string>("SELECT CAST(ConsolidatedXML AS nvarchar(max)) FROM EntityRole WHERE EntityID = @empresa AND RoleID = 990", new { empresa }).Replace("<Empresa><Description>", "").Replace("</Description></Empresa>", ""));
+                empresa = db.QuerySingle<string>("SELECT EntityID FROM EntityRelation WHERE EntityRelatedID = @entityId AND RelationType = 'SedeAgendable' AND RolID = 995", new { entityId });
+                Assert.Equal("Luis " + (string)agendable["SurNames"], db.QuerySingle<string>("SELECT CAST(ConsolidatedXML AS nvarchar(max)) FROM EntityRole WHERE EntityID = @empresa AND RoleID = 995", new { empresa }).Replace("<Empresa><Description>", "").Replace("</Description></Empresa>", ""));
                 sede = db.QuerySingle<string>("SELECT EntityRelatedID FROM EntityRelation WHERE EntityID = @empresa AND RelationType = 'InstanciaSede'", new { empresa });
                 Assert.Equal(1, Count(db, "EntityRelation WHERE EntityID = @empresa AND EntityRelatedID = @entityId AND RelationType = 'UsuarioPermisoEmpresa'", new { empresa, entityId }));
             }

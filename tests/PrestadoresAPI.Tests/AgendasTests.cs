@@ -34,7 +34,7 @@ namespace PrestadoresAPI.Tests
             string entityId = api.CreateUser(alias, "clave123", 998, 210);
             if (empresa != null)
                 using (var db = api.Db())
-                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 990, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
+                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 995, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
             Token = await api.Token(alias, "clave123");
             return this;
         }
@@ -116,7 +116,7 @@ namespace PrestadoresAPI.Tests
             var t = new Turnos(api);
             string empresa = Guid.NewGuid().ToString();
             using (var db = api.Db())
-                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 990, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa, t.Sede });
+                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 995, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa, t.Sede });
             await t.Login(empresa);
             int propia = await t.Agenda();
             await t.Agenda("14:00", "16:00", sede: new Turnos(api).Sede);

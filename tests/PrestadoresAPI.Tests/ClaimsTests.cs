@@ -185,12 +185,12 @@ namespace PrestadoresAPI.Tests
         {
             string token = await Token();
             var cobertura = Cobertura("OSDE");
-            var empresa = Rol(990);
+            var empresa = Rol(995);
             var sede = Rol(994);
             var (propio, ajeno) = (Rol(610), Rol(610));
             var usuario = Guid.NewGuid().ToString();
-            Relacion(empresa.Entity, 990, usuario, 998, "UsuarioPermisoEmpresa");
-            Relacion(empresa.Entity, 990, sede.Entity, 994, "InstanciaSede");
+            Relacion(empresa.Entity, 995, usuario, 998, "UsuarioPermisoEmpresa");
+            Relacion(empresa.Entity, 995, sede.Entity, 994, "InstanciaSede");
             Relacion(propio.Entity, 610, sede.Entity, 994, "PrestadorEfector");
             string afiliado = "4" + new Random().Next(100000000, 999999999) + "0";
             foreach (var (prestador, quien) in new[] { (propio.Id, "otro"), (ajeno.Id, usuario), (ajeno.Id, "otro") })

@@ -46,10 +46,10 @@ namespace PrestadoresAPI.Tests
         private async Task<(string Empresa, string Sede, int SedeRole, string Token)> Company(params int[] userRoles)
         {
             string empresa = Unique("emp"), sede = Unique("sede"), alias = Unique("user");
-            api.CreateRole(990, "<Empresa><Description>Empresa</Description></Empresa>", entityId: empresa);
+            api.CreateRole(995, "<Empresa><Description>Empresa</Description></Empresa>", entityId: empresa);
             int sedeRole = api.CreateRole(994, $"<Sede><Description>Sede {sede}</Description></Sede>", entityId: sede);
-            Relation(empresa, 990, sede, 994, "InstanciaSede");
-            Relation(empresa, 990, api.CreateUser(alias, "clave123", 998, userRoles), 998, "UsuarioPermisoEmpresa");
+            Relation(empresa, 995, sede, 994, "InstanciaSede");
+            Relation(empresa, 995, api.CreateUser(alias, "clave123", 998, userRoles), 998, "UsuarioPermisoEmpresa");
             return (empresa, sede, sedeRole, await api.Token(alias, "clave123"));
         }
 
@@ -93,15 +93,15 @@ namespace PrestadoresAPI.Tests
             int rOld = api.CreateRole(200, "<Agendable/>", "Viejo", new DateTime(2021, 1, 1), entityId: old);
             api.CreateRole(200, "<Agendable/>", "Ajeno", entityId: other);
             Relation(sede, 994, a1, 200, "SedeAgendable");
-            Relation(empresa, 990, a2, 200, "SedeAgendable");
-            Relation(empresa, 990, old, 200, "SedeAgendable");
+            Relation(empresa, 995, a2, 200, "SedeAgendable");
+            Relation(empresa, 995, old, 200, "SedeAgendable");
 
             Assert.Equal(new[] { r1, r2, rOld }, Ids(await Get("api/Agendables/GetAll", admin)));
             Assert.Equal(new[] { r1, r2 }, Ids(await Get("api/Agendables/GetAll?soloActivos=true", admin)));
 
             string own = Unique("prof");
             string ownEntity = api.CreateUser(own, "clave123", 998, 200);
-            Relation(empresa, 990, ownEntity, 998, "UsuarioPermisoEmpresa");
+            Relation(empresa, 995, ownEntity, 998, "UsuarioPermisoEmpresa");
             string ownToken = await api.Token(own, "clave123");
             Assert.Equal(ownEntity, (string)(await Get("api/Agendables/GetAll", ownToken)).Single()["EntityID"]);
 
@@ -123,8 +123,8 @@ namespace PrestadoresAPI.Tests
             int r1 = api.CreateRole(200, "<Agendable><Nro_Matricula>111</Nro_Matricula></Agendable>", "Uno", entityId: a1);
             int r2 = api.CreateRole(200, "<Agendable/>", "Dos", entityId: a2);
             int espRole = api.CreateRole(500, "<Especialidad><Description>Cardiología</Description></Especialidad>", entityId: esp);
-            Relation(empresa, 990, a1, 200, "SedeAgendable");
-            Relation(empresa, 990, a2, 200, "SedeAgendable");
+            Relation(empresa, 995, a1, 200, "SedeAgendable");
+            Relation(empresa, 995, a2, 200, "SedeAgendable");
             Agenda(sedeRole, new[] { r1 }, new[] { espRole });
             Agenda(sedeRole, new[] { r2 }, hasta: "2021-01-01");
 
@@ -152,11 +152,11 @@ namespace PrestadoresAPI.Tests
         {
             var (empresa, _, _, token) = await Company();
             string agendable = Unique("ag");
-            var created = await api.Json(HttpMethod.Post, "api/EntityRelations/Post", token, new { EntityID = empresa, RolID = 990, EntityRelatedID = agendable, RolRelatedID = 200 });
+            var created = await api.Json(HttpMethod.Post, "api/EntityRelations/Post", token, new { EntityID = empresa, RolID = 995, EntityRelatedID = agendable, RolRelatedID = 200 });
             int id = (int)created["IdRelation"];
             Assert.Equal("SedeAgendable", (string)created["RelationTypeName"]);
 
-            await api.Json(HttpMethod.Put, "api/EntityRelations/Put", token, new { IdRelation = id, EntityID = empresa, RolID = 990, EntityRelatedID = agendable, RolRelatedID = 994, DateTo = "2030-01-01" });
+            await api.Json(HttpMethod.Put, "api/EntityRelations/Put", token, new { IdRelation = id, EntityID = empresa, RolID = 995, EntityRelatedID = agendable, RolRelatedID = 994, DateTo = "2030-01-01" });
             Assert.Equal(1, Sql("SELECT COUNT(*) FROM EntityRelation WHERE IdRelation = @id AND RelationType = 'InstanciaSede' AND RolRelatedID = 994 AND DateTo = @to AND DateFrom >= CAST(GETDATE() AS date)", new { id, to = new DateTime(2030, 1, 1) }));
             Assert.Equal(HttpStatusCode.InternalServerError, (await api.Send(HttpMethod.Post, "api/EntityRelations/Post", token, new { EntityID = empresa, RolID = 10, EntityRelatedID = agendable, RolRelatedID = 10 })).StatusCode);
         }
@@ -167,7 +167,7 @@ namespace PrestadoresAPI.Tests
             var (empresa, sede, sedeRole, token) = await Company();
             string sede2 = Unique("sede"), agendable = Unique("ag"), esp = Unique("esp");
             int sede2Role = api.CreateRole(994, $"<Sede><Description>Anexo {sede2}</Description></Sede>", entityId: sede2);
-            Relation(empresa, 990, sede2, 994, "InstanciaSede");
+            Relation(empresa, 995, sede2, 994, "InstanciaSede");
             int agRole = api.CreateRole(200, "<Agendable/>", "Ag", entityId: agendable);
             Relation(sede2, 994, agendable, 200, "SedeAgendable");
             int espRole = api.CreateRole(500, $"<Especialidad><Description>Pediatría {esp}</Description></Especialidad>", entityId: esp);
@@ -182,7 +182,7 @@ namespace PrestadoresAPI.Tests
             // a FENROLOR clinics operator who is also an agendable sees only the company's sites related to that agendable
             string op = Unique("op");
             string opEntity = api.CreateUser(op, "clave123", 998, 702, 200);
-            Relation(empresa, 990, opEntity, 998, "UsuarioPermisoEmpresa");
+            Relation(empresa, 995, opEntity, 998, "UsuarioPermisoEmpresa");
             Relation(sede2, 994, opEntity, 200, "SedeAgendable");
             Relation(sede, 994, opEntity, 702, "SedeAgendable");
             Assert.Equal(new[] { sede2Role }, Ids(await Get("api/Sedes/GetAll", await api.Token(op, "clave123"))));

@@ -104,6 +104,26 @@ INSERT INTO ActMedicament (EntityID, ActID, PatientEntRoleID, CodingAlfabeta, Te
         }
 
         [Fact]
+        public async Task APrescriptionRegistersForAPrescriberAndASiteSetUpThroughTheApi()
+        {
+            var (token, patient, _, _, _, parentAct) = await Setup();
+            string alias = "rx" + Dni();
+            string medico = (string)(await Post("api/Account/RegisterAgendable", null, new { Usuario = new { Alias = alias, Clave = "clave1" },
+                Agendable = new { Names = "Luis", SurNames = "Paz", MatriculaTipo = "Nacional", MatriculaNro = "MN77" }, Sedes = new[] { new { Description = "Sede Sur" } } }))["EntityID"];
+            int sede;
+            using (var db = api.Db())
+            {
+                db.Execute(@"INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@medico, 201, '<Agendable/>');
+INSERT INTO Participation (ActID, EntRoleID, ParticipationType) SELECT @parentAct, EntRoleID, 998 FROM EntityRole WHERE EntityID = @medico AND RoleID = 998;
+INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@parentAct, @patient, 10)", new { medico, parentAct, patient });
+                sede = db.ExecuteScalar<int>(@"SELECT s.EntRoleID FROM EntityRole s JOIN EntityRelation i ON i.EntityRelatedID = s.EntityID AND i.RelationType = 'InstanciaSede'
+JOIN EntityRelation a ON a.EntityID = i.EntityID AND a.EntityRelatedID = @medico AND a.RelationType = 'SedeAgendable' WHERE s.RoleID = 994", new { medico });
+            }
+            Assert.Equal(0, Estado(await Post("api/Ordenes/SendRecetaElectronicaAPI", token, new { ActID = parentAct, EntRoleSede = sede, Medicaments = new[] { parentAct } })));
+            Assert.Equal("Luis Paz", (string)JObject.Parse((string)(await api.Received("recetas"))["body"])["EmpresaDescription"]);
+        }
+
+        [Fact]
         public async Task OrdersAreMailedAndSentToFarmalink()
         {
             var (token, patient, email, agendable, sede, parentAct) = await Setup();

@@ -120,12 +120,12 @@ namespace PrestadoresAPI.Tests
             string dni = Dni(), socio = "S" + dni, token = await api.UserToken();
             var sgh = new SqlConnectionStringBuilder(api.Db().ConnectionString) { InitialCatalog = "SGH" }.ConnectionString;
             string empresaID = Guid.NewGuid().ToString(), coberturaID = Guid.NewGuid().ToString(), planID = Guid.NewGuid().ToString();
-            int empresa = api.CreateRole(990, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>", entityId: empresaID);
+            int empresa = api.CreateRole(995, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>", entityId: empresaID);
             api.CreateRole(600, "<Cobertura><DENOMINACION>OSDE</DENOMINACION></Cobertura>", entityId: coberturaID);
             api.CreateRole(601, $"<Plan><PLAN>Plan 210</PLAN><Organizacion>{coberturaID}</Organizacion></Plan>", entityId: planID);
             using (var db = api.Db())
                 foreach (var (related, role, code) in new[] { (coberturaID, 600, "77"), (planID, 601, "P210") })
-                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES (@empresaID, 990, @related, @role, 'SistemaExternoAgendable', @xml)",
+                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES (@empresaID, 995, @related, @role, 'SistemaExternoAgendable', @xml)",
                         new { empresaID, related, role, xml = $"<EntityRelation><ExternalID>{code}</ExternalID></EntityRelation>" });
             using (var db = new SqlConnection(sgh))
                 db.Execute("INSERT INTO PACIENTES (tipo_doc, nro_doc, nombre, apellido, sexo, cobertura_id, planes, nro_afiliado, nro_socio) VALUES ('DNI', @dni, 'Juan', 'Externo', 'M', 77, 'P210', 'A-77', @socio)", new { dni, socio });

@@ -23,7 +23,7 @@ namespace Zenmevo.Webfeel.Models.Enums
         FENROLOR = 701,
         OperacionesFenrolorClinicas = 702,
         Consulta = 800,
-        Empresa = 990,
+        Empresa = 995,
         Sede = 994,
         Usuario = 998,
         UserON = 998,
