@@ -131,6 +131,20 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
+        public async Task A_doctor_registered_through_the_API_is_named_in_the_invitation_and_the_audit()
+        {
+            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), dni = new Random().Next(10000000, 40000000).ToString();
+            string entity = (string)(await api.Json(HttpMethod.Post, "api/Account/RegisterAgendable", null, new { Usuario = new { Alias = alias, Clave = "clave1", Email = alias + "@test.local" },
+                Agendable = new { Names = "Juan", SurNames = "Paz", Sexo = "M", DNI = dni, MatriculaTipo = "Nacional", MatriculaNro = "55124" }, Sedes = new[] { new { Description = "Sede" } } }))["EntityID"];
+            int medico, paciente = Paciente("31000333", "EGES-Z");
+            using (var db = api.Db()) medico = db.ExecuteScalar<int>("SELECT EntRoleID FROM EntityRole WHERE EntityID = @entity AND RoleID = 403", new { entity });
+            await Invitar(await api.Token(alias, "clave1"), medico, paciente);
+            Assert.Contains("Dr./Dra. Juan Paz te invita", (string)JObject.Parse((string)(await api.Received("whatsapp"))["body"])["mensajes"][0]["mensaje"]);
+            using (var db = api.Db())
+                Assert.Equal(("Juan", dni), db.QuerySingle<(string, string)>("SELECT MedicoNombre, MedicoDNI FROM RedConfianzaAuditoria WHERE PacienteEntRoleID = @paciente", new { paciente }));
+        }
+
+        [Fact]
         public async Task An_expired_invitation_can_be_sent_again_and_a_rejection_leaves_no_network()
         {
             var (token, medico, email) = await Medico();

@@ -99,6 +99,7 @@ namespace Zenmevo.Webfeel.Models
             SetXmlValue(def.Clave, HashedPassword);
             SetXmlValue(def.Email, Email);
             SetXmlValue(def.ActivationToken, ActivationToken);
+            WritePersonXml("/Usuario");
         }
     }
 
@@ -202,6 +203,7 @@ namespace Zenmevo.Webfeel.Models
             SurNames = agendable.SurNames,
             DOB = agendable.DOB,
             Sexo = agendable.Sexo,
+            DNI = agendable.DNI,
             MatriculaTipo = agendable.MatriculaTipo,
             MatriculaNro = agendable.MatriculaNro
         };
@@ -219,6 +221,7 @@ namespace Zenmevo.Webfeel.Models
             var def = Definitions.Profesional;
             SetXmlValue(def.MatriculaTipo, MatriculaTipo);
             SetXmlValue(def.MatriculaNro, MatriculaNro);
+            WritePersonXml("/Profesional");
         }
     }
 
@@ -330,6 +333,14 @@ namespace Zenmevo.Webfeel.Models.Entities
         public string SurNames { get; set; }
         public DateTime DOB { get; set; }
         public string Sexo { get; set; }
+        public string DNI { get; set; }
         public virtual string FullName => string.Join(" ", new[] { Names, SurNames }.Where(s => !string.IsNullOrWhiteSpace(s)));
+
+        /// <summary>Guarda el nombre, el sexo y el documento de la persona en la raíz del XML del rol, donde los leen los servicios.</summary>
+        protected void WritePersonXml(string root)
+        {
+            foreach (var (name, value) in new[] { ("Names", Names), ("SurNames", SurNames), ("SEX", Sexo), ("DNI", DNI) })
+                SetXmlValue(root + "/" + name, value);
+        }
     }
 }

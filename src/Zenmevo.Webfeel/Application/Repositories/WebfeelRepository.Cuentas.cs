@@ -53,8 +53,11 @@ namespace Zenmevo.Webfeel.Application.Repositories
             alias == null || aliasXPath == null ? new List<T>() :
             QueryRoles<T>("WHERE er.RoleID = @role AND er.DateTo IS NULL AND " + XmlValue("er.ConsolidatedXML", aliasXPath) + " = @alias", new { role = (int)role, alias });
 
+        /// <summary>Guarda el rol con el nombre y el sexo de su persona, si ya existe.</summary>
         public Task InsertAsync(Usuario usuario)
         {
+            var person = new PersonsRepository(dbContext).Get(usuario.EntityID);
+            if (person != null) (usuario.Names, usuario.SurNames, usuario.Sexo) = (person.Names, person.SurNames, person.Sexo);
             InsertRole(usuario);
             return Task.CompletedTask;
         }
