@@ -104,6 +104,16 @@ INSERT INTO ActMedicament (EntityID, ActID, PatientEntRoleID, CodingAlfabeta, Te
         }
 
         [Fact]
+        public async Task AV2PrescriptionCarriesTheDiagnosisOfASoapNote()
+        {
+            var (token, patient, _, agendable, sede, _) = await Setup();
+            var nota = await Post("api/SoapNote/PostAsync?paciente=" + patient, token, new { Assessment = "Bronquitis" });
+            await Post($"api/Ordenes/PostRecetaV2Async?parentActID={nota["ActID"]}&sedeId={sede}", token,
+                new { PacienteID = patient, AgendableID = agendable, PacienteExterno = new { Plan = "Plan 210" }, Medicamentos = new[] { new { TradeName = "Aerotina", Quantity = 1 } } });
+            Assert.Equal("Diag: Bronquitis", (string)JObject.Parse((string)(await api.Received("recetas"))["body"])["Observacion"]);
+        }
+
+        [Fact]
         public async Task APrescriptionRegistersForAPrescriberAndASiteSetUpThroughTheApi()
         {
             var (token, patient, _, _, _, parentAct) = await Setup();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using Zenmevo.Webfeel.Models.General;
 
 namespace Zenmevo.Webfeel.Models
@@ -201,17 +202,18 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public IEnumerable<Medicament> Medicaments { get; set; }
         public IEnumerable<Problem> Problems { get; set; }
 
-        private static readonly string[] Secciones = { nameof(Subjective), nameof(Objective), nameof(Assessment), nameof(Plan) };
+        /// <summary>Dónde va cada sección bajo ACT: la evaluación, donde la leen las órdenes.</summary>
+        private static readonly string[] Secciones = { nameof(Subjective), nameof(Objective), "ASSESMENT/AssesmentObs", nameof(Plan) };
 
         public static SOAPNote FromXML(XDocument xml)
         {
             if (xml?.Root == null) return null;
-            var values = Secciones.Select(s => xml.Root.Element(s)?.Value).ToArray();
+            var values = Secciones.Select(s => xml.Root.XPathSelectElement(s)?.Value).ToArray();
             return new SOAPNote { Subjective = values[0], Objective = values[1], Assessment = values[2], Plan = values[3] };
         }
 
         public static XDocument ToXML(SOAPNote note) =>
             new XDocument(new XElement("ACT", new[] { note.Subjective, note.Objective, note.Assessment, note.Plan }
-                .Select((value, i) => new XElement(Secciones[i], value ?? ""))));
+                .Select((value, i) => Enumerable.Reverse(Secciones[i].Split('/')).Aggregate((object)(value ?? ""), (content, name) => new XElement(name, content)))));
     }
 }
