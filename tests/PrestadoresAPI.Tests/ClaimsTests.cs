@@ -153,6 +153,8 @@ namespace PrestadoresAPI.Tests
             Assert.Equal((77, 350.5m), ((int)practicas[0]["AuthorizationResponse"]["NumeroBono"], (decimal)practicas[0]["AuthorizationResponse"]["Copago"]));
             Assert.Equal("Sin sistema", (string)practicas[1]["MotivoDeForzado"]);
             Assert.Equal("Prestación cancelada: Paciente ausente", (string)practicas[2]["AuthorizationResponse"]["ResponseMessage"]);
+            Assert.Equal(2, (int)practicas[0]["Cantidad"]);
+            Assert.True((bool)(await Call(HttpMethod.Get, "api/Authorization/CheckAuthorization?idCita=" + cita, token)).body["IsAuthorized"]);
         }
 
         [Fact]
@@ -161,10 +163,11 @@ namespace PrestadoresAPI.Tests
             string token = await Token();
             var cobertura = Cobertura("OSDE");
             string afiliado = "5" + new Random().Next(100000000, 999999999) + "0";
-            var autorizada = await Post("api/Authorization/Authorize?idCita=" + NuevaCita(), token, Pedido(cobertura, afiliado, new { Prestacion = Practica(420101), Cantidad = 1 }));
+            var (cita, citaManual, practica) = (NuevaCita(), NuevaCita(), Practica(420101));
+            var autorizada = await Post("api/Authorization/Authorize?idCita=" + cita, token, Pedido(cobertura, afiliado, new { Prestacion = practica, Cantidad = 1 }));
             string codigo = (string)autorizada["AuthorizationControlCode"];
-            string manual = (string)(await Post("api/Authorization/ManualAuthorization?idCita=" + NuevaCita(), token,
-                Pedido(cobertura, afiliado, new { Prestacion = Practica(420101), Cantidad = 1 })))["AuthorizationControlCode"];
+            string manual = (string)(await Post("api/Authorization/ManualAuthorization?idCita=" + citaManual, token,
+                Pedido(cobertura, afiliado, new { Prestacion = practica, Cantidad = 1 })))["AuthorizationControlCode"];
 
             foreach (var (code, anulada, mensaje) in new[] { (codigo, true, "Autorización anulada"), (codigo, false, "ya fue anulada"), (manual, true, "manual anulada"),
                 (manual, false, "ya fue anulada"), ("HL000", false, "No hay una autorización") })
@@ -172,6 +175,11 @@ namespace PrestadoresAPI.Tests
                 var respuesta = await Post("api/Authorization/CancelAuthorization", token, new { AuthorizationControlCode = code, Observations = "Turno cancelado" });
                 Assert.Equal(anulada, (bool?)respuesta["Success"] ?? false);
                 Assert.Contains(mensaje, (string)respuesta["Message"]);
+            }
+            foreach (int anulada in new[] { cita, citaManual })
+            {
+                Assert.Null((await Call(HttpMethod.Get, "api/Authorization/CheckAuthorization?idCita=" + anulada, token)).body["IsAuthorized"]);   // false, left out
+                Assert.Equal(HttpStatusCode.BadRequest, (await Call(HttpMethod.Post, "api/Bono/GenerarBono", token, new { IDCita = anulada, PrestacionID = (string)practica["EntityID"] })).status);
             }
 
             var historia = await Post("api/Authorization/Query", token, new { AuthorizationControlCode = codigo });

@@ -2,6 +2,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using Dapper;
 
 namespace Zenmevo.Webfeel.IO.Turnos
@@ -37,17 +38,46 @@ namespace Zenmevo.Webfeel.IO.Turnos
         public async Task<DWCita> Get(int idCita) =>
             (await connection.QueryAsync<DWCita>(Select, new { idCita }, transaction).ConfigureAwait(false)).FirstOrDefault();
 
-        /// <summary>Guarda en la fila de la cita (la crea si falta) el número de factura y el de autorización que no sean null, y
-        /// pasa a su XMLData los atributos y elementos de la raíz de xml, que reemplazan a los del mismo nombre.</summary>
+        /// <summary>Guarda en la fila de la cita (la crea si falta) el número de factura y el de autorización (o el código de control de la
+        /// cita) que no sean null, y pasa a su XMLData los atributos y elementos de la raíz de xml, que reemplazan a los del mismo nombre.</summary>
         public void Update(int idCita, int? nroFactura, string nroAutorizacion, XDocument xml)
         {
+            Completar(xml);
             var cita = connection.Query<DWCita>(Select, new { idCita }, transaction).FirstOrDefault();
-            var param = new { idCita, nroFactura, nroAutorizacion, xml = Merge(cita?.XMLData, xml) };
+            var param = new { idCita, nroFactura, nroAutorizacion = nroAutorizacion ?? (string)xml?.Root?.Attribute("AuthorizationControlCode"), xml = Merge(cita?.XMLData, xml) };
             if (cita == null)
                 connection.Execute("INSERT INTO DWCitas (IDCita, NroFactura, NroAutorizacion, XMLData) VALUES (@idCita, @nroFactura, @nroAutorizacion, @xml)", param, transaction);
             else
                 connection.Execute(@"UPDATE DWCitas SET NroFactura = ISNULL(@nroFactura, NroFactura), NroAutorizacion = ISNULL(@nroAutorizacion, NroAutorizacion),
  XMLData = @xml WHERE IDCita = @idCita", param, transaction);
+        }
+
+        /// <summary>Cada práctica lleva su cantidad en Prestacion/Quantity y, si la cita se autorizó sólo práctica por práctica (la manual),
+        /// Cita/Autorizacion lleva el momento, si alguna quedó autorizada y el código de control: donde los leen las consultas.</summary>
+        private static void Completar(XDocument xml)
+        {
+            var practicas = xml?.Root?.Element("Prestaciones")?.Elements("Prestacion").ToList();
+            if (practicas == null || practicas.Count == 0) return;
+            foreach (var p in practicas.Where(p => p.Element("Quantity") == null))
+                p.Add(new XElement("Quantity", (string)p.Element("Autorizacion")?.Element("Quantity")));
+            if (xml.Root.Element("Autorizacion") == null)
+                xml.Root.Add(new XElement("Autorizacion", new XElement("Timestamp", (string)practicas[0].Element("Autorizacion")?.Element("Timestamp")),
+                    new XElement("IsAuthorized", practicas.Any(p => decimal.TryParse((string)p.Element("Autorizacion")?.Element("AuthorizedQuantity"), out decimal q) && q > 0)),
+                    new XElement("AuthorizationControlCode", (string)xml.Root.Attribute("AuthorizationControlCode"))));
+        }
+
+        /// <summary>Deja anulada (Cancelada, IsAuthorized false) la autorización de ese código de control en la cita que la tiene.</summary>
+        public void Anular(string codigo)
+        {
+            var cita = connection.Query<DWCita>(Select.Replace("IDCita = @idCita", "NroAutorizacion = @codigo"), new { codigo }, transaction).FirstOrDefault();
+            if (string.IsNullOrWhiteSpace(cita?.XMLData)) return;
+            var xml = XDocument.Parse(cita.XMLData);
+            foreach (var autorizacion in xml.XPathSelectElements("Cita/Autorizacion|Cita/Prestaciones/Prestacion/Autorizacion").Where(a => (string)a.Element("AuthorizationControlCode") == codigo))
+            {
+                autorizacion.SetElementValue("IsAuthorized", false);
+                autorizacion.SetElementValue("Cancelada", true);
+            }
+            Update(cita.IDCita, null, null, xml);
         }
 
         private static string Merge(string actual, XDocument xml)

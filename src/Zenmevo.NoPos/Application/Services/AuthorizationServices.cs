@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -10,6 +11,7 @@ using Dapper;
 using Zenmevo.NoPos.Models.Operation;
 using Zenmevo.Webfeel.Application;
 using Zenmevo.Webfeel.Application.Services.HLServer;
+using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models.Turnos;
 
 namespace Zenmevo.NoPos.Application.Services
@@ -176,6 +178,9 @@ namespace Zenmevo.NoPos.Application.Services
                 if (response.Success)
                     db.Execute("UPDATE Response SET Cancelled = 1 WHERE ID = @ResponseID", original);
             }
+            if (response.Success)
+                using (var webfeel = webfeelDb.CreateConnection())
+                    new DWCitasIO((SqlConnection)webfeel, null).Anular(code);
             return response;
         }
 
