@@ -99,10 +99,11 @@ namespace PrestadoresAPI.Tests
             var especialidades = await t.Json(HttpMethod.Get, $"api/Agendas/GetEspecialidadesDisponiblesBySedeAgendable?SedeID={t.Sede}&AgendableID={t.Agendable}");
             Assert.Contains(t.Especialidad, especialidades.Select(e => (int)e["EntRoleID"]));
 
-            await t.Json(HttpMethod.Put, "api/Agendas/Update", new { ID = id, Sede = new { EntRoleID = t.Sede }, DateFrom = Turnos.Dia.AddDays(-7), DateTo = Turnos.Dia.AddDays(60), Agendables = new[] { new { EntRoleID = t.Agendable } } });
+            await t.Json(HttpMethod.Put, "api/Agendas/Update", new { ID = id, Sede = new { EntRoleID = t.Sede }, DateFrom = Turnos.Dia.AddDays(-7), DateTo = Turnos.Dia.AddDays(60), Web = false, Agendables = new[] { new { EntRoleID = t.Agendable } } });
             await t.Json(HttpMethod.Put, "api/Agendas/Close", new { AgendaID = id, FechaBaja = Turnos.Dia.AddDays(30) });
             agenda = (await t.Json(HttpMethod.Get, $"api/Agendas/GetByAgendable?agendable={t.Agendable}&datosCompletos=true")).Single();
             Assert.Equal(Turnos.Dia.AddDays(30), (DateTime)agenda["DateTo"]);
+            Assert.False((bool)agenda["Web"]);
             Assert.Empty(agenda["Especialidades"]);
             Assert.Equal(Turnos.Dia.AddDays(30), (DateTime)agenda["Esquemas"].Single()["DateTo"]);
 

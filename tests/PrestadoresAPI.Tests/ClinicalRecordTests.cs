@@ -94,11 +94,11 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
             Assert.Equal(problem, (string)(await Ok(HttpMethod.Get, "api/Problem/GetByAct?ActID=" + actId, token)).Single()["Code"]);
 
             await Ok(HttpMethod.Put, $"api/SoapNote/PutAsync?actID={actId}&paciente={patient}&usuario={user}", token,
-                new { Subjective = "Tos que mejora", Medicaments = new[] { new { GenericName = "paracetamol", Quantity = 1 } }, Problems = new object[0] });
+                new { Subjective = "Tos que mejora", Medicaments = new[] { new { GenericName = "paracetamol", Quantity = 1 } }, Problems = new[] { new { Code = problem, Active = false } } });
             note = await Ok(HttpMethod.Get, "api/SoapNote?actID=" + actId, token);
             Assert.Equal("Tos que mejora", (string)note["Subjective"]);
             Assert.Equal("paracetamol", (string)note["Medicaments"].Single()["GenericName"]);
-            Assert.Empty(note["Problems"]);
+            Assert.False((bool)note["Problems"].Single()["Active"]);
             await Ok(HttpMethod.Put, $"api/SoapNote/PutAsync?actID={actId}&paciente={patient}&usuario={user}", token, new { Subjective = "Tos que mejora" });
             Assert.Single((await Ok(HttpMethod.Get, "api/SoapNote?actID=" + actId, token))["Medicaments"]);
 

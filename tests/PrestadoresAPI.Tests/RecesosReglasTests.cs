@@ -82,6 +82,7 @@ namespace PrestadoresAPI.Tests
             var reglasCita = await t.Json(HttpMethod.Get, "api/Reglas/GetReglasCita?CitaID=" + cita);
             Assert.Equal(new[] { id }, reglasCita["Reglas"].Select(r => (int)r["ID"]));
             Assert.Contains("No se encontró la cita", await t.Refused(HttpMethod.Get, "api/Reglas/GetReglasCita?CitaID=0"));
+            Assert.False((bool)(await t.Json(HttpMethod.Post, "api/Reglas/Guardar", JObject.FromObject(Regla("Inactiva", -10, 10)).With("Activa", false)))["Activa"]);
         }
     }
 }

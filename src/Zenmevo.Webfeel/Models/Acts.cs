@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using Newtonsoft.Json;
 using Zenmevo.Webfeel.Models.General;
 
 namespace Zenmevo.Webfeel.Models
@@ -75,6 +76,7 @@ namespace Zenmevo.Webfeel.Models
         public int PatientEntRoleID { get; set; }
         public string Code { get; set; }
         public string Text { get; set; }
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool Active { get; set; } = true;
         public DateTime? OnsetDate { get; set; }
         public DateTime? CreationDT { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace Zenmevo.Webfeel.Models.Turnos
 {
@@ -11,6 +12,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public DateTime DateFrom { get; set; }
         public DateTime? DateTo { get; set; }
         /// <summary>Si se ofrece para sacar turnos desde el portal.</summary>
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool Web { get; set; } = true;
         public List<Agendable> Agendables { get; set; }
         public List<Especialidad> Especialidades { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace Zenmevo.Webfeel.Models.Turnos
 {
@@ -45,14 +46,15 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public List<string> estados { get; set; }
         public List<string> excluirEstadosCita { get; set; }
         /// <summary>Sin él, sólo las citas de hoy en adelante.</summary>
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool incluirHistorialCitas { get; set; } = true;
         /// <summary>EntityID de la cobertura y del plan registrados para la cita.</summary>
         public string Cobertura { get; set; }
         public string Plan { get; set; }
         public FueraRango? FueraRango { get; set; }
         public TraerDatos TraerDatos { get; set; }
-        public int start { get; set; } = -1;
-        public int limit { get; set; } = -1;
+        public int start { get; set; }
+        public int limit { get; set; }
         public bool orderDescending { get; set; }
     }
 

@@ -20,6 +20,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
         /// <summary>Si impide dar el turno (si no, sólo avisa); va y viene siempre en el JSON, que omite los valores por defecto, para poder darlo en false.</summary>
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool Bloqueante { get; set; } = true;
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool Activa { get; set; } = true;
         public bool ProcesoExterno { get; set; }
         public string Usuario { get; set; }
