@@ -34,7 +34,7 @@ namespace PrestadoresAPI.Tests
             string entityId = api.CreateUser(alias, "clave123", 998, 210);
             if (empresa != null)
                 using (var db = api.Db())
-                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 990, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
+                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 995, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
             Token = await api.Token(alias, "clave123");
             return this;
         }
@@ -99,10 +99,11 @@ namespace PrestadoresAPI.Tests
             var especialidades = await t.Json(HttpMethod.Get, $"api/Agendas/GetEspecialidadesDisponiblesBySedeAgendable?SedeID={t.Sede}&AgendableID={t.Agendable}");
             Assert.Contains(t.Especialidad, especialidades.Select(e => (int)e["EntRoleID"]));
 
-            await t.Json(HttpMethod.Put, "api/Agendas/Update", new { ID = id, Sede = new { EntRoleID = t.Sede }, DateFrom = Turnos.Dia.AddDays(-7), DateTo = Turnos.Dia.AddDays(60), Agendables = new[] { new { EntRoleID = t.Agendable } } });
+            await t.Json(HttpMethod.Put, "api/Agendas/Update", new { ID = id, Sede = new { EntRoleID = t.Sede }, DateFrom = Turnos.Dia.AddDays(-7), DateTo = Turnos.Dia.AddDays(60), Web = false, Agendables = new[] { new { EntRoleID = t.Agendable } } });
             await t.Json(HttpMethod.Put, "api/Agendas/Close", new { AgendaID = id, FechaBaja = Turnos.Dia.AddDays(30) });
             agenda = (await t.Json(HttpMethod.Get, $"api/Agendas/GetByAgendable?agendable={t.Agendable}&datosCompletos=true")).Single();
             Assert.Equal(Turnos.Dia.AddDays(30), (DateTime)agenda["DateTo"]);
+            Assert.False((bool)agenda["Web"]);
             Assert.Empty(agenda["Especialidades"]);
             Assert.Equal(Turnos.Dia.AddDays(30), (DateTime)agenda["Esquemas"].Single()["DateTo"]);
 
@@ -116,7 +117,7 @@ namespace PrestadoresAPI.Tests
             var t = new Turnos(api);
             string empresa = Guid.NewGuid().ToString();
             using (var db = api.Db())
-                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 990, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa, t.Sede });
+                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 995, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa, t.Sede });
             await t.Login(empresa);
             int propia = await t.Agenda();
             await t.Agenda("14:00", "16:00", sede: new Turnos(api).Sede);
