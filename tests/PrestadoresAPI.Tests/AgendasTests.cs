@@ -111,6 +111,17 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
+        public async Task AvailableSpecialtiesAreThoseOfTheAgendablesAgendasAtTheSite()
+        {
+            var t = await new Turnos(api).Login();
+            var otro = new Turnos(api, t.Sede);
+            await t.Agenda();
+            string Url(int agendable) => $"api/Agendas/GetEspecialidadesDisponiblesBySedeAgendable?SedeID={t.Sede}&AgendableID={agendable}";
+            Assert.Equal(new[] { t.Especialidad }, (await t.Json(HttpMethod.Get, Url(t.Agendable))).Select(e => (int)e["EntRoleID"]));
+            Assert.Contains(otro.Especialidad, (await t.Json(HttpMethod.Get, Url(otro.Agendable))).Select(e => (int)e["EntRoleID"]));   // no agendas there: every specialty
+        }
+
+        [Fact]
         public async Task CompanyUsersSeeOnlyTheAgendasOfTheCompanySites()
         {
             var t = new Turnos(api);

@@ -148,8 +148,8 @@ namespace Zenmevo.Webfeel.Application.ExternalIO.Services
             this.dbContext = dbContext;
         }
 
-        /// <summary>Si las especialidades que el agendable puede atender en la sede las dice el sistema externo; sin él, puede atender todas.</summary>
-        public virtual bool HayQueBuscarEspecialidadesDisponibles(int sedeID, int agendableID) => false;
+        /// <summary>Si las especialidades que el agendable puede atender en la sede las dicen sus agendas vigentes allí; sin ellas, puede atender todas.</summary>
+        public virtual bool HayQueBuscarEspecialidadesDisponibles(int sedeID, int agendableID) => GetEspecialidadesDisponiblesBySedeAgendable(sedeID, agendableID).Any();
 
         /// <summary>Especialidades que el agendable atiende en la sede, según sus agendas vigentes.</summary>
         public virtual IEnumerable<Especialidad> GetEspecialidadesDisponiblesBySedeAgendable(int sedeID, int agendableID) =>
