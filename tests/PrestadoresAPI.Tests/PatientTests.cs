@@ -61,6 +61,15 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
+        public async Task PatientsAreFoundByTheirAppointment()
+        {
+            int Cita(int paciente) { using (var db = api.Db()) return db.ExecuteScalar<int>("INSERT INTO Cita (AgendaID, Fecha, Hora, PacienteID) OUTPUT INSERTED.ID VALUES (0, GETDATE(), '10:00', @paciente)", new { paciente }); }
+            foreach (int paciente in new[] { (int)(await api.CreatePatient(Dni()))["EntRoleID"], (int)(await api.CreatePatient(Dni()))["EntRoleID"] })
+                Assert.Equal(new[] { paciente }, (await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=" + Cita(paciente), null)).Select(p => (int)p["EntRoleID"]));
+            Assert.Empty(await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=-1", null));
+        }
+
+        [Fact]
         public async Task CreationRefusesRepeatedDocumentsAndCoveragesAndRequiresACoverageAndAUser()
         {
             string dni = Dni();

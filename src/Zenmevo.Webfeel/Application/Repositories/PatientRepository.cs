@@ -57,18 +57,18 @@ namespace Zenmevo.Webfeel.Application.Repositories
         /// <summary>
         /// Busca pacientes por documento, cobertura, afiliado, sexo, fecha de nacimiento y nombre; fullName es "apellido-nombre"
         /// (cada parte es un prefijo, vacía = sin filtro). soloActivos deja sólo los roles vigentes; castEntroleString y cleverDm
-        /// no cambian esta consulta. La búsqueda por cita necesita las tablas de turnos, que esta base todavía no tiene.
+        /// no cambian esta consulta. idCita busca el paciente de esa cita.
         /// </summary>
         public List<Paciente> Search(string nroDoc = null, string tipoDoc = null, int? idCita = null, int? idCobertura = null, string nroAfiliado = null,
             string fullName = null, string sexo = null, int pageSize = 100, bool soloActivos = true, bool castEntroleString = false, bool cleverDm = false, DateTime? fechaNacimiento = null)
         {
-            if (idCita != null) throw new NotSupportedException("La búsqueda de pacientes por cita no está disponible.");
             var p = Paths;
             string Xml(string xpath) => XmlValue("a.XMLData", xpath);
             var nombre = (fullName ?? "").Split(new[] { '-' }, 2);
             var surNames = nombre[0].Trim();
             var names = nombre.Length > 1 ? nombre[1].Trim() : "";
             var where = new List<string>();
+            if (idCita != null) where.Add("er.EntRoleID = (SELECT c.PacienteID FROM Cita c WHERE c.ID = @idCita)");
             if (!string.IsNullOrWhiteSpace(nroDoc)) where.Add(XmlValue("er.ConsolidatedXML", Paciente.NumeroDocumentoXPath) + " = @nroDoc");
             if (!string.IsNullOrWhiteSpace(tipoDoc)) where.Add("UPPER(" + XmlValue("er.ConsolidatedXML", Paciente.TipoDocumentoXPath) + ") = UPPER(@tipoDoc)");
             if (idCobertura != null) where.Add(Xml(p.Cobertura) + " = @cobertura");
@@ -80,7 +80,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
             if (soloActivos) where.Add("er.DateTo IS NULL");
             return Get(where, new
             {
-                nroDoc = nroDoc?.Trim(), tipoDoc, cobertura = idCobertura?.ToString(), nroAfiliado, surNames = surNames + "%", names = names + "%", sexo,
+                nroDoc = nroDoc?.Trim(), tipoDoc, idCita, cobertura = idCobertura?.ToString(), nroAfiliado, surNames = surNames + "%", names = names + "%", sexo,
                 dob = fechaNacimiento?.Date, dobHasta = fechaNacimiento?.Date.AddDays(1)
             }, pageSize);
         }
