@@ -84,6 +84,31 @@ namespace PrestadoresAPI.Tests
             Assert.Equal(HttpStatusCode.BadRequest, (await Post("GetPatientImages", token, new { patientDni = paciente.ToString(), accession_number = "A4004" })).Item1);   // another patient's
         }
 
+        [Fact]
+        public async Task Listing_a_patients_acts_renews_the_expired_viewer_tokens_of_imaging_studies()
+        {
+            var (token, _, _) = await Medico();
+            int paciente = Paciente("30999888", "EGES-Z");
+            string Acto(string studyId, DateTime vence)
+            {
+                string act = Guid.NewGuid().ToString();
+                using (var db = api.Db())
+                    db.Execute("INSERT INTO Act (ActID, ActTypeID, ActDateFrom, LastUpdateDT, XMLData) VALUES (@act, 106374, GETDATE(), GETDATE(), @xml); INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@act, @paciente, 10)",
+                        new { act, paciente, xml = $"<ACT><StudyId>{studyId}</StudyId><Token>viejo</Token><ExpirationDate>{vence:dd/MM/yyyy}</ExpirationDate></ACT>" });
+                return act;
+            }
+            string vencido = Acto("S-1", DateTime.Today.AddDays(-1)), vigente = Acto("S-2", DateTime.Today);
+            Assert.Equal(2, (await api.Json(HttpMethod.Get, $"api/Acts/GetAll?paciente={paciente}&actTypeIDs=106374", token)).Count());
+            using (var db = api.Db())
+            {
+                string Xml(string act) => db.ExecuteScalar<string>("SELECT CAST(XMLData AS NVARCHAR(MAX)) FROM Act WHERE ActID = @act", new { act });
+                var renovado = System.Xml.Linq.XElement.Parse(Xml(vencido));
+                Assert.Equal(DateTime.Today.AddMonths(3).ToString("dd/MM/yyyy"), renovado.Element("ExpirationDate").Value);
+                Assert.Equal("user_name=prestadores&patient_id=30999888&accession_number=S-1", Abre(renovado.Element("Token").Value));
+                Assert.Contains("<Token>viejo</Token>", Xml(vigente));
+            }
+        }
+
         private async Task<string> Invitar(string token, int medico, int paciente)
         {
             var r = await Acts("RedConfianza", token, new { PacienteEntRoleID = paciente, MedicoEntRoleID = medico, Nombre = "Eva Sosa", TelefonoCelular = "011 4444-5555" });

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.XPath;
@@ -27,8 +28,10 @@ namespace Zenmevo.Webfeel.Application.Services.Acts
     {
         public ActVisorServices(DBContext dbContext) : base(dbContext) { }
 
-        /// <summary>El visor lista los actos de imágenes de estudios como los demás: no pide tokens al servicio de imágenes.</summary>
-        public ActVisorServices(DBContext dbContext, IImagesTokenService imagesTokenService) : this(dbContext) { }
+        private readonly IImagesTokenService imagesTokenService;
+
+        /// <summary>Con el servicio de imágenes, el visor renueva el token vencido de los actos de imágenes de estudios que lista.</summary>
+        public ActVisorServices(DBContext dbContext, IImagesTokenService imagesTokenService) : this(dbContext) { this.imagesTokenService = imagesTokenService; }
 
         /// <summary>El autor del acto a: su participación de usuario u, su persona pe.</summary>
         internal const string Autor = @" LEFT JOIN Participation u ON u.ActID = a.ActID AND u.ParticipationType = 998
@@ -56,7 +59,7 @@ namespace Zenmevo.Webfeel.Application.Services.Acts
 
         /// <summary>usuario: el EntRoleID del usuario que consulta, para marcar los actos que registró él.</summary>
         public IEnumerable<ActVisorHeader> GetAll(int paciente, IEnumerable<int?> actTypeIDs, int? usuario = null) =>
-            Headers(Query<Row>("SELECT " + Columns + " " + From + DelPaciente + Tipos(actTypeIDs) + " ORDER BY " + Orden, Param(paciente, actTypeIDs)), usuario);
+            Headers(RenovarTokens(paciente, Query<Row>("SELECT " + Columns + " " + From + DelPaciente + Tipos(actTypeIDs) + " ORDER BY " + Orden, Param(paciente, actTypeIDs))), usuario);
 
         public ActVisorPagedResult GetAllPaginated(int paciente, IEnumerable<int?> actTypeIDs, int page, int pageSize)
         {
@@ -81,8 +84,19 @@ namespace Zenmevo.Webfeel.Application.Services.Acts
             page = Math.Max(1, page);
             pageSize = Math.Max(1, pageSize);
             var pagina = Page<Row>(Columns, From + DelPaciente + Tipos(actTypeIDs) + condicion, Orden, Param(paciente, actTypeIDs), (page - 1) * pageSize, pageSize);
-            Headers(pagina.Items, null);
+            Headers(RenovarTokens(paciente, pagina.Items), null);
             return pagina;
+        }
+
+        /// <summary>Pide un token nuevo del visor para los actos de imágenes de estudios (106374) de la lista cuyo token venció.</summary>
+        private List<Row> RenovarTokens(int paciente, List<Row> rows)
+        {
+            var actos = rows.Where(r => r.ActTypeID == 106374).Select(r => r.ActID).ToList();
+            if (imagesTokenService == null || actos.Count == 0) return rows;
+            foreach (var xml in Query<string>("SELECT CAST(XMLData AS nvarchar(max)) FROM Act WHERE ActID IN @actos", new { actos }).Select(XElement.Parse))
+                if (DateTime.TryParseExact((string)xml.Element("ExpirationDate"), "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var vence) && vence < DateTime.Today)
+                    imagesTokenService.RefreshTokenAsync(paciente, (string)xml.Element("StudyId")).GetAwaiter().GetResult();
+            return rows;
         }
 
         private static List<Row> Headers(List<Row> rows, int? usuario)
