@@ -158,6 +158,37 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
+        public async Task TheDeskSetsTheAffiliateNumberAndThePracticeOfAnAppointment()
+        {
+            string staff = await api.UserToken();
+            int cita = Cita((await Paciente()).Id, 5), cobertura = api.CreateRole(600), plan = api.CreateRole(601);
+            foreach (var (afiliado, practica) in new[] { ("AF-1", "P-1"), ("AF-2", "P-2") })
+            {
+                var body = new { Cita = new { ID = cita, Prestaciones = new[] { new { Cobertura = new { EntRoleID = cobertura }, Plan = new { EntRoleID = plan }, NroAfiliado = afiliado, Prestacion = new { EntityID = practica } } } } };
+                Assert.Equal(HttpStatusCode.OK, (await api.Send(HttpMethod.Put, R + "UpdateCitaPrestacion", staff, body)).StatusCode);
+                using (var db = api.Db())
+                    Assert.Equal((afiliado, practica, afiliado), db.QuerySingle<(string, string, string)>("SELECT d.NroAfiliado, p.PrestacionID, p.NroAfiliado FROM DWCitas d LEFT JOIN CitaPrestacion p ON p.IDCita = d.IDCita WHERE d.IDCita = @cita", new { cita }));
+            }
+        }
+
+        [Fact]
+        public async Task TodaysListsLeaveOutTheHoursBeforeAndAfterTheirRange()
+        {
+            var (paciente, token) = await Paciente();
+            int antes = Cita(paciente, -90), ahora = Cita(paciente, 20), manana = Cita(paciente, 25 * 60);
+            Assert.Equal(new[] { ahora }, (await Get(token, M + "CitasHoy?IdSede=" + sede)).Select(c => (int)c["ID"]));
+            Scalar<int>("UPDATE Cita SET Estado = 'C' WHERE AgendaID = @agenda", new { agenda });
+            Assert.Equal(new[] { antes, ahora }, (await Get(await api.UserToken(), $"{R}GetCitasActivasHoy?idSede={sede}&estado=C")).Select(c => (int)c["ID"]));
+        }
+
+        [Fact]
+        public async Task TheSiteRoomsTellTheReceptionOfEachDesk()
+        {
+            var espacios = await Get(await api.UserToken(), "api/Sedes/GetConsultoriosBySede?sedeID=" + sede);
+            Assert.Equal((recepcion, null), ((int?)espacios["Puestos"].Single()["IDRecepcion"], (int?)espacios["Recepciones"].Single()["IDRecepcion"]));
+        }
+
+        [Fact]
         public async Task AttachmentsOfAnAppointmentAreSavedReadAndDeletedWithoutLogin()
         {
             var (paciente, _) = await Paciente();

@@ -116,7 +116,7 @@ UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherS
  AND (e.DateTo IS NULL OR e.DateTo >= @DateFrom)" + (esquema.DateTo == null ? "" : " AND e.DateFrom <= @DateTo") + ")" : "") + " ORDER BY Codigo",
                 new { esquema.IDAgenda, esquema.ID, esquema.DiaSemana, esquema.HoraDesde, esquema.HoraHasta, esquema.DateFrom, esquema.DateTo }));
 
-        private const string Espacios = "SELECT ID, Codigo, Descripcion, Tipo FROM EspacioFisico WHERE ";
+        private const string Espacios = "SELECT ID, Codigo, Descripcion, Tipo, IDRecepcion FROM EspacioFisico WHERE ";
 
         private static EspacioFisicoRecepPuesto PorTipo(List<EspacioFisico> espacios) => new EspacioFisicoRecepPuesto
         {

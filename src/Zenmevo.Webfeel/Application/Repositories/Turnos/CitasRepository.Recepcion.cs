@@ -15,15 +15,17 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
 
         /// <summary>
         /// Deja en la fila de la cita del data warehouse (DWCitas, la que leen las autorizaciones) la cobertura y el plan (EntityID)
-        /// de su primera prestación y el prestador (rol Prestador de la entidad prestadorEID; ninguno sin ella).
+        /// y el número de afiliado de su primera prestación y el prestador (rol Prestador de la entidad prestadorEID; ninguno sin ella);
+        /// con la práctica, guarda también las prestaciones de la cita.
         /// </summary>
         public void UpdateCitaPrestacion(Cita cita, string prestadorEID)
         {
             Get(cita.ID, TraerDatos.SOLO_TURNO, false);
             var prestacion = cita.Prestaciones.First();
             Execute(@"INSERT INTO DWCitas (IDCita) SELECT @idCita WHERE NOT EXISTS (SELECT 1 FROM DWCitas WHERE IDCita = @idCita);
-UPDATE DWCitas SET IDClient = @idClient, IDPlan = @idPlan, ProviderID = (SELECT TOP 1 EntRoleID FROM EntityRole WHERE EntityID = @prestadorEID AND RoleID = @rol) WHERE IDCita = @idCita",
-                new { idCita = cita.ID, idClient = prestacion.Cobertura?.EntityID, idPlan = prestacion.Plan?.EntityID, prestadorEID, rol = (int)Roles.Prestador });
+UPDATE DWCitas SET IDClient = @idClient, IDPlan = @idPlan, NroAfiliado = @nroAfiliado, ProviderID = (SELECT TOP 1 EntRoleID FROM EntityRole WHERE EntityID = @prestadorEID AND RoleID = @rol) WHERE IDCita = @idCita",
+                new { idCita = cita.ID, idClient = prestacion.Cobertura?.EntityID, idPlan = prestacion.Plan?.EntityID, prestacion.NroAfiliado, prestadorEID, rol = (int)Roles.Prestador });
+            if (!string.IsNullOrEmpty(prestacion.Prestacion?.EntityID)) GuardarPrestaciones(cita.ID, cita.Prestaciones);
         }
     
         /// <summary>Los actos de la cita (CitaAct), con sus participaciones y su tipo. Los actos de las citas no tienen estado ni

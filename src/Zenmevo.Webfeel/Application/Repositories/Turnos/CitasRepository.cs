@@ -152,8 +152,8 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
             if (c.idEspecialidad != null) w.Add("c.AgendaID IN (SELECT AgendaID FROM AgendaEspecialidad WHERE EspecialidadID = @idEspecialidad)");
             if (c.idSede != null) w.Add("c.AgendaID IN (SELECT ID FROM Agenda WHERE SedeID = @idSede)");
             if (c.Sedes?.Count > 0) w.Add("c.AgendaID IN (SELECT ID FROM Agenda WHERE SedeID IN @Sedes)");
-            if (c.desde != null) w.Add("c.Fecha >= @desdeDia");
-            if (c.hasta != null) w.Add("c.Fecha <= @hastaDia");
+            if (c.desde != null) w.Add("c.Fecha >= @desdeDia" + (c.desde.Value.TimeOfDay == TimeSpan.Zero ? "" : " AND (c.Fecha > @desdeDia OR c.Hora >= @desdeHora)"));
+            if (c.hasta != null) w.Add("c.Fecha <= @hastaDia" + (c.hasta.Value.TimeOfDay == TimeSpan.Zero ? "" : " AND (c.Fecha < @hastaDia OR c.Hora <= @hastaHora)"));
             if (!c.incluirHistorialCitas) w.Add("c.Fecha >= @hoy");
             if (c.fechaHora != null) w.Add("c.Fecha = @dia" + (c.fechaHora.Value.TimeOfDay == TimeSpan.Zero ? "" : " AND c.Hora = @hora"));
             if (c.estados?.Count > 0) w.Add("c.Estado IN @estados");
@@ -168,7 +168,7 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
         private static DynamicParameters Parametros(CriterioBuscaCitasDTO c)
         {
             var p = new DynamicParameters(c);
-            p.AddDynamicParams(new { desdeDia = c.desde?.Date, hastaDia = c.hasta?.Date, hoy = DateTime.Today, dia = c.fechaHora?.Date, hora = c.fechaHora?.TimeOfDay });
+            p.AddDynamicParams(new { desdeDia = c.desde?.Date, hastaDia = c.hasta?.Date, desdeHora = c.desde?.TimeOfDay, hastaHora = c.hasta?.TimeOfDay, hoy = DateTime.Today, dia = c.fechaHora?.Date, hora = c.fechaHora?.TimeOfDay });
             return p;
         }
 
