@@ -246,6 +246,19 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
         }
 
         [Fact]
+        public async Task TheClinicalSummaryListsEachProblemByItsLatestRecord()
+        {
+            var (token, patient, user) = await Setup(403);
+            var (_, problem) = Catalogues("Alta");
+            string actId = await SoapNote(token, patient, "Disnea", null, problem);
+            await Ok(HttpMethod.Post, "api/SoapNote/PostAsync?paciente=" + patient, token, new { Subjective = "Dolor", Problems = new[] { new { Text = "Gastritis" } } });
+            using (var db = api.Db())   // a later record of the diagnosis, inactive
+                db.Execute("INSERT INTO ActProblem (EntityID, ActID, PatientEntRoleID, Code, Text, Active, CreationDT) VALUES (@id, @actId, @patient, @problem, 'Alta', 0, DATEADD(MINUTE, 1, GETDATE()))",
+                    new { id = Guid.NewGuid().ToString(), actId, patient, problem });
+            Assert.Equal(new[] { "Gastritis" }, (await Ok(HttpMethod.Get, "api/ClinicalSummary?patientEntRoleId=" + patient, token))["Relevants"].Select(p => (string)p["Text"]));
+        }
+
+        [Fact]
         public async Task TheCataloguesAreSearchedAndPaged()
         {
             var (token, patient, user) = await Setup();

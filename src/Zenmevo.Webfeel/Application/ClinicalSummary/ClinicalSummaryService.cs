@@ -102,7 +102,7 @@ namespace Zenmevo.Webfeel.Application.ClinicalSummary
                     ActID = r.ActID, ActTypeID = r.ActTypeID, ActTypeDesc = r.ActTypeDesc, Date = r.ActDateFrom,
                     Autor = ActVisorServices.Nombre(r.Names, r.SurNames), Items = Items(r)
                 }).ToList(),
-                Relevants = problemas.Where(p => p.Active).GroupBy(p => (p.Code ?? p.Text).ToUpperInvariant()).Select(g => g.First()).ToList(),
+                Relevants = problemas.GroupBy(p => (p.Code ?? p.Text).ToUpperInvariant()).Select(g => g.First()).Where(p => p.Active).ToList(),
                 Medications = medicamentos.ToList()
             };
         }
