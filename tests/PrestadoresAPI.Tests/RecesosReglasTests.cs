@@ -83,5 +83,16 @@ namespace PrestadoresAPI.Tests
             Assert.Equal(new[] { id }, reglasCita["Reglas"].Select(r => (int)r["ID"]));
             Assert.Contains("No se encontró la cita", await t.Refused(HttpMethod.Get, "api/Reglas/GetReglasCita?CitaID=0"));
         }
+
+        [Fact]
+        public async Task AWithdrawnRuleKeepsItsExternalProcessFlag()
+        {
+            var t = await new Turnos(api).Login();
+            int id = (int)(await t.Json(HttpMethod.Post, "api/Reglas/Guardar?procesoExterno=true", new { Schema = "EdadMaxima", SedeID = t.Sede, FechaDesde = Turnos.Dia }))["ID"];
+            await t.Json(HttpMethod.Post, "api/Reglas/Borrar/" + id);
+            var borrada = await t.Json(HttpMethod.Get, "api/Reglas/Get/" + id);
+            Assert.Null(borrada["Activa"]);   // false, left out
+            Assert.Equal(true, (bool?)borrada["ProcesoExterno"]);
+        }
     }
 }

@@ -30,7 +30,7 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
             var regla = Get(id) ?? throw new BusinessException("La regla no existe.");
             regla.Activa = false;
             regla.Usuario = usuario;
-            Guardar(regla, false, true);
+            Guardar(regla, regla.ProcesoExterno, true);
         }
 
         /// <summary>Crea la regla (sin ID) o la cambia, guardando antes la versión anterior si se pide.</summary>
