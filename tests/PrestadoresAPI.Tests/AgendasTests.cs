@@ -27,14 +27,17 @@ namespace PrestadoresAPI.Tests
             Especialidad = api.CreateRole(500);
         }
 
-        /// <summary>Logs in a booking administrator, who works for the company when one is given.</summary>
+        /// <summary>Logs in a booking administrator, who works for the company given or else for a new one that holds the site.</summary>
         public async Task<Turnos> Login(string empresa = null)
         {
             string alias = "turnos" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string entityId = api.CreateUser(alias, "clave123", 998, 210);
-            if (empresa != null)
-                using (var db = api.Db())
-                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 990, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
+            using (var db = api.Db())
+            {
+                if (empresa == null)
+                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 990, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa = empresa = Guid.NewGuid().ToString(), Sede });
+                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 990, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
+            }
             Token = await api.Token(alias, "clave123");
             return this;
         }
@@ -123,6 +126,16 @@ namespace PrestadoresAPI.Tests
 
             Assert.Equal(new[] { propia }, (await t.Json(HttpMethod.Get, $"api/Agendas/GetByAgendable?agendable={t.Agendable}")).Select(a => (int)a["ID"]));
             Assert.Equal(new[] { t.Sede }, (await t.Json(HttpMethod.Get, $"api/Agendas/GetParticipantes?agendableID={t.Agendable}"))["Sedes"].Select(s => (int)s["EntRoleID"]));
+        }
+
+        [Fact]
+        public async Task UsersOfNoCompanySeeNoAgendas()
+        {
+            var t = await new Turnos(api).Login();
+            await t.Agenda();
+            string token = await api.UserToken();
+            Assert.Empty(await api.Json(HttpMethod.Get, $"api/Agendas/GetByAgendable?agendable={t.Agendable}", token));
+            Assert.Empty((await api.Json(HttpMethod.Get, $"api/Agendas/GetParticipantes?agendableID={t.Agendable}", token))["Agendables"]);
         }
 
         [Fact]

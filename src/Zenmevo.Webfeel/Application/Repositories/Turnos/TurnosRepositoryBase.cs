@@ -13,8 +13,8 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
     {
         protected TurnosRepositoryBase(DBContext dbContext) : base(dbContext) { }
 
-        /// <summary>Condición sobre la agenda a: su sede es instancia de alguna de las empresas (@empresas); sin empresas, todas.</summary>
-        protected static string EnEmpresas(List<string> empresas, bool useCollate) => empresas == null || empresas.Count == 0 ? "" :
+        /// <summary>Condición sobre la agenda a: su sede es instancia de alguna de las empresas (@empresas); sin lista, todas.</summary>
+        protected static string EnEmpresas(List<string> empresas, bool useCollate) => empresas == null ? "" :
             " AND a.SedeID IN (SELECT er.EntRoleID FROM EntityRole er WHERE " + SedeRepository.DeEmpresas(useCollate) + ")";
 
         /// <summary>Agendas (alias a) que cumplen la condición, con los EntRoleID de su sede, agendables y especialidades.</summary>
