@@ -60,10 +60,10 @@ namespace PrestadoresAPI.Tests
         public async Task Images_are_pulled_from_HLServer_into_acts_with_viewer_tokens_and_the_all_studies_flag()
         {
             var (token, medico, _) = await Medico();
-            int paciente = Paciente("30111222", "EGES-7001"), otro = Paciente("28444555", "EGES-7002");
+            int paciente = Paciente("30111222", "5001"), otro = Paciente("28444555", "EGES-7002");
 
             Assert.Equal(2, (int)(await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // the doctor's studies of the last five years
-            Assert.Contains("\"pacEgeId\":\"EGES-7001\"", (string)(await api.Received("hlserver"))["body"]);
+            Assert.Contains("\"pacEgeId\":\"5001\"", (string)(await api.Received("hlserver"))["body"]);
             using (var db = api.Db())
             {
                 var actos = db.Query<string>("SELECT CAST(a.XMLData AS NVARCHAR(MAX)) FROM Act a JOIN Participation p ON p.ActID = a.ActID AND p.EntRoleID = @medico WHERE a.ActTypeID = 106374", new { medico }).ToList();

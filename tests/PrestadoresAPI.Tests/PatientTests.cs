@@ -109,6 +109,8 @@ namespace PrestadoresAPI.Tests
             var found = await api.Json(HttpMethod.Get, "api/Patient/Search?NroDoc=30111222&TipoDoc=DNI", null);
             Assert.Equal(("Lucía", "lucia.fernandez@correo.local", "5001"), ((string)found.Single()["Names"], (string)found[0]["Email"], (string)found[0]["XMLData"]["ACT"]["DadosPessoais"]["EGESID"]));
             Assert.Equal(30111222L, (long)JObject.Parse((string)(await api.Received("hlserver"))["body"])["numeroDocumento"]);
+            int medico = api.CreateRole(403, "<Profesional><Tipo_Matricula>Nacional</Tipo_Matricula><Nro_Matricula>99887</Nro_Matricula></Profesional>");
+            Assert.Equal(1, (int?)(await api.Json(HttpMethod.Post, "api/Acts/FetchImages", await api.UserToken(), new { entRoleID = id, profesional = medico }))["imagesCount"]);   // its renal ultrasound
 
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "PAS", numeroDocumento = 1 })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "DNI", numeroDocumento = 0 })).StatusCode);
