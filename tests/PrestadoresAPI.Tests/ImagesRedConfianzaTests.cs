@@ -61,6 +61,7 @@ namespace PrestadoresAPI.Tests
         {
             var (token, medico, _) = await Medico();
             int paciente = Paciente("30111222", "5001"), otro = Paciente("28444555", "EGES-7002");
+            Assert.True((bool)(await Acts("InsertarRedConfianza", null, new { Token = await Invitar(token, medico, paciente), AceptaRed = true }))["Success"]);
 
             Assert.Equal(2, (int)(await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // the doctor's studies of the last five years
             Assert.Contains("\"pacEgeId\":\"5001\"", (string)(await api.Received("hlserver"))["body"]);
@@ -72,6 +73,8 @@ namespace PrestadoresAPI.Tests
                 Assert.Contains(actos, x => x.Contains("<StudyId>200215</StudyId>") && x.Contains("<Inhibido>True"));
             }
             Assert.Null((await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // 0, left out
+            using (var db = api.Db())   // the doctor-patient link and one per study
+                Assert.Equal(3, db.ExecuteScalar<int>("SELECT COUNT(1) FROM EntityRelation r JOIN EntityRole p ON p.EntityID = r.EntityRelatedID WHERE p.EntRoleID = @paciente AND r.RelationType = 'medico_paciente'", new { paciente }));
             Assert.Equal(1, (int)(await Acts("FetchImages", token, new { entRoleID = otro, profesional = medico }))["imagesCount"]);
 
             // the request's patientDni carries the patient's EntRoleID

@@ -944,6 +944,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                       AND EntityRelatedID = @entityPaciente
                       AND RolRelatedID = 10
                       AND RelationType = 'medico_paciente'
+                      AND XMLData.exist('/InfElectronico') = 1
                 ";
                 checkCmd.Parameters.Add(new SqlParameter("@entityMedico", SqlDbType.NVarChar) { Value = entityMedico });
                 checkCmd.Parameters.Add(new SqlParameter("@entityPaciente", SqlDbType.NVarChar) { Value = entityPaciente });
@@ -963,6 +964,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                                   AND RolID = 403
                                   AND EntityRelatedID = @entityPaciente
                                   AND RolRelatedID = 10
+                                  AND XMLData.exist('/InfElectronico') = 1
                                   AND RelationType = 'medico_paciente';
                             ";
                     cmd.CommandType = CommandType.Text;
@@ -1043,7 +1045,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             // RolRelatedID = 10 (paciente)
             var relation = relRepo
                 .Get(entityID: null, rolID: 403, entityRelatedID: entityId, rolRelatedID: 10, relationType: null)
-                .FirstOrDefault();
+                .FirstOrDefault(r => r.XMLData?.StartsWith("<InfElectronico>") == true);
             if (relation == null)
                 throw new Exception("No se encontró EntityRelation con esos parámetros");
 
