@@ -60,10 +60,11 @@ namespace PrestadoresAPI.Tests
         public async Task Images_are_pulled_from_HLServer_into_acts_with_viewer_tokens_and_the_all_studies_flag()
         {
             var (token, medico, _) = await Medico();
-            int paciente = Paciente("30111222", "EGES-7001"), otro = Paciente("28444555", "EGES-7002");
+            int paciente = Paciente("30111222", "5001"), otro = Paciente("28444555", "EGES-7002");
+            Assert.True((bool)(await Acts("InsertarRedConfianza", null, new { Token = await Invitar(token, medico, paciente), AceptaRed = true }))["Success"]);
 
             Assert.Equal(2, (int)(await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // the doctor's studies of the last five years
-            Assert.Contains("\"pacEgeId\":\"EGES-7001\"", (string)(await api.Received("hlserver"))["body"]);
+            Assert.Contains("\"pacEgeId\":\"5001\"", (string)(await api.Received("hlserver"))["body"]);
             using (var db = api.Db())
             {
                 var actos = db.Query<string>("SELECT CAST(a.XMLData AS NVARCHAR(MAX)) FROM Act a JOIN Participation p ON p.ActID = a.ActID AND p.EntRoleID = @medico WHERE a.ActTypeID = 106374", new { medico }).ToList();
@@ -72,6 +73,8 @@ namespace PrestadoresAPI.Tests
                 Assert.Contains(actos, x => x.Contains("<StudyId>200215</StudyId>") && x.Contains("<Inhibido>True"));
             }
             Assert.Null((await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // 0, left out
+            using (var db = api.Db())   // the doctor-patient link and one per study
+                Assert.Equal(3, db.ExecuteScalar<int>("SELECT COUNT(1) FROM EntityRelation r JOIN EntityRole p ON p.EntityID = r.EntityRelatedID WHERE p.EntRoleID = @paciente AND r.RelationType = 'medico_paciente'", new { paciente }));
             Assert.Equal(1, (int)(await Acts("FetchImages", token, new { entRoleID = otro, profesional = medico }))["imagesCount"]);
 
             // the request's patientDni carries the patient's EntRoleID
