@@ -3,18 +3,22 @@
 // decided from data/hlserver-coberturas.json and what it receives: the coverage (<Cobertura>, HLServer's code) must be in the
 // table, the affiliate number must match its pattern and not be one of its "bajas"; each practice is authorised up to the
 // coverage's limit for its code ("*" for the others, 0 = not covered), so a request for more gets a partial authorisation.
-// Every authorisation gets a new control code, which can be cancelled once.
+// Every authorisation gets a new control code, which can be cancelled once; the codes are kept in the data folder, so that
+// they stay unique across restarts.
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 public static class HLServerAutorizacion
 {
     static readonly Dictionary<string, bool> anuladas = new();   // control code -> cancelled
-    static int numero;
+    static string guardadas;
 
     public static void Map(WebApplication app)
     {
         var coberturas = Stub.DataJson("hlserver-coberturas.json")["coberturas"].AsArray();
+        guardadas = Path.Combine(Stub.DataDir, "hlserver-autorizaciones.json");
+        if (File.Exists(guardadas)) foreach (var a in JsonSerializer.Deserialize<Dictionary<string, bool>>(File.ReadAllText(guardadas))) anuladas[a.Key] = a.Value;
         app.MapPost("/hlserver/autorizaciones", (HttpContext c) =>
         {
             XElement s;
@@ -27,6 +31,7 @@ public static class HLServerAutorizacion
                 if (op == "Anulacion") Anular((string)s.Element("CodigoControl"), r);
                 else if (op == "Elegibilidad" || op == "Autorizacion") Evaluar(s, op == "Autorizacion", coberturas, r);
                 else return Results.BadRequest("Operacion desconocida: " + op);
+                File.WriteAllText(guardadas, JsonSerializer.Serialize(anuladas));
             }
             return Results.Text(r.ToString(), "application/xml");
         });
@@ -45,7 +50,7 @@ public static class HLServerAutorizacion
             r.Add(new XElement("Autorizada", false), new XElement("Codigo", rechazo == null ? "B" : "M"), new XElement("Mensaje", rechazo ?? "Afiliado habilitado"));
             return;
         }
-        string control = "HL" + DateTime.Now.ToString("yyMMdd") + (++numero).ToString("D5");
+        string control = "HL" + DateTime.Now.ToString("yyMMdd") + (anuladas.Count + 1).ToString("D5");
         var practicas = s.Element("Practicas")?.Elements("Practica").Select(p =>
         {
             int pedida = (int)p.Attribute("Cantidad");
