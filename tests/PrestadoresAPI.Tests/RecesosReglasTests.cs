@@ -92,8 +92,7 @@ namespace PrestadoresAPI.Tests
             int id = (int)(await t.Json(HttpMethod.Post, "api/Reglas/Guardar?procesoExterno=true", new { Schema = "EdadMaxima", SedeID = t.Sede, FechaDesde = Turnos.Dia }))["ID"];
             await t.Json(HttpMethod.Post, "api/Reglas/Borrar/" + id);
             var borrada = await t.Json(HttpMethod.Get, "api/Reglas/Get/" + id);
-            Assert.Null(borrada["Activa"]);   // false, left out
-            Assert.Equal(true, (bool?)borrada["ProcesoExterno"]);
+            Assert.Equal((false, true), ((bool)borrada["Activa"], (bool)borrada["ProcesoExterno"]));
         }
     }
 }
