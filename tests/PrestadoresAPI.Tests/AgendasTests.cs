@@ -27,14 +27,17 @@ namespace PrestadoresAPI.Tests
             Especialidad = api.CreateRole(500);
         }
 
-        /// <summary>Logs in a booking administrator, who works for the company when one is given.</summary>
+        /// <summary>Logs in a booking administrator, who works for the company given or else for a new one that holds the site.</summary>
         public async Task<Turnos> Login(string empresa = null)
         {
             string alias = "turnos" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string entityId = api.CreateUser(alias, "clave123", 998, 210);
-            if (empresa != null)
-                using (var db = api.Db())
-                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 990, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
+            using (var db = api.Db())
+            {
+                if (empresa == null)
+                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 995, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa = empresa = Guid.NewGuid().ToString(), Sede });
+                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) VALUES (@empresa, 995, @entityId, 998, 'UsuarioPermisoEmpresa')", new { empresa, entityId });
+            }
             Token = await api.Token(alias, "clave123");
             return this;
         }
@@ -99,10 +102,11 @@ namespace PrestadoresAPI.Tests
             var especialidades = await t.Json(HttpMethod.Get, $"api/Agendas/GetEspecialidadesDisponiblesBySedeAgendable?SedeID={t.Sede}&AgendableID={t.Agendable}");
             Assert.Contains(t.Especialidad, especialidades.Select(e => (int)e["EntRoleID"]));
 
-            await t.Json(HttpMethod.Put, "api/Agendas/Update", new { ID = id, Sede = new { EntRoleID = t.Sede }, DateFrom = Turnos.Dia.AddDays(-7), DateTo = Turnos.Dia.AddDays(60), Agendables = new[] { new { EntRoleID = t.Agendable } } });
+            await t.Json(HttpMethod.Put, "api/Agendas/Update", new { ID = id, Sede = new { EntRoleID = t.Sede }, DateFrom = Turnos.Dia.AddDays(-7), DateTo = Turnos.Dia.AddDays(60), Web = false, Agendables = new[] { new { EntRoleID = t.Agendable } } });
             await t.Json(HttpMethod.Put, "api/Agendas/Close", new { AgendaID = id, FechaBaja = Turnos.Dia.AddDays(30) });
             agenda = (await t.Json(HttpMethod.Get, $"api/Agendas/GetByAgendable?agendable={t.Agendable}&datosCompletos=true")).Single();
             Assert.Equal(Turnos.Dia.AddDays(30), (DateTime)agenda["DateTo"]);
+            Assert.False((bool)agenda["Web"]);
             Assert.Empty(agenda["Especialidades"]);
             Assert.Equal(Turnos.Dia.AddDays(30), (DateTime)agenda["Esquemas"].Single()["DateTo"]);
 
@@ -111,18 +115,39 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
+        public async Task AvailableSpecialtiesAreThoseOfTheAgendablesAgendasAtTheSite()
+        {
+            var t = await new Turnos(api).Login();
+            var otro = new Turnos(api, t.Sede);
+            await t.Agenda();
+            string Url(int agendable) => $"api/Agendas/GetEspecialidadesDisponiblesBySedeAgendable?SedeID={t.Sede}&AgendableID={agendable}";
+            Assert.Equal(new[] { t.Especialidad }, (await t.Json(HttpMethod.Get, Url(t.Agendable))).Select(e => (int)e["EntRoleID"]));
+            Assert.Contains(otro.Especialidad, (await t.Json(HttpMethod.Get, Url(otro.Agendable))).Select(e => (int)e["EntRoleID"]));   // no agendas there: every specialty
+        }
+
+        [Fact]
         public async Task CompanyUsersSeeOnlyTheAgendasOfTheCompanySites()
         {
             var t = new Turnos(api);
             string empresa = Guid.NewGuid().ToString();
             using (var db = api.Db())
-                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 990, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa, t.Sede });
+                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT @empresa, 995, EntityID, 994, 'InstanciaSede' FROM EntityRole WHERE EntRoleID = @Sede", new { empresa, t.Sede });
             await t.Login(empresa);
             int propia = await t.Agenda();
             await t.Agenda("14:00", "16:00", sede: new Turnos(api).Sede);
 
             Assert.Equal(new[] { propia }, (await t.Json(HttpMethod.Get, $"api/Agendas/GetByAgendable?agendable={t.Agendable}")).Select(a => (int)a["ID"]));
             Assert.Equal(new[] { t.Sede }, (await t.Json(HttpMethod.Get, $"api/Agendas/GetParticipantes?agendableID={t.Agendable}"))["Sedes"].Select(s => (int)s["EntRoleID"]));
+        }
+
+        [Fact]
+        public async Task UsersOfNoCompanySeeNoAgendas()
+        {
+            var t = await new Turnos(api).Login();
+            await t.Agenda();
+            string token = await api.UserToken();
+            Assert.Empty(await api.Json(HttpMethod.Get, $"api/Agendas/GetByAgendable?agendable={t.Agendable}", token));
+            Assert.Empty((await api.Json(HttpMethod.Get, $"api/Agendas/GetParticipantes?agendableID={t.Agendable}", token))["Agendables"]);
         }
 
         [Fact]

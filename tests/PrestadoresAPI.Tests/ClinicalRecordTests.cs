@@ -94,11 +94,11 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
             Assert.Equal(problem, (string)(await Ok(HttpMethod.Get, "api/Problem/GetByAct?ActID=" + actId, token)).Single()["Code"]);
 
             await Ok(HttpMethod.Put, $"api/SoapNote/PutAsync?actID={actId}&paciente={patient}&usuario={user}", token,
-                new { Subjective = "Tos que mejora", Medicaments = new[] { new { GenericName = "paracetamol", Quantity = 1 } }, Problems = new object[0] });
+                new { Subjective = "Tos que mejora", Medicaments = new[] { new { GenericName = "paracetamol", Quantity = 1 } }, Problems = new[] { new { Code = problem, Active = false } } });
             note = await Ok(HttpMethod.Get, "api/SoapNote?actID=" + actId, token);
             Assert.Equal("Tos que mejora", (string)note["Subjective"]);
             Assert.Equal("paracetamol", (string)note["Medicaments"].Single()["GenericName"]);
-            Assert.Empty(note["Problems"]);
+            Assert.False((bool)note["Problems"].Single()["Active"]);
             await Ok(HttpMethod.Put, $"api/SoapNote/PutAsync?actID={actId}&paciente={patient}&usuario={user}", token, new { Subjective = "Tos que mejora" });
             Assert.Single((await Ok(HttpMethod.Get, "api/SoapNote?actID=" + actId, token))["Medicaments"]);
 
@@ -243,6 +243,19 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
             Assert.Equal(new[] { "Motivo de consulta", "Disnea" }, new[] { (string)items[0]["Label"], (string)items[0]["Value"] });
             Assert.Equal("Resumen asma bronquial", (string)summary["Relevants"].Single()["Text"]);
             Assert.Equal("Resumen inhalador", (string)summary["Medications"].Single()["text"]);
+        }
+
+        [Fact]
+        public async Task TheClinicalSummaryListsEachProblemByItsLatestRecord()
+        {
+            var (token, patient, user) = await Setup(403);
+            var (_, problem) = Catalogues("Alta");
+            string actId = await SoapNote(token, patient, "Disnea", null, problem);
+            await Ok(HttpMethod.Post, "api/SoapNote/PostAsync?paciente=" + patient, token, new { Subjective = "Dolor", Problems = new[] { new { Text = "Gastritis" } } });
+            using (var db = api.Db())   // a later record of the diagnosis, inactive
+                db.Execute("INSERT INTO ActProblem (EntityID, ActID, PatientEntRoleID, Code, Text, Active, CreationDT) VALUES (@id, @actId, @patient, @problem, 'Alta', 0, DATEADD(MINUTE, 1, GETDATE()))",
+                    new { id = Guid.NewGuid().ToString(), actId, patient, problem });
+            Assert.Equal(new[] { "Gastritis" }, (await Ok(HttpMethod.Get, "api/ClinicalSummary?patientEntRoleId=" + patient, token))["Relevants"].Select(p => (string)p["Text"]));
         }
 
         [Fact]

@@ -60,10 +60,11 @@ namespace PrestadoresAPI.Tests
         public async Task ImagesArePulledFromHLServerIntoActsWithViewerTokensAndTheAllStudiesFlag()
         {
             var (token, medico, _) = await Medico();
-            int paciente = Paciente("30111222", "EGES-7001"), otro = Paciente("28444555", "EGES-7002");
+            int paciente = Paciente("30111222", "5001"), otro = Paciente("28444555", "EGES-7002");
+            Assert.True((bool)(await Acts("InsertarRedConfianza", null, new { Token = await Invitar(token, medico, paciente), AceptaRed = true }))["Success"]);
 
             Assert.Equal(2, (int)(await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // the doctor's studies of the last five years
-            Assert.Contains("\"pacEgeId\":\"EGES-7001\"", (string)(await api.Received("hlserver"))["body"]);
+            Assert.Contains("\"pacEgeId\":\"5001\"", (string)(await api.Received("hlserver"))["body"]);
             using (var db = api.Db())
             {
                 var actos = db.Query<string>("SELECT CAST(a.XMLData AS NVARCHAR(MAX)) FROM Act a JOIN Participation p ON p.ActID = a.ActID AND p.EntRoleID = @medico WHERE a.ActTypeID = 106374", new { medico }).ToList();
@@ -72,6 +73,8 @@ namespace PrestadoresAPI.Tests
                 Assert.Contains(actos, x => x.Contains("<StudyId>200215</StudyId>") && x.Contains("<Inhibido>True"));
             }
             Assert.Null((await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // 0, left out
+            using (var db = api.Db())   // the doctor-patient link and one per study
+                Assert.Equal(3, db.ExecuteScalar<int>("SELECT COUNT(1) FROM EntityRelation r JOIN EntityRole p ON p.EntityID = r.EntityRelatedID WHERE p.EntRoleID = @paciente AND r.RelationType = 'medico_paciente'", new { paciente }));
             Assert.Equal(1, (int)(await Acts("FetchImages", token, new { entRoleID = otro, profesional = medico }))["imagesCount"]);
 
             // the request's patientDni carries the patient's EntRoleID
@@ -82,6 +85,31 @@ namespace PrestadoresAPI.Tests
             Assert.Equal("user_name=prestadores&patient_id=30111222&accession_number=A1001",
                 Abre(await Acts("GetPatientImages", token, new { patientDni = paciente.ToString(), accession_number = "A100" })));
             Assert.Equal(HttpStatusCode.BadRequest, (await Post("GetPatientImages", token, new { patientDni = paciente.ToString(), accession_number = "A4004" })).Item1);   // another patient's
+        }
+
+        [Fact]
+        public async Task ListingAPatientsActsRenewsTheExpiredViewerTokensOfImagingStudies()
+        {
+            var (token, _, _) = await Medico();
+            int paciente = Paciente("30999888", "EGES-Z");
+            string Acto(string studyId, DateTime vence)
+            {
+                string act = Guid.NewGuid().ToString();
+                using (var db = api.Db())
+                    db.Execute("INSERT INTO Act (ActID, ActTypeID, ActDateFrom, LastUpdateDT, XMLData) VALUES (@act, 106374, GETDATE(), GETDATE(), @xml); INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@act, @paciente, 10)",
+                        new { act, paciente, xml = $"<ACT><StudyId>{studyId}</StudyId><Token>viejo</Token><ExpirationDate>{vence:dd/MM/yyyy}</ExpirationDate></ACT>" });
+                return act;
+            }
+            string vencido = Acto("S-1", DateTime.Today.AddDays(-1)), vigente = Acto("S-2", DateTime.Today);
+            Assert.Equal(2, (await api.Json(HttpMethod.Get, $"api/Acts/GetAll?paciente={paciente}&actTypeIDs=106374", token)).Count());
+            using (var db = api.Db())
+            {
+                string Xml(string act) => db.ExecuteScalar<string>("SELECT CAST(XMLData AS NVARCHAR(MAX)) FROM Act WHERE ActID = @act", new { act });
+                var renovado = System.Xml.Linq.XElement.Parse(Xml(vencido));
+                Assert.Equal(DateTime.Today.AddMonths(3).ToString("dd/MM/yyyy"), renovado.Element("ExpirationDate").Value);
+                Assert.Equal("user_name=prestadores&patient_id=30999888&accession_number=S-1", Abre(renovado.Element("Token").Value));
+                Assert.Contains("<Token>viejo</Token>", Xml(vigente));
+            }
         }
 
         private async Task<string> Invitar(string token, int medico, int paciente)
@@ -128,6 +156,20 @@ namespace PrestadoresAPI.Tests
                 string entidad = "RedConfianzaInvitacion:" + db.ExecuteScalar<long>("SELECT Id FROM RedConfianzaInvitaciones WHERE PacienteEntRoleID = @paciente", new { paciente });
                 Assert.Equal(new[] { "Crear solicitud", "Solicitud Aprobada" }, db.Query<string>("SELECT Accion FROM AuditoriaCambios WHERE EntidadId = @entidad ORDER BY Id", new { entidad }));
             }
+        }
+
+        [Fact]
+        public async Task ADoctorRegisteredThroughTheAPIIsNamedInTheInvitationAndTheAudit()
+        {
+            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), dni = new Random().Next(10000000, 40000000).ToString();
+            string entity = (string)(await api.Json(HttpMethod.Post, "api/Account/RegisterAgendable", null, new { Usuario = new { Alias = alias, Clave = "clave1", Email = alias + "@test.local" },
+                Agendable = new { Names = "Juan", SurNames = "Paz", Sexo = "M", DNI = dni, MatriculaTipo = "Nacional", MatriculaNro = "55124" }, Sedes = new[] { new { Description = "Sede" } } }))["EntityID"];
+            int medico, paciente = Paciente("31000333", "EGES-Z");
+            using (var db = api.Db()) medico = db.ExecuteScalar<int>("SELECT EntRoleID FROM EntityRole WHERE EntityID = @entity AND RoleID = 403", new { entity });
+            await Invitar(await api.Token(alias, "clave1"), medico, paciente);
+            Assert.Contains("Dr./Dra. Juan Paz te invita", (string)JObject.Parse((string)(await api.Received("whatsapp"))["body"])["mensajes"][0]["mensaje"]);
+            using (var db = api.Db())
+                Assert.Equal(("Juan", dni), db.QuerySingle<(string, string)>("SELECT MedicoNombre, MedicoDNI FROM RedConfianzaAuditoria WHERE PacienteEntRoleID = @paciente", new { paciente }));
         }
 
         [Fact]

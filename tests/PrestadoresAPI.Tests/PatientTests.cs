@@ -61,6 +61,15 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
+        public async Task PatientsAreFoundByTheirAppointment()
+        {
+            int Cita(int paciente) { using (var db = api.Db()) return db.ExecuteScalar<int>("INSERT INTO Cita (AgendaID, Fecha, Hora, PacienteID) OUTPUT INSERTED.ID VALUES (0, GETDATE(), '10:00', @paciente)", new { paciente }); }
+            foreach (int paciente in new[] { (int)(await api.CreatePatient(Dni()))["EntRoleID"], (int)(await api.CreatePatient(Dni()))["EntRoleID"] })
+                Assert.Equal(new[] { paciente }, (await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=" + Cita(paciente), null)).Select(p => (int)p["EntRoleID"]));
+            Assert.Empty(await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=-1", null));
+        }
+
+        [Fact]
         public async Task CreationRefusesRepeatedDocumentsAndCoveragesAndRequiresACoverageAndAUser()
         {
             string dni = Dni();
@@ -109,6 +118,8 @@ namespace PrestadoresAPI.Tests
             var found = await api.Json(HttpMethod.Get, "api/Patient/Search?NroDoc=30111222&TipoDoc=DNI", null);
             Assert.Equal(("Lucía", "lucia.fernandez@correo.local", "5001"), ((string)found.Single()["Names"], (string)found[0]["Email"], (string)found[0]["XMLData"]["ACT"]["DadosPessoais"]["EGESID"]));
             Assert.Equal(30111222L, (long)JObject.Parse((string)(await api.Received("hlserver"))["body"])["numeroDocumento"]);
+            int medico = api.CreateRole(403, "<Profesional><Tipo_Matricula>Nacional</Tipo_Matricula><Nro_Matricula>99887</Nro_Matricula></Profesional>");
+            Assert.Equal(1, (int?)(await api.Json(HttpMethod.Post, "api/Acts/FetchImages", await api.UserToken(), new { entRoleID = id, profesional = medico }))["imagesCount"]);   // its renal ultrasound
 
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "PAS", numeroDocumento = 1 })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, new { tipoDocumento = "DNI", numeroDocumento = 0 })).StatusCode);
@@ -120,12 +131,12 @@ namespace PrestadoresAPI.Tests
             string dni = Dni(), socio = "S" + dni, token = await api.UserToken();
             var sgh = new SqlConnectionStringBuilder(api.Db().ConnectionString) { InitialCatalog = "SGH" }.ConnectionString;
             string empresaID = Guid.NewGuid().ToString(), coberturaID = Guid.NewGuid().ToString(), planID = Guid.NewGuid().ToString();
-            int empresa = api.CreateRole(990, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>", entityId: empresaID);
+            int empresa = api.CreateRole(995, $"<Empresa><Description>Clínica Norte</Description><ConnectionString>{sgh.Replace("&", "&amp;")}</ConnectionString></Empresa>", entityId: empresaID);
             api.CreateRole(600, "<Cobertura><DENOMINACION>OSDE</DENOMINACION></Cobertura>", entityId: coberturaID);
             api.CreateRole(601, $"<Plan><PLAN>Plan 210</PLAN><Organizacion>{coberturaID}</Organizacion></Plan>", entityId: planID);
             using (var db = api.Db())
                 foreach (var (related, role, code) in new[] { (coberturaID, 600, "77"), (planID, 601, "P210") })
-                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES (@empresaID, 990, @related, @role, 'SistemaExternoAgendable', @xml)",
+                    db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES (@empresaID, 995, @related, @role, 'SistemaExternoAgendable', @xml)",
                         new { empresaID, related, role, xml = $"<EntityRelation><ExternalID>{code}</ExternalID></EntityRelation>" });
             using (var db = new SqlConnection(sgh))
                 db.Execute("INSERT INTO PACIENTES (tipo_doc, nro_doc, nombre, apellido, sexo, cobertura_id, planes, nro_afiliado, nro_socio) VALUES ('DNI', @dni, 'Juan', 'Externo', 'M', 77, 'P210', 'A-77', @socio)", new { dni, socio });
