@@ -8,6 +8,7 @@ using Dapper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -19,7 +20,6 @@ namespace PrestadoresAPI.Tests
 
         public AccountTests(Api api) { this.api = api; }
 
-        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         private Task<HttpResponseMessage> Post(string path, object body = null) =>
             api.Http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));

@@ -190,10 +190,18 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML, DateFrom, DateTo) OUT
             return text.Length == 0 ? null : JToken.Parse(text);
         }
 
+        private static readonly Random random = new Random();
+
+        /// <summary>A name that no other test takes: the prefix and eight hex digits.</summary>
+        public static string Unique(string prefix = "") => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        /// <summary>A random eight-digit document number.</summary>
+        public static string Dni() { lock (random) return random.Next(10000000, 99999999).ToString(); }
+
         /// <summary>A new user's bearer token.</summary>
         public async Task<string> UserToken()
         {
-            string alias = "usr" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string alias = Unique("usr");
             CreateUser(alias, "clave1");
             return await Token(alias, "clave1");
         }

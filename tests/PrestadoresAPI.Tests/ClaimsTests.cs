@@ -19,13 +19,6 @@ namespace PrestadoresAPI.Tests
 
         public ClaimsTests(Api api) { this.api = api; }
 
-        private async Task<string> Token(string alias = null)
-        {
-            alias = alias ?? "claims" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            api.CreateUser(alias, "secreto1");
-            return await api.Token(alias, "secreto1");
-        }
-
         private async Task<(HttpStatusCode status, JToken body)> Call(HttpMethod method, string path, string token, object body = null)
         {
             var response = await api.Send(method, path, token, body);
@@ -77,6 +70,19 @@ namespace PrestadoresAPI.Tests
 
         private static int NuevaCita() => Interlocked.Increment(ref ultimaCita);
 
+        /// <summary>A new appointment billed to the OSDE plan, whose co-payment is costo for any practice.</summary>
+        private (int Cita, ((string Entity, int Id) Cobertura, (string Entity, int Id) Plan) Cobertura) CitaConCopago(int costo)
+        {
+            int cita = NuevaCita();
+            var cobertura = Cobertura("OSDE");
+            using (var db = api.Db())
+            {
+                db.Execute("INSERT INTO DWCitas (IDCita, IDClient, IDPlan) VALUES (@cita, @c, @p)", new { cita, c = cobertura.Cobertura.Entity, p = cobertura.Plan.Entity });
+                db.Execute("INSERT INTO CopagoPlan (IDPlan, IDPrestacion, Costo) VALUES (@plan, NULL, @costo)", new { plan = cobertura.Plan.Id, costo });
+            }
+            return (cita, cobertura);
+        }
+
         private static object Pedido(((string Entity, int Id) Cobertura, (string Entity, int Id) Plan) cobertura, string afiliado, params object[] practicas) =>
             new { HealthCoverageID = cobertura.Cobertura.Id, HealthPlanID = cobertura.Plan.Id, ProviderID = 1, PatientID = 1, AffiliateNumber = afiliado, UserID = "usuario-claims", Prestaciones = practicas };
 
@@ -85,7 +91,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task AuthorizesAndKeepsTheAnswerOnTheAppointment()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             int cita = NuevaCita();
             var respuesta = await Post("api/Authorization/Authorize?idCita=" + cita, token,
                 Pedido(Cobertura("OSDE"), "12345678901", new { Prestacion = Practica(420101), Cantidad = 1 }));
@@ -101,7 +107,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task EligibilityFollowsTheCoverageAndTheAffiliate()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             var osde = Cobertura("OSDE");
             foreach (var (cobertura, afiliado, elegible, mensaje) in new[] { (osde, "12345678901", true, "Afiliado habilitado"), (osde, "60000000099", false, "dado de baja") })
             {
@@ -114,7 +120,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task AuthorizeMultiAuthorisesEachPracticeUpToItsLimitAndKeepsLocalOnes()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             int cita = NuevaCita();
             var cobertura = Cobertura("OSDE");
             var prestador = Rol(610, "<Prestador><Description>Clínica Norte</Description></Prestador>");
@@ -139,7 +145,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task ManualAuthorizationStoresEachPracticeByItsState()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             int cita = NuevaCita();
             var respuesta = await Post("api/Authorization/ManualAuthorization?idCita=" + cita, token, Pedido(Cobertura("SWISS"), "SM-123456",
                 new { Prestacion = Practica(420101), Cantidad = 2, AuthorizationStatus = "Manual", NroBono = 77, Copago = 350.5m },
@@ -159,7 +165,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task AnAuthorizationIsCancelledOnlyOnceAndTheQueryShowsItsHistory()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             var cobertura = Cobertura("OSDE");
             string afiliado = "5" + new Random().Next(100000000, 999999999) + "0";
             var (cita, citaManual, practica) = (NuevaCita(), NuevaCita(), Practica(420101));
@@ -190,7 +196,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task TheQueryOfAUserShowsHisRequestsAndThoseOfHisProviders()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             var cobertura = Cobertura("OSDE");
             var empresa = Rol(995);
             var sede = Rol(994);
@@ -212,7 +218,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task ConnectivityAndTheProviderOfAnAppointmentDependOnTheSite()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             var cobertura = Cobertura("OSDE");
             var (sede, otraSede, agendable) = (Rol(994), Rol(994), Rol(200));
             var (deLaSede, delProfesional, delPlan) = (Rol(610), Rol(610), Rol(610));
@@ -242,15 +248,11 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task AVoucherCarriesTheCoPaymentOfThePlan()
         {
-            string token = await Token();
-            int cita = NuevaCita();
-            var cobertura = Cobertura("OSDE");
+            string token = await api.UserToken();
+            var (cita, cobertura) = CitaConCopago(500);
             var (consulta, estudio) = (Practica(420101), Practica(660475));
             using (var db = api.Db())
-            {
-                db.Execute("INSERT INTO DWCitas (IDCita, IDClient, IDPlan) VALUES (@cita, @c, @p)", new { cita, c = cobertura.Cobertura.Entity, p = cobertura.Plan.Entity });
-                db.Execute("INSERT INTO CopagoPlan (IDPlan, IDPrestacion, Costo) VALUES (@plan, NULL, 500), (@plan, @estudio, 1200)", new { plan = cobertura.Plan.Id, estudio = (string)estudio["EntityID"] });
-            }
+                db.Execute("INSERT INTO CopagoPlan (IDPlan, IDPrestacion, Costo) VALUES (@plan, @estudio, 1200)", new { plan = cobertura.Plan.Id, estudio = (string)estudio["EntityID"] });
             foreach (var (plan, practica, costo) in new[] { (cobertura.Plan.Id, estudio, "1200.0"), (cobertura.Plan.Id, consulta, "500.0"), (Rol(601).Id, estudio, "null") })
                 Assert.Equal(costo, (await Call(HttpMethod.Post, "api/Copago/Calcular", token, new { PlanID = plan, PrestacionID = (string)practica["EntityID"] })).body.ToString());
 
@@ -267,15 +269,9 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task AMultiAppointmentGetsAVoucherOnlyForAnAuthorisedPractice()
         {
-            string token = await Token();
-            int cita = NuevaCita();
-            var cobertura = Cobertura("OSDE");
+            string token = await api.UserToken();
+            var (cita, cobertura) = CitaConCopago(300);
             var (estudio, noCubierta) = (Practica(660475), Practica(180104));
-            using (var db = api.Db())
-            {
-                db.Execute("INSERT INTO DWCitas (IDCita, IDClient, IDPlan) VALUES (@cita, @c, @p)", new { cita, c = cobertura.Cobertura.Entity, p = cobertura.Plan.Entity });
-                db.Execute("INSERT INTO CopagoPlan (IDPlan, IDPrestacion, Costo) VALUES (@plan, NULL, 300)", new { plan = cobertura.Plan.Id });
-            }
             await Post("api/Authorization/AuthorizeMulti?idCita=" + cita, token, Pedido(cobertura, "12345678901",
                 new { Prestacion = estudio, Cantidad = 2 }, new { Prestacion = noCubierta, Cantidad = 1 }));
 

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -19,7 +20,6 @@ namespace PrestadoresAPI.Tests
 
         public ClinicalRecordTests(Api api) { this.api = api; }
 
-        private static string Unique() => Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>A user (role 998 plus the given roles) with a token, and a new patient.</summary>
         private async Task<(string token, int patient, int user)> Setup(params int[] roles)

@@ -17,20 +17,13 @@ namespace PrestadoresAPI.Tests
 
         public ConsentimientoDigitalTests(Api api) { this.api = api; }
 
-        private async Task<string> Token()
-        {
-            string alias = "cid" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            api.CreateUser(alias, "secreto1");
-            return await api.Token(alias, "secreto1");
-        }
-
         private async Task<JArray> List(string path, string token) =>
             JArray.Parse(await (await api.Get(path, token)).Content.ReadAsStringAsync());
 
         [Fact]
         public async Task ListsACasesExecutionsAndRetriesTheFailedOne()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             var porCaso = await List("api/ConsentimientoDigital/GetActionExecution?caseId=CID-1001", token);
             Assert.Equal(new[] { "Completed", "Failed" }, porCaso.Select(e => (string)e["Status"]));
             var porCodigo = await List("api/ConsentimientoDigital/GetActionExecutionByAccessCode?accessCode=K7P2Q9", token);
@@ -45,7 +38,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task OnlyFailedExecutionsOfEnabledSitesAreRetriedAndOnlyWithCID()
         {
-            string token = await Token();
+            string token = await api.UserToken();
             foreach (var (id, error) in new[] { ("EX-1002-1", "falló"), ("EX-1003-1", "No existe"), ("", "parámetros") })
             {
                 var response = await api.Send(HttpMethod.Post, "api/ConsentimientoDigital/RetryActionExecution", token, new { ActionExecutionId = id });

@@ -10,6 +10,7 @@ using Xunit;
 using Zenmevo.PrestadoresAPI;
 using Zenmevo.PrestadoresAPI.Models.ExternalAccess;
 using Zenmevo.PrestadoresAPI.Services.ExternalAccess;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -18,12 +19,10 @@ namespace PrestadoresAPI.Tests
     public class ExternalAccessTests
     {
         private const string ClientId = "HCE-EXTERNA", Key = "clave-integracion-local";   // src/App.config keeps the key's hash
-        private static readonly Random Random = new Random();
         private readonly Api api;
 
         public ExternalAccessTests(Api api) { this.api = api; }
 
-        private static string Dni() { lock (Random) return Random.Next(10000000, 99999999).ToString(); }
 
         private int Patient(string dni)
         {

@@ -8,6 +8,7 @@ using System.Web;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -161,7 +162,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task ADoctorRegisteredThroughTheAPIIsNamedInTheInvitationAndTheAudit()
         {
-            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), dni = new Random().Next(10000000, 40000000).ToString();
+            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), dni = Dni();
             string entity = (string)(await api.Json(HttpMethod.Post, "api/Account/RegisterAgendable", null, new { Usuario = new { Alias = alias, Clave = "clave1", Email = alias + "@test.local" },
                 Agendable = new { Names = "Juan", SurNames = "Paz", Sexo = "M", DNI = dni, MatriculaTipo = "Nacional", MatriculaNro = "55124" }, Sedes = new[] { new { Description = "Sede" } } }))["EntityID"];
             int medico, paciente = Paciente("31000333", "EGES-Z");
@@ -197,7 +198,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task ADoctorRegistersThroughTheBackofficeWhichRefusesDuplicates()
         {
-            string dni = new Random().Next(10000000, 40000000).ToString();
+            string dni = Dni();
             object Registro(string mail) => new { DNI = int.Parse(dni), Nombre = "Juan", Apellido = "Paz", Sexo = "male", Emails = new[] { mail }, Password = "clave-1",
                 Matricula = new[] { new { Numero = int.Parse(dni.Substring(2)), TipoMatricula = 2 } } };
             var ok = await Acts("RegisterMedicosDM", null, Registro("jpaz" + dni + "@medicos.local"));

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -17,7 +18,6 @@ namespace PrestadoresAPI.Tests
 
         public MaestrosTests(Api api) { this.api = api; }
 
-        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         private Task<JToken> Get(string path, string token) => api.Json(HttpMethod.Get, path, token);
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -18,7 +19,6 @@ namespace PrestadoresAPI.Tests
 
         public OrdenesTests(Api api) { this.api = api; }
 
-        private static string Dni() => new Random().Next(20000000, 49999999).ToString();
 
         /// <summary>A token, a patient with a coverage and mail, a prescriber, a CABA site and a consultation act with a diagnosis and a medicine.</summary>
         private async Task<(string token, int patient, string email, int agendable, int sede, string parentAct)> Setup()

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -18,7 +19,6 @@ namespace PrestadoresAPI.Tests
 
         public PatientTests(Api api) { this.api = api; }
 
-        private static string Dni() => new Random().Next(10000000, 99999999).ToString();
 
         [Fact]
         public async Task PatientsAreCreatedReadSearchedAndUpdated()

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -18,7 +19,6 @@ namespace PrestadoresAPI.Tests
 
         public PatientWebUserTests(Api api) { this.api = api; }
 
-        private static string Unique() => Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>The token of the last link mailed to that address.</summary>
         private async Task<string> MailedToken(string email)
@@ -44,7 +44,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task RegisteringMailsAnActivationLinkThatWorksOnceAndLinksThePatient()
         {
-            string dni = new Random().Next(10000000, 99999999).ToString();
+            string dni = Dni();
             var patient = await api.CreatePatient(dni);
             var found = await api.Json(HttpMethod.Get, $"api/Patient/RegistrationSearch?NroDoc={dni}&TipoDoc=DNI", null);
             Assert.Equal((int)patient["EntRoleID"], (int)found["EntRoleID"]);
@@ -67,7 +67,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task PasswordResetLinksWorkOnceAndExpire()
         {
-            string dni = new Random().Next(10000000, 99999999).ToString();
+            string dni = Dni();
             await api.CreatePatient(dni);
             var (alias, email) = await Register(dni);
             Assert.Equal(HttpStatusCode.OK, (await Post("api/Patient/InitResetPassword?docAliasMail=" + dni)).StatusCode);

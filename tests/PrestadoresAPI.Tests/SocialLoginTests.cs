@@ -8,6 +8,7 @@ using System.Web;
 using Dapper;
 using Xunit;
 using Zenmevo.Webfeel.Application.Services;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -20,7 +21,6 @@ namespace PrestadoresAPI.Tests
 
         public SocialLoginTests(Api api) { this.api = api; }
 
-        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>What a browser does: the program's challenge, the stand-in's page where the person types the e-mail,
         /// the provider's answer to the program's callback path, then auth/callback. Answers the challenge's redirect and
