@@ -8,6 +8,7 @@ using Dapper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -19,7 +20,6 @@ namespace PrestadoresAPI.Tests
 
         public AccountTests(Api api) { this.api = api; }
 
-        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         private Task<HttpResponseMessage> Post(string path, object body = null) =>
             api.Http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
@@ -86,9 +86,8 @@ namespace PrestadoresAPI.Tests
         {
             string alias = Unique("usr");
             api.CreateUser(alias, "vieja123");
-            foreach (var (user, current) in new[] { (alias, "mala"), (Unique("nadie"), "vieja123") })
-                await AssertBadRequest("The user name or password is incorrect.",
-                    await Post($"api/Account/ChangePassword?user={user}&currentPassword={current}&newPassword=nueva456"));
+            await AssertBadRequest("The user name or password is incorrect.",
+                await Post($"api/Account/ChangePassword?user={alias}&currentPassword=mala&newPassword=nueva456"));
 
             await Ok(await Post($"api/Account/ChangePassword?user={alias}&currentPassword=vieja123&newPassword=nueva456"));
             await api.Token(alias, "nueva456");

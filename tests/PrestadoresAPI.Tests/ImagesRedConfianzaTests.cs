@@ -8,6 +8,7 @@ using System.Web;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -57,7 +58,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task Images_are_pulled_from_HLServer_into_acts_with_viewer_tokens_and_the_all_studies_flag()
+        public async Task ImagesArePulledFromHLServerIntoActsWithViewerTokensAndTheAllStudiesFlag()
         {
             var (token, medico, _) = await Medico();
             int paciente = Paciente("30111222", "5001"), otro = Paciente("28444555", "EGES-7002");
@@ -88,7 +89,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task Listing_a_patients_acts_renews_the_expired_viewer_tokens_of_imaging_studies()
+        public async Task ListingAPatientsActsRenewsTheExpiredViewerTokensOfImagingStudies()
         {
             var (token, _, _) = await Medico();
             int paciente = Paciente("30999888", "EGES-Z");
@@ -126,7 +127,7 @@ namespace PrestadoresAPI.Tests
         private async Task<JArray> Mails(string to) => JArray.Parse(await api.Http.GetStringAsync(new Uri(api.Services, "_mail?to=" + to)));
 
         [Fact]
-        public async Task The_patient_accepts_a_Red_de_Confianza_invitation_once_and_the_doctor_is_told()
+        public async Task ThePatientAcceptsARedDeConfianzaInvitationOnceAndTheDoctorIsTold()
         {
             var (token, medico, email) = await Medico();
             int paciente = Paciente("31000111", "EGES-X");
@@ -159,9 +160,9 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task A_doctor_registered_through_the_API_is_named_in_the_invitation_and_the_audit()
+        public async Task ADoctorRegisteredThroughTheAPIIsNamedInTheInvitationAndTheAudit()
         {
-            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), dni = new Random().Next(10000000, 40000000).ToString();
+            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), dni = Dni();
             string entity = (string)(await api.Json(HttpMethod.Post, "api/Account/RegisterAgendable", null, new { Usuario = new { Alias = alias, Clave = "clave1", Email = alias + "@test.local" },
                 Agendable = new { Names = "Juan", SurNames = "Paz", Sexo = "M", DNI = dni, MatriculaTipo = "Nacional", MatriculaNro = "55124" }, Sedes = new[] { new { Description = "Sede" } } }))["EntityID"];
             int medico, paciente = Paciente("31000333", "EGES-Z");
@@ -173,7 +174,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task An_expired_invitation_can_be_sent_again_and_a_rejection_leaves_no_network()
+        public async Task AnExpiredInvitationCanBeSentAgainAndARejectionLeavesNoNetwork()
         {
             var (token, medico, email) = await Medico();
             int paciente = Paciente("31000222", "EGES-Y");
@@ -195,9 +196,9 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task A_doctor_registers_through_the_Backoffice_which_refuses_duplicates()
+        public async Task ADoctorRegistersThroughTheBackofficeWhichRefusesDuplicates()
         {
-            string dni = new Random().Next(10000000, 40000000).ToString();
+            string dni = Dni();
             object Registro(string mail) => new { DNI = int.Parse(dni), Nombre = "Juan", Apellido = "Paz", Sexo = "male", Emails = new[] { mail }, Password = "clave-1",
                 Matricula = new[] { new { Numero = int.Parse(dni.Substring(2)), TipoMatricula = 2 } } };
             var ok = await Acts("RegisterMedicosDM", null, Registro("jpaz" + dni + "@medicos.local"));

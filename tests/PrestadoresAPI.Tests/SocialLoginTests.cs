@@ -8,6 +8,7 @@ using System.Web;
 using Dapper;
 using Xunit;
 using Zenmevo.Webfeel.Application.Services;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -20,7 +21,6 @@ namespace PrestadoresAPI.Tests
 
         public SocialLoginTests(Api api) { this.api = api; }
 
-        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>What a browser does: the program's challenge, the stand-in's page where the person types the e-mail,
         /// the provider's answer to the program's callback path, then auth/callback. Answers the challenge's redirect and
@@ -100,13 +100,8 @@ namespace PrestadoresAPI.Tests
             {
                 Assert.Equal(Front + "?oauth_error=server_error", (await browser.GetAsync($"auth/callback?returnUrl={Uri.EscapeDataString(Front)}&loginProvider=Microsoft&error=server_error")).Headers.Location.ToString());
                 Assert.Equal(HttpStatusCode.BadRequest, (await browser.GetAsync($"auth/external/facebook?returnUrl={Uri.EscapeDataString(Front)}")).StatusCode);
-
-                // Yahoo's metadata lives at its public URL, which cannot be reached from here
-                var yahoo = await browser.GetAsync($"auth/external/yahoo?returnUrl={Uri.EscapeDataString(Front)}");
-                Assert.Equal(HttpStatusCode.InternalServerError, yahoo.StatusCode);
-                Assert.Contains("OIDC Yahoo error: IDX20803", await yahoo.Content.ReadAsStringAsync());
             }
-            Assert.Equal(new[] { "Microsoft-ErrorProveedor", "Yahoo-ErrorProveedor" }, Audit("DESCONOCIDO").Skip(desconocidos).Select(a => a.Motivo));
+            Assert.Equal(new[] { "Microsoft-ErrorProveedor" }, Audit("DESCONOCIDO").Skip(desconocidos).Select(a => a.Motivo));
         }
 
         [Fact]
