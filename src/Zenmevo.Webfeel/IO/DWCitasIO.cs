@@ -33,17 +33,17 @@ namespace Zenmevo.Webfeel.IO.Turnos
             this.transaction = transaction;
         }
 
-        private const string Select = "SELECT IDCita, IDClient, IDPlan, NroAfiliado, ProviderID, idTransaccion, NroFactura, NroAutorizacion, CAST(XMLData AS nvarchar(max)) AS XMLData FROM DWCitas WHERE IDCita = @idCita";
+        private const string Select = "SELECT IDCita, IDClient, IDPlan, NroAfiliado, ProviderID, idTransaccion, NroFactura, NroAutorizacion, CAST(XMLData AS nvarchar(max)) AS XMLData FROM DWCitas WHERE ";
 
         public async Task<DWCita> Get(int idCita) =>
-            (await connection.QueryAsync<DWCita>(Select, new { idCita }, transaction).ConfigureAwait(false)).FirstOrDefault();
+            (await connection.QueryAsync<DWCita>(Select + "IDCita = @idCita", new { idCita }, transaction).ConfigureAwait(false)).FirstOrDefault();
 
         /// <summary>Guarda en la fila de la cita (la crea si falta) el número de factura y el de autorización (o el código de control de la
         /// cita) que no sean null, y pasa a su XMLData los atributos y elementos de la raíz de xml, que reemplazan a los del mismo nombre.</summary>
         public void Update(int idCita, int? nroFactura, string nroAutorizacion, XDocument xml)
         {
             Completar(xml);
-            var cita = connection.Query<DWCita>(Select, new { idCita }, transaction).FirstOrDefault();
+            var cita = connection.Query<DWCita>(Select + "IDCita = @idCita", new { idCita }, transaction).FirstOrDefault();
             var param = new { idCita, nroFactura, nroAutorizacion = nroAutorizacion ?? (string)xml?.Root?.Attribute("AuthorizationControlCode"), xml = Merge(cita?.XMLData, xml) };
             if (cita == null)
                 connection.Execute("INSERT INTO DWCitas (IDCita, NroFactura, NroAutorizacion, XMLData) VALUES (@idCita, @nroFactura, @nroAutorizacion, @xml)", param, transaction);
@@ -69,7 +69,7 @@ namespace Zenmevo.Webfeel.IO.Turnos
         /// <summary>Deja anulada (Cancelada, IsAuthorized false) la autorización de ese código de control en la cita que la tiene.</summary>
         public void Anular(string codigo)
         {
-            var cita = connection.Query<DWCita>(Select.Replace("IDCita = @idCita", "NroAutorizacion = @codigo"), new { codigo }, transaction).FirstOrDefault();
+            var cita = connection.Query<DWCita>(Select + "NroAutorizacion = @codigo", new { codigo }, transaction).FirstOrDefault();
             if (string.IsNullOrWhiteSpace(cita?.XMLData)) return;
             var xml = XDocument.Parse(cita.XMLData);
             foreach (var autorizacion in xml.XPathSelectElements("Cita/Autorizacion|Cita/Prestaciones/Prestacion/Autorizacion").Where(a => (string)a.Element("AuthorizationControlCode") == codigo))
