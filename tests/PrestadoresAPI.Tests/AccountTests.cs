@@ -20,7 +20,6 @@ namespace PrestadoresAPI.Tests
 
         public AccountTests(Api api) { this.api = api; }
 
-
         private Task<HttpResponseMessage> Post(string path, object body = null) =>
             api.Http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
 

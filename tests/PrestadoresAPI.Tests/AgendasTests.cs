@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -30,7 +31,7 @@ namespace PrestadoresAPI.Tests
         /// <summary>Logs in a booking administrator, who works for the company given or else for a new one that holds the site.</summary>
         public async Task<Turnos> Login(string empresa = null)
         {
-            string alias = "turnos" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string alias = Unique("turnos");
             string entityId = api.CreateUser(alias, "clave123", 998, 210);
             using (var db = api.Db())
             {

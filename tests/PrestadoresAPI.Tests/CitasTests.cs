@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 using Zenmevo.Webfeel.Application;
 
 namespace PrestadoresAPI.Tests
@@ -26,7 +27,7 @@ namespace PrestadoresAPI.Tests
 
         private async Task<string> Efector()
         {
-            string alias = "efector" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string alias = Unique("efector");
             api.CreateUser(alias, "clave123", 998, 300);
             return await api.Token(alias, "clave123");
         }
@@ -43,7 +44,7 @@ namespace PrestadoresAPI.Tests
         {
             var t = await new Turnos(api).Login();
             int agenda = await t.Agenda(), paciente = api.CreateRole(10, names: "Ana"), cobertura = api.CreateRole(600);
-            string practica = Guid.NewGuid().ToString(), motivo = "M" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string practica = Guid.NewGuid().ToString(), motivo = Unique("M");
             Sql<int>("INSERT INTO Prestacion (EntityID, Code, Description) VALUES (@practica, 7, 'Consulta'); INSERT INTO Motivo (Id, Descripcion, Tipo) VALUES (@motivo, 'Viaja', 'Cita')", new { practica, motivo });
 
             int id = await Reservar(t, agenda, "09:00:00");

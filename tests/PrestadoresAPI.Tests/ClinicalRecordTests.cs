@@ -20,7 +20,6 @@ namespace PrestadoresAPI.Tests
 
         public ClinicalRecordTests(Api api) { this.api = api; }
 
-
         /// <summary>A user (role 998 plus the given roles) with a token, and a new patient.</summary>
         private async Task<(string token, int patient, int user)> Setup(params int[] roles)
         {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -19,7 +20,7 @@ namespace PrestadoresAPI.Tests
 
         private async Task<(string token, int patient)> UserAndPatient()
         {
-            string alias = "contactos" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string alias = Unique("contactos");
             api.CreateUser(alias, "secreto1");
             string entityId = Guid.NewGuid().ToString();
             using (var db = api.Db())

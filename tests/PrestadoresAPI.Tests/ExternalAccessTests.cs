@@ -23,7 +23,6 @@ namespace PrestadoresAPI.Tests
 
         public ExternalAccessTests(Api api) { this.api = api; }
 
-
         private int Patient(string dni)
         {
             string entityId = Guid.NewGuid().ToString();

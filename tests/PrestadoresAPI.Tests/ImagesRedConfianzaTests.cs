@@ -22,7 +22,7 @@ namespace PrestadoresAPI.Tests
         /// <summary>A doctor (user 998 with name, sex and mail; professional 403 with licences) and their token.</summary>
         private async Task<(string token, int medico, string email)> Medico()
         {
-            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), entity = api.CreateUser(alias, "clave1", 998, 403);
+            string alias = Unique("dr"), entity = api.CreateUser(alias, "clave1", 998, 403);
             using (var db = api.Db())
             {
                 db.Execute("UPDATE EntityRole SET ConsolidatedXML = REPLACE(CAST(ConsolidatedXML AS NVARCHAR(MAX)), '</Usuario>', '<Names>Laura</Names><SurNames>Medina</SurNames><SEX>F</SEX></Usuario>') WHERE EntityID = @entity AND RoleID = 998", new { entity });
@@ -162,7 +162,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task ADoctorRegisteredThroughTheAPIIsNamedInTheInvitationAndTheAudit()
         {
-            string alias = "dr" + Guid.NewGuid().ToString("N").Substring(0, 8), dni = Dni();
+            string alias = Unique("dr"), dni = Dni();
             string entity = (string)(await api.Json(HttpMethod.Post, "api/Account/RegisterAgendable", null, new { Usuario = new { Alias = alias, Clave = "clave1", Email = alias + "@test.local" },
                 Agendable = new { Names = "Juan", SurNames = "Paz", Sexo = "M", DNI = dni, MatriculaTipo = "Nacional", MatriculaNro = "55124" }, Sedes = new[] { new { Description = "Sede" } } }))["EntityID"];
             int medico, paciente = Paciente("31000333", "EGES-Z");

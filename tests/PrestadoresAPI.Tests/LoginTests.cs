@@ -18,7 +18,6 @@ namespace PrestadoresAPI.Tests
 
         public LoginTests(Api api) { this.api = api; }
 
-
         [Fact]
         public async Task PasswordLoginOpensTheReasonListsAndBadTokensAreRefused()
         {

@@ -18,7 +18,6 @@ namespace PrestadoresAPI.Tests
 
         public MaestrosTests(Api api) { this.api = api; }
 
-
         private Task<JToken> Get(string path, string token) => api.Json(HttpMethod.Get, path, token);
 
         private static int[] Ids(JToken list, string key = "EntRoleID") => list.Select(x => (int)x[key]).OrderBy(i => i).ToArray();

@@ -19,7 +19,6 @@ namespace PrestadoresAPI.Tests
 
         public OrdenesTests(Api api) { this.api = api; }
 
-
         /// <summary>A token, a patient with a coverage and mail, a prescriber, a CABA site and a consultation act with a diagnosis and a medicine.</summary>
         private async Task<(string token, int patient, string email, int agendable, int sede, string parentAct)> Setup()
         {

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 using Zenmevo.PrestadoresAPI.Services;
 
 namespace PrestadoresAPI.Tests
@@ -32,7 +33,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task NewDocumentsArePushedToThePatientsAppByMemberNumber()
         {
-            string token = await api.UserToken(), dni = new Random().Next(10000000, 99999999).ToString();
+            string token = await api.UserToken(), dni = Dni();
             int withNumber = (int)(await api.CreatePatient(dni, xmlData: new { ACT = new { DadosPessoais = new { Operadora_Matricula = "0012345678901" } } }))["EntRoleID"];
             int without = (int)(await api.CreatePatient("1" + dni))["EntRoleID"];
 

@@ -19,7 +19,6 @@ namespace PrestadoresAPI.Tests
 
         public PatientTests(Api api) { this.api = api; }
 
-
         [Fact]
         public async Task PatientsAreCreatedReadSearchedAndUpdated()
         {

@@ -19,7 +19,6 @@ namespace PrestadoresAPI.Tests
 
         public PatientWebUserTests(Api api) { this.api = api; }
 
-
         /// <summary>The token of the last link mailed to that address.</summary>
         private async Task<string> MailedToken(string email)
         {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -33,7 +34,7 @@ namespace PrestadoresAPI.Tests
         /// <summary>A patient with a portal login; returns the patient's EntRoleID and token.</summary>
         private async Task<(int Id, string Token)> Paciente()
         {
-            string alias = "pac" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string alias = Unique("pac");
             string entityId = api.CreateUser(alias, "clave123", 999, 10);
             return (Scalar<int>("SELECT EntRoleID FROM EntityRole WHERE EntityID = @entityId AND RoleID = 10", new { entityId }), await api.Token(alias, "clave123", "PacientesApp"));
         }
@@ -88,7 +89,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task TheKioskGivesDeskTicketsByDocumentAndWalkInTicketsForARoom()
         {
-            string staff = await api.UserToken(), dni = new Random().Next(10000000, 99999999).ToString();
+            string staff = await api.UserToken(), dni = Dni();
             int paciente = api.CreateRole(10, $"<Paciente><TipoDocumento>DNI</TipoDocumento><NumeroDocumento>{dni}</NumeroDocumento></Paciente>", "Luis");
             var ticket = await Post(staff, $"api/Turnero/DirigirseRecepcion?IdSede={sede}&Servicio=Caja&idRecepcion={recepcion}&TipoDoc=DNI&NroDoc={dni}");
             Assert.Equal(("C", 1, paciente, recepcion), ((string)ticket["Letra"], (int)ticket["Numero"], (int)ticket["IdPaciente"], (int)ticket["IdRecepcion"]));

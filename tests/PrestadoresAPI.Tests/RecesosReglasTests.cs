@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
@@ -23,7 +24,7 @@ namespace PrestadoresAPI.Tests
             int agenda = await t.Agenda("09:00", "12:00"), otra = await t.Agenda("14:00", "16:00");
             int cita = t.Cita(agenda, "10:00");
             t.Cita(agenda, "11:30");
-            string motivo = "V" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string motivo = Unique("V");
             using (var db = api.Db()) db.Execute("INSERT INTO Motivo (Id, Descripcion, Tipo) VALUES (@motivo, 'Congreso', 'Receso')", new { motivo });
             var receso = new { FechaDesde = Turnos.Dia, FechaHasta = Turnos.Dia.AddDays(2), HoraDesde = "09:30", HoraHasta = "11:00", Motivo = new { Id = motivo }, Observacion = "Viaje" };
 

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
 using Xunit;
+using static PrestadoresAPI.Tests.Api;
 using Zenmevo.TurnosAG2019.Security.Infrastructure;
 using Zenmevo.TurnosAG2019.Security.Repository;
 
@@ -17,7 +18,7 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task UserRepositoryFindsUsersAndChangesAndResetsPasswords()
         {
-            string name = "sec" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = Unique("sec");
             using (var repo = new UserRepository())
                 Assert.Null(await repo.FindUser(name));
 

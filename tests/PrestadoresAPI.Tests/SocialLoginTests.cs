@@ -21,7 +21,6 @@ namespace PrestadoresAPI.Tests
 
         public SocialLoginTests(Api api) { this.api = api; }
 
-
         /// <summary>What a browser does: the program's challenge, the stand-in's page where the person types the e-mail,
         /// the provider's answer to the program's callback path, then auth/callback. Answers the challenge's redirect and
         /// where the program finally sends the browser.</summary>
