@@ -31,7 +31,6 @@ public static class HLServerAutorizacion
                 if (op == "Anulacion") Anular((string)s.Element("CodigoControl"), r);
                 else if (op == "Elegibilidad" || op == "Autorizacion") Evaluar(s, op == "Autorizacion", coberturas, r);
                 else return Results.BadRequest("Operacion desconocida: " + op);
-                File.WriteAllText(guardadas, JsonSerializer.Serialize(anuladas));
             }
             return Results.Text(r.ToString(), "application/xml");
         });
@@ -63,7 +62,7 @@ public static class HLServerAutorizacion
         }).ToList() ?? new List<XElement>();
         bool alguna = practicas.Any(p => (int)p.Attribute("Autorizada") > 0);
         bool todas = practicas.All(p => (int)p.Attribute("Autorizada") == (int)p.Attribute("Cantidad"));
-        if (alguna) anuladas[control] = false;
+        if (alguna) Guardar(control, false);
         r.Add(new XElement("Autorizada", alguna), alguna ? new XElement("CodigoControl", control) : null, new XElement("Codigo", alguna ? "B" : "M"),
             new XElement("Mensaje", !alguna ? "Ninguna práctica autorizada" : todas ? "Autorizada" : "Autorización parcial"), new XElement("Practicas", practicas));
     }
@@ -72,8 +71,14 @@ public static class HLServerAutorizacion
     {
         string error = codigo == null || !anuladas.TryGetValue(codigo, out bool anulada) ? "No existe la autorización " + codigo
             : anulada ? "La autorización " + codigo + " ya fue anulada" : null;
-        if (error == null) anuladas[codigo] = true;
+        if (error == null) Guardar(codigo, true);
         r.Add(new XElement("Anulada", error == null), error == null ? new XElement("CodigoControl", "AN" + codigo) : null,
             new XElement("Mensaje", error ?? "Autorización anulada"));
+    }
+
+    static void Guardar(string codigo, bool anulada)
+    {
+        anuladas[codigo] = anulada;
+        File.WriteAllText(guardadas, JsonSerializer.Serialize(anuladas));
     }
 }
