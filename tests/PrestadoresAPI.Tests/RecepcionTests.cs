@@ -136,7 +136,7 @@ namespace PrestadoresAPI.Tests
             var (paciente, token) = await Paciente();
             int cita = Cita(paciente, 5);
             int id = (int)(await Post(token, $"{M}DoCheckIn?IdCita={cita}"))["Id"];
-            string motivo = "R" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string motivo = Unique("R");
             Scalar<int>("INSERT INTO Motivo (Id, Descripcion, Tipo) VALUES (@motivo, 'Llegó tarde', 'Cita')", new { motivo });
             await Post(staff, $"{R}CancelarCita?Comentario=Pidió otro día&IDMotivo={motivo}", new { Id = id });
             Scalar<int>("DELETE FROM Motivo WHERE Id = @motivo", new { motivo }); // other tests list the appointment reasons
