@@ -77,7 +77,7 @@ namespace Zenmevo.Webfeel.IO.Turnos
                 autorizacion.SetElementValue("IsAuthorized", false);
                 autorizacion.SetElementValue("Cancelada", true);
             }
-            Update(cita.IDCita, null, null, xml);
+            connection.Execute("UPDATE DWCitas SET XMLData = @xml WHERE IDCita = @IDCita", new { cita.IDCita, xml = xml.ToString(SaveOptions.DisableFormatting) }, transaction);
         }
 
         private static string Merge(string actual, XDocument xml)
