@@ -116,7 +116,7 @@ INSERT INTO ActMedicament (EntityID, ActID, PatientEntRoleID, CodingAlfabeta, Te
         public async Task APrescriptionRegistersForAPrescriberAndASiteSetUpThroughTheApi()
         {
             var (token, patient, _, _, _, parentAct) = await Setup();
-            string alias = "rx" + Dni();
+            string alias = Unique("rx");
             string medico = (string)(await Post("api/Account/RegisterAgendable", null, new { Usuario = new { Alias = alias, Clave = "clave1" },
                 Agendable = new { Names = "Luis", SurNames = "Paz", MatriculaTipo = "Nacional", MatriculaNro = "MN77" }, Sedes = new[] { new { Description = "Sede Sur" } } }))["EntityID"];
             int sede;
