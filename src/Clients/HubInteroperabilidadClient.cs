@@ -37,8 +37,8 @@ namespace Zenmevo.PrestadoresAPI.Clients
             if (string.IsNullOrWhiteSpace(baseUri))
                 throw new InvalidOperationException("HUBINTEROPERABILIDAD:URI no configurado");
 
-            hlServerUri = "http://203.0.113.10/HLServerWebApi";
-            jwtSecret = ConfigurationManager.AppSettings["HUBINTEROPERABILIDAD:JWTSECRET"] ?? "<JWT_SECRET>";
+            hlServerUri = (ConfigurationManager.AppSettings["HLSERVER:URI"] ?? string.Empty).TrimEnd('/');
+            jwtSecret = ConfigurationManager.AppSettings["HUBINTEROPERABILIDAD:JWTSECRET"];
             authUrl = hlServerUri + "/autHub";
         }
 
@@ -65,13 +65,13 @@ namespace Zenmevo.PrestadoresAPI.Clients
 
         public async Task<TokenDiagnosticoSolveza> ObtenerTokenDiagnosticoSolveza()
         {
-            var url = "http://203.0.113.10/HLServerWebApi/auth/token";
+            var url = hlServerUri + "/auth/token";
 
             // JSON exacto que requiere el hub
             var bodyObj = new
             {
-                userName = "hub_api_user",
-                password = "<API_PASSWORD>"
+                userName = ConfigurationManager.AppSettings["HUBINTEROPERABILIDAD:USER"],
+                password = ConfigurationManager.AppSettings["HUBINTEROPERABILIDAD:PASSWORD"]
             };
 
             string body = JsonConvert.SerializeObject(bodyObj);
@@ -94,7 +94,7 @@ namespace Zenmevo.PrestadoresAPI.Clients
             // Llamo al método para obtener el token
             var tokenResp = await ObtenerTokenDiagnosticoSolveza();
 
-            var url = "http://203.0.113.10/HLServerWebApi/obtenerDerivantes";
+            var url = hlServerUri + "/obtenerDerivantes";
 
             var Nacional = requestRegister.Matricula.Find(x => x.TipoMatricula == TipoMatriculaDM.Nacional)?.Numero.ToString();
             var Provincial = requestRegister.Matricula.Find(x => x.TipoMatricula == TipoMatriculaDM.Provincial)?.Numero.ToString();
@@ -144,7 +144,7 @@ namespace Zenmevo.PrestadoresAPI.Clients
             var req = new HttpRequestMessage(HttpMethod.Get, url);
 
 
-            var basicAuth = Convert.ToBase64String(Encoding.UTF8.GetBytes($"hub_api_user:<API_PASSWORD>"));
+            var basicAuth = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{ConfigurationManager.AppSettings["HUBINTEROPERABILIDAD:USER"]}:{ConfigurationManager.AppSettings["HUBINTEROPERABILIDAD:PASSWORD"]}"));
             req.Headers.Authorization = new AuthenticationHeaderValue("Basic", basicAuth);
 
             req.Headers.TryAddWithoutValidation("AccesToken", token);
@@ -268,6 +268,9 @@ namespace Zenmevo.PrestadoresAPI.Clients
 
             var data = encodedHeader + "." + encodedPayload;
 
+            if (string.IsNullOrWhiteSpace(jwtSecret))
+                throw new InvalidOperationException("HUBINTEROPERABILIDAD:JWTSECRET no configurado");
+
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(jwtSecret)))
             {
                 var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(data)))
@@ -293,7 +296,7 @@ namespace Zenmevo.PrestadoresAPI.Clients
 
             var req = new HttpRequestMessage(HttpMethod.Post, authUrl);
 
-            string credentialsBase64 = "<BASIC_CREDENTIALS_BASE64>";
+            string credentialsBase64 = ConfigurationManager.AppSettings["HUBINTEROPERABILIDAD:CLIENTCREDENTIALS"];
 
             req.Headers.Authorization = new AuthenticationHeaderValue("Basic", credentialsBase64);
 

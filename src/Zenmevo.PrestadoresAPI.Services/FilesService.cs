@@ -48,7 +48,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             var files = new XElement("File");
             files.Add(new XElement("FileName", fileDTO.File.FileName),
-                new XElement("Extension", fileDTO.File.FileName.Substring(fileDTO.File.FileName.Length - 4, 4)),
+                new XElement("Extension", System.IO.Path.GetExtension(fileDTO.File.FileName)),
                 new XElement("ContentType", fileDTO.File.ContentType),
                 new XElement("URL"),
                 new XElement("TipoArchivo", fileDTO.File.TipoArchivo),

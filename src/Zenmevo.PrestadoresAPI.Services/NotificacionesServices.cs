@@ -110,11 +110,9 @@ namespace Zenmevo.PrestadoresAPI.Services
                         new AuthenticationHeaderValue("Basic", authentication);
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        using (var response = await httpClient.PostAsync(url, content, ct))
-                        {
-                            r.setOK(response);
-                            return r;
-                        }
+                        var response = await httpClient.PostAsync(url, content, ct);
+                        r.setOK(response);
+                        return r;
                     }
                 }
             }
@@ -137,7 +135,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                     "Faltan Notifications.EncryptKey o Notifications.EncryptIV en el archivo de configuración");
             var encryptedUnit = Encrypt(targetClientId, encryptKey, encryptIv);
 
-            return baseUrl + "unit?unit=" + encryptedUnit;
+            return baseUrl + "unit?unit=" + Uri.EscapeDataString(encryptedUnit);
         }
 
         public static string Encrypt(string value, string encriptkey, string encriptIV)

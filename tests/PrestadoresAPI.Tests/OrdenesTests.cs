@@ -95,7 +95,7 @@ INSERT INTO ActMedicament (EntityID, ActID, PatientEntRoleID, CodingAlfabeta, Te
             Assert.Equal(0, Estado(res));
             Assert.Equal(email, (string)JObject.Parse((string)(await api.Received("recetas"))["body"])["PacienteEmail"]);
 
-            res = await Post("api/Ordenes/SendRecetaElectronicaAsync", token, new { actID = parentAct, Medications = new[] { new { EntityID = parentAct, Quantity = 1 } } });
+            res = await Post("api/Ordenes/SendRecetaElectronicaAsync", token, new { actID = parentAct, Medications = new[] { new { EntityID = parentAct, Quantity = 1 }, new { EntityID = "fuera-del-catalogo", Quantity = 1 } } });
             Assert.Equal(0, Estado(res));
             Assert.Equal("A1", (string)JObject.Parse((string)(await api.Received("recetas"))["body"])["Medications"][0]["codingAlfabeta"]);
             res = await Post("api/Ordenes/SendRecetaElectronicaAPI", token, new { ActID = parentAct, EntRoleSede = sede, Medicaments = new string[0] });

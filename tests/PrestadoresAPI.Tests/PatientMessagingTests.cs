@@ -42,7 +42,7 @@ namespace PrestadoresAPI.Tests
             var push = JObject.Parse((string)(await api.Received("pad"))["body"]);
             var settings = ConfigurationManager.AppSettings;
             Assert.Equal("0012345678", (string)push["targetClientId"]);
-            Assert.Equal("https://127.0.0.1:44301/unit?unit=" + NotificacionesServices.Encrypt("0012345678", settings["Notifications.EncryptKey"], settings["Notifications.EncryptIV"]), (string)push["element"]["redirectUrl"]);
+            Assert.Equal("https://127.0.0.1:44301/unit?unit=" + Uri.EscapeDataString(NotificacionesServices.Encrypt("0012345678", settings["Notifications.EncryptKey"], settings["Notifications.EncryptIV"])), (string)push["element"]["redirectUrl"]);
             Assert.StartsWith("Médico Online – Nuevo/a Receta disponible.", (string)push["element"]["message"]);
 
             foreach (var (body, message) in new (object, string)[] {

@@ -301,7 +301,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             // Sin esto existe esta condiciones de carrera:
             //   Request A: ExistsImageActByStudyId -> no existe -> INSERT
             //   Request B: ExistsImageActByStudyId -> no existe -> INSERT (duplicado)
-            string lockKey = $"FetchImages:{entRoleID}:{profesional}";
+            string lockKey = $"FetchImages:{entRoleID}";
             var semaphore = _fetchLocks.GetOrAdd(lockKey, _ => new SemaphoreSlim(1, 1));
             await semaphore.WaitAsync();
             try
@@ -326,11 +326,11 @@ namespace Zenmevo.PrestadoresAPI.Services
                     throw new Exception("HLSERVER:URI no configurado.");
 
                 var userName = ConfigurationManager.AppSettings["HLSERVER:USERDM"];
-                if (string.IsNullOrWhiteSpace(baseUri))
+                if (string.IsNullOrWhiteSpace(userName))
                     throw new Exception("HLSERVER:USERDM no configurado.");
 
                 var passWord = ConfigurationManager.AppSettings["HLSERVER:PASSDM"];
-                if (string.IsNullOrWhiteSpace(baseUri))
+                if (string.IsNullOrWhiteSpace(passWord))
                     throw new Exception("HLSERVER:PASSDM no configurado.");
 
                 var derivanteId = matricula.FirstOrDefault()?.DerivanteId;
@@ -348,7 +348,8 @@ namespace Zenmevo.PrestadoresAPI.Services
 
                 // BASIC auth con DM user
                 var authHeader = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{userName}:{passWord}"));
-                _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authHeader);
+                var request = new HttpRequestMessage(HttpMethod.Post, $"{baseUri}obtenerDerivacionesEnfoke");
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", authHeader);
 
 
 
@@ -364,7 +365,8 @@ namespace Zenmevo.PrestadoresAPI.Services
                     page = 0
                 }, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Include });
 
-                var response = await _http.PostAsync($"{baseUri}obtenerDerivacionesEnfoke", new StringContent(bodyObTurn, Encoding.UTF8, "application/json")).ConfigureAwait(false);
+                request.Content = new StringContent(bodyObTurn, Encoding.UTF8, "application/json");
+                var response = await _http.SendAsync(request).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
 
                 var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -683,7 +685,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                     throw new Exception("El UPDATE de ActID=" + actIdStr + " no afectó filas");
             }
 
-            return (token, expira);
+            return (token, generado);
         }
 
         private static string ExtractTokenFromResponse(string response)
@@ -843,20 +845,21 @@ namespace Zenmevo.PrestadoresAPI.Services
                 throw new Exception("HLSERVER:URI no configurado.");
 
             var userNameDM = ConfigurationManager.AppSettings["HLSERVER:USERDM"];
-            if (string.IsNullOrWhiteSpace(baseUri))
+            if (string.IsNullOrWhiteSpace(userNameDM))
                 throw new Exception("HLSERVER:USERDM no configurado.");
 
             var passWordDM = ConfigurationManager.AppSettings["HLSERVER:PASSDM"];
-            if (string.IsNullOrWhiteSpace(baseUri))
+            if (string.IsNullOrWhiteSpace(passWordDM))
                 throw new Exception("HLSERVER:PASSDM no configurado.");
 
             // BASIC auth con DM user
             var authHeaderDM = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{userNameDM}:{passWordDM}"));
-            _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authHeaderDM);
 
             var bodyDataString = JsonConvert.SerializeObject(bodyData, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Include });
             var url = baseUri + "queryDataSecure";
-            var response = await _http.PostAsync(url, new StringContent(bodyDataString, Encoding.UTF8, "application/json")).ConfigureAwait(false);
+            var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(bodyDataString, Encoding.UTF8, "application/json") };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", authHeaderDM);
+            var response = await _http.SendAsync(request).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
 
             var respStr = await response.Content.ReadAsStringAsync().ConfigureAwait(false);

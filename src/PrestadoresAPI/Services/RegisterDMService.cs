@@ -96,7 +96,9 @@ namespace Zenmevo.PrestadoresAPI.Services
                 }
 
                 // Error de negocio: parsear formato Problem Details de Backoffice
-                var error = Newtonsoft.Json.Linq.JObject.Parse(body);
+                Newtonsoft.Json.Linq.JObject error;
+                try { error = Newtonsoft.Json.Linq.JObject.Parse(body); }
+                catch (JsonReaderException) { error = new Newtonsoft.Json.Linq.JObject { ["detail"] = $"{(int)response.StatusCode} {response.ReasonPhrase}" }; }
                 var codigo = (string)error["title"];
                 var detail = (string)error["detail"];
 
@@ -221,7 +223,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private static string BuildUsuarioXml(string usuario, string email, string clave)
         {
-            return "<Usuario><Alias>" + usuario + "</Alias>" + email.ToLower() + "<Clave>" + clave + "</Clave></Usuario>";
+            return "<Usuario><Alias>" + usuario + "</Alias><Email>" + email.ToLower() + "</Email><Clave>" + clave + "</Clave></Usuario>";
         }
 
         private static string BuildProfesionalXml(string TipoMatricula, string NumeroMatricula, string Dni, string IdProfesionalSISA, string IdProfesionalEGES, EstadoUsr estado)

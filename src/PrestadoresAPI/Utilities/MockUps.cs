@@ -9,7 +9,8 @@ namespace Zenmevo.PrestadoresAPI.Utilities
     public class MockUps
     {
 
-        private static readonly Random random = new Random();
+        private static readonly System.Threading.ThreadLocal<Random> randoms = new System.Threading.ThreadLocal<Random>(() => new Random(Guid.NewGuid().GetHashCode()));
+        private static Random random => randoms.Value;
 
 
         public static Agenda GetAgenda()

@@ -82,13 +82,13 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             var v = System.Text.Encoding.UTF8.GetBytes(userDM + ":" + passDM);
             string token = Convert.ToBase64String(v);
-            _http.DefaultRequestHeaders.Authorization =
+            var request = new HttpRequestMessage(HttpMethod.Post, uri + "obtenerPacientesEnfoke");
+            request.Headers.Authorization =
                 new AuthenticationHeaderValue("Basic", token);
 
             // 3. Llamar micro-servicio (.NET Framework 4.5)
-            var response = await _http.PostAsync(
-                uri + "obtenerPacientesEnfoke",
-                new StringContent(requestJson, Encoding.UTF8, "application/json"))
+            request.Content = new StringContent(requestJson, Encoding.UTF8, "application/json");
+            var response = await _http.SendAsync(request)
                 .ConfigureAwait(false);
 
             response.EnsureSuccessStatusCode();

@@ -90,7 +90,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             JavaScriptSerializer jsonSer = new JavaScriptSerializer();
             var json = jsonSer.Serialize(dtoAPI);
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             try
             {
@@ -105,7 +105,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 GetLogger().Debug("RecetaElectronicaService url => " + URL);
                 GetLogger().Debug("RecetaElectronicaService request => " + json);
 
-                HttpResponseMessage response = await client.PostAsync(URL, content);
+                using HttpResponseMessage response = await client.PostAsync(URL, content);
 
                 var jsonLogData = await response.Content.ReadAsStringAsync();
 
@@ -140,7 +140,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 foreach (DatosMedicamentoDTO medicamentoReceta in recetaElectronica.Medications)
                 {
                     IEnumerable<dynamic> farmaco = medicamentos.Where(m => m.EntityID == medicamentoReceta.EntityID);
-                    if (farmaco != null)
+                    if (farmaco.Any())
                     {
                         medicamentoReceta.ReasonCode = farmaco.FirstOrDefault().reasonCodeText;
                         medicamentoReceta.codingAlfabeta = farmaco.FirstOrDefault().codingAlfabeta;
@@ -150,21 +150,21 @@ namespace Zenmevo.PrestadoresAPI.Services
                 JavaScriptSerializer jsonSer = new JavaScriptSerializer();
                 var json = jsonSer.Serialize(recetaElectronica);
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 string URL = ConfigurationManager.AppSettings["RecetaElectronicaAPI"] + "/Osde/RegistrarReceta";
 
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                HttpResponseMessage response = await client.PostAsync(URL, content);
+                using HttpResponseMessage response = await client.PostAsync(URL, content);
 
                 var jsonLogData = await response.Content.ReadAsStringAsync();
 
                 RecetaElectronicaResponse responseDTOAPI = JsonConvert.DeserializeObject<RecetaElectronicaResponse>(jsonLogData);
-                if (responseDTOAPI.status == "400" || responseDTOAPI.status == "500")
+                if (!response.IsSuccessStatusCode || responseDTOAPI.status == "400" || responseDTOAPI.status == "500")
                 {
                     res.estado = Resultado.Estado.ERROR;
-                    res.contenido = responseDTOAPI.title;
+                    res.contenido = responseDTOAPI?.title ?? jsonLogData;
                 }
                 else
                 {
@@ -314,7 +314,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             var actXmlData = latestAct.XMLData;
 
             var actDatosPacienteElement = actXmlData.Root.Element("DatosPacienteReceta") ?? actXmlData.Root.Element("DatosPaciente");
-            var nroAfiliado = actDatosPacienteElement != null ? actDatosPacienteElement.Element("NroAfiliado").Value : null;
+            var nroAfiliado = actDatosPacienteElement != null ? actDatosPacienteElement.Element("NroAfiliado")?.Value : null;
 
             var paciente = rolesRepository
                 .Patients
@@ -335,7 +335,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         public async Task<TokenDTO> GetTokenAsync()
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             string requestBody = "{ \"Key\": \"" + ConfigurationManager.AppSettings["RecetaElectronicaAPIKey"] + "\", \"Secret\": \"" + ConfigurationManager.AppSettings["RecetaElectronicaAPISecret"] + "\"}";
 
@@ -343,7 +343,8 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             var content = new StringContent(requestBody, Encoding.UTF8, "application/json");
 
-            HttpResponseMessage response = await client.PostAsync(URL, content);
+            using HttpResponseMessage response = await client.PostAsync(URL, content);
+            response.EnsureSuccessStatusCode();
 
             var jsonLogData = await response.Content.ReadAsStringAsync();
 
@@ -476,7 +477,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 TokenDTO token = await GetTokenAsync();
 
@@ -485,7 +486,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 GetLogger().Debug("RecetaElectronicaGenerarPDFService url => " + URL);
                 GetLogger().Debug("RecetaElectronicaGenerarPDFService request => " + json);
 
-                HttpResponseMessage response = await client.PostAsync(URL, content);
+                using HttpResponseMessage response = await client.PostAsync(URL, content);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -496,6 +497,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                     return resultado;
                 }
 
+                GetLogger().Error("RecetaElectronicaGenerarPDFService response => " + (int)response.StatusCode + " " + await response.Content.ReadAsStringAsync());
                 return resultado;
             }
             catch (Exception ex)
@@ -561,7 +563,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 TokenDTO token = await GetTokenAsync();
 
@@ -570,7 +572,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 GetLogger().Debug("RecetaElectronicSendMailService url => " + URL);
                 GetLogger().Debug("RecetaElectronicaSendMailService request => " + json);
 
-                HttpResponseMessage response = await client.PostAsync(URL, content);
+                using HttpResponseMessage response = await client.PostAsync(URL, content);
 
                 if (response.IsSuccessStatusCode) { resultado.setOK(); } else { resultado.setError("Error al enviar el email."); }
 
