@@ -209,11 +209,11 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML, DateFrom, DateTo) OUT
         /// <summary>The last request the services stand-in got for that host.</summary>
         public async Task<JToken> Received(string host) => JArray.Parse(await Http.GetStringAsync(new Uri(Services, "_received?host=" + host))).Last;
 
-        /// <summary>Creates a patient with a DNI and a new coverage through api/Patient/Crear; returns the created patient.</summary>
+        /// <summary>Creates a patient with a DNI and a new coverage through api/Patient/Crear, as a new user; returns the created patient.</summary>
         public async Task<JObject> CreatePatient(string dni, string surNames = "Paciente", object xmlData = null)
         {
             int cobertura = CreateRole(600, "<Cobertura><DENOMINACION>Cobertura de prueba</DENOMINACION></Cobertura>");
-            var result = await Json(HttpMethod.Post, "api/Patient/Crear", null, new
+            var result = await Json(HttpMethod.Post, "api/Patient/Crear", await UserToken(), new
             {
                 Names = "Ana", SurNames = surNames, Sexo = "F", DOB = "1990-02-03", Email = dni + "@paciente.local", TelefonoCelular = "1144440000",
                 Documentos = new[] { new { Type = "DNI", Value = dni } }, Coberturas = new[] { new { FinanciadorID = cobertura, NroAfiliado = "AF-" + dni } }, XMLData = xmlData

@@ -34,11 +34,11 @@ namespace PrestadoresAPI.Tests
 
             int cobertura = (int)patient["Coberturas"][0]["FinanciadorID"];
             foreach (var query in new[] { "NroDoc=" + dni + "&TipoDoc=dni", "NroDoc=" + dni + "&Sexo=Fem", $"fullName=x&SurNames={surname}&Names=An",
-                "IdCobertura=" + cobertura, "NroAfiliado=AF-" + dni, "NroDoc=" + dni + "&DOB=1990-02-03" })
-                Assert.Equal(new[] { id }, (await api.Json(HttpMethod.Get, "api/Patient/Search?" + query, null)).Select(p => (int)p["EntRoleID"]));
+                "IdCobertura=" + cobertura, "NroAfiliado=AF-" + dni, "NroDoc=" + dni + "&DOB=1990-02-03", $"fullName={surname}-An" })
+                Assert.Equal(new[] { id }, (await api.Json(HttpMethod.Get, "api/Patient/Search?" + query, token)).Select(p => (int)p["EntRoleID"]));
             foreach (var query in new[] { "NroDoc=" + dni + "&Sexo=M", $"fullName=x&SurNames={surname}&Names=Bea", "NroDoc=" + dni + "&DOB=1990-02-04" })
-                Assert.Empty(await api.Json(HttpMethod.Get, "api/Patient/Search?" + query, null));
-            Assert.Equal(HttpStatusCode.BadRequest, (await api.Get("api/Patient/Search?Names=Ana", null)).StatusCode);
+                Assert.Empty(await api.Json(HttpMethod.Get, "api/Patient/Search?" + query, token));
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Get("api/Patient/Search?Names=Ana", token)).StatusCode);
             Assert.Single(await api.Json(HttpMethod.Get, "api/Patient/SearchAnonymous?NroDoc=" + dni, null));
 
             var put = await api.Json(HttpMethod.Put, "api/Patient/Put", token, new { EntRoleID = id, Names = "Ana María", SurNames = surname, Sexo = "F", DOB = "1990-02-03", Email = "nuevo@paciente.local" });
@@ -50,7 +50,7 @@ namespace PrestadoresAPI.Tests
             Assert.Equal(id, (int)found["EntRoleID"]);
             string other = Dni();
             var made = await api.Json(HttpMethod.Post, "api/Patient/FindOrCreate", token, new { Names = "Luis", SurNames = "Nuevo", Documentos = new[] { new { Type = "DNI", Value = other } }, Coberturas = new[] { new { FinanciadorID = cobertura } } });
-            Assert.Single(await api.Json(HttpMethod.Get, "api/Patient/Search?NroDoc=" + other, null));
+            Assert.Single(await api.Json(HttpMethod.Get, "api/Patient/Search?NroDoc=" + other, token));
             Assert.NotEqual(id, (int)made["EntRoleID"]);
 
             using (var db = api.Db())
@@ -63,15 +63,16 @@ namespace PrestadoresAPI.Tests
         public async Task PatientsAreFoundByTheirAppointment()
         {
             int Cita(int paciente) { using (var db = api.Db()) return db.ExecuteScalar<int>("INSERT INTO Cita (AgendaID, Fecha, Hora, PacienteID) OUTPUT INSERTED.ID VALUES (0, GETDATE(), '10:00', @paciente)", new { paciente }); }
+            string token = await api.UserToken();
             foreach (int paciente in new[] { (int)(await api.CreatePatient(Dni()))["EntRoleID"], (int)(await api.CreatePatient(Dni()))["EntRoleID"] })
-                Assert.Equal(new[] { paciente }, (await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=" + Cita(paciente), null)).Select(p => (int)p["EntRoleID"]));
-            Assert.Empty(await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=-1", null));
+                Assert.Equal(new[] { paciente }, (await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=" + Cita(paciente), token)).Select(p => (int)p["EntRoleID"]));
+            Assert.Empty(await api.Json(HttpMethod.Get, "api/Patient/Search?IdCita=-1", token));
         }
 
         [Fact]
         public async Task CreationRefusesRepeatedDocumentsAndCoveragesAndRequiresACoverageAndAUser()
         {
-            string dni = Dni();
+            string dni = Dni(), token = await api.UserToken();
             var first = await api.CreatePatient(dni);
             int cobertura = api.CreateRole(600, "<Cobertura><DENOMINACION>Otra</DENOMINACION></Cobertura>");
             object Doc(string value) => new { Type = "DNI", Value = value };
@@ -85,7 +86,7 @@ namespace PrestadoresAPI.Tests
             };
             foreach (var (body, message) in cases)
             {
-                var result = await api.Json(HttpMethod.Post, "api/Patient/Crear", null, body);
+                var result = await api.Json(HttpMethod.Post, "api/Patient/Crear", token, body);
                 Assert.Equal("ERROR", ((Zenmevo.Webfeel.Application.Resultado.Estado)(int)result["estado"]).ToString());
                 Assert.Contains(message, (string)result["mensaje"]);
             }
@@ -95,8 +96,8 @@ namespace PrestadoresAPI.Tests
             string alias = "web" + dni;
             api.CreateUser(alias, "clave1", 999);
             string webToken = await api.Token(alias, "clave1");
-            var refused = await api.Json(HttpMethod.Post, "api/Patient/Post", webToken, new { Documentos = new[] { Doc("4" + dni) }, Coberturas = new[] { Cob() } });
-            Assert.Equal("Usuario no autorizado.", (string)refused["mensaje"]);
+            foreach (string action in new[] { "Post", "Crear" })
+                Assert.Equal("Usuario no autorizado.", (string)(await api.Json(HttpMethod.Post, "api/Patient/" + action, webToken, new { Documentos = new[] { Doc("4" + dni) }, Coberturas = new[] { Cob() } }))["mensaje"]);
             Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", webToken, new { Documentos = new[] { Doc(dni) } })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/FindOrCreate", await api.UserToken(), new { Documentos = new[] { Doc(dni), Doc("5" + dni) } })).StatusCode);
             Assert.Equal("Usuario no autorizado.", (string)(await api.Json(HttpMethod.Put, "api/Patient/Put", webToken, new { EntRoleID = (int)first["EntRoleID"] }))["mensaje"]);
@@ -114,7 +115,7 @@ namespace PrestadoresAPI.Tests
 
             var again = await api.Json(HttpMethod.Post, "api/Patient/FetchFromEnfoke", null, request);
             Assert.Equal(new[] { id }, again["ids"].Select(i => (int)i));
-            var found = await api.Json(HttpMethod.Get, "api/Patient/Search?NroDoc=30111222&TipoDoc=DNI", null);
+            var found = await api.Json(HttpMethod.Get, "api/Patient/Search?NroDoc=30111222&TipoDoc=DNI", await api.UserToken());
             Assert.Equal(("Lucía", "lucia.fernandez@correo.local", "5001"), ((string)found.Single()["Names"], (string)found[0]["Email"], (string)found[0]["XMLData"]["ACT"]["DadosPessoais"]["EGESID"]));
             Assert.Equal(30111222L, (long)JObject.Parse((string)(await api.Received("hlserver"))["body"])["numeroDocumento"]);
             int medico = api.CreateRole(403, "<Profesional><Tipo_Matricula>Nacional</Tipo_Matricula><Nro_Matricula>99887</Nro_Matricula></Profesional>");
@@ -143,7 +144,7 @@ namespace PrestadoresAPI.Tests
             {
                 var imported = await api.Json(HttpMethod.Get, "api/Patient/ImportPatient?NroDoc=" + dni, token);
                 Assert.Equal(("Externo", dni), ((string)imported["SurNames"], (string)imported["Documentos"][0]["Value"]));
-                var bySocio = await api.Json(HttpMethod.Post, "api/Socios/ImportByDocument?nroSoc=" + socio, null);
+                var bySocio = await api.Json(HttpMethod.Post, "api/Socios/ImportByDocument?nroSoc=" + socio, token);
                 Assert.Equal((int)imported["EntRoleID"], (int)bySocio["EntRoleID"]);
                 var patient = await api.Json(HttpMethod.Get, "api/Patient/Get?EntRoleID=" + imported["EntRoleID"], token);
                 Assert.Equal(("OSDE", "Plan 210", "A-77"), ((string)patient["Coberturas"][0]["Financiador"]["Description"], (string)patient["PlanDescrip"], (string)patient["Coberturas"][0]["NroAfiliado"]));
@@ -180,10 +181,10 @@ namespace PrestadoresAPI.Tests
                     db.Execute("INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@act, @id, 10)", new { act, id });
                 }
             Assert.Equal("ds-new-" + id, (string)(await api.Json(HttpMethod.Get, "api/Patient/GetLatestDS?paciente=" + id, token))["ActID"]);
-            Assert.Equal("covid-" + id, (string)(await api.Json(HttpMethod.Get, $"api/Patient/GetLatestByActType?paciente={id}&ActTypeID=10621", null))["ActID"]);
-            var dsc = await api.Json(HttpMethod.Get, "api/Patient/GetLatestDSC?EntRolId=" + id, null);
+            Assert.Equal("covid-" + id, (string)(await api.Json(HttpMethod.Get, $"api/Patient/GetLatestByActType?paciente={id}&ActTypeID=10621", token))["ActID"]);
+            var dsc = await api.Json(HttpMethod.Get, "api/Patient/GetLatestDSC?EntRolId=" + id, token);
             Assert.Equal(new DateTime(2024, 3, 1), (DateTime)dsc["fechaCargaFormulario"]);
-            var none = await api.Get("api/Patient/GetLatestDSC?EntRolId=" + (id + 100000), null);
+            var none = await api.Get("api/Patient/GetLatestDSC?EntRolId=" + (id + 100000), token);
             Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
             Assert.Contains("No se encontro ninguna declaración", await none.Content.ReadAsStringAsync());
 
@@ -193,6 +194,16 @@ namespace PrestadoresAPI.Tests
             Assert.Equal(("Odonto Total", "Ativo"), ((string)plan.Single()["Plano"], (string)plan[0]["Situacao"]));
             Assert.Empty(await api.Json(HttpMethod.Get, $"api/Patient/GetPlanInfo?Credencial=C-{id}&CodBeneficiario=02", token));
             Assert.Equal("25", (string)await api.Json(HttpMethod.Post, "api/Patient/Esperar?tiempo=25", token));
+        }
+
+        [Fact]
+        public async Task PatientsAndTheirDeclarationsAreNotGivenToAnonymousCallers()
+        {
+            string dni = Dni();
+            int id = (int)(await api.CreatePatient(dni))["EntRoleID"];
+            foreach (var (method, path) in new[] { (HttpMethod.Get, "api/Patient/Search?NroDoc=" + dni), (HttpMethod.Post, "api/Patient/Crear"), (HttpMethod.Post, "api/Socios/ImportByDocument?nroSoc=S" + dni),
+                (HttpMethod.Get, $"api/Patient/GetLatestByActType?paciente={id}&ActTypeID=10621"), (HttpMethod.Get, "api/Patient/GetLatestDSC?EntRolId=" + id) })
+                Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(method, path, null)).StatusCode);
         }
     }
 }

@@ -93,8 +93,8 @@ namespace PrestadoresAPI.Tests
             var (_, otherEmail) = await Register();
             string token = await api.Token(alias, "inicial1", "PacientesApp");
 
-            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, $"api/Patient/ChangePassword?alias={alias}&currentPwd=mala&newPwd=x", token)).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await api.Send(HttpMethod.Post, $"api/Patient/ChangePassword?alias={alias}&currentPwd=inicial1&newPwd=segunda2", token)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "api/Patient/ChangePassword?alias=" + alias, token, new { currentPwd = "mala", newPwd = "x" })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await api.Send(HttpMethod.Post, "api/Patient/ChangePassword?alias=" + alias, token, new { currentPwd = "inicial1", newPwd = "segunda2" })).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, await Login(alias, "inicial1"));
             Assert.Equal(HttpStatusCode.OK, await Login(alias, "segunda2"));
 

@@ -11,7 +11,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
 {
     public class SociosController : WAController
     {
-        [AllowAnonymous]
         [HttpPost]
         public async Task<IHttpActionResult> ImportByDocument(string nroSoc)
         {

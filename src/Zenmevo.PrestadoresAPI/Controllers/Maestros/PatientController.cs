@@ -42,7 +42,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
         }
 
         [HttpGet]
-        [AllowAnonymous]
         public async Task<IEnumerable<Paciente>> Search(string NroDoc = null,
             string TipoDoc = null,
             int? IdCita = null,
@@ -93,7 +92,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
             SurNames = !string.IsNullOrWhiteSpace(SurNames) ? SurNames : "";
             Names = !string.IsNullOrWhiteSpace(Names) ? Names : "";
 
-            fullName = SurNames.Trim() + "-" + Names.Trim();
+            if (SurNames != "" || Names != "")
+                fullName = SurNames.Trim() + "-" + Names.Trim();
 
             var pacs = PatientRepo.Search(NroDoc, TipoDoc, IdCita, IdCobertura, NroAfiliado, fullName, sexoDb, cantidad, true, Startup.webApiSettings.CastEntroleString, cleverDmEnabled, fechaNacimiento).ToList();
 
@@ -189,7 +189,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
         }
 
         [HttpPost]
-        [AllowAnonymous]
         public Resultado<Paciente> Crear(Paciente paciente)
         {
             var resultado = new Resultado<Paciente>();
@@ -198,6 +197,11 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
             if (paciente == null)
             {
                 throw new ArgumentNullException("paciente");
+            }
+            if (!IsLoggedRole(Roles.Usuario))
+            {
+                resultado.setError(Textos.UsuarioNoAutorizado);
+                return resultado;
             }
 
             paciente.RoleID = (int)Roles.Paciente;
@@ -377,7 +381,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
             var empresas = (new WebfeelRepository(dbContext)).Empresas.GetAll().Where(e => e.TieneConnectionString);
             if (empresas.Any())
             {
-                var paciente = new PatientRepository(dbContext).GetConDatosPers(pacID);
+                var paciente = new PatientRepository(dbContext).GetConDatosPers(pacID)
+                    ?? throw new BusinessException("No se encontró el paciente solicitado. Verifique el identificador e intente nuevamente.");
                 var patientsIO = new List<PacienteEmpresaExternaDTO>();
                 foreach (var empresa in empresas)
                 {
@@ -421,14 +426,12 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
         }
 
         [HttpGet]
-        [AllowAnonymous]
         public ActDTO GetLatestByActType(int paciente, int ActTypeID)
         {
             return new PatientService(dbContext).GetLatestDS((int)paciente, ActTypeID);
         }
 
         [HttpGet]
-        [AllowAnonymous]
         public DSC_DTO GetLatestDSC(int EntRolId)
         {
             var dsc = new PatientService(dbContext).GetLatestDS((int)EntRolId, (int)ActTypes.DeclaracionSaludCovid);
@@ -592,11 +595,18 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
             return Ok();
         }
 
+        public class ChangePasswordParams
+        {
+            public string currentPwd;
+            public string newPwd;
+        }
+
         [HttpPost]
-        public async Task<IHttpActionResult> ChangePassword([FromUri] string alias, [FromUri] string currentPwd, [FromUri] string newPwd)
+        public async Task<IHttpActionResult> ChangePassword([FromUri] string alias, [FromBody] ChangePasswordParams claves)
         {
             var webUserRepo = new WebUsersRepository(dbContext);
             var patientUserService = new PatientWebUserService(dbContext);
+            string currentPwd = claves?.currentPwd, newPwd = claves?.newPwd;
 
             var user = webUserRepo.GetByAlias(alias).FirstOrDefault();
             if (user == null || !SecurityService.VerifyHashedPassword(user.HashedPassword, currentPwd))
@@ -622,7 +632,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
             if (string.IsNullOrWhiteSpace(request.TipoDocumento) || !string.Equals(request.TipoDocumento, "DNI", StringComparison.OrdinalIgnoreCase))
                 return BadRequest("Solo se permite tipoDocumento = 'DNI'");
 
-            if (request.NumeroDocumento <= 0)
+            if (!(request.NumeroDocumento > 0))
                 return BadRequest("numeroDocumento debe ser mayor a cero");
 
             var service = new EnfokePatientsService(dbContext);
