@@ -176,7 +176,7 @@ namespace PrestadoresAPI.Tests
         public async Task TodaysListsLeaveOutTheHoursBeforeAndAfterTheirRange()
         {
             var (paciente, token) = await Paciente();
-            int antes = Cita(paciente, -90), ahora = Cita(paciente, 20), manana = Cita(paciente, 25 * 60);
+            int antes = Cita(paciente, -90), ahora = Cita(paciente, 20), manana = Cita(paciente, 25 * 60), mananaMasTemprano = Cita(paciente, 23 * 60);
             Assert.Equal(new[] { ahora }, (await Get(token, M + "CitasHoy?IdSede=" + sede)).Select(c => (int)c["ID"]));
             Scalar<int>("UPDATE Cita SET Estado = 'C' WHERE AgendaID = @agenda", new { agenda });
             Assert.Equal(new[] { antes, ahora }, (await Get(await api.UserToken(), $"{R}GetCitasActivasHoy?idSede={sede}&estado=C")).Select(c => (int)c["ID"]));
@@ -190,17 +190,22 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task AttachmentsOfAnAppointmentAreSavedReadAndDeletedWithoutLogin()
+        public async Task AttachmentsOfAnAppointmentAreSavedReadAndDeletedBySignedInUsersOnly()
         {
             var (paciente, _) = await Paciente();
             int cita = Cita(paciente, 60);
+            string staff = await api.UserToken();
             var file = new { FileName = "estudio.txt", FileDesc = "Estudio", ContentType = "text/plain", Data = Convert.ToBase64String(new byte[] { 104, 111, 108, 97 }) };
-            Assert.Contains("no es del paciente", await Refused(null, R + "GuardarAdjuntos", new { citaID = cita, paciente = paciente + 1, Files = new[] { file } }));
-            await Post(null, R + "GuardarAdjuntos", new { citaID = cita, paciente, NroMatricula = "1234", TipoMatricula = "MN", Files = new[] { file } });
-            var adjuntos = await Get(null, R + "GetAdjuntosCita?idCita=" + cita);
+            Assert.Contains("no es del paciente", await Refused(staff, R + "GuardarAdjuntos", new { citaID = cita, paciente = paciente + 1, Files = new[] { file } }));
+            var guardar = new { citaID = cita, paciente, NroMatricula = "1234", TipoMatricula = "MN", Files = new[] { file } };
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, R + "GuardarAdjuntos", null, guardar)).StatusCode);
+            await Post(staff, R + "GuardarAdjuntos", guardar);
+            var adjuntos = await Get(staff, R + "GetAdjuntosCita?idCita=" + cita);
             Assert.Equal(("estudio.txt", file.Data), ((string)adjuntos.Single()["FileName"], (string)adjuntos.Single()["Data"]));
-            await Post(null, R + "EliminarAdjuntos?idCita=" + cita);
-            Assert.Empty(await Get(null, R + "GetAdjuntosCita?idCita=" + cita));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Get(R + "GetAdjuntosCita?idCita=" + cita, null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, R + "EliminarAdjuntos?idCita=" + cita, null)).StatusCode);
+            await Post(staff, R + "EliminarAdjuntos?idCita=" + cita);
+            Assert.Empty(await Get(staff, R + "GetAdjuntosCita?idCita=" + cita));
         }
 
         [Fact]
@@ -229,6 +234,8 @@ namespace PrestadoresAPI.Tests
             Assert.Equal((sesion, paciente, "18:00:00"), ((int)creada["IdSesion"], (int)creada["PacienteID"], (string)creada["Hora"]));
             Assert.Equal((int)creada["ID"], (int)(await Post(token, M + "CrearCita", new { IdSesion = sesion }))["ID"]);
             Assert.Contains("no tiene turno", await Refused(token, M + "CrearCita", new { IdSesion = sesion, fecha = DateTime.Today.AddDays(1) }));
+            foreach (string ajeno in new[] { (await Paciente()).Token, await api.UserToken() })
+                Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, M + "CrearCita", ajeno, new { IdSesion = sesion })).StatusCode);
         }
 
         [Fact]
@@ -246,6 +253,9 @@ namespace PrestadoresAPI.Tests
             Assert.Equal((cita, paciente), ((int)act["XMLData"]["ACT"]["IdCita"], (int)act["Participation"][0]["EntRoleID"]));
             Assert.Equal((string)act["ActID"], (string)(await Post(token, "api/VideoCall/SetDisclaimer", new { IdCita = cita }))["ActID"]);
             Assert.Equal((string)act["ActID"], (string)(await Get(token, "api/VideoCall/GetDisclaimer?idCita=" + cita))["ActID"]);
+            string otro = (await Paciente()).Token;
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Get("api/VideoCall/GetDisclaimer?idCita=" + cita, otro)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, "api/VideoCall/SetDisclaimer", otro, new { IdCita = cita })).StatusCode);
 
             var sala = new { RoomID = "cita-" + cita, UserID = paciente, UserName = "Ana", UserRole = "paciente", CitaID = cita };
             Assert.Equal(sala.RoomID, (string)(await Post(staff, "api/IntuitVideocall/Create", sala))["roomId"]);

@@ -148,7 +148,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.MiPortalSaludPacientes {
 				throw new ArgumentNullException(nameof(nuevoTurno));
 
 			if (nuevoTurno.RecepcionId == 0 || nuevoTurno.SedeId == 0)
-				throw new ArgumentNullException(Textos.FaltanCompletarDatosObligatorios);
+				throw new ArgumentNullException(nameof(nuevoTurno), Textos.FaltanCompletarDatosObligatorios);
 			
 			var l_loggedPerson = LoggedRole(Roles.Paciente) ?? LoggedRole(Roles.Guest);
 			if (l_loggedPerson == null)
@@ -188,6 +188,11 @@ namespace Zenmevo.PrestadoresAPI.Controllers.MiPortalSaludPacientes {
 		/// </summary>
 		[HttpPost]
 		public Cita CrearCita(CrearCitaParams pars) {
+			var l_loggedPerson = LoggedRole(Roles.Paciente) ?? LoggedRole(Roles.Guest);
+			var sesion = new WebfeelRepository(dbContext).Turnos.Sesiones.Get(pars.IdSesion ?? 0);
+			if (l_loggedPerson == null || (sesion != null && sesion.PacienteID != l_loggedPerson.EntRoleID))
+				throw new UnauthorizedAccessException();
+
 			var externalServices = AppConfig.Instance.ExternalIOFactory.GetPacientesExternalServices(dbContext);
 			var recepcionService = new RecepcionService(dbContext, externalServices);
 			return recepcionService.CrearCita(pars.IdSesion, pars.fecha);

@@ -77,6 +77,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.MiPortalSaludPacientes
 			if (role == null) {
 				throw new UnauthorizedAccessException();
 			}
+			if (webfeelRepository.Turnos.Citas.Get(idCita, Zenmevo.Webfeel.Models.Turnos.TraerDatos.SOLO_TURNO, false).PacienteID != role.EntRoleID)
+				throw new UnauthorizedAccessException();
 
 			var acts = await webfeelRepository.Turnos.Citas.GetActsAsync(idCita, enumActStatus: default, traerDatosEspecialidadEspecialista: false);
 
@@ -108,6 +110,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.MiPortalSaludPacientes
 
 			#region Asignando el paciente de la cita
 			var cita = webfeelRepository.Turnos.Citas.Get(info.IdCita, Zenmevo.Webfeel.Models.Turnos.TraerDatos.SOLO_TURNO, false);
+			if (cita.PacienteID != role.EntRoleID)
+				throw new UnauthorizedAccessException();
 			cita.Pacientes = new List<Paciente> { new Paciente(Roles.Paciente) { EntRoleID = role.EntRoleID, EntityID = role.EntityID } };
 			#endregion
 

@@ -56,7 +56,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
             var criterio = new CriterioBuscaCitasDTO()
             {
                 desde = DateTime.Today,
-                hasta = DateTime.Now.AddDays(1),
+                hasta = DateTime.Today.AddDays(1).AddMilliseconds(-1),
                 estados = new List<string>() { CitaEstados.ConfirmadoEnEspera },
                 TraerDatos = TraerDatos.DatosPaciente
             };
@@ -74,7 +74,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
             {
                 idSede = idSede,
                 desde = DateTime.Today,
-                hasta = DateTime.Now.AddDays(1),
+                hasta = DateTime.Today.AddDays(1).AddMilliseconds(-1),
                 estados = new List<string>()
                     {
                         estado,
@@ -125,7 +125,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
         }
 
 
-        [AllowAnonymous]
         [HttpPost]
         public async Task<IHttpActionResult> GuardarAdjuntos(AdjuntosParams adjuntos)
         {
@@ -135,14 +134,12 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
             return Ok();
         }
 
-        [AllowAnonymous]
         [HttpGet]
         public async Task<IEnumerable<Files>> GetAdjuntosCita(int idCita)
         {
             return await recepcionService.GetAdjuntosCita(idCita, Startup.webApiSettings.UseCollate);
         }
 
-        [AllowAnonymous]
         [HttpPost]
         public async Task<IHttpActionResult> EliminarAdjuntos(int idCita)
         {
