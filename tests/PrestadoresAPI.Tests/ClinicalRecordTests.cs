@@ -109,6 +109,19 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
         }
 
         [Fact]
+        public async Task SoapNotesAreWrittenByTheSignedInUserOnly()
+        {
+            var (token, patient, user) = await Setup();
+            string actId = await SoapNote(token, patient, "Cefalea");
+            await Ok(HttpMethod.Put, $"api/SoapNote/PutAsync?actID={actId}&paciente={patient}&usuario={user + 1}", token, new { Subjective = "Cefalea leve" });
+            using (var db = api.Db())
+                Assert.Equal(user, db.QuerySingle<int>("SELECT EntRoleID FROM Participation WHERE ActID = @actId AND ParticipationType = 998", new { actId }));
+            string alias = Unique("web");
+            api.CreateUser(alias, "clave1", 999);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Post, "api/SoapNote/PostAsync?paciente=" + patient, await api.Token(alias, "clave1"), new { Subjective = "x" })).status);
+        }
+
+        [Fact]
         public async Task ActsArePostedAgainstTheirSchemaListedPagedAndShownAsADocumentTree()
         {
             var (token, patient, user) = await Setup(403);
@@ -118,8 +131,9 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
                 ActTypeID = 10636, DateFrom = new DateTime(2024, 3, day), XMLData = xml,
                 Participations = new[] { new { EntRoleID = patient, ParticipationType = 10 }, new { EntRoleID = user, ParticipationType = 998 } }
             };
-            var ids = new[] { 1, 2, 3 }.Select(day => (string)(Call(HttpMethod.Post, "api/Acts/PostAsync", null, NewAct(Xml("Día " + day), day)).Result.body)).ToList();
-            var (status, error, _) = await Call(HttpMethod.Post, "api/Acts/PostAsync", null, NewAct("<ACT><Diagnostico>x</Diagnostico></ACT>", 4));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Post, "api/Acts/PostAsync", null, NewAct(Xml("Anónimo"), 1))).status);
+            var ids = new[] { 1, 2, 3 }.Select(day => (string)(Call(HttpMethod.Post, "api/Acts/PostAsync", token, NewAct(Xml("Día " + day), day)).Result.body)).ToList();
+            var (status, error, _) = await Call(HttpMethod.Post, "api/Acts/PostAsync", token, NewAct("<ACT><Diagnostico>x</Diagnostico></ACT>", 4));
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Contains("TeleConsulta_Seguimiento_V1.xsd", (string)error);
 
@@ -132,18 +146,20 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
             Assert.Equal(3, (int)page["Total"]);
             Assert.Equal(ids[0], (string)page["Items"].Single()["ActID"]);
 
-            await Ok(HttpMethod.Post, "api/Attachments/Upload", null, new
+            var upload = new
             {
                 ActParentID = ids[2],
                 Attachments = new[] { new { FileName = "placa.png", ContentType = "image/png", Data = Convert.ToBase64String(new byte[] { 1, 2, 3 }) } },
                 Participations = new[] { new { EntRoleID = patient, ParticipationType = 10 } }
-            });
+            };
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Call(HttpMethod.Post, "api/Attachments/Upload", null, upload)).status);
+            await Ok(HttpMethod.Post, "api/Attachments/Upload", token, upload);
             var tree = await Ok(HttpMethod.Get, $"api/Acts/GetDocumentTreePaginated?paciente={patient}&pageSize=10", token);
             Assert.Equal(3, (int)tree["Total"]);
             var attachment = tree["Items"][0]["Adjuntos"].Single();
             Assert.Equal(3, (int)attachment["ActTypeID"]);
             Assert.Equal("AQID", (string)(await Ok(HttpMethod.Get, "api/Files/Get?actId=" + (string)attachment["ActID"], token))["Data"]);
-            Assert.Equal(HttpStatusCode.BadRequest, (await Call(HttpMethod.Post, "api/Attachments/Upload", null, new { ActParentID = "no-existe", Attachments = new object[0] })).status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Call(HttpMethod.Post, "api/Attachments/Upload", token, new { ActParentID = "no-existe", Attachments = new object[0] })).status);
 
             using (var db = api.Db())
                 db.Execute("INSERT INTO ActTypeRole (ActTypeID, RoleID) SELECT 134, 403 WHERE NOT EXISTS (SELECT 1 FROM ActTypeRole WHERE ActTypeID = 134 AND RoleID = 403);"

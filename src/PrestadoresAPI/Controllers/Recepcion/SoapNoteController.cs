@@ -63,7 +63,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
         [HttpPost]
         public async Task<Act> PostAsync([FromBody] SOAPNote soapnote, [FromUri] int paciente)
         {
-            var usuario = LoggedPersonRoles.SingleOrDefault(lpr => lpr.RoleID == 998).EntRoleID;
+            var usuario = LoggedPersonRoles.SingleOrDefault(lpr => lpr.RoleID == 998)?.EntRoleID ?? throw new UnauthorizedAccessException();
 
             dbContext.BeginTransaction();
             actService = new ActService(dbContext);
@@ -106,6 +106,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
         [HttpPut]
         public async Task<SOAPNote> PutAsync([FromBody] SOAPNote soapnote, [FromUri] string actID, [FromUri] int paciente, [FromUri] int usuario)
         {
+            // El autor de la nota es el usuario logueado, como en PostAsync, no el que venga en la URL
+            usuario = LoggedPersonRoles.SingleOrDefault(lpr => lpr.RoleID == 998)?.EntRoleID ?? throw new UnauthorizedAccessException();
             dbContext.BeginTransaction();
             actService = new ActService(dbContext);
             MedicamentServices = new MedicamentServices(dbContext, this.dbContextManualFarma);

@@ -218,7 +218,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Acts
         /// <exception cref="ArgumentNullException"></exception>
         /// <exception cref="Exception"></exception>
         [HttpPost]
-        [AllowAnonymous]
         public async Task<Guid> PostAsync(NewActDTO newAct)
         {
             if (newAct == null)

@@ -18,7 +18,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Attachments
             attachmentsService = new AttachmentsService(dBContext);
         }
 
-        [AllowAnonymous]
         [HttpPost]
         public IHttpActionResult Upload(AttachmentsParamsDTO attachmentsParams )
         {
