@@ -43,8 +43,9 @@ INSERT INTO ActMedicament (EntityID, ActID, PatientEntRoleID, CodingAlfabeta, Te
         public async Task OrdersArePrintedNumberedCheckedAndDeleted()
         {
             var (token, patient, _, agendable, sede, parentAct) = await Setup();
-            var orden = await Post($"api/Ordenes/PostGenericOrder?parentActID={parentAct}", null,
-                new { PacienteID = patient, AgendableID = agendable, Observacion = "En ayunas", Practicas = new[] { new { ServiceID = 1, Name = "Hemograma" } } });
+            var generica = new { PacienteID = patient, AgendableID = agendable, Observacion = "En ayunas", Practicas = new[] { new { ServiceID = 1, Name = "Hemograma" } } };
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, $"api/Ordenes/PostGenericOrder?parentActID={parentAct}", null, generica)).StatusCode);
+            var orden = await Post($"api/Ordenes/PostGenericOrder?parentActID={parentAct}", token, generica);
             string nro = (string)orden["NroOrden"];
             Assert.Matches("^9209[0-9]{9}$", nro);
             int suma = nro.Take(12).Select((c, i) => (c - '0') * (i % 2 == 0 ? 1 : 3)).Sum();

@@ -103,7 +103,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
         /// }
         /// </example>
         [HttpPost]
-        [AllowAnonymous]
         public GenericOrder PostGenericOrder(GenericOrder order, string parentActID = null)
         {
             string bodyTextFile = ConfigurationManager.AppSettings["OrdenPdfTemplate"];
@@ -471,8 +470,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
         [HttpPost]
         public async Task<Resultado> SendRecetaElectronicaAsync(Models.RecetaElectronicaDTO recetaElectronica)
         {
-            DBContext _dbContextMgr = new DBContext();
-            DBContext _dbContextData = new DBContext();
+            using DBContext _dbContextMgr = new DBContext();
+            using DBContext _dbContextData = new DBContext();
 
             IEnumerable<object> medicaments = new MedicamentServices(_dbContextMgr, _dbContextData).GetByActForPrescription(recetaElectronica.actID);
 
