@@ -54,6 +54,13 @@ namespace PrestadoresAPI.Tests
             api.CreateUser(alias, "secreto1");
             var response = await api.PostToken(alias, "secreto1", query: "?expires_in=3");
             Assert.InRange((int)JObject.Parse(await response.Content.ReadAsStringAsync())["expires_in"], 3 * 86400 - 60, 3 * 86400);
+
+            // logins at the same time, each with its own lifetime, keep their own
+            string medico = Unique("medico");
+            api.CreateUser(medico, "clave123", 998, 403);
+            var logins = Enumerable.Range(0, 12).Select(i => api.PostToken(medico, "clave123", "PrestadoresCALVEVIA", query: "?expires_in=" + (1 + i % 3))).ToList();
+            for (int i = 0; i < logins.Count; i++)
+                Assert.InRange((int)JObject.Parse(await (await logins[i]).Content.ReadAsStringAsync())["expires_in"], (1 + i % 3) * 86400 - 60, (1 + i % 3) * 86400);
         }
 
         [Fact]
@@ -72,7 +79,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task ExternalCodesLogInWithoutPassword()
+        public async Task ExternalCodesLogInWithTheirUsersPassword()
         {
             // webFeelTurnos: cod_prestador is the user's EntRoleID
             string alias = Unique("user");
@@ -84,16 +91,19 @@ namespace PrestadoresAPI.Tests
                 db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES ('O2K', 701, @entityId, 405, 'SistemaExternoProfesional', @xml)",
                     new { entityId, xml = "<EntityRelation><ExternalID>" + alias + "</ExternalID></EntityRelation>" });
             }
-            await api.Token("x", "", "webFeelTurnos", entRoleId.ToString());
+            await api.Token("x", "secreto1", "webFeelTurnos", entRoleId.ToString());
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken("x", "", "webFeelTurnos", entRoleId.ToString())).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken("x", "", "webFeelTurnos", "999999")).StatusCode);
 
             // FenrolorPrestadoresWeb: the agendable that O2K knows by that code, then its user
-            await api.Token("x", "", "FenrolorPrestadoresWeb", alias);
+            await api.Token("x", "secreto1", "FenrolorPrestadoresWeb", alias);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken("x", "otra", "FenrolorPrestadoresWeb", alias)).StatusCode);
             var unknown = await api.PostToken("x", "", "FenrolorPrestadoresWeb", "no-existe");
             Assert.Contains("No se encontró ese agendable.", await unknown.Content.ReadAsStringAsync());
 
             // OmarBR: the user of the professional that O2K knows by that code
-            await api.Token("x", "", "OmarBR", alias);
+            await api.Token("x", "secreto1", "OmarBR", alias);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken("x", "", "OmarBR", alias)).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken("x", "", "OmarBR", "no-existe")).StatusCode);
         }
 

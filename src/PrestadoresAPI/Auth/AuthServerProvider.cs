@@ -74,7 +74,7 @@ namespace Zenmevo.PrestadoresAPI.Providers {
                         Agendable ag = searchResult.Single();
 
                         usuario = wfRepo.Users.GetByEntityID(ag.EntityID).SingleOrDefault();
-                        if (usuario == null) {
+                        if (usuario == null || !SecurityService.VerifyHashedPassword(usuario.HashedPassword, context.Password)) {
                             context.SetError("invalid_grant", "User unavailable.");
                             return;
                         }
@@ -86,13 +86,13 @@ namespace Zenmevo.PrestadoresAPI.Providers {
                             throw new System.Configuration.ConfigurationException("Falta configurar O2KEntityID");
 
                         usuario = wfRepo.Users.SearchByExternalID(codPrestador, Startup.webApiSettings.O2KSettings.EntityID, Roles.ProfesionalAsociado, Roles.ProfesionalMatriculado).SingleOrDefault();
-                        if (usuario == null) {
+                        if (usuario == null || !SecurityService.VerifyHashedPassword(usuario.HashedPassword, context.Password)) {
                             context.SetError("invalid_grant", "User unavailable.");
                             return;
                         }
                     } else if (clientId == "webFeelTurnos" && !string.IsNullOrWhiteSpace(codPrestador)) {
                         usuario = userService.GetByID(int.Parse(codPrestador));
-                        if (usuario == null) {
+                        if (usuario == null || !SecurityService.VerifyHashedPassword(usuario.HashedPassword, context.Password)) {
                             context.SetError("invalid_grant", "User unavailable.");
                             return;
                         }
@@ -203,9 +203,7 @@ namespace Zenmevo.PrestadoresAPI.Providers {
 
                     int? diasValidez = int.Parse(context.Request.Query.Get("expires_in") ?? DiasToken);
 
-                    context.Options.AccessTokenExpireTimeSpan = TimeSpan.FromDays(diasValidez.Value);
-
-                    context.Validated(claimsIdentity);
+                    context.Validated(new AuthenticationTicket(claimsIdentity, new AuthenticationProperties { ExpiresUtc = DateTimeOffset.UtcNow.AddDays(diasValidez.Value) }));
                     if (clientId == "PrestadoresCALVEVIA")
                         await RegistrarAuditoriaLoginAsync(usuario, context.UserName, "TradicionalExitoso", "Tradicional-Exitoso");
                     return;
