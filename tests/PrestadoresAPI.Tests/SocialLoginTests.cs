@@ -16,7 +16,7 @@ namespace PrestadoresAPI.Tests
     [Collection("api")]
     public class SocialLoginTests
     {
-        private const string Front = "https://front.test/app";
+        private const string Front = "https://127.0.0.1:44301/app";
         private readonly Api api;
 
         public SocialLoginTests(Api api) { this.api = api; }
@@ -24,9 +24,9 @@ namespace PrestadoresAPI.Tests
         /// <summary>What a browser does: the program's challenge, the stand-in's page where the person types the e-mail,
         /// the provider's answer to the program's callback path, then auth/callback. Answers the challenge's redirect and
         /// where the program finally sends the browser.</summary>
-        private async Task<(Uri Authorize, Uri Final)> SignIn(HttpClient browser, string provider, string email)
+        private async Task<(Uri Authorize, Uri Final)> SignIn(HttpClient browser, string provider, string email, string returnUrl = Front)
         {
-            var challenge = await browser.GetAsync($"auth/external/{provider}?returnUrl={Uri.EscapeDataString(Front)}");
+            var challenge = await browser.GetAsync($"auth/external/{provider}?returnUrl={Uri.EscapeDataString(returnUrl)}");
             Assert.Equal(HttpStatusCode.Found, challenge.StatusCode);
             var authorize = challenge.Headers.Location;
             Assert.Contains("name=\"login_hint\"", await (await browser.GetAsync(authorize)).Content.ReadAsStringAsync());
@@ -66,6 +66,9 @@ namespace PrestadoresAPI.Tests
                 var again = await browser.GetAsync($"auth/callback?returnUrl={Uri.EscapeDataString(Front)}&loginProvider=Google");
                 Assert.Equal(Front + "?oauth_error=access_denied", again.Headers.Location.ToString());
             }
+            // a return address outside the configured front ends gets no token
+            using (var browser = Api.Client(api.BaseUrl))
+                Assert.Null((await SignIn(browser, "google", medico + "@test.local", "https://otro.test/app")).Final);
         }
 
         [Fact]
@@ -106,10 +109,11 @@ namespace PrestadoresAPI.Tests
         [Fact]
         public async Task HashGivesAPasswordHashForEachTextAndRefusesAnEmptyList()
         {
-            var response = await api.Http.PostAsJsonAsync("auth/hash", new[] { "uno", "dos" });
-            var hashes = await response.Content.ReadAsAsync<string[]>();
+            string token = await api.UserToken();
+            var hashes = (await api.Json(HttpMethod.Post, "auth/hash", token, new[] { "uno", "dos" })).ToObject<string[]>();
             Assert.True(SecurityService.VerifyHashedPassword(hashes[0], "uno") && SecurityService.VerifyHashedPassword(hashes[1], "dos"));
-            Assert.Equal(HttpStatusCode.BadRequest, (await api.Http.PostAsJsonAsync("auth/hash", new string[0])).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Send(HttpMethod.Post, "auth/hash", token, new string[0])).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PostAsJsonAsync("auth/hash", new[] { "uno" })).StatusCode);
         }
     }
 }

@@ -126,7 +126,7 @@ namespace Zenmevo.PrestadoresAPI.Utilities
             yahooCfgManager.RefreshInterval = TimeSpan.FromMinutes(5);
             var yahooConfig = yahooCfgManager;
 
-            IdentityModelEventSource.ShowPII = true;
+            IdentityModelEventSource.ShowPII = false;
 
             var yahooCallbackPath = ConfigurationManager.AppSettings["Yahoo:CallbackPath"];
 

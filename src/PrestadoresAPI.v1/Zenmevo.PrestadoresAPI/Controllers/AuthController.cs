@@ -19,7 +19,6 @@ using System.Web.Http;
 
 namespace Zenmevo.PrestadoresAPI.Controllers
 {
-    [AllowAnonymous]
     [RoutePrefix("auth")]
     public class AuthController : ApiController
     {
@@ -27,6 +26,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers
         private static readonly AuditoriaService Auditoria = new AuditoriaService();
 
         // 1️⃣ Redirige al proveedor externo
+        [AllowAnonymous]
         [HttpGet]
         [Route("external/{provider}")]
         public IHttpActionResult ExternalLogin(string provider, string returnUrl)
@@ -50,10 +50,14 @@ namespace Zenmevo.PrestadoresAPI.Controllers
         }
 
         // 2️⃣ Callback después de login en el proveedor
+        [AllowAnonymous]
         [HttpGet]
         [Route("callback")]
         public async Task<IHttpActionResult> ExternalCallback(string returnUrl, string error = null, string error_description = null, string loginProvider = null)
         {
+            if (!RetornoPermitido(returnUrl))
+                return BadRequest("Dirección de retorno no permitida");
+
             var proveedor = AuditoriaLogin.NormalizarProveedor(loginProvider);
 
             if (!string.IsNullOrWhiteSpace(error))
@@ -152,6 +156,13 @@ namespace Zenmevo.PrestadoresAPI.Controllers
                 AuditoriaLogin.ValorODesconocido(usuario?.EntityID));
         }
 
+        // Sólo se vuelve a los front ends de Auth:ReturnUrls (se comparan esquema, host y puerto)
+        private static bool RetornoPermitido(string returnUrl) =>
+            Uri.TryCreate(returnUrl, UriKind.Absolute, out Uri destino) &&
+            (ConfigurationManager.AppSettings["Auth:ReturnUrls"] ?? "").Split(',').Any(u =>
+                Uri.TryCreate(u.Trim(), UriKind.Absolute, out Uri permitido) &&
+                Uri.Compare(destino, permitido, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0);
+
         private static string AppendQuery(string url, string query)
         {
             string sep = url.Contains("?") ? "&" : "?";
@@ -159,7 +170,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers
         }
 
         [HttpPost]
-        [AllowAnonymous]
+        [Authorize]
         [Route("hash")]
         public IEnumerable<string> HashPasswords([FromBody] List<string> passwords)
         {
