@@ -63,7 +63,9 @@ namespace PrestadoresAPI.Tests
                 db.Execute("INSERT INTO Entity (EntityID) VALUES (@entityId)", new { entityId });
                 db.Execute("INSERT INTO Person (EntityID, Names, SurNames, Sex, DOB) VALUES (@entityId, 'Eva', 'Sosa', 'F', '1970-01-02')", new { entityId });
             }
-            var usuario = await Ok(await Post("api/Account/RegisterUsuario", new { EntityID = entityId, Alias = alias, Clave = "clave123", Names = "Otro" }));
+            var registro = new { EntityID = entityId, Alias = alias, Clave = "clave123", Names = "Otro" };
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Post("api/Account/RegisterUsuario", registro)).StatusCode);
+            var usuario = await Ok(await api.Send(HttpMethod.Post, "api/Account/RegisterUsuario", await api.UserToken(), registro));
             Assert.Equal(("Eva", "Sosa"), ((string)usuario["Names"], (string)usuario["SurNames"]));
             using (var db = api.Db())
                 Assert.Equal("Eva", db.QuerySingle<string>("SELECT Names FROM Person WHERE EntityID = @entityId", new { entityId }));
@@ -81,7 +83,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task ChangePasswordChecksTheCurrentOneUnlessTheUserHasNone()
+        public async Task ChangePasswordChecksTheCurrentOne()
         {
             string alias = Unique("usr");
             api.CreateUser(alias, "vieja123");
@@ -95,8 +97,9 @@ namespace PrestadoresAPI.Tests
             string sinClave = Unique("usr"), entityId = Guid.NewGuid().ToString();
             using (var db = api.Db())
                 db.Execute("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, 998, @xml)", new { entityId, xml = $"<Usuario><Alias>{sinClave}</Alias></Usuario>" });
-            await Ok(await Post($"api/Account/ChangePassword?user={sinClave}&currentPassword=cualquiera&newPassword=primera1"));
-            await api.Token(sinClave, "primera1");
+            await AssertBadRequest("The user name or password is incorrect.",
+                await Post($"api/Account/ChangePassword?user={sinClave}&currentPassword=cualquiera&newPassword=primera1"));
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken(sinClave, "primera1")).StatusCode);
         }
 
         private static object Agendable(string alias, string sedeJson, object extraInfo = null) => new
@@ -135,6 +138,12 @@ namespace PrestadoresAPI.Tests
             using (var db = api.Db())
                 Assert.Equal(1, Count(db, "EntityRelation WHERE EntityID = @empresa AND EntityRelatedID = @id AND RelationType = 'SedeAgendable'", new { empresa, id = (string)otro["EntityID"] }));
 
+            // a site of no company yet gets a new one
+            string suelta = Guid.NewGuid().ToString();
+            await Ok(await Post("api/Account/RegisterAgendable", Agendable(null, $"[{{ EntRoleID: {api.CreateRole(994, entityId: suelta)} }}]")));
+            using (var db = api.Db())
+                Assert.Equal(1, Count(db, "EntityRelation WHERE EntityRelatedID = @suelta AND RelationType = 'InstanciaSede'", new { suelta }));
+
             await AssertBadRequest("El usuario ya existe.", await Post("api/Account/RegisterAgendable", Agendable(alias, "[{ Description: 'Otra' }]")));
             foreach (var path in new[] { "RegisterAgendable", "RegisterAgendableFromExternal" })
                 await AssertBadRequest("Los parámetros son incorrectos.", await Post("api/Account/" + path, Agendable(Unique("med"), "[]")));
@@ -146,7 +155,7 @@ namespace PrestadoresAPI.Tests
             string alias = Unique("fen"), codigo = Unique("P"), sedeCodigo = Unique("S");
             var body = JObject.FromObject(Agendable(alias, $"[{{ Description: 'Sede O2K', ExternalID: '{sedeCodigo}' }}]", new { ExternalID = codigo }));
             var agendable = await Ok(await Post("api/Account/RegisterAgendableFromExternal", body));
-            await api.Token("x", "", "FenrolorPrestadoresWeb", codigo);
+            await api.Token("x", "clave123", "FenrolorPrestadoresWeb", codigo);
             using (var db = api.Db())
                 Assert.Equal(1, Count(db, "EntityRelation WHERE EntityID = 'O2K' AND RolID = 701 AND RelationType = 'SistemaExternoSede' AND CAST(XMLData AS nvarchar(max)) = @xml",
                     new { xml = $"<EntityRelation><ExternalID>{sedeCodigo}</ExternalID></EntityRelation>" }));
@@ -161,6 +170,16 @@ namespace PrestadoresAPI.Tests
             await Ok(await Post("api/Account/RegisterAgendableFromExternal", body));
             using (var db = api.Db())
                 Assert.Equal(before, db.ExecuteScalar<int>("SELECT " + rows));
+
+            // a site that O2K knows but of no company yet gets a new one
+            string suelta = Guid.NewGuid().ToString(), sueltaCodigo = Unique("S");
+            api.CreateRole(994, entityId: suelta);
+            using (var db = api.Db())
+                db.Execute("INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType, XMLData) VALUES ('O2K', 701, @suelta, 994, 'SistemaExternoSede', @xml)",
+                    new { suelta, xml = $"<EntityRelation><ExternalID>{sueltaCodigo}</ExternalID></EntityRelation>" });
+            await Ok(await Post("api/Account/RegisterAgendableFromExternal", Agendable(null, $"[{{ Description: 'Suelta', ExternalID: '{sueltaCodigo}' }}]")));
+            using (var db = api.Db())
+                Assert.Equal(1, Count(db, "EntityRelation WHERE EntityRelatedID = @suelta AND RelationType = 'InstanciaSede'", new { suelta }));
         }
     }
 }

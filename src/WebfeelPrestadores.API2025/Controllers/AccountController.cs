@@ -73,6 +73,8 @@ namespace Zenmevo.TurnosAG2019.Security.Controllers
                 repository.Persons.Create(usuario);
             else
             {
+                if (User?.Identity?.IsAuthenticated != true)
+                    throw new UnauthorizedAccessException();
                 usuario.SurNames = person.SurNames;
                 usuario.Names = person.Names;
                 usuario.DOB = person.DOB;
@@ -154,7 +156,7 @@ namespace Zenmevo.TurnosAG2019.Security.Controllers
 
             usuario = Zenmevo.Webfeel.Application.AppConfig.Mappers.UsuarioParseXML(usuario);
 
-            if (usuario == null || !string.IsNullOrWhiteSpace(usuario.HashedPassword ) && 
+            if (usuario == null || 
                 !SecurityService.VerifyHashedPassword( usuario.HashedPassword , currentPassword)
                 )
                     throw new BusinessException("The user name or password is incorrect.");

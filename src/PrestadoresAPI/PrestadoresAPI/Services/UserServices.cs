@@ -100,7 +100,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                     //luego la podriamos tomar del agendable directo 
                     empresaValida = repository.EntityRelations
                         .Get(null, (int)Roles.Empresa, sede.EntityID, (int)Roles.Sede, 
-                            RelationTypes.InstanciaSede).First();
+                            RelationTypes.InstanciaSede).FirstOrDefault();
                 }
                 else
                 {
@@ -296,7 +296,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                     //luego la podriamos tomar del agendable directo 
                     empresaValida = repository.EntityRelations
                         .Get(null, (int)Roles.Empresa, sede.EntityID, (int)Roles.Sede,
-                            RelationTypes.InstanciaSede).First();
+                            RelationTypes.InstanciaSede).FirstOrDefault();
                 }
                 else
                 {
