@@ -268,8 +268,8 @@ namespace Zenmevo.PrestadoresAPI
                 !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"UsuarioWebEmailXmlPath"]) &&
                 !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"UsuarioWebClaveXmlPath"]);
             bool configUsuario =
-                !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"UsuarioWebAliasXmlPath"]) &&
-                !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"UsuarioWebClaveXmlPath"]);
+                !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"UsuarioAliasXmlPath"]) &&
+                !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"UsuarioClaveXmlPath"]);
             bool configEmpresa = !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"EmpresaDescriptionXmlPath"]) &&
                                  !string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings[@"EmpresaRazonSocialXmlPath"]);
             bool configCobertura =

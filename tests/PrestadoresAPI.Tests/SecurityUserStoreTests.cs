@@ -34,18 +34,21 @@ namespace PrestadoresAPI.Tests
                 Assert.Equal(user.UserID, (await repo.FindUser(name)).UserID);
                 Assert.Equal(user.Id, (await repo.FindUser(name, "primera1")).Id);
                 Assert.Null(await repo.FindUser(name, "otra"));
+                Assert.False((await repo.ChangePassword(name, "otra", "segunda2")).Succeeded);
                 Assert.True((await repo.ChangePassword(name, "primera1", "segunda2")).Succeeded);
             }
             using (var repo = new UserRepository())
             {
                 Assert.Null(await repo.FindUser(name, "primera1"));
                 Assert.NotNull(await repo.FindUser(name, "segunda2"));
-                Assert.True((await repo.ResetPassword(name)).Succeeded);
+                Assert.False((await repo.ResetPassword(name)).Succeeded);
+                Assert.True((await repo.ResetPassword(name, "tercera3")).Succeeded);
             }
             using (var repo = new UserRepository())
             {
                 Assert.Null(await repo.FindUser(name, "segunda2"));
-                Assert.NotNull(await repo.FindUser(name, "12345678"));
+                Assert.Null(await repo.FindUser(name, "12345678"));
+                Assert.NotNull(await repo.FindUser(name, "tercera3"));
             }
         }
     }

@@ -7,12 +7,12 @@ namespace Security.Migrations
     {
         public override void Up()
         {
-            AlterColumn("dbo.AspNetUsers", "CreationDate", c => c.DateTime(nullable: false));
+            AlterColumn("dbo.AspNetUsers", "CreationDate", c => c.DateTime(nullable: false, defaultValueSql: "GetDate()"));
         }
         
         public override void Down()
         {
-            AlterColumn("dbo.AspNetUsers", "CreationDate", c => c.DateTime(nullable: false));
+            AlterColumn("dbo.AspNetUsers", "CreationDate", c => c.DateTime(nullable: false, defaultValueSql: "GetDate()"));
         }
     }
 }

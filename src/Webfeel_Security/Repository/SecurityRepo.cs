@@ -22,11 +22,15 @@ namespace Zenmevo.TurnosAG2019.Security.Repository
         public async Task<IdentityResult> ChangePassword(string username, string currentPassword, string newPassword )
         {
             var user = await FindUser(username, currentPassword);
+            if (user == null)
+                return IdentityResult.Failed("The user name or password is incorrect.");
             return await _userManager.ChangePasswordAsync(user.Id, currentPassword, newPassword);
         }
-        public async Task<IdentityResult> ResetPassword(string username, string pwd = "12345678")
+        public async Task<IdentityResult> ResetPassword(string username, string pwd = null)
         {
             var user = await FindUser(username);
+            if (user == null || string.IsNullOrEmpty(pwd))
+                return IdentityResult.Failed("Unknown user or no new password given.");
             await _userManager.RemovePasswordAsync(user.Id);
             return await _userManager.AddPasswordAsync(user.Id, pwd);
         }
