@@ -5,6 +5,7 @@ using Zenmevo.Webfeel.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web.Http;
 
 namespace Zenmevo.PrestadoresAPI.Controllers.Turnos
@@ -12,7 +13,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Turnos
     public class AgendablesController : WAController
     {
         [HttpPut]
-        public IHttpActionResult Put(Agendable agendable)
+        public async Task<IHttpActionResult> Put(Agendable agendable)
         {
             if (agendable == null)
                 throw new ArgumentNullException("agendable");
@@ -21,7 +22,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Turnos
                 return Unauthorized();
 
             var agendables = new AgendablesRepository(dbContext);
-            agendables.UpdateAsync(agendable);
+            await agendables.UpdateAsync(agendable);
             return Ok();
         }
 

@@ -29,7 +29,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
             QueryRole<Agendable>(Roles.Agendable, "er.EntRoleID IN @ids" + OrdenNombre, new { ids = ids.ToList() });
 
         /// <summary>Guarda en el XML del agendable los datos que trae (los que faltan quedan como estaban) y los nombres de su persona.</summary>
-        public void UpdateAsync(Agendable agendable)
+        public Task UpdateAsync(Agendable agendable)
         {
             agendable.ConsolidatedXml = ExecuteScalar<string>("SELECT CAST(ConsolidatedXML AS nvarchar(max)) FROM EntityRole WHERE EntRoleID = @EntRoleID AND RoleID = @role",
                 new { agendable.EntRoleID, role = (int)Roles.Agendable });
@@ -38,6 +38,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
 UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherSurname, FatherSurname), SurNames = ISNULL(@SurNames, SurNames)
  WHERE EntityID = (SELECT EntityID FROM EntityRole WHERE EntRoleID = @EntRoleID AND RoleID = @role)",
                 new { agendable.ConsolidatedXml, agendable.EntRoleID, role = (int)Roles.Agendable, agendable.Names, agendable.FatherSurname, agendable.SurNames });
+            return Task.CompletedTask;
         }
 
         private const string OrdenNombre = " ORDER BY p.SurNames, p.Names";
