@@ -160,6 +160,10 @@ namespace PrestadoresAPI.Tests
             Assert.Equal("Prestación cancelada: Paciente ausente", (string)practicas[2]["AuthorizationResponse"]["ResponseMessage"]);
             Assert.Equal(2, (int)practicas[0]["Cantidad"]);
             Assert.True((bool)(await Call(HttpMethod.Get, "api/Authorization/CheckAuthorization?idCita=" + cita, token)).body["IsAuthorized"]);
+
+            int vacia = NuevaCita();   // without practices: no Cita/Autorizacion to read
+            await Post("api/Authorization/ManualAuthorization?idCita=" + vacia, token, Pedido(Cobertura("SWISS"), "SM-123456"));
+            Assert.Equal(HttpStatusCode.OK, (await Call(HttpMethod.Get, "api/Authorization/CheckAuthorization?idCita=" + vacia, token)).status);
         }
 
         [Fact]

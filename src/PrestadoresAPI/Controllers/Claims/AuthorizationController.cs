@@ -371,7 +371,9 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
                 
                 XDocument xmlResponse = XDocument.Parse(cita.XMLData);
 
-                authorizationResponse.ResponseDateTime = DateTime.Parse(xmlResponse.XPathSelectElement("Cita/Autorizacion/Timestamp")?.Value);
+                if (DateTime.TryParse(xmlResponse.XPathSelectElement("Cita/Autorizacion/Timestamp")?.Value, out DateTime ResponseDateTime)) {
+                    authorizationResponse.ResponseDateTime = ResponseDateTime;
+                }
                 if (int.TryParse(xmlResponse.XPathSelectElement("Cita/Autorizacion/ResponseID")?.Value, out int ResponseID)) {
                     authorizationResponse.ResponseID = ResponseID;
                 }
