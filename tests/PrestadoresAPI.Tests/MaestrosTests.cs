@@ -226,12 +226,14 @@ namespace PrestadoresAPI.Tests
         public async Task CoveragesAndPlansByIdExternalCodeAndSearch()
         {
             var (_, _, _, token) = await Company();
-            string cob = Unique("cob"), cob2 = Unique("cob"), plan = Unique("plan"), ws = Unique("ws"), name = Unique("Salud");
+            string cob = Unique("cob"), cob2 = Unique("cob"), plan = Unique("plan"), plan2 = Unique("plan"), ws = Unique("ws"), name = Unique("Salud");
             int cobRole = api.CreateRole(600, $"<Cobertura><DENOMINACION>{name} Total</DENOMINACION><CUIT>30-1</CUIT><IDTipoFacturacion>2</IDTipoFacturacion><CantMaxMedicamentosReceta>3</CantMaxMedicamentosReceta></Cobertura>", entityId: cob);
             int cob2Role = api.CreateRole(600, $"<Cobertura><DENOMINACION>{name} Vieja</DENOMINACION></Cobertura>", dateTo: new DateTime(2022, 1, 1), entityId: cob2);
             int planRole = api.CreateRole(601, $"<Plan><PLAN>{name} 210</PLAN><Organizacion>{cob}</Organizacion></Plan>", entityId: plan);
             Relation(ws, 700, cob, 600, "SistemaExternoAgendable", "OS-1");
             Relation(ws, 700, plan, 601, "SistemaExternoAgendable", "PL-1");
+            int plan2Role = api.CreateRole(601, $"<Plan><PLAN>Otro 310</PLAN><Organizacion>{cob2}</Organizacion></Plan>", entityId: plan2);
+            Relation(ws, 700, plan2, 601, "SistemaExternoAgendable", "PL-1");
 
             var cobertura = await Get($"api/Coberturas/Get/{cobRole}", token);
             Assert.Equal(($"{name} Total", "30-1", 3), ((string)cobertura["Description"], (string)cobertura["Cuit"], (int)cobertura["CantMaxMedicamentosReceta"]));
@@ -240,6 +242,7 @@ namespace PrestadoresAPI.Tests
             Assert.DoesNotContain(cob2Role, activas);
             Assert.Equal("OS-1", (string)await Get($"api/Coberturas/GetExternalID/{cobRole}?empresa={ws}", token));
             Assert.Equal(cobRole, (int)(await Get($"api/Coberturas/GetByExternalID?externalID=OS-1&empresa={ws}", token))["EntRoleID"]);
+            Assert.Null((string)await Get($"api/Coberturas/GetExternalID/{cob2Role}?empresa={ws}", token));
             Assert.Contains(cobRole, (await Get("api/Coberturas/SearchByTipoFacturacion", null)).Select(i => (int)i));
 
             Assert.Equal(new[] { cobRole }, Ids(await Get($"api/Coberturas/Search?query={name}", null)));
@@ -249,7 +252,9 @@ namespace PrestadoresAPI.Tests
             Assert.Equal($"{name} 210", (string)(await Get($"api/Planes/Get/{planRole}", token))["Description"]);
             Assert.Contains(planRole, Ids(await Get("api/Planes/GetAll", token)));
             Assert.Equal("PL-1", (string)await Get($"api/Planes/GetExternalID/{planRole}?empresa={ws}", token));
-            Assert.Equal(planRole, (int)(await Get($"api/Planes/GetByExternalID?externalID=PL-1&cobertura=0&empresa={ws}", token))["EntRoleID"]);
+            Assert.Null((string)await Get($"api/Planes/GetExternalID/{planRole}?empresa=otra", token));
+            Assert.Equal(planRole, (int)(await Get($"api/Planes/GetByExternalID?externalID=PL-1&cobertura={cobRole}&empresa={ws}", token))["EntRoleID"]);
+            Assert.Equal(plan2Role, (int)(await Get($"api/Planes/GetByExternalID?externalID=PL-1&cobertura={cob2Role}&empresa={ws}", token))["EntRoleID"]);
             var planes = await Get($"api/Planes/Search?query={name}&incluyeInfoCobertura=true&coberturaId={cobRole}", null);
             Assert.Equal(($"{name} Total", "30-1"), ((string)planes.Single()["Cobertura"]["Description"], (string)planes.Single()["Cobertura"]["Cuit"]));
             Assert.Empty(await Get($"api/Planes/Search?query={name}&coberturaId={cob2Role}", null));

@@ -44,7 +44,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Coberturas
 
 			var entityRelation = entityRelations.SingleOrDefault();
 
-			return entityRelation.ExternalID;
+			return entityRelation?.ExternalID;
 		}
 
 		public Cobertura GetByExternalID(string externalID, string empresa)
@@ -109,12 +109,12 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Coberturas
 
 			var entityRelation = entityRelations.SingleOrDefault();
 
-			return entityRelation.ExternalID;
+			return entityRelation?.ExternalID;
 		}
 
 		public Plan GetByExternalID(string externalID, int cobertura, string empresa)
 		{
-			return planesRepo.GetByExternalID(externalID, empresa).SingleOrDefault();
+			return planesRepo.GetByExternalID(externalID, cobertura, empresa).SingleOrDefault();
 		}
 
 		[AllowAnonymous]
