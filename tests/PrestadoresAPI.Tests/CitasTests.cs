@@ -181,10 +181,10 @@ namespace PrestadoresAPI.Tests
         {
             var t = await new Turnos(api).Login();
             string entidad = Sql<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @Agendable", new { t.Agendable });
-            int cobertura = api.CreateRole(600, "<Cobertura><IDCondicionIVA>1</IDCondicionIVA></Cobertura>"), prestador = api.CreateRole(610), agenda = await t.Agenda();
+            int cobertura = api.CreateRole(600, "<Cobertura><IDCondicionIVA>1</IDCondicionIVA></Cobertura>"), sinIva = api.CreateRole(600), prestador = api.CreateRole(610), agenda = await t.Agenda();
             Sql<int>(@"INSERT INTO EntityRole (EntityID, RoleID) VALUES (@entidad, 403);
 INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, RelationType) SELECT p.EntityID, 610, r.EntityID, r.RoleID, CASE r.RoleID WHEN 600 THEN 'PrestadorCobertura' ELSE 'PrestadorEfector' END
- FROM EntityRole p, EntityRole r WHERE p.EntRoleID = @prestador AND r.EntRoleID IN (@cobertura, @Sede)", new { entidad, cobertura, prestador, t.Sede });
+ FROM EntityRole p, EntityRole r WHERE p.EntRoleID = @prestador AND r.EntRoleID IN (@cobertura, @sinIva, @Sede)", new { entidad, cobertura, sinIva, prestador, t.Sede });
             int id = await Reservar(t, agenda, "09:00:00");
             var cita = new
             {
@@ -198,6 +198,11 @@ INSERT INTO EntityRelation (EntityID, RolID, EntityRelatedID, RolRelatedID, Rela
                 var res = await t.Json(Post, "api/Citas/ConfirmarTurno", cita);
                 Assert.True((bool)res["success"]);
                 Assert.Equal(new[] { "Estado de elegibilidad : Cobertura sin convenio con HLServer", "Cobertura sin Conectividad" }, res["mensajes"].Select(m => (string)m));
+                foreach (var (otra, hora, aviso) in new[] { (sinIva, "09:15:00", "Cobertura sin condición de IVA"), (api.CreateRole(600, "<Cobertura><IDCondicionIVA>1</IDCondicionIVA></Cobertura>"), "09:30:00", "Cobertura sin prestador para la cita") })
+                {
+                    var avisos = await t.Json(Post, "api/Citas/ConfirmarTurno", new { ID = await Reservar(t, agenda, hora), cita.Slot, Pacientes = Paciente(api.CreateRole(10), otra), cita.Prestaciones });
+                    Assert.Equal(new[] { "Estado de elegibilidad : " + aviso, "Cobertura sin Conectividad" }, avisos["mensajes"].Select(m => (string)m));
+                }
             }
             finally { settings.CheckElegibilityPreConfirmarTurno = settings.CheckConnectivityPreConfirmarTurno = false; }
             Assert.Equal(prestador, Sql<int>("SELECT ProviderID FROM DWCitas WHERE IDCita = @id", new { id }));

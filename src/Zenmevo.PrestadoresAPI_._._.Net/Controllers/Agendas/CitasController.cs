@@ -92,10 +92,10 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
             var pacienteID = paciente.EntRoleID;
             var observacion = cita.Observacion;
 
-            Prestador prestador = prestadorServices.GetPrestadorCita(financiador.EntRoleID, plan.EntRoleID, profesional.EntRoleID, null, sede.EntRoleID);            
+            Prestador prestador = prestadorServices.GetPrestadorCita(financiador.EntRoleID, plan.EntRoleID, profesional.EntRoleID, null, sede.EntRoleID) ?? throw new BusinessException("Cobertura sin prestador para la cita");            
             List<CitaPrestacion> prestaciones = (List<CitaPrestacion>)cita.Prestaciones;
 
-            int isHealthCoverageGravado = (int)coberturasRepository.Get(financiador.EntRoleID).EsGravado.Value;
+            int isHealthCoverageGravado = (int)(coberturasRepository.Get(financiador.EntRoleID)?.EsGravado ?? throw new BusinessException("Cobertura sin condición de IVA"));
 
             String UserID = "";
             var efectorRole = LoggedRole(Roles.Efector);
@@ -145,7 +145,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
             PrestadorServices prestadorServices = new PrestadorServices(dbContext);
             var prestador = prestadorServices.GetPrestadorCita(financiador.EntRoleID, plan.EntRoleID, profesionalID, null, sede.EntRoleID);
 
-            if (!authServices.CheckConnectivity(financiador.EntRoleID, prestador.EntRoleID, null, sede.EntRoleID))
+            if (prestador == null || !authServices.CheckConnectivity(financiador.EntRoleID, prestador.EntRoleID, null, sede.EntRoleID))
                 throw new BusinessException("Cobertura sin Conectividad");
         }
 
@@ -188,14 +188,14 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
           
             if (conf.mensajes != null)
             {
-                conf.mensajes.Add(elegibilityMessage);
-                conf.mensajes.Add(connectivityMessage);
+                if (elegibilityMessage != null) conf.mensajes.Add(elegibilityMessage);
+                if (connectivityMessage != null) conf.mensajes.Add(connectivityMessage);
             }
             else
             {
                 var mensajes = new List<string>();
-                mensajes.Add(elegibilityMessage);
-                mensajes.Add(connectivityMessage);
+                if (elegibilityMessage != null) mensajes.Add(elegibilityMessage);
+                if (connectivityMessage != null) mensajes.Add(connectivityMessage);
                 conf.mensajes = mensajes;
             }
 
@@ -209,7 +209,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
                     cita?.Agenda?.Sede?.EntRoleID,
                     null,
                     null,
-                    cita.FechaHora.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                    cita.FechaHora.ToString("yyyy-MM-ddTHH:mm:ss"),
                     estadoOperacion: conf.success ? "OK" : "ERROR",
                     mensaje: conf.success ? "Turno asignado exitosamente" : $"Error al asignar: {conf.mensaje}",
                     oficina:"CLEVER"
