@@ -97,10 +97,12 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros {
 				}
 
 
+				dbContext.BeginTransaction();
 				foreach (Feriado feriado in feriados)
 				{
 					result.Add(_feriadosRepository.Insert(feriado));
 				}
+				dbContext.CommitTransaction();
 
 				return result;
             }

@@ -37,9 +37,9 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Turnos
             {
                 reglasRepository.Delete(id, LoggedUserAlias);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw new Exception(ex.Message);
+                throw;
             }
         }
 

@@ -297,7 +297,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Citas
                 throw new ArgumentNullException(nameof(criterio));
 
             if (criterio.Desde == DateTime.MinValue || criterio.Hasta == DateTime.MinValue)
-                throw new System.ArgumentNullException(Textos.FechasIncorrectas);
+                throw new BusinessException(Textos.FechasIncorrectas);
 
             criterio.Empresas = this.LoggedUserEmpresas.Select(e => new Empresa() { EntityID = e });
 
@@ -417,7 +417,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Citas
         [HttpGet]
         public Cita GetCheckTurno(string parametros)
         {
-            string[] parametrosArray = parametros.Split('|');
+            string[] parametrosArray = parametros?.Split('|');
             int idCita;
             int idPaciente;
             int idAgendable;

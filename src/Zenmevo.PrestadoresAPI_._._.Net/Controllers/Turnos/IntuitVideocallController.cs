@@ -25,7 +25,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Turnos
                 throw new ConfigurationException();
 
             var url = IntuitVideoCallBackendURL + 
-                $"create?externalMeetingId={creationParams.RoomID}&userName={creationParams.UserName}&userRol={creationParams.UserRole}&userId={creationParams.UserID}";
+                $"create?externalMeetingId={Uri.EscapeDataString(creationParams.RoomID ?? "")}&userName={Uri.EscapeDataString(creationParams.UserName ?? "")}&userRol={Uri.EscapeDataString(creationParams.UserRole ?? "")}&userId={creationParams.UserID}";
                 
             var req = new HttpClient { DefaultRequestHeaders = { { "authorizationToken", IntuitVideoCallBackendAuthToken } } };
             var resp = await req.PostAsync(url, new StringContent("")).ConfigureAwait(false);
@@ -48,7 +48,7 @@ resp: {respStr.Substring(0, Math.Min(5000, respStr.Length))}
             if (string.IsNullOrWhiteSpace(IntuitVideoCallBackendURL))
                 throw new ConfigurationException();
 
-            var url = IntuitVideoCallBackendURL + $"end?title=" + roomId;
+            var url = IntuitVideoCallBackendURL + $"end?title=" + Uri.EscapeDataString(roomId);
             var req = new HttpClient();
             return  await req.PostAsync(url, new StringContent("")).ConfigureAwait(false);
         }
