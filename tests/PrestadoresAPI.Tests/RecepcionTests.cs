@@ -271,6 +271,10 @@ namespace PrestadoresAPI.Tests
             Assert.Equal((string)act["ActID"], (string)(await Post(staff, "api/Attestation/SaveAttestation", Dto("otra firma", "GalaxyTab", true)))["ActID"]);
             leida = await Get(staff, "api/Attestation/GetAttestation?IDCita=" + cita);
             Assert.Equal(("otra firma", true), ((string)leida["Payload"], (bool)leida["ThirdPersonAttestator"]));
+
+            // an attestation act that names no device nor third person reads as none and false (left out of the answer)
+            Scalar<int>("UPDATE Act SET XMLData = @xml WHERE ActID = @act", new { act = (string)act["ActID"], xml = $"<Attestation><IdCita>{cita}</IdCita></Attestation>" });
+            Assert.Equal(@"{""IdCita"":" + cita + @",""AttestationDevice"":{}}", (await Get(staff, "api/Attestation/GetAttestation?IDCita=" + cita)).ToString(Newtonsoft.Json.Formatting.None));
         }
     }
 }

@@ -29,10 +29,10 @@ namespace Zenmevo.PrestadoresAPI.Models
                 attestationDTO.Payload = ((!string.IsNullOrWhiteSpace(xpathValue)) ? xpathValue : null);
                 attestationDTO.AttestationDevice = new AttestationDevice
                 {
-                    AttestationDeviceType = (AttestationDeviceType)Enum.Parse(typeof(AttestationDeviceType), ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : null)),
+                    AttestationDeviceType = (AttestationDeviceType)Enum.Parse(typeof(AttestationDeviceType), ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : nameof(AttestationDeviceType.Ninguno))),
                     Model = ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceModel")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceModel")?.Value : null)
                 };
-                attestationDTO.ThirdPersonAttestator = bool.Parse((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : null);
+                attestationDTO.ThirdPersonAttestator = bool.Parse((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : bool.FalseString);
                 attestationDTO.Comment = ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationComment")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationComment")?.Value : null);
             }
             return attestation;
