@@ -74,6 +74,8 @@ namespace PrestadoresAPI.Tests
                 Assert.Contains(actos, x => x.Contains("<StudyId>200215</StudyId>") && x.Contains("<Inhibido>True"));
             }
             Assert.Null((await Acts("FetchImages", token, new { entRoleID = paciente, profesional = medico }))["imagesCount"]);   // 0, left out
+            using (var db = api.Db())   // each study's act, refreshed, keeps what it had as its previous version
+                Assert.Equal(2, db.ExecuteScalar<int>("SELECT COUNT(1) FROM ActRelation r JOIN Participation p ON p.ActID = r.ActID AND p.EntRoleID = @medico WHERE r.RelationTypeID = 2", new { medico }));
             using (var db = api.Db())   // the doctor-patient link and one per study
                 Assert.Equal(3, db.ExecuteScalar<int>("SELECT COUNT(1) FROM EntityRelation r JOIN EntityRole p ON p.EntityID = r.EntityRelatedID WHERE p.EntRoleID = @paciente AND r.RelationType = 'medico_paciente'", new { paciente }));
             Assert.Equal(1, (int)(await Acts("FetchImages", token, new { entRoleID = otro, profesional = medico }))["imagesCount"]);

@@ -74,10 +74,17 @@ namespace Zenmevo.Webfeel.Application.Services
             return Task.CompletedTask;
         }
 
-        /// <summary>El acto del estudio (el que lleva ese StudyId en /ACT/StudyId) toma el XML nuevo.</summary>
+        /// <summary>El acto del estudio (el que lleva ese StudyId en /ACT/StudyId, no una versión anterior) toma el XML nuevo; lo que tenía queda como su versión anterior.</summary>
         public Task RefreshActDTOAsync(string studyId, string xmlData)
         {
-            Execute("UPDATE Act SET XMLData = @xmlData, LastUpdateDT = GETDATE() WHERE " + XmlValue("XMLData", "/ACT/StudyId") + " = @studyId", new { studyId, xmlData });
+            foreach (var act in Query<string>("SELECT ActID FROM Act WHERE " + XmlValue("XMLData", "/ACT/StudyId") + " = @studyId AND ActID NOT IN (SELECT RelatedActID FROM ActRelation WHERE RelationTypeID = @version)",
+                new { studyId, version = ActRelationTypes.VersionAnterior }).Select(Acts.Get))
+            {
+                act.XMLData = XDocument.Parse(xmlData);
+                act.LastUpdateDT = DateTime.Now;
+                act.Participation = null;
+                UpdateAct(act);
+            }
             return Task.CompletedTask;
         }
 
@@ -86,6 +93,7 @@ namespace Zenmevo.Webfeel.Application.Services
         {
             var anterior = Acts.Get(act.ActID) ?? throw new BusinessException("No existe el acto " + act.ActID + ".");
             if (act.LastUpdateDT == default(DateTime)) act.LastUpdateDT = DateTime.Now;
+            act.XSDPath = act.XSDPath ?? anterior.XSDPath ?? anterior.ActType?.ActTypeSchema;
             Validar(act);
             InTransaction(() =>
             {
