@@ -5,6 +5,6 @@ namespace Zenmevo.Webfeel.Models.Turnos
     public partial class Cita
     {
         /// <summary>Estados de las citas que el paciente ya no tiene: suspendida y movida.</summary>
-        public static readonly List<string> EstadosCitasUnicas = EstadosLiberados;
+        public static List<string> EstadosCitasUnicas => EstadosLiberados;
     }
 }
