@@ -37,13 +37,21 @@ namespace Zenmevo.Webfeel.Application.Repositories
         protected T ExecuteScalar<T>(string sql, object param = null) =>
             dbContext.Connection.ExecuteScalar<T>(sql, param, dbContext.Transaction);
 
-        /// <summary>Hace el trabajo en la transacción del DBContext; si no había una, la abre y la confirma al terminar.</summary>
+        /// <summary>Hace el trabajo en la transacción del DBContext; si no había una, la abre y la confirma al terminar o, ante un error, la deshace.</summary>
         protected void InTransaction(Action work)
         {
             bool propia = dbContext.Transaction == null;
             dbContext.BeginTransaction();
-            work();
-            if (propia) dbContext.CommitTransaction();
+            try
+            {
+                work();
+                if (propia) dbContext.CommitTransaction();
+            }
+            catch
+            {
+                if (propia) dbContext.RollbackTransaction();
+                throw;
+            }
         }
 
         /// <summary>Una página (desde la fila start, hasta limit filas) de "SELECT columns fromWhere ORDER BY orderBy", con el total.</summary>

@@ -62,8 +62,12 @@ namespace Zenmevo.Webfeel.Application.Services
         private void Guardar(Action guardar)
         {
             dbContext.BeginTransaction();
-            guardar();
-            dbContext.CommitTransaction();
+            try
+            {
+                guardar();
+                dbContext.CommitTransaction();
+            }
+            catch { dbContext.RollbackTransaction(); throw; }
         }
 
         /// <summary>El último acto de ese tipo del paciente (declaración jurada, de salud ...), o null.</summary>

@@ -122,11 +122,16 @@ namespace Zenmevo.Webfeel.Application.Services.Contactos
             Set(xml, Paths.DocumentoDescripcion, Texto(request.DocumentoDescripcion));
 
             dbContext.BeginTransaction();
-            Set(xml, Paths.NumeroSolicitud, SiguienteNumero());
-            var actID = InsertAct(xml, now);
-            Execute("INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@actID, @patient, @patientType), (@actID, @user, @userType)",
-                new { actID, patient = request.PatientEntRoleID, patientType = settings.PatientParticipationType, user = usuario.EntRoleID, userType = settings.UserParticipationType });
-            dbContext.CommitTransaction();
+            string actID;
+            try
+            {
+                Set(xml, Paths.NumeroSolicitud, SiguienteNumero());
+                actID = InsertAct(xml, now);
+                Execute("INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@actID, @patient, @patientType), (@actID, @user, @userType)",
+                    new { actID, patient = request.PatientEntRoleID, patientType = settings.PatientParticipationType, user = usuario.EntRoleID, userType = settings.UserParticipationType });
+                dbContext.CommitTransaction();
+            }
+            catch { dbContext.RollbackTransaction(); throw; }
             return Get(actID, request.PatientEntRoleID);
         }
 
@@ -149,18 +154,22 @@ namespace Zenmevo.Webfeel.Application.Services.Contactos
             var now = DateTime.Now;
 
             dbContext.BeginTransaction();
-            var historico = InsertAct(xml, now);
-            Execute("INSERT INTO ActRelation (ActID, RelatedActID, RelationTypeID) VALUES (@actID, @historico, @relationType)",
-                new { actID = row.ActID, historico, relationType = settings.HistoricalRelationTypeID });
-            Set(xml, Paths.Estado, estado.ID);
-            Set(xml, Paths.EstadoDescripcion, estado.Descripcion);
-            Set(xml, Paths.FechaRespuesta, now);
-            Set(xml, Paths.ResponsableRespuesta, usuario.FullName);
-            Set(xml, Paths.ObservacionRespuesta, request.ObservacionRespuesta.Trim());
-            Set(xml, Paths.LocalRespuesta, local?.ID);
-            Execute("UPDATE Act SET XMLData = @xml, LastUpdateDT = @now WHERE ActID = @actID",
-                new { actID = row.ActID, now, xml = xml.ToString(SaveOptions.DisableFormatting) });
-            dbContext.CommitTransaction();
+            try
+            {
+                var historico = InsertAct(xml, now);
+                Execute("INSERT INTO ActRelation (ActID, RelatedActID, RelationTypeID) VALUES (@actID, @historico, @relationType)",
+                    new { actID = row.ActID, historico, relationType = settings.HistoricalRelationTypeID });
+                Set(xml, Paths.Estado, estado.ID);
+                Set(xml, Paths.EstadoDescripcion, estado.Descripcion);
+                Set(xml, Paths.FechaRespuesta, now);
+                Set(xml, Paths.ResponsableRespuesta, usuario.FullName);
+                Set(xml, Paths.ObservacionRespuesta, request.ObservacionRespuesta.Trim());
+                Set(xml, Paths.LocalRespuesta, local?.ID);
+                Execute("UPDATE Act SET XMLData = @xml, LastUpdateDT = @now WHERE ActID = @actID",
+                    new { actID = row.ActID, now, xml = xml.ToString(SaveOptions.DisableFormatting) });
+                dbContext.CommitTransaction();
+            }
+            catch { dbContext.RollbackTransaction(); throw; }
             return Get(row.ActID, request.PatientEntRoleID);
         }
 

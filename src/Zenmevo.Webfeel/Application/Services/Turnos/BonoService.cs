@@ -37,33 +37,37 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
         private int Generar(int idCita, string prestacionID, bool multi, object datos)
         {
             dbContext.BeginTransaction();
-            var io = new DWCitasIO(dbContext.Connection, dbContext.Transaction);
-            var cita = io.Get(idCita).GetAwaiter().GetResult() ?? throw new BusinessException("La cita " + idCita + " no tiene cobertura registrada");
-            var prestacion = Query<Prestacion>("SELECT EntityID, Code, Description FROM Prestacion WHERE EntityID = @prestacionID", new { prestacionID }).FirstOrDefault()
-                ?? throw new BusinessException("No existe la prestación " + prestacionID);
-            var xml = string.IsNullOrWhiteSpace(cita.XMLData) ? null : XDocument.Parse(cita.XMLData);
-            var autorizacion = multi
-                ? xml?.XPathSelectElements("Cita/Prestaciones/Prestacion").FirstOrDefault(p => (string)p.Element("EntityID") == prestacionID)?.Element("Autorizacion")
-                    ?? throw new BusinessException("La prestación " + prestacionID + " no está en la cita " + idCita)
-                : xml?.XPathSelectElement("Cita/Autorizacion");
-            if (autorizacion != null && (((string)autorizacion.Element("ResponseCode"))?.StartsWith("M") == true
-                || (string)autorizacion.Element("IsAuthorized") == "false" || autorizacion.Element("Cancelada") != null))
-                throw new BusinessException("La prestación " + prestacionID + " no está autorizada");
-            decimal cantidad = decimal.TryParse((string)autorizacion?.Element("AuthorizedQuantity"), out decimal autorizada) && autorizada > 0 ? autorizada : 1;
-            int? plan = ExecuteScalar<int?>("SELECT TOP 1 EntRoleID FROM EntityRole WHERE EntityID = @IDPlan AND RoleID = @role", new { cita.IDPlan, role = (int)Roles.Plan });
-            decimal? costo = new CopagoService(dbContext).GetCostoByPlan(plan?.ToString(), prestacionID);
+            try
+            {
+                var io = new DWCitasIO(dbContext.Connection, dbContext.Transaction);
+                var cita = io.Get(idCita).GetAwaiter().GetResult() ?? throw new BusinessException("La cita " + idCita + " no tiene cobertura registrada");
+                var prestacion = Query<Prestacion>("SELECT EntityID, Code, Description FROM Prestacion WHERE EntityID = @prestacionID", new { prestacionID }).FirstOrDefault()
+                    ?? throw new BusinessException("No existe la prestación " + prestacionID);
+                var xml = string.IsNullOrWhiteSpace(cita.XMLData) ? null : XDocument.Parse(cita.XMLData);
+                var autorizacion = multi
+                    ? xml?.XPathSelectElements("Cita/Prestaciones/Prestacion").FirstOrDefault(p => (string)p.Element("EntityID") == prestacionID)?.Element("Autorizacion")
+                        ?? throw new BusinessException("La prestación " + prestacionID + " no está en la cita " + idCita)
+                    : xml?.XPathSelectElement("Cita/Autorizacion");
+                if (autorizacion != null && (((string)autorizacion.Element("ResponseCode"))?.StartsWith("M") == true
+                    || (string)autorizacion.Element("IsAuthorized") == "false" || autorizacion.Element("Cancelada") != null))
+                    throw new BusinessException("La prestación " + prestacionID + " no está autorizada");
+                decimal cantidad = decimal.TryParse((string)autorizacion?.Element("AuthorizedQuantity"), out decimal autorizada) && autorizada > 0 ? autorizada : 1;
+                int? plan = ExecuteScalar<int?>("SELECT TOP 1 EntRoleID FROM EntityRole WHERE EntityID = @IDPlan AND RoleID = @role", new { cita.IDPlan, role = (int)Roles.Plan });
+                decimal? costo = new CopagoService(dbContext).GetCostoByPlan(plan?.ToString(), prestacionID);
 
-            var bono = new Dapper.DynamicParameters(datos);
-            bono.AddDynamicParams(new { idCita, fecha = DateTime.Now });
-            int nroBono = ExecuteScalar<int>(@"INSERT INTO Bono (IDCita, Fecha, CondIVA, IDControlFinanciador, NroCola, CodServicio, IDCobertura, IvaPaciente, CuitCuil)
+                var bono = new Dapper.DynamicParameters(datos);
+                bono.AddDynamicParams(new { idCita, fecha = DateTime.Now });
+                int nroBono = ExecuteScalar<int>(@"INSERT INTO Bono (IDCita, Fecha, CondIVA, IDControlFinanciador, NroCola, CodServicio, IDCobertura, IvaPaciente, CuitCuil)
  OUTPUT INSERTED.NroBono VALUES (@idCita, @fecha, @condIVA, @idControlFinanciador, @nroCola, @codServicio, @coberturaID, @ivaPaciente, @cuitCuil)", bono);
-            Execute(@"INSERT INTO BonoPrestacion (NroBono, PrestacionID, PrestacionCode, Cantidad, CostoUnitario, Copago)
+                Execute(@"INSERT INTO BonoPrestacion (NroBono, PrestacionID, PrestacionCode, Cantidad, CostoUnitario, Copago)
  VALUES (@nroBono, @EntityID, @Code, @cantidad, @costo, @copago)", new { nroBono, prestacion.EntityID, prestacion.Code, cantidad, costo, copago = costo * cantidad });
-            autorizacion?.SetElementValue("NumeroBono", nroBono);
-            autorizacion?.SetElementValue("Copago", costo * cantidad);
-            io.Update(idCita, nroBono, null, xml);
-            dbContext.CommitTransaction();
-            return nroBono;
+                autorizacion?.SetElementValue("NumeroBono", nroBono);
+                autorizacion?.SetElementValue("Copago", costo * cantidad);
+                io.Update(idCita, nroBono, null, xml);
+                dbContext.CommitTransaction();
+                return nroBono;
+            }
+            catch { dbContext.RollbackTransaction(); throw; }
         }
 
         private const string Linea = @" FROM BonoPrestacion WHERE NroBono = @nroBono AND PrestacionCode = @prestacionCode AND NroBono IN (SELECT b.NroBono FROM Bono b

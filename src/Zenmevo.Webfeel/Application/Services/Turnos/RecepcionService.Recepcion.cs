@@ -139,10 +139,14 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
             var item = Item(idColaItem);
             int idCita = CitaDe(item);
             dbContext.BeginTransaction();
-            var cancelada = new CitasService(dbContext).CancelarCita(idCita, usuario, idMotivo, comentario);
-            if (!cancelada.success) throw new BusinessException(cancelada.mensaje);
-            Cambiar(item, RecepcionColaEstado.Cancelado, item.IdPuesto, usuario, RecepcionColaEstado.EnCola, RecepcionColaEstado.Llamado, RecepcionColaEstado.EnAtencion, RecepcionColaEstado.AtendidoOK);
-            dbContext.CommitTransaction();
+            try
+            {
+                var cancelada = new CitasService(dbContext).CancelarCita(idCita, usuario, idMotivo, comentario);
+                if (!cancelada.success) throw new BusinessException(cancelada.mensaje);
+                Cambiar(item, RecepcionColaEstado.Cancelado, item.IdPuesto, usuario, RecepcionColaEstado.EnCola, RecepcionColaEstado.Llamado, RecepcionColaEstado.EnAtencion, RecepcionColaEstado.AtendidoOK);
+                dbContext.CommitTransaction();
+            }
+            catch { dbContext.RollbackTransaction(); throw; }
         }
 
         /// <summary>
@@ -164,9 +168,13 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
                     ExtraInfo = JsonConvert.SerializeObject(new { TraeEstudios = traeEstudios, CheckInType = checkInType.ToString() })
                 };
                 dbContext.BeginTransaction();
-                if (checkInType == CheckInType.Consultorio) new CitasService(dbContext).CambiarEstado(cita.ID, CitaEstados.ConfirmadoEnEspera, null, usuario);
-                Nuevo(item, null);
-                dbContext.CommitTransaction();
+                try
+                {
+                    if (checkInType == CheckInType.Consultorio) new CitasService(dbContext).CambiarEstado(cita.ID, CitaEstados.ConfirmadoEnEspera, null, usuario);
+                    Nuevo(item, null);
+                    dbContext.CommitTransaction();
+                }
+                catch { dbContext.RollbackTransaction(); throw; }
             }
             item.Cita = Citas.Get(cita.ID, TraerDatos.SOLO_TURNO, false);
             return item;
