@@ -112,7 +112,7 @@ namespace PrestadoresAPI.Tests
         public async Task RegisterAgendableCreatesRolesSiteAndCompanyAndReusesAnExistingSite()
         {
             string alias = Unique("med");
-            var agendable = await Ok(await Post("api/Account/RegisterAgendable", Agendable(alias, "[{ Description: 'Sede Norte' }]")));
+            var agendable = await Ok(await Post("api/Account/RegisterAgendable", Agendable(alias, "[{ Description: 'Sede Norte', Domicilio: { Direccion: 'Av. 1', Localidad: 'CABA' } }]")));
             string entityId = (string)agendable["EntityID"];
             string empresa, sede;
             using (var db = api.Db())
@@ -122,6 +122,7 @@ namespace PrestadoresAPI.Tests
                 empresa = db.QuerySingle<string>("SELECT EntityID FROM EntityRelation WHERE EntityRelatedID = @entityId AND RelationType = 'SedeAgendable' AND RolID = 995", new { entityId });
                 Assert.Equal("Luis " + (string)agendable["SurNames"], db.QuerySingle<string>("SELECT CAST(ConsolidatedXML AS nvarchar(max)) FROM EntityRole WHERE EntityID = @empresa AND RoleID = 995", new { empresa }).Replace("<Empresa><Description>", "").Replace("</Description></Empresa>", ""));
                 sede = db.QuerySingle<string>("SELECT EntityRelatedID FROM EntityRelation WHERE EntityID = @empresa AND RelationType = 'InstanciaSede'", new { empresa });
+                Assert.Contains("<Domicilio><Direccion>Av. 1</Direccion><Localidad>CABA</Localidad></Domicilio>", db.QuerySingle<string>("SELECT CAST(ConsolidatedXML AS nvarchar(max)) FROM EntityRole WHERE EntityID = @sede AND RoleID = 994", new { sede }));
                 Assert.Equal(1, Count(db, "EntityRelation WHERE EntityID = @empresa AND EntityRelatedID = @entityId AND RelationType = 'UsuarioPermisoEmpresa'", new { empresa, entityId }));
             }
             string token = await api.Token(alias, "clave123");

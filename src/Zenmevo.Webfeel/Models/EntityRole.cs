@@ -256,6 +256,8 @@ namespace Zenmevo.Webfeel.Models
             SetXmlValue(def.RazonSocial, RazonSocial);
             SetXmlValue(def.Telefono, Telefono);
             SetXmlValue(def.Email, Email);
+            SetXmlValue(Domicilio.DireccionXPath, Domicilio?.Direccion);
+            SetXmlValue(Domicilio.LocalidadXPath, Domicilio?.Localidad);
         }
     }
 
