@@ -88,9 +88,9 @@ namespace PrestadoresAPI.Tests
             string alias = Unique("usr");
             api.CreateUser(alias, "vieja123");
             await AssertBadRequest("The user name or password is incorrect.",
-                await Post($"api/Account/ChangePassword?user={alias}&currentPassword=mala&newPassword=nueva456"));
+                await Post($"api/Account/ChangePassword?user={alias}", new { currentPassword = "mala", newPassword = "nueva456" }));
 
-            await Ok(await Post($"api/Account/ChangePassword?user={alias}&currentPassword=vieja123&newPassword=nueva456"));
+            await Ok(await Post($"api/Account/ChangePassword?user={alias}", new { currentPassword = "vieja123", newPassword = "nueva456" }));
             await api.Token(alias, "nueva456");
             Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken(alias, "vieja123")).StatusCode);
 
@@ -98,7 +98,7 @@ namespace PrestadoresAPI.Tests
             using (var db = api.Db())
                 db.Execute("INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@entityId, 998, @xml)", new { entityId, xml = $"<Usuario><Alias>{sinClave}</Alias></Usuario>" });
             await AssertBadRequest("The user name or password is incorrect.",
-                await Post($"api/Account/ChangePassword?user={sinClave}&currentPassword=cualquiera&newPassword=primera1"));
+                await Post($"api/Account/ChangePassword?user={sinClave}", new { currentPassword = "cualquiera", newPassword = "primera1" }));
             Assert.Equal(HttpStatusCode.BadRequest, (await api.PostToken(sinClave, "primera1")).StatusCode);
         }
 

@@ -223,6 +223,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                     SELECT TOP 1 ActID
                     FROM Act WITH (NOLOCK)
                     WHERE ActTypeID = 106374
+                      AND ActID NOT IN (SELECT RelatedActID FROM ActRelation WHERE RelationTypeID = 2)
                       AND XMLData.value('(/ACT/StudyId/text())[1]', 'nvarchar(200)') = @studyId;
                 ";
                 var p = cmd.CreateParameter();

@@ -144,11 +144,18 @@ namespace Zenmevo.TurnosAG2019.Security.Controllers
 
        
 
+        public class ChangePasswordParams
+        {
+            public string currentPassword;
+            public string newPassword;
+        }
+
         [AllowAnonymous]
         [HttpPost]
-        public async Task<IHttpActionResult> ChangePassword(string user, string currentPassword, string newPassword)
+        public async Task<IHttpActionResult> ChangePassword(string user, [FromBody] ChangePasswordParams claves)
         {
             var repo = new WebfeelRepository(_webfeelDBContext);
+            string currentPassword = claves?.currentPassword, newPassword = claves?.newPassword;
 
            
  
