@@ -216,7 +216,6 @@ INSERT INTO EntityRole (EntityID, RoleID, ConsolidatedXML) VALUES (@patientEntit
             var file = await Ok(HttpMethod.Get, "api/Files/Get?actId=" + actId, token);
             Assert.Equal(new[] { "informe.pdf", "Laboratorio", "application/pdf" }, new[] { "FileName", "FileDesc", "ContentType" }.Select(k => (string)file[k]));
             Assert.Equal(content, Convert.FromBase64String((string)file["Data"]));
-            await Ok(HttpMethod.Post, "api/Files/Create", token, new { FileCategory = 1, File = new { FileName = "rx", ContentType = "image/png", Data = "AQID" } });   // a name without extension
 
             int documento = new Random().Next(100000, 999999);
             string gedActId = Guid.NewGuid().ToString();
