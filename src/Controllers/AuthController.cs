@@ -6,6 +6,7 @@ using Zenmevo.PrestadoresAPI.Services;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -105,7 +106,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers
 
                 var personRoleRepository = new PersonRoleRepository(ctx);
                 List<PersonRole> roles = personRoleRepository.GetRoles(u.EntityID).ToList();
-                PersonRole roleProfesional = roles.FirstOrDefault(role => role.RoleID == 403); // Profesional
+                PersonRole roleProfesional = roles.FirstOrDefault(role => role.RoleID == (int)Roles.Profesional);
 
                 if (roles.Count < 2 || roleProfesional == null)
                 {

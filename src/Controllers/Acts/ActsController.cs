@@ -1,4 +1,3 @@
-using Zenmevo.PrestadoresAPI.Controllers.Acts;
 using Zenmevo.PrestadoresAPI.Models;
 using Zenmevo.PrestadoresAPI.Services;
 using Zenmevo.Webfeel.Application;
@@ -250,18 +249,18 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Acts
                     (await repository.ActTypes.GetAvailableByRoles(LoggedPersonRoleIDs)
                     .ConfigureAwait(false)).ToList();
 
-                availableActTypes.ForEach(ActType =>
+                availableActTypes.ForEach(actType =>
                 {
                     ActRelationsRoles.Add(new ActRelationRoleDTO
                     {
-                        ActTypeID = ActType.ActTypeID,
-                        Label = ActType.ActTypeDesc,
-                        RendererType = ActType.RendererType,
-                        ActTypePathJson = ActType.ActTypePathJson
+                        ActTypeID = actType.ActTypeID,
+                        Label = actType.ActTypeDesc,
+                        RendererType = actType.RendererType,
+                        ActTypePathJson = actType.ActTypePathJson
                     });
                 });
             }
-            ActRelationsRoles = ActRelationsRoles.OrderBy(Act => Act.Label).ToList();
+            ActRelationsRoles = ActRelationsRoles.OrderBy(actRelationRole => actRelationRole.Label).ToList();
             return ActRelationsRoles;
         }
 
@@ -337,18 +336,15 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Acts
             int DNI = int.TryParse(request.patientDni, out var d) ? d : 0;
             string flag = "true";
             var result = await ImagesService.RefreshTokenAsync(DNI, flag);
-            var accessToken = result.token;
 
-            return Ok(accessToken);
+            return Ok(result.token);
         }
 
         [HttpPost]
         public bool GetPatientAllImagesFlag([FromBody] FlagAll request)
         {
             int DNI = int.TryParse(request.patientDni, out var d) ? d : 0;
-            bool flagAll = ImagesService.ObtenerFlagAllStudies(DNI);
-
-            return (flagAll);
+            return ImagesService.ObtenerFlagAllStudies(DNI);
         }
 
         [HttpPost]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
 using Zenmevo.Webfeel.Models.Turnos;
+using Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Repositories.Turnos;
 using Zenmevo.Webfeel.Application;
@@ -30,7 +31,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
         [HttpGet]
         public IEnumerable<Agenda> GetByAgendable(int agendable, string desde = null, bool datosCompletos = false)
         {
-            var proId = LoggedPersonRoles.SingleOrDefault(r => r.RoleID == 200)?.EntRoleID ?? 0;
+            var proId = LoggedPersonRoles.SingleOrDefault(r => r.RoleID == (int)Roles.Agendable)?.EntRoleID ?? 0;
             _ = proId > 0 && !RequestAppPermissions.OperarTurnosOtros.AccessFlag;
 
             DateTime desdeDT;

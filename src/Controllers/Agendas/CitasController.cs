@@ -74,10 +74,10 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
         private async Task CheckElegibilityMiddleware(Cita cita) 
         {
             PrestadorServices prestadorServices = new PrestadorServices(dbContext);
-            var profService = new ProfesionalesRepository(dbContext);
+            var profesionalesRepository = new ProfesionalesRepository(dbContext);
             var coberturasRepository = new CoberturasRepository(dbContext, "DENOMINACION");
 
-            var efector = (profService.Get(cita.Slot.Agenda.Agendables[0].EntityID ,Roles.Profesional));
+            var efector = (profesionalesRepository.Get(cita.Slot.Agenda.Agendables[0].EntityID ,Roles.Profesional));
             int efectorID= efector.EntRoleID;
             var profesional = cita.Slot.Agenda.Agendables[0];
             var sede = cita.Slot.Agenda.Sede;
@@ -93,9 +93,9 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
             var observacion = cita.Observacion;
 
             Prestador prestador = prestadorServices.GetPrestadorCita(financiador.EntRoleID, plan.EntRoleID, profesional.EntRoleID, null, sede.EntRoleID) ?? throw new BusinessException("Cobertura sin prestador para la cita");            
-            List<CitaPrestacion> prestaciones = (List<CitaPrestacion>)cita.Prestaciones;
+            List<CitaPrestacion> prestaciones = cita.Prestaciones;
 
-            int isHealthCoverageGravado = (int)(coberturasRepository.Get(financiador.EntRoleID)?.EsGravado ?? throw new BusinessException("Cobertura sin condición de IVA"));
+            int isHealthCoverageGravado = coberturasRepository.Get(financiador.EntRoleID)?.EsGravado ?? throw new BusinessException("Cobertura sin condición de IVA");
 
             String UserID = "";
             var efectorRole = LoggedRole(Roles.Efector);
@@ -182,7 +182,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
                 }
             }
 
-            var webRepo = new WebfeelRepository(dbContext);
             var citaService = new CitasService(dbContext);
             var conf = citaService.ConfirmarCita(cita, LoggedUserAlias);
           
@@ -419,8 +418,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
             if(!IsLoggedRole(Roles.Efector) && !IsLoggedRole(Roles.AdministracionTurnos))
                 return Unauthorized();
 
-            var metokoko = new CitasRepository(dbContext);
-            metokoko.EliminarReserva(IdCita);
+            var repo = new CitasRepository(dbContext);
+            repo.EliminarReserva(IdCita);
 
             return Ok();
         }

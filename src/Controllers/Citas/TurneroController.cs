@@ -193,7 +193,6 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Citas
             else
                 punteroDia = desdeDia;
 
-            var repo = new SesionesRepository(this.dbContext);
             List<DateTime> fechasSesion = new List<DateTime>();
             while (punteroDia <= sesion.VigenciaHasta)
             {
@@ -321,8 +320,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Citas
             criterio.Empresas = this.LoggedUserEmpresas.Select(e => new Empresa() { EntityID = e });
 
             var svc = new Webfeel.Application.Services.Turnos.Expreso.ExpresoService(this.dbContext);
-            var res = svc.GetProximoDisponible(criterio, criterio.ForzarReglas);
-            return res;
+            return svc.GetProximoDisponible(criterio, criterio.ForzarReglas);
         }
 
         public async Task<Prestacion> GetDefaultPractice()
@@ -370,8 +368,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Citas
                 ExtraInfo = Newtonsoft.Json.JsonConvert.SerializeObject(new { TipoDoc, NroDoc, IdCobertura, IdPlan, NroAfiliado })
             };
 
-            var pacve = AppConfig.Instance.ExternalIOFactory.GetPacientesExternalServices(this.dbContext);
-            var recepcionService = new RecepcionService(this.dbContext, pacve);
+            var externalServices = AppConfig.Instance.ExternalIOFactory.GetPacientesExternalServices(this.dbContext);
+            var recepcionService = new RecepcionService(this.dbContext, externalServices);
             recepcionService.DemandaEspontanea(turno, NroDoc, espacio);
 
             return turno;
@@ -393,8 +391,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Citas
                 ExtraInfo = Newtonsoft.Json.JsonConvert.SerializeObject(new { TipoDoc, NroDoc, IdCobertura, IdPlan, NroAfiliado, Motivo = new { MotivoId, MotivoDescripcion }, Comentarios })
             };
 
-            var pacve = AppConfig.Instance.ExternalIOFactory.GetPacientesExternalServices(this.dbContext);
-            var recepcionService = new RecepcionService(this.dbContext, pacve);
+            var externalServices = AppConfig.Instance.ExternalIOFactory.GetPacientesExternalServices(this.dbContext);
+            var recepcionService = new RecepcionService(this.dbContext, externalServices);
             recepcionService.NuevoTurnoRecepcion(turno, NroDoc, idRecepcion);
 
             return turno;

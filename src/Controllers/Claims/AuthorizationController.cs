@@ -1,7 +1,6 @@
 using Zenmevo.Webfeel.Application;
 using Zenmevo.NoPos.Application.Services;
 using Zenmevo.NoPos.Models.Operation;
-using Zenmevo.Webfeel.Application;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -93,7 +92,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
             XElement xelementPrestaciones = new XElement("Prestaciones");
             foreach (CitaPrestacion practice in practices)
             {
-                XElement xelemnetPrestacion = new XElement("Prestacion");
+                XElement xelementPrestacion = new XElement("Prestacion");
                 XElement practiceResponse = new XElement("Autorizacion");
                 if(practice.AuthorizationStatus?.ToUpperInvariant() == "FORZADA" || practice.AuthorizationStatus?.ToUpperInvariant() == "CANCELADA" || practice.AuthorizationStatus?.ToUpperInvariant() == "MANUAL")
                 {
@@ -125,7 +124,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
                         new XElement("ResponseCode", "B"),
                         new XElement("AuthorizationControlCode", practice.AuthorizationCode),
                         new XElement("AuthManual", true),
-                        new XElement("NumeroBono", practice.NroBono == null ? null : practice.NroBono),
+                        new XElement("NumeroBono", practice.NroBono),
                         new XElement("Copago", practice.Copago == null ? null : practice.Copago.ToString())
                         );
                     }
@@ -143,7 +142,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
                         new XElement("AuthorizationControlCode", practice.AuthorizationCode),
                         new XElement("ResponseCode", "F"),
                         new XElement("MotivoForzado", practice.MotivoDeForzado),
-                        new XElement("NumeroBono", practice.NroBono == null ? null : practice.NroBono),
+                        new XElement("NumeroBono", practice.NroBono),
                         new XElement("Copago", practice.Copago == null ? null : practice.Copago.ToString())
                         );
                     }
@@ -170,13 +169,13 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
                     new XElement("Copago", null)
                     );
                 }
-                xelemnetPrestacion.Add(
+                xelementPrestacion.Add(
                     new XElement("Code", practice.Prestacion.Code),
                     new XElement("Description", practice.Prestacion.Description),
                     new XElement("EntityID", practice.Prestacion.EntityID),
                     practiceResponse
                     );
-                xelementPrestaciones.Add(xelemnetPrestacion);
+                xelementPrestaciones.Add(xelementPrestacion);
             }
 
 
@@ -250,7 +249,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
             XElement xelementPrestaciones = new XElement("Prestaciones");
             foreach (var practice in response.AuthorizationPracticesResponse)
             {
-                XElement xelemnetPrestacion = new XElement("Prestacion");
+                XElement xelementPrestacion = new XElement("Prestacion");
                 XElement practiceResponse = new XElement("Autorizacion");
                 if (practice.ResponseCode == "F") { 
                     practiceResponse.Add(
@@ -288,7 +287,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
                 {
                     practiceResponse.Add(
                     new XElement("Timestamp", response.ResponseDateTime),
-                    new XElement("IsAuthorized", practice.ResponseCode == "M" ? false : true),
+                    new XElement("IsAuthorized", practice.ResponseCode != "M"),
                     new XElement("AuthorizedQuantity", practice.AuthorizedQuantity),
                     new XElement("Quantity", practice.AuthorizedQuantity),
                     new XElement("CondIVA", response.CondIVA),
@@ -303,13 +302,13 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
                 }
                 
 
-                xelemnetPrestacion.Add(
+                xelementPrestacion.Add(
                     new XElement("Code", practice.Prestacion.Code),
                     new XElement("Description", practice.Prestacion.Description),
                     new XElement("EntityID", practice.Prestacion.EntityID),
                     practiceResponse
                     );
-                xelementPrestaciones.Add(xelemnetPrestacion);
+                xelementPrestaciones.Add(xelementPrestacion);
             }
 
             XElement citaelement = new XElement("Cita", new XAttribute("AuthorizationControlCode", response.AuthorizationControlCode));
@@ -480,15 +479,15 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Claims
                     {
                         itemPractice.AuthorizationStatus = "Rechazada";
                     }
-                    else if(bool.TryParse(practice.XPathSelectElement("Autorizacion/Forzada")?.Value, out bool AuthorizedForForzar))
+                    else if(bool.TryParse(practice.XPathSelectElement("Autorizacion/Forzada")?.Value, out _))
                     {
                         itemPractice.AuthorizationStatus = "Forzada";
                     }
-                    else if(bool.TryParse(practice.XPathSelectElement("Autorizacion/Cancelada")?.Value, out bool AuthorizedCancellation))
+                    else if(bool.TryParse(practice.XPathSelectElement("Autorizacion/Cancelada")?.Value, out _))
                     {
                         itemPractice.AuthorizationStatus = "Cancelada";
                     }
-                    else if(bool.TryParse(practice.XPathSelectElement("Autorizacion/AuthManual")?.Value, out bool AuthorizedManual))
+                    else if(bool.TryParse(practice.XPathSelectElement("Autorizacion/AuthManual")?.Value, out _))
                     {
                         itemPractice.AuthorizationStatus = "OK";
                     }

@@ -107,18 +107,18 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
                         numeroDocumento = numDoc;
                     }
 
-                    var enfokeSrevice = new EnfokePatientsService(dbContext);
+                    var enfokeService = new EnfokePatientsService(dbContext);
                     var request = new EnfokePatientSearchRequest
                     {
                         TipoDocumento = TipoDoc,
                         NumeroDocumento = numeroDocumento,
                         Nombre = Names,
                         Apellido = SurNames,
-                        FechaNacimiento = fechaNacimiento ?? (DateTime?)null,
+                        FechaNacimiento = fechaNacimiento,
                         Genero = Sexo
                     };
 
-                    enfokeSrevice.FetchAndPersistAsync(request).GetAwaiter().GetResult();
+                    enfokeService.FetchAndPersistAsync(request).GetAwaiter().GetResult();
                     // Esperamos 5 segundos para que el paciente sea insertado en la base de datos antes de realizar la busqueda
                     await Esperar(5000);
 
@@ -422,19 +422,19 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
         [HttpGet]
         public ActDTO GetLatestDS(int paciente)
         {
-            return new PatientService(dbContext).GetLatestDS((int)paciente, (int)ActTypes.DeclaracionJurada);
+            return new PatientService(dbContext).GetLatestDS(paciente, (int)ActTypes.DeclaracionJurada);
         }
 
         [HttpGet]
         public ActDTO GetLatestByActType(int paciente, int ActTypeID)
         {
-            return new PatientService(dbContext).GetLatestDS((int)paciente, ActTypeID);
+            return new PatientService(dbContext).GetLatestDS(paciente, ActTypeID);
         }
 
         [HttpGet]
         public DSC_DTO GetLatestDSC(int EntRolId)
         {
-            var dsc = new PatientService(dbContext).GetLatestDS((int)EntRolId, (int)ActTypes.DeclaracionSaludCovid);
+            var dsc = new PatientService(dbContext).GetLatestDS(EntRolId, (int)ActTypes.DeclaracionSaludCovid);
 
             if (dsc == null)
             {
@@ -590,7 +590,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
             var patientUserService = new PatientWebUserService(dbContext);
             var user = patientUserService.GetUserByToken(t);
 
-            var resetPwdResult = await patientUserService.ChangePassword(user, SecurityService.HashPassword(pwd));
+            await patientUserService.ChangePassword(user, SecurityService.HashPassword(pwd));
 
             return Ok();
         }
@@ -616,7 +616,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Maestros
 
             user.Clave = currentPwd;
 
-            var changePwdResult = await patientUserService.ChangePassword(user, SecurityService.HashPassword(newPwd));
+            await patientUserService.ChangePassword(user, SecurityService.HashPassword(newPwd));
 
             return Ok();
         }

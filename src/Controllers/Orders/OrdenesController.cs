@@ -31,10 +31,8 @@ using System.Diagnostics.Eventing.Reader;
 using static System.Net.WebRequestMethods;
 using System.Web.Http.Controllers;
 using System.Data.Entity.Validation;
-using Zenmevo.PrestadoresAPI.Models;
 using AutoMapper;
 using Zenmevo.PrestadoresAPI.Models.RecetaElectronica;
-using Zenmevo.Webfeel.Application.Repositories;
 using System.Collections;
 using System.Security.Principal;
 using System.Security.Policy;
@@ -234,7 +232,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
             {
                 case OrderLaboratorio _:
                     nomOrden = "Order_Laboratorio_";
-                    orderActType = (int)ActType.OrdenLaboratorio;
+                    orderActType = ActType.OrdenLaboratorio;
                     break;
                 case GenericOrder _:
                     nomOrden = "Orden_";
@@ -284,9 +282,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
             {
                 if (!Directory.Exists(webfeel_pdfPath)) Directory.CreateDirectory(webfeel_pdfPath);
 
-                PdfDocument pdf = new PdfDocument();
-
-                pdf = PdfGenerator.GeneratePdf(bodyText, PdfSharp.PageSize.A4, 20);
+                PdfDocument pdf = PdfGenerator.GeneratePdf(bodyText, PdfSharp.PageSize.A4, 20);
                 pdf.Save(PdfDestRelativePath);
             }
             catch (Exception ex)
@@ -311,9 +307,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
         [HttpPost]
         public async Task<Receta> PostRecetaV2Async(string parentActID, string sedeId, Receta receta)
         {
-            var order = (Receta)await GenerateOrderV2(parentActID, sedeId, receta);
-
-            return order;
+            return (Receta)await GenerateOrderV2(parentActID, sedeId, receta);
         }
 
 
@@ -327,9 +321,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
         [HttpPost]
         public async Task<Indicacion> PostIndicacionV2(string parentActID, string sedeId, Indicacion indicacion)
         {
-            var order = (Indicacion)await GenerateOrderV2(parentActID, sedeId, indicacion);
-
-            return order;
+            return (Indicacion)await GenerateOrderV2(parentActID, sedeId, indicacion);
         }
 
         [HttpPost]
@@ -454,10 +446,10 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
         public Resultado SendFarmalink(FarmalinkDTO farmalinkDTO)
         {
 
-            Sede sede = new WebfeelRepository(dbContext).Sedes.Get(int.Parse(farmalinkDTO.IdSede.ToString()));
+            Sede sede = new WebfeelRepository(dbContext).Sedes.Get(farmalinkDTO.IdSede);
 
 
-            return farmalinkServices.SendFarmalink(farmalinkDTO.EsDiabeticos, farmalinkDTO.NroReceta, farmalinkDTO.ActID, farmalinkDTO.Medicaments, sede.Domicilio.Localidad == "CABA" ? true : false);
+            return farmalinkServices.SendFarmalink(farmalinkDTO.EsDiabeticos, farmalinkDTO.NroReceta, farmalinkDTO.ActID, farmalinkDTO.Medicaments, sede.Domicilio.Localidad == "CABA");
 
         }
 
@@ -566,7 +558,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Orders
         {
             try
             {
-                var orderParticipation = orderServices.GetOrderParticipationData(actID, (int)ActesRelationType.Modelo, fromExternal, skipValidation); return orderParticipation;
+                return orderServices.GetOrderParticipationData(actID, (int)ActesRelationType.Modelo, fromExternal, skipValidation);
             }
             catch (Exception ex)
             {

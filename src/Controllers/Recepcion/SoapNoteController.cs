@@ -10,6 +10,7 @@ using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Application.Services.Acts;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
+using Zenmevo.Webfeel.Models.Enums;
 using System.Web.Http;
 
 namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
@@ -63,7 +64,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
         [HttpPost]
         public async Task<Act> PostAsync([FromBody] SOAPNote soapnote, [FromUri] int paciente)
         {
-            var usuario = LoggedPersonRoles.SingleOrDefault(lpr => lpr.RoleID == 998)?.EntRoleID ?? throw new UnauthorizedAccessException();
+            var usuario = LoggedPersonRoles.SingleOrDefault(lpr => lpr.RoleID == (int)Roles.Usuario)?.EntRoleID ?? throw new UnauthorizedAccessException();
 
             dbContext.BeginTransaction();
             actService = new ActService(dbContext);
@@ -80,8 +81,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
             act.XMLData = SOAPNote.ToXML(soapnote);
             act.Participation = new List<Participation>()
             {
-                new Participation() { ActID = act.ActID, EntRoleID = paciente, ParticipationType = 10 },
-                new Participation() { ActID = act.ActID, EntRoleID = usuario, ParticipationType = 998 }
+                new Participation() { ActID = act.ActID, EntRoleID = paciente, ParticipationType = (int)ParticipacionTipo.Paciente },
+                new Participation() { ActID = act.ActID, EntRoleID = usuario, ParticipationType = (int)ParticipacionTipo.EmisorConsulta }
             };
 
             int newActID = actService.Insert(act);
@@ -107,7 +108,7 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
         public async Task<SOAPNote> PutAsync([FromBody] SOAPNote soapnote, [FromUri] string actID, [FromUri] int paciente, [FromUri] int usuario)
         {
             // El autor de la nota es el usuario logueado, como en PostAsync, no el que venga en la URL
-            usuario = LoggedPersonRoles.SingleOrDefault(lpr => lpr.RoleID == 998)?.EntRoleID ?? throw new UnauthorizedAccessException();
+            usuario = LoggedPersonRoles.SingleOrDefault(lpr => lpr.RoleID == (int)Roles.Usuario)?.EntRoleID ?? throw new UnauthorizedAccessException();
             dbContext.BeginTransaction();
             actService = new ActService(dbContext);
             MedicamentServices = new MedicamentServices(dbContext, this.dbContextManualFarma);
@@ -118,8 +119,8 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Recepcion
             act.XMLData = SOAPNote.ToXML(soapnote);
             act.Participation = new List<Participation>()
             {
-                new Participation() { ActID = act.ActID, EntRoleID = paciente, ParticipationType = 10 },
-                new Participation() { ActID = act.ActID, EntRoleID = usuario, ParticipationType = 998 }
+                new Participation() { ActID = act.ActID, EntRoleID = paciente, ParticipationType = (int)ParticipacionTipo.Paciente },
+                new Participation() { ActID = act.ActID, EntRoleID = usuario, ParticipationType = (int)ParticipacionTipo.EmisorConsulta }
             };
             actService.UpdateAct(act);
             await this.MedicamentServices.InsertActMedicamentList(soapnote.Medicaments, act.ActID, paciente);
