@@ -21,19 +21,18 @@ namespace Zenmevo.PrestadoresAPI.Models
             AttestationDTO attestation = null;
             if (act != null)
             {
-                AttestationDTO attestationDTO = new AttestationDTO();
-                attestation = attestationDTO;
-                attestationDTO.IdCita = IDCita;
-                XDocument xMLData = act?.XMLData;
-                string xpathValue = ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationData")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationData")?.Value : null);
-                attestationDTO.Payload = ((!string.IsNullOrWhiteSpace(xpathValue)) ? xpathValue : null);
-                attestationDTO.AttestationDevice = new AttestationDevice
+                attestation = new AttestationDTO();
+                attestation.IdCita = IDCita;
+                XDocument xmlData = act?.XMLData;
+                string xpathValue = ((!string.IsNullOrWhiteSpace(xmlData != null ? xmlData.XPathSelectElement("/Attestation/AttestationData")?.Value : null)) ? xmlData?.XPathSelectElement("/Attestation/AttestationData")?.Value : null);
+                attestation.Payload = ((!string.IsNullOrWhiteSpace(xpathValue)) ? xpathValue : null);
+                attestation.AttestationDevice = new AttestationDevice
                 {
-                    AttestationDeviceType = (AttestationDeviceType)Enum.Parse(typeof(AttestationDeviceType), ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : nameof(AttestationDeviceType.Ninguno))),
-                    Model = ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceModel")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceModel")?.Value : null)
+                    AttestationDeviceType = (AttestationDeviceType)Enum.Parse(typeof(AttestationDeviceType), ((!string.IsNullOrWhiteSpace(xmlData != null ? xmlData.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : null)) ? xmlData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceType")?.Value : nameof(AttestationDeviceType.Ninguno))),
+                    Model = ((!string.IsNullOrWhiteSpace(xmlData != null ? xmlData.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceModel")?.Value : null)) ? xmlData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationDeviceModel")?.Value : null)
                 };
-                attestationDTO.ThirdPersonAttestator = bool.Parse((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : bool.FalseString);
-                attestationDTO.Comment = ((!string.IsNullOrWhiteSpace(xMLData != null ? xMLData.XPathSelectElement("/Attestation/AttestationDevice/AttestationComment")?.Value : (string)null)) ? xMLData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationComment")?.Value : null);
+                attestation.ThirdPersonAttestator = bool.Parse((!string.IsNullOrWhiteSpace(xmlData != null ? xmlData.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : null)) ? xmlData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationThirdPersonAttestator")?.Value : bool.FalseString);
+                attestation.Comment = ((!string.IsNullOrWhiteSpace(xmlData != null ? xmlData.XPathSelectElement("/Attestation/AttestationDevice/AttestationComment")?.Value : null)) ? xmlData?.XPathSelectElement("/Attestation/AttestationDevice/AttestationComment")?.Value : null);
             }
             return attestation;
         }
