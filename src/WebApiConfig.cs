@@ -72,11 +72,10 @@ namespace Zenmevo.PrestadoresAPI
             }
             else if (context.Exception.GetType() == typeof(UnauthorizedAccessException))
             {
-                var bex = (UnauthorizedAccessException)context.Exception;
                 context.Result = new TextPlainErrorResult
                 {
                     Request = context.ExceptionContext.Request,
-                    Content = bex.Message,
+                    Content = context.Exception.Message,
                     HttpStatusCode = HttpStatusCode.Unauthorized
                 };
             }

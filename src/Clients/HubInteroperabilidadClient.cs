@@ -11,7 +11,6 @@ using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.PrestadoresAPI.Models;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using static Zenmevo.PrestadoresAPI.Clients.HubInteroperabilidadClient;
 
 namespace Zenmevo.PrestadoresAPI.Clients
 {

@@ -135,7 +135,7 @@ namespace Zenmevo.PrestadoresAPI.Providers {
                     List<PersonRole> roles = personRoleRepo.GetRoles(usuario.EntityID).ToList();
 
                     if (clientId == "PrestadoresCALVEVIA") {
-                        var medicoCalvevia = roles.FirstOrDefault(x => x.RoleID == 403);
+                        var medicoCalvevia = roles.FirstOrDefault(x => x.RoleID == (int)Roles.Profesional);
 
                         if (roles.Count() < 2) {
                             await RegistrarAuditoriaLoginAsync(usuario, context.UserName, "TradicionalFallido", "Tradicional-CredencialesInvalidas");
@@ -150,15 +150,15 @@ namespace Zenmevo.PrestadoresAPI.Providers {
                         }
                     }
 
-                    var prestador = roles.FirstOrDefault(r => r.RoleID == 200);
+                    var prestador = roles.FirstOrDefault(r => r.RoleID == (int)Roles.Agendable);
                     HashSet<string> sedesRelacionadas = new HashSet<string>();
 
                     if (prestador != null) {
                         var relaciones = wfRepo.EntityRelations.Get(
                             null,
-                            994,
+                            (int)Roles.Sede,
                             prestador.EntityID,
-                            200,
+                            (int)Roles.Agendable,
                             RelationTypes.SedeAgendable,
                             DateTime.Now,
                             DateTime.Now
@@ -185,9 +185,9 @@ namespace Zenmevo.PrestadoresAPI.Providers {
                             select s
                         ).Distinct().Select(s => s.EntityID);
 
-                    var identity = new List<Claim>
+                    var claims = new List<Claim>
                     {
-                        new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", usuario.Alias),
+                        new Claim(ClaimTypes.Name, usuario.Alias),
                         new Claim("UserID", usuario.EntRoleID.ToString()),
                         new Claim("Role", "user"),
                         new Claim("EntityID", usuario.EntityID),
@@ -199,11 +199,11 @@ namespace Zenmevo.PrestadoresAPI.Providers {
                     };
 
                     var claimsIdentity = new ClaimsIdentity(context.Options.AuthenticationType);
-                    claimsIdentity.AddClaims(identity);
+                    claimsIdentity.AddClaims(claims);
 
-                    int? diasValidez = int.Parse(context.Request.Query.Get("expires_in") ?? DiasToken);
+                    int diasValidez = int.Parse(context.Request.Query.Get("expires_in") ?? DiasToken);
 
-                    context.Validated(new AuthenticationTicket(claimsIdentity, new AuthenticationProperties { ExpiresUtc = DateTimeOffset.UtcNow.AddDays(diasValidez.Value) }));
+                    context.Validated(new AuthenticationTicket(claimsIdentity, new AuthenticationProperties { ExpiresUtc = DateTimeOffset.UtcNow.AddDays(diasValidez) }));
                     if (clientId == "PrestadoresCALVEVIA")
                         await RegistrarAuditoriaLoginAsync(usuario, context.UserName, "TradicionalExitoso", "Tradicional-Exitoso");
                     return;

@@ -4,6 +4,7 @@ using Microsoft.Owin.Security.OAuth;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.PrestadoresAPI.Providers
 {
@@ -28,7 +29,7 @@ namespace Zenmevo.PrestadoresAPI.Providers
                     var personRoleRepo = new PersonRoleRepository(ctx);
 
                     var roles = personRoleRepo.GetRoles(entityId).ToList();
-                    var medicoCalvevia = roles.FirstOrDefault(x => x.RoleID == 403);
+                    var medicoCalvevia = roles.FirstOrDefault(x => x.RoleID == (int)Roles.Profesional);
 
                     if (roles.Count >= 2 && medicoCalvevia != null && medicoCalvevia.DateTo == null)
                         return;

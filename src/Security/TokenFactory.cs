@@ -22,7 +22,6 @@ namespace Zenmevo.PrestadoresAPI.Security
         public static IEnumerable<Claim> BuildClaimsForUser(DBContext ctx, Usuario usuario, int expiresInDays)
         {
             var wfRepo = new WebfeelRepository(ctx);
-            var userService = new UsuarioService(ctx);
 
             EmpresaServices empresaServices = new EmpresaServicesNoExternalIO(ctx);
             var empresas = new List<string>(empresaServices.GetEmpresasByUser(usuario.Alias));
@@ -36,7 +35,7 @@ namespace Zenmevo.PrestadoresAPI.Security
             {
                 var relaciones = wfRepo.EntityRelations.Get(
                     null,
-                    994,
+                    (int)Roles.Sede,
                     agendableRole.EntityID,
                     (int)Roles.Agendable,
                     RelationTypes.SedeAgendable,

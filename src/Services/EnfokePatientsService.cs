@@ -4,6 +4,7 @@ using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Enums;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -171,7 +172,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             var actId = Guid.NewGuid();
             var now = DateTime.Now;
 
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
 
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
@@ -220,11 +221,11 @@ namespace Zenmevo.PrestadoresAPI.Services
                         cmd.Parameters.Add(new SqlParameter("@sex", SqlDbType.NVarChar, 200) { Value = (object)p.Genero ?? DBNull.Value });
                         cmd.Parameters.Add(new SqlParameter("@dob", SqlDbType.DateTime) { Value = (object)p.FechaNacimiento ?? DBNull.Value });
 
-                        cmd.Parameters.Add(new SqlParameter("@roleId", SqlDbType.Int) { Value = 10 });
+                        cmd.Parameters.Add(new SqlParameter("@roleId", SqlDbType.Int) { Value = (int)Roles.Paciente });
                         cmd.Parameters.Add(new SqlParameter("@xmlPatient", SqlDbType.NVarChar, -1) { Value = xmlPatient ?? string.Empty });
 
                         cmd.Parameters.Add(new SqlParameter("@actId", SqlDbType.UniqueIdentifier) { Value = actId });
-                        cmd.Parameters.Add(new SqlParameter("@mood", SqlDbType.Int) { Value = 10 });
+                        cmd.Parameters.Add(new SqlParameter("@mood", SqlDbType.Int) { Value = (int)ActMoodType.EventOccurrence });
                         cmd.Parameters.Add(new SqlParameter("@xsd", SqlDbType.NVarChar, 200) { Value = "Pacientes.xsd" });
                         cmd.Parameters.Add(new SqlParameter("@xmlDatos", SqlDbType.NVarChar) { Value = xmlDatos ?? string.Empty });
 
@@ -332,7 +333,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             // XML consolidado EntityRole
             var xmlConsolidado = BuildDatosPersonalesPacienteXml(pacienteBase);
             var xmlDatosAct = BuildDatosPersonalesXml(pacienteBase);
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
 
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
@@ -469,7 +470,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             ? new XElement("EGESID", p.EgesId.Value)
             : null,
 
-        new XElement("tipoDoc", (string)p.TipoDocumento),
+        new XElement("tipoDoc", p.TipoDocumento),
         new XElement("NumDoc", p.NumeroDocumento ?? string.Empty),
 
 

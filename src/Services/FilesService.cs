@@ -91,7 +91,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 {
                     ActID = act.ActID,
                     EntRoleID = fileDTO.ParticipationId.Value,
-                    ParticipationType = 10
+                    ParticipationType = (int)ParticipacionTipo.Paciente
                 });
             }
 

@@ -28,6 +28,7 @@ using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.DTO;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.PrestadoresAPI.Controllers.Acts;
 
 namespace Zenmevo.PrestadoresAPI.Services
@@ -208,7 +209,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 if (_dbContext.Connection.State != ConnectionState.Open)
                     _dbContext.Connection.Open();
 
-                return await (cmd as SqlCommand).ExecuteScalarAsync().ConfigureAwait(false) != null;
+                return await cmd.ExecuteScalarAsync().ConfigureAwait(false) != null;
             }
         }
 
@@ -234,7 +235,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 if (_dbContext.Connection.State != ConnectionState.Open)
                     _dbContext.Connection.Open();
 
-                var scalar = await (cmd as SqlCommand).ExecuteScalarAsync().ConfigureAwait(false);
+                var scalar = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
                 if (scalar == null)
                     return null;
 
@@ -253,7 +254,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             if (_dbContext.Connection.State != ConnectionState.Open)
                 _dbContext.Connection.Open();
 
-            using (var checkCmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+            using (var checkCmd = _dbContext.Connection.CreateCommand())
             {
                 checkCmd.CommandText = @"
                     SELECT TOP 1 1
@@ -265,7 +266,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
                 if (await checkCmd.ExecuteScalarAsync().ConfigureAwait(false) != null)
                 {
-                    using (var updCmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+                    using (var updCmd = _dbContext.Connection.CreateCommand())
                     {
                         updCmd.CommandText = @"
                     UPDATE Participation
@@ -280,7 +281,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                     }
                 }
 
-                using (var insCmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+                using (var insCmd = _dbContext.Connection.CreateCommand())
                 {
                     insCmd.CommandText = @"
                     INSERT INTO Participation (ActID, EntRoleID, ParticipationType)
@@ -406,8 +407,8 @@ namespace Zenmevo.PrestadoresAPI.Services
                         XMLData = actXml.ToString(),
                         Participations = new[]
                         {
-                            new ParticipationDTO { EntRoleID = entRoleID,   ParticipationType = 10 },
-                            new ParticipationDTO { EntRoleID = profesional, ParticipationType = 998 }
+                            new ParticipationDTO { EntRoleID = entRoleID,   ParticipationType = (int)ParticipacionTipo.Paciente },
+                            new ParticipationDTO { EntRoleID = profesional, ParticipationType = (int)ParticipacionTipo.EmisorConsulta }
                         }
                     };
 
@@ -455,7 +456,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             if (_dbContext.Connection.State != ConnectionState.Open)
                 _dbContext.Connection.Open();
 
-            using (var checkCmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+            using (var checkCmd = _dbContext.Connection.CreateCommand())
             {
                 checkCmd.CommandText = @"
                     SELECT TOP 1 1
@@ -475,7 +476,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
                 if (exists)
                 {
-                    using var cmd = (SqlCommand)_dbContext.Connection.CreateCommand();
+                    using var cmd = _dbContext.Connection.CreateCommand();
                     cmd.CommandText = @"
                             UPDATE EntityRelation
                             SET XMLData = @xml, XMLDataNew = @xml
@@ -626,7 +627,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             string actIdStr = null;
             string xmlActual = null;
 
-            using (var cmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+            using (var cmd = _dbContext.Connection.CreateCommand())
             {
                 cmd.CommandText = @"
                 SELECT TOP 1 a.ActID, CAST(a.XMLData AS nvarchar(max)) AS XMLData
@@ -640,7 +641,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 cmd.Parameters.Add(new SqlParameter("@studyId", SqlDbType.NVarChar, 200) { Value = studyId });
 
                 if (_dbContext.Connection.State != ConnectionState.Open)
-                    await ((SqlConnection)_dbContext.Connection).OpenAsync().ConfigureAwait(false);
+                    await _dbContext.Connection.OpenAsync().ConfigureAwait(false);
 
                 using (var reader = await cmd.ExecuteReaderAsync(CommandBehavior.SingleRow).ConfigureAwait(false))
                 {
@@ -668,7 +669,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             actXml.SetElementValue("ExpirationDate", expira.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
             var xmlNuevo = actXml.ToString(SaveOptions.DisableFormatting);
 
-            using (var cmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+            using (var cmd = _dbContext.Connection.CreateCommand())
             {
                 cmd.CommandText = @"
                     UPDATE Act
@@ -679,7 +680,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 cmd.Parameters.Add(new SqlParameter("@id", SqlDbType.NVarChar, 50) { Value = actIdStr });
 
                 if (_dbContext.Connection.State != ConnectionState.Open)
-                    await ((SqlConnection)_dbContext.Connection).OpenAsync().ConfigureAwait(false);
+                    await _dbContext.Connection.OpenAsync().ConfigureAwait(false);
 
                 var filas = await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
                 if (filas == 0)
@@ -833,7 +834,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 LoginPassword = password,
                 tags = new[]
                 {
-                    new { Value = dni.ToString(), VR = 0, Tag = ImagesTags.PatientID },
+                    new { Value = dni, VR = 0, Tag = ImagesTags.PatientID },
                     new { Value = studyId + "*", VR = 0, Tag = ImagesTags.AccessionNumber },
                     new { Value = (string)null, VR = 0, Tag = ImagesTags.ModalitiesInStudy },
                     new { Value = (string)null, VR = 0, Tag = ImagesTags.StudyDate },
@@ -841,7 +842,6 @@ namespace Zenmevo.PrestadoresAPI.Services
                 }
             };
 
-            var baseUriDM = ConfigurationManager.AppSettings["HLSERVER:URI"];
             if (string.IsNullOrWhiteSpace(baseUri))
                 throw new Exception("HLSERVER:URI no configurado.");
 
@@ -888,8 +888,8 @@ namespace Zenmevo.PrestadoresAPI.Services
             }
 
 
-            var GetTokenActReferences = await GetTokenAsync(entRoleID, ActIdReferences);
-            var token = GetTokenActReferences.token;
+            var tokenActReferences = await GetTokenAsync(entRoleID, ActIdReferences);
+            var token = tokenActReferences.token;
             if (string.IsNullOrWhiteSpace(token))
                 throw new Exception("No se pudo obtener el token");
 
@@ -938,7 +938,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             var xml = $"<InfElectronico>{infElectronico.ToString().ToLower()}</InfElectronico>";
 
-            using (var checkCmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+            using (var checkCmd = _dbContext.Connection.CreateCommand())
             {
                 checkCmd.CommandText = @"
                     SELECT TOP 1 1
@@ -960,7 +960,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
                 if (exists)
                 {
-                    using var cmd = (SqlCommand)_dbContext.Connection.CreateCommand();
+                    using var cmd = _dbContext.Connection.CreateCommand();
                     cmd.CommandText = @"
                                 UPDATE EntityRelation
                                 SET XMLData = @xml, XMLDataNew = @xml
@@ -991,7 +991,7 @@ namespace Zenmevo.PrestadoresAPI.Services
         public async Task<bool> InsertEntityRelation(string entityMedico, string entityPaciente, string xml, string relationType = "medico_paciente")
         {
             bool insert = false;
-            using (var cmd = (SqlCommand)_dbContext.Connection.CreateCommand())
+            using (var cmd = _dbContext.Connection.CreateCommand())
             {
                 cmd.CommandText = @"
                     INSERT INTO EntityRelation (
@@ -1048,7 +1048,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             // EntityRelatedID = EntityID
             // RolRelatedID = 10 (paciente)
             var relation = relRepo
-                .Get(entityRoleID: null, rolID: 403, entityRelatedID: entityId, rolRelatedID: 10, relationType: null)
+                .Get(entityRoleID: null, rolID: (int)Roles.Profesional, entityRelatedID: entityId, rolRelatedID: (int)Roles.Paciente, relationType: null)
                 .FirstOrDefault(r => r.XMLData?.StartsWith("<InfElectronico>") == true);
             if (relation == null)
                 throw new Exception("No se encontró EntityRelation con esos parámetros");
@@ -1180,7 +1180,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             if (string.IsNullOrWhiteSpace(entityMedico) || entityMedico == "No se encontro al medico")
                 throw new BusinessException("No se han encontrado matrículas registradas para el médico.");
 
-            var infoMedico = userService.GetConsolidatedXmlByEntityId(entityMedico, 998);
+            var infoMedico = userService.GetConsolidatedXmlByEntityId(entityMedico, (int)Roles.UserON);
             if (string.IsNullOrWhiteSpace(infoMedico))
                 return "";
 
@@ -1253,7 +1253,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             var entityMedico = userService.GetInfoMedicoByEntRoleId(medicoIdentifier)
                 ?? throw new Exception("No se han encontrado matrículas registradas para el médico.");
-            var xml = userService.GetConsolidatedXmlByEntityId(entityMedico, 998)
+            var xml = userService.GetConsolidatedXmlByEntityId(entityMedico, (int)Roles.UserON)
                 ?? throw new Exception("No se ha encontrado información consolidada del médico.");
 
             var matricula = prService.GetMatriculasByEntRoleId(medicoIdentifier);
@@ -1315,12 +1315,12 @@ namespace Zenmevo.PrestadoresAPI.Services
             var medicoEntityID = userService.GetInfoMedicoByEntRoleId(invitacion.MedicoEntRoleID)
                 ?? throw new BusinessException("No se han encontrado matrículas registradas para el médico.");
 
-            var infoMedicoXml = userService.GetConsolidatedXmlByEntityId(medicoEntityID, 998);
+            var infoMedicoXml = userService.GetConsolidatedXmlByEntityId(medicoEntityID, (int)Roles.UserON);
 
             var pacienteEntityID = userService.GetEntityIdPatientByEntRoleId(invitacion.PacienteEntRoleID)
                 ?? throw new BusinessException("Paciente no encontrado para ese EntRoleID.");
 
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
 
@@ -1328,7 +1328,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             bool confirmarRedConfianza;
             try
             {
-                var invitacionBloqueada = await ObtenerInvitacionPorHashAsync(tokenHash, true, (SqlTransaction)_dbContext.Transaction)
+                var invitacionBloqueada = await ObtenerInvitacionPorHashAsync(tokenHash, true, _dbContext.Transaction)
                     .ConfigureAwait(false);
                 if (!EsInvitacionUtilizable(invitacionBloqueada))
                     throw new BusinessException("Este enlace ya no es válido. Pedile un nuevo enlace al profesional.");
@@ -1481,7 +1481,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private async Task<InvitacionRedConfianza> ObtenerInvitacionPorHashAsync(byte[] tokenHash, bool lockRow, SqlTransaction tran)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
 
@@ -1517,7 +1517,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private async Task<long> CrearInvitacionAsync(int medicoEntRoleID, int pacienteEntRoleID, byte[] tokenHash, DateTime fechaExpiracionUtc)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
 
@@ -1579,7 +1579,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private async Task InvalidarInvitacionPorHashAsync(byte[] tokenHash)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
 
@@ -1597,7 +1597,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private async Task ActualizarCanalInvitacionAsync(byte[] tokenHash, string canal)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
 
@@ -1612,7 +1612,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private async Task<int> IncrementarIntentosFallidosAsync(byte[] tokenHash)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
 
@@ -1633,8 +1633,8 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private async Task MarcarInvitacionRespondidaAsync(byte[] tokenHash, bool acepto)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
-            var tran = (SqlTransaction)_dbContext.Transaction;
+            var sqlConn = _dbContext.Connection;
+            var tran = _dbContext.Transaction;
             using (var cmd = sqlConn.CreateCommand())
             {
                 cmd.Transaction = tran;
@@ -1731,8 +1731,8 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         private async Task<bool> CommitRedConfianzaAsync(string medicoEntityID, string pacienteEntityID, bool confirmacionRed)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
-            var tran = (SqlTransaction)_dbContext.Transaction;
+            var sqlConn = _dbContext.Connection;
+            var tran = _dbContext.Transaction;
 
             if (await ExisteRegistroRedConfianzaAsync(sqlConn, tran, medicoEntityID, pacienteEntityID).ConfigureAwait(false))
                 return await UpdateRedConfianzaAsync(sqlConn, tran, medicoEntityID, pacienteEntityID, confirmacionRed).ConfigureAwait(false);
@@ -1855,7 +1855,7 @@ namespace Zenmevo.PrestadoresAPI.Services
         private async Task<(bool bloqueado, string estado, double horasRestantes)> ObtenerEstadoSolicitudRedConfianzaAsync(
             int pacienteEntRoleID, int medicoEntRoleID, SqlTransaction transaction, bool bloquearFilas)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             if (sqlConn.State != ConnectionState.Open)
                 await sqlConn.OpenAsync().ConfigureAwait(false);
 
@@ -1902,7 +1902,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         public void InsertAuditoriaRedConfianza(RedConfianzaAuditoria a)
         {
-            var sqlConn = (SqlConnection)_dbContext.Connection;
+            var sqlConn = _dbContext.Connection;
             using var cmd = sqlConn.CreateCommand();
 
             cmd.CommandText = @"

@@ -9,6 +9,7 @@ using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Enums;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -71,18 +72,18 @@ namespace Zenmevo.PrestadoresAPI.Services
             var resp = await hub.ObtenerPorDniAsync(dto.dni.ToString(CultureInfo.InvariantCulture));
             var items = resp?.matriculas?.Items ?? Enumerable.Empty<HubMatricula>();
 
-            var subtypes = items
+            var matriculasSisa = items
                 .Select(m => (m.matricula ?? "").Trim())
                 .Where(s => !string.IsNullOrEmpty(s))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            if (dto.mn != null && !subtypes.Contains(dto.mn.ToString()))
+            if (dto.mn != null && !matriculasSisa.Contains(dto.mn.ToString()))
             {
                 result.status = "SKIPPED";
                 result.reason = "MN no existe en SISA";
                 return result;
             }
-            if (dto.mp != null && !subtypes.Contains(dto.mp.ToString()))
+            if (dto.mp != null && !matriculasSisa.Contains(dto.mp.ToString()))
             {
                 result.status = "SKIPPED";
                 result.reason = "MP no existe en SISA";
@@ -135,7 +136,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 // 2.d) EntityRole (RoleID = 403)
                 webfeelRepository.EntityRoles.Insert(new EntityRole
                 {
-                    RoleID = 403,
+                    RoleID = (int)Roles.Profesional,
                     EntityID = entityId,
                     ConsolidatedXml = $"<Profesional><Tipo_Matricula>{tiposXml}</Tipo_Matricula>" +
                                                       $"<Nro_Matricula>{numerosXml}</Nro_Matricula>" +
@@ -238,7 +239,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             // 1) Traer ConsolidatedXML del profesional (EntRole/EntityRole con RoleId=403)
             string? xml = null;
 
-            using (var cmd = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var cmd = webfeelDBContext.Connection.CreateCommand())
             {
                 cmd.CommandText = @"
                     SELECT TOP 1 ConsolidatedXML

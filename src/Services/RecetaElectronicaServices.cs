@@ -75,9 +75,9 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             var empresaRelation = webfeelRepository.EntityRelations.Get(
                     null,
-                    new[] { 995 },
+                    new[] { (int)Roles.Empresa },
                     sede.EntityID,
-                    new[] { 994 }
+                    new[] { (int)Roles.Sede }
                    ).FirstOrDefault();
 
             Empresa empresa = webfeelRepository.Empresas.Get(empresaRelation.EntityID);
@@ -197,7 +197,7 @@ namespace Zenmevo.PrestadoresAPI.Services
                 auxMedications.CodeDroga = item.CD_MONODROGA;
                 auxMedications.Troquel = item.TROQUEL;
                 auxMedications.NombreDroga = item.PrincipioAct_Code;
-                auxMedications.ProlongedTreatment = item.Adherence == 1 ? true : false;
+                auxMedications.ProlongedTreatment = item.Adherence == 1;
 
                 dtoAPI.Medications.Add(auxMedications);
             }
@@ -248,7 +248,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             if (string.Equals(auxPractitioner.TipoMatricula, "P") && agendable.ProvinciaID != null)
             {
-                auxPractitioner.LetraProvincia = EnumProvincias.LetraProvincia[(EnumProvincias.Provincias)int.Parse(agendable.ProvinciaID)].ToString();
+                auxPractitioner.LetraProvincia = EnumProvincias.LetraProvincia[(EnumProvincias.Provincias)int.Parse(agendable.ProvinciaID)];
             }
             auxPractitioner.Telefono = agendable?.Celular;
             auxPractitioner.Email = agendable?.Email;
@@ -428,8 +428,8 @@ namespace Zenmevo.PrestadoresAPI.Services
                 string URL = ConfigurationManager.AppSettings["RecetaElectronicaAPI"];
                 switch (orden)
                 {
-                    case Receta nroOrden:
-                        foreach (MedicationIndication medicamentoReceta in nroOrden.Medicamentos)
+                    case Receta receta:
+                        foreach (MedicationIndication medicamentoReceta in receta.Medicamentos)
                         {
                             dynamic med = new ExpandoObject();
                             med.Quantity = medicamentoReceta.Quantity.ToString();
@@ -439,12 +439,12 @@ namespace Zenmevo.PrestadoresAPI.Services
                             medicamentoReq.Add(med);
                         }
 
-                        jsonPdfRequest.TieneDuplicado = ((Receta)orden).TieneDuplicado;
+                        jsonPdfRequest.TieneDuplicado = receta.TieneDuplicado;
                         URL = URL + "/Prescription/GenerarRecetaPDF";
                         break;
 
-                    case Indicacion nroOrden:
-                        foreach (MedicationIndication medicamentoReceta in nroOrden.Medicamentos)
+                    case Indicacion indicacion:
+                        foreach (MedicationIndication medicamentoReceta in indicacion.Medicamentos)
                         {
                             dynamic med = new ExpandoObject();
                             med.Quantity = medicamentoReceta.Quantity.ToString();

@@ -45,15 +45,15 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             PersonRoleRepository personRoleRepository = new PersonRoleRepository(dbContext);
             List<PersonRole> roles = personRoleRepository.GetRoles(user.EntityID).ToList();
-            PersonRole rolBase = roles.FirstOrDefault(role => role.RoleID == 200);
+            PersonRole rolBase = roles.FirstOrDefault(role => role.RoleID == (int)Roles.Agendable);
             HashSet<string> relatedSiteIds = new HashSet<string>();
             if (rolBase != null)
             {
                 IEnumerable<EntityRelation> sedeRelations = webfeelRepository.EntityRelations.Get(
                     null,
-                    994,
+                    (int)Roles.Sede,
                     rolBase.EntityID,
-                    200,
+                    (int)Roles.Agendable,
                     RelationTypes.SedeAgendable,
                     DateTime.Now,
                     DateTime.Now);

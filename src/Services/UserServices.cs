@@ -389,7 +389,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             string consolidatedXml = null;
 
             // Paso 1: Obtener el último Act del tipo 100 vinculado con ese EntRoleID
-            using (var command = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var command = webfeelDBContext.Connection.CreateCommand())
             {
                 command.CommandText = @"
 					SELECT TOP 1 CAST(a.XMLData AS nvarchar(max)) AS XMLData
@@ -441,7 +441,7 @@ namespace Zenmevo.PrestadoresAPI.Services
             string consolidatedXml = null;
 
             // Paso 1: Obtener el último Act del tipo 100 vinculado con ese EntRoleID
-            using (var command = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var command = webfeelDBContext.Connection.CreateCommand())
             {
                 command.CommandText = @"
 					SELECT TOP 1 CAST(a.XMLData AS nvarchar(max)) AS XMLData
@@ -476,12 +476,12 @@ namespace Zenmevo.PrestadoresAPI.Services
 
             // Paso 2: Parsear el XML y obtener DadosPessoais/EGESID
             var xmlDoc = XElement.Parse(consolidatedXml);
-            var dniElement = xmlDoc.XPathSelectElement("DadosPessoais/EGESID");
+            var egesIdElement = xmlDoc.XPathSelectElement("DadosPessoais/EGESID");
 
 
-            if (!string.IsNullOrWhiteSpace(dniElement?.Value))
+            if (!string.IsNullOrWhiteSpace(egesIdElement?.Value))
             {
-                return dniElement.Value.Trim();
+                return egesIdElement.Value.Trim();
             }
 
             return null;
@@ -489,7 +489,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         public string GetEntityIDByEntRoleID(int entRoleID)
         {
-            using (var command = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var command = webfeelDBContext.Connection.CreateCommand())
             {
                 command.CommandText = @"
 				SELECT EntityID
@@ -513,7 +513,7 @@ namespace Zenmevo.PrestadoresAPI.Services
         {
             string entityID = null;
 
-            using (var command = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var command = webfeelDBContext.Connection.CreateCommand())
             {
                 command.CommandText = @"
                   SELECT TOP 1 EntityId
@@ -562,7 +562,7 @@ namespace Zenmevo.PrestadoresAPI.Services
         {
             string entityID = null;
 
-            using (var command = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var command = webfeelDBContext.Connection.CreateCommand())
             {
                 command.CommandText = @"
                   SELECT TOP 1 EntityId
@@ -601,11 +601,11 @@ namespace Zenmevo.PrestadoresAPI.Services
             return entityID;
         }
 
-        public string GetConsolidatedXmlByEntityId(string entityID, int roleID = 998)
+        public string GetConsolidatedXmlByEntityId(string entityID, int roleID = (int)Roles.UserON)
         {
             string consolidatedXml = null;
 
-            using (var command = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var command = webfeelDBContext.Connection.CreateCommand())
             {
                 command.CommandText = @"
 				SELECT TOP 1 ConsolidatedXml
@@ -637,7 +637,7 @@ namespace Zenmevo.PrestadoresAPI.Services
         {
             string consolidatedXml = null;
 
-            using (var command = (System.Data.SqlClient.SqlCommand)webfeelDBContext.Connection.CreateCommand())
+            using (var command = webfeelDBContext.Connection.CreateCommand())
             {
                 command.CommandText = @"
 				SELECT TOP 1 ConsolidatedXml
@@ -672,7 +672,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         public bool ExisteRedConfianza(string medicoEntityID, string pacienteEntityID)
         {
-            var conn = (System.Data.SqlClient.SqlConnection)webfeelDBContext.Connection;
+            var conn = webfeelDBContext.Connection;
             using (var command = conn.CreateCommand())
             {
                 command.CommandText = @"
@@ -773,7 +773,7 @@ namespace Zenmevo.PrestadoresAPI.Services
 
         public DateTime? ObtenerVigenciaRedConfianza(string medicoEntityID, string pacienteEntityID)
         {
-            var conn = (System.Data.SqlClient.SqlConnection)webfeelDBContext.Connection;
+            var conn = webfeelDBContext.Connection;
             using (var command = conn.CreateCommand())
             {
                 command.CommandText = @"

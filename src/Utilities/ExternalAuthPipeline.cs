@@ -124,7 +124,6 @@ namespace Zenmevo.PrestadoresAPI.Utilities
             );
             yahooCfgManager.AutomaticRefreshInterval = TimeSpan.FromHours(1);
             yahooCfgManager.RefreshInterval = TimeSpan.FromMinutes(5);
-            var yahooConfig = yahooCfgManager;
 
             IdentityModelEventSource.ShowPII = false;
 
@@ -157,13 +156,13 @@ namespace Zenmevo.PrestadoresAPI.Utilities
                     ClockSkew = TimeSpan.FromMinutes(5),
                     IssuerSigningKeyResolver = (token, secToken, kid, parms) =>
                     {
-                        var config = yahooConfig
+                        var config = yahooCfgManager
                             .GetConfigurationAsync(CancellationToken.None)
                             .GetAwaiter().GetResult();
                         return config.SigningKeys;
                     }
                 },
-                ConfigurationManager = yahooConfig,
+                ConfigurationManager = yahooCfgManager,
                 Notifications = new OpenIdConnectAuthenticationNotifications
                 {
                     SecurityTokenValidated = n =>

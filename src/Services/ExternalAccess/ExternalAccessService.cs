@@ -5,6 +5,7 @@ using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Application.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -114,8 +115,8 @@ namespace Zenmevo.PrestadoresAPI.Services.ExternalAccess
             foreach (string entityId in entityIds)
             {
                 List<PersonRole> roles = personRoles.GetRoles(entityId).ToList();
-                bool canonicalProfessional = roles.Any(role => role.RoleID == 403 || role.RoleID == 200);
-                PersonRole userRole = roles.SingleOrDefault(role => role.RoleID == 998);
+                bool canonicalProfessional = roles.Any(role => role.RoleID == (int)Roles.Profesional || role.RoleID == (int)Roles.Agendable);
+                PersonRole userRole = roles.SingleOrDefault(role => role.RoleID == (int)Roles.UserON);
                 if (!canonicalProfessional || userRole == null)
                 {
                     continue;

@@ -12,6 +12,7 @@ using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.IO.Infrastructure;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Enums;
 
 
 namespace Zenmevo.PrestadoresAPI.Services.ExternalAccess
@@ -99,7 +100,7 @@ WHERE RoleID = @RoleId
   AND (DateTo IS NULL OR DateTo >= GETDATE())
   AND CONVERT(nvarchar(max), ConsolidatedXML) LIKE @DocumentPattern";
 
-                    AddParameter(command, "@RoleId", DbType.Int32, 200);
+                    AddParameter(command, "@RoleId", DbType.Int32, (int)Roles.Agendable);
                     AddParameter(command, "@DocumentPattern", DbType.String, "%" + normalizedDni.TrimStart('0') + "%");
 
                     using (var reader = command.ExecuteReader())
