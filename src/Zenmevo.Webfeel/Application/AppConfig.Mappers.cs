@@ -19,6 +19,18 @@ namespace Zenmevo.Webfeel.Application
                 usuario.ReadXml();
                 return usuario;
             }
+
+            public static Usuario UsuarioParseXML(Usuario usuario)
+            {
+                usuario?.ReadXml();
+                return usuario;
+            }
+
+            public static Cobertura CoberturaParseXML(Cobertura cobertura)
+            {
+                cobertura?.ReadXml();
+                return cobertura;
+            }
         }
     }
 }
