@@ -33,8 +33,7 @@ namespace Zenmevo.Webfeel.Models
         public string GetXmlValue(string xpath)
         {
             if (string.IsNullOrWhiteSpace(xpath) || string.IsNullOrWhiteSpace(ConsolidatedXml)) return null;
-            var element = XDocument.Parse(ConsolidatedXml).XPathSelectElement(xpath);
-            return element?.Value;
+            return XDocument.Parse(ConsolidatedXml).XPathSelectElement(xpath)?.Value;
         }
 
         /// <summary>Guarda un valor en un XPath simple (/A/B/C), creando los elementos que falten.</summary>

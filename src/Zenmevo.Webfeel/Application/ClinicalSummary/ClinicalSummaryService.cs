@@ -88,10 +88,10 @@ namespace Zenmevo.Webfeel.Application.ClinicalSummary
             if (ExecuteScalar<int>("SELECT COUNT(1) FROM EntityRole WHERE EntRoleID = @patientEntRoleID AND RoleID = @role", new { patientEntRoleID, role = (int)Roles.Paciente }) == 0)
                 return null;
             var rows = Query<Row>(@"SELECT a.ActID, a.ActTypeID, t.ActTypeDesc, t.ActTypeSchema, a.XSDPath, a.ActDateFrom, CAST(a.XMLData AS nvarchar(max)) AS XMLData, pe.Names, pe.SurNames
- FROM Act a JOIN Participation p ON p.ActID" + collate + " = a.ActID AND p.EntRoleID = @patientEntRoleID AND p.ParticipationType = @role LEFT JOIN ActType t ON t.ActTypeID = a.ActTypeID"
+ FROM Act a JOIN Participation p ON p.ActID" + collate + " = a.ActID AND p.EntRoleID = @patientEntRoleID AND p.ParticipationType = @participationType LEFT JOIN ActType t ON t.ActTypeID = a.ActTypeID"
                 + ActVisorServices.Autor + "WHERE a.ActTypeID IN @actTypeIDs" + (dateFrom == null ? "" : " AND a.ActDateFrom >= @desde") + (dateTo == null ? "" : " AND a.ActDateFrom < @hasta")
                 + " ORDER BY a.ActDateFrom DESC, a.ID DESC",
-                new { patientEntRoleID, role = (int)Roles.Paciente, actTypeIDs, desde = dateFrom?.Date, hasta = dateTo?.Date.AddDays(1) });
+                new { patientEntRoleID, participationType = (int)ParticipacionTipo.Paciente, actTypeIDs, desde = dateFrom?.Date, hasta = dateTo?.Date.AddDays(1) });
             var problemas = await new ProblemServices(dbContext).GetAll(patientEntRoleID).ConfigureAwait(false);
             var medicamentos = await new MedicamentServices(dbContext, dbContextManualFarma).GetAllFromPatient(patientEntRoleID).ConfigureAwait(false);
             return new Models.ClinicalSummary.ClinicalSummary

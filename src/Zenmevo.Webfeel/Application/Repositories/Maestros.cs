@@ -232,7 +232,7 @@ UPDATE Person SET Names = ISNULL(@Names, Names), FatherSurname = ISNULL(@FatherS
         public Task<IEnumerable<Prestacion>> GetFilterPrestaciones(int? sedeID, int? especialidadID, int? agendableID, DateTime? fechaHora, bool useCollate = false) =>
             sedeID == null && especialidadID == null && agendableID == null && fechaHora == null ? GetAll()
             : QueryAsync(Select + "WHERE EntityID" + Collate(useCollate) + " IN (SELECT PrestacionID FROM AgendaPrestacion WHERE AgendaID IN ("
-                + Agendas("ID", fechaHora != null, sedeID, especialidadID, agendableID) + "))",
+                + SelectAgendas("ID", fechaHora != null, sedeID, especialidadID, agendableID) + "))",
                 new { sede = sedeID, especialidad = especialidadID, agendable = agendableID, fechaHora });
 
         private async Task<IEnumerable<Prestacion>> QueryAsync(string sql, object param = null) =>

@@ -20,7 +20,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
     {
         public PatientRepository(DBContext dbContext) : base(dbContext) { }
 
-        private const int ParticipacionPaciente = 10, ParticipacionUsuario = 998;
+        private const int ParticipacionPaciente = (int)ParticipacionTipo.Paciente, ParticipacionUsuario = (int)ParticipacionTipo.EmisorConsulta;
 
         private static DatosPersonalesXmlPaths Paths => AppConfig.Instance.WebfeelSettings.DatosPersonalesXmlPaths;
 

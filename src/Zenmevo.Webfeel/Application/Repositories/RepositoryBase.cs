@@ -98,7 +98,7 @@ namespace Zenmevo.Webfeel.Application.Repositories
         protected static string Collate(bool useCollate) => useCollate ? " COLLATE SQL_Latin1_General_CP1_CI_AS" : "";
 
         /// <summary>SELECT de la columna de las agendas abiertas (o vigentes en @fechaHora) con los filtros que se den.</summary>
-        protected static string Agendas(string columna, bool porFecha, int? sede, int? especialidad, int? agendable) =>
+        protected static string SelectAgendas(string columna, bool porFecha, int? sede, int? especialidad, int? agendable) =>
             "SELECT a." + columna + " FROM Agenda a WHERE " + (porFecha ? "a.DateFrom <= @fechaHora AND (a.DateTo IS NULL OR a.DateTo >= @fechaHora)" : "(a.DateTo IS NULL OR a.DateTo >= CAST(GETDATE() AS date))")
             + FiltrosAgenda(sede, especialidad, agendable);
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Zenmevo.Webfeel.Application.Repositories.Turnos;
 using Zenmevo.Webfeel.Application.Services.Acts;
-using Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Application.Repositories;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
@@ -52,7 +51,7 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
             act.ActDateFrom = act.CreationDT;
             act.XSDPath = new Repositories.ActTypesRepository(dbContext).Get(actTypeID)?.ActTypeSchema;
             act.XMLData = xml;
-            if (paciente != null) act.Participation.Add(new Participation { EntRoleID = paciente.Value, ParticipationType = (int)Roles.Paciente });
+            if (paciente != null) act.Participation.Add(new Participation { EntRoleID = paciente.Value, ParticipationType = (int)ParticipacionTipo.Paciente });
             InTransaction(() =>
             {
                 acts.Insert(act);

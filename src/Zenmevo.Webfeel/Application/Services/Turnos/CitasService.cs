@@ -123,7 +123,7 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
             NuevoEstado(idCita, estado, usuario, observacion);
         }
 
-        private static bool Cancelable(Cita cita) => cita.Estado != "A" && !Cita.EstadosLiberados.Contains(cita.Estado);
+        private static bool Cancelable(Cita cita) => cita.Estado != CitaEstados.Atendido && !Cita.EstadosLiberados.Contains(cita.Estado);
 
         private void NuevoEstado(int idCita, string estado, string usuario, string observacion, string motivo = null) =>
             Execute(@"UPDATE Cita SET Estado = @estado, FechaHora_Estado = @ahora, Usuario = @usuario, Observacion = COALESCE(@observacion, Observacion), MotivoID = COALESCE(@motivo, MotivoID)

@@ -42,7 +42,7 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
                 + (loggedEmpresaEntityIDs == null ? "" : " AND " + SedeRepository.DeEmpresas(useCollate))
                 + (entityRoleId == null ? "" : " AND er.EntityID" + Collate(useCollate) + @" IN (SELECT rel.EntityID FROM EntityRelation rel WHERE rel.RelationType = 'SedeAgendable'
  AND rel.EntityRelatedID = (SELECT ag.EntityID FROM EntityRole ag WHERE ag.EntRoleID = @entityRoleId))")
-                + (withAgendas || roleEspecialidadId != null || agendable != null ? " AND er.EntRoleID IN (" + Agendas("SedeID", false, null, roleEspecialidadId, agendable) + ")" : ""),
+                + (withAgendas || roleEspecialidadId != null || agendable != null ? " AND er.EntRoleID IN (" + SelectAgendas("SedeID", false, null, roleEspecialidadId, agendable) + ")" : ""),
                 new { empresas = loggedEmpresaEntityIDs, especialidad = roleEspecialidadId, agendable, entityRoleId }).OrderBy(s => s.Description);
             return datosCompletos ? sedes.ToList() : sedes.Select(s => new Sede { EntRoleID = s.EntRoleID, EntityID = s.EntityID, Description = s.Description }).ToList();
         }
@@ -52,6 +52,6 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
 
         /// <summary>Condición: el rol (er.) participa, como Agendable o Especialidad, de alguna agenda abierta con esos filtros.</summary>
         private static string EnAgendas(string participante, bool filtrar, int? sede, int? especialidad, int? agendable) => !filtrar ? ""
-            : $" AND er.EntRoleID IN (SELECT v.{participante}ID FROM Agenda{participante} v WHERE v.AgendaID IN (" + Agendas("ID", false, sede, especialidad, agendable) + "))";
+            : $" AND er.EntRoleID IN (SELECT v.{participante}ID FROM Agenda{participante} v WHERE v.AgendaID IN (" + SelectAgendas("ID", false, sede, especialidad, agendable) + "))";
     }
 }
