@@ -1,4 +1,4 @@
--- Base principal (webfeelHC): personas, roles y relaciones; cada issue agrega las tablas de sus trabajos.
+-- Base principal (webfeelHC): personas, roles y relaciones.
 CREATE TABLE Entity (
     EntityID NVARCHAR(50) NOT NULL PRIMARY KEY,
     CreationDate DATETIME NOT NULL DEFAULT GETDATE()
@@ -49,7 +49,7 @@ CREATE TABLE AuditoriaCambios (
     Motivo NVARCHAR(100) NULL
 );
 
--- Red de Confianza (J33): la invitación del médico al paciente (el token del link guardado como su SHA-256) y la auditoría de cada evento.
+-- Red de Confianza: la invitación del médico al paciente (el token del link guardado como su SHA-256) y la auditoría de cada evento.
 CREATE TABLE RedConfianzaInvitaciones (
     Id BIGINT IDENTITY(1,1) PRIMARY KEY,
     TokenHash BINARY(32) NOT NULL,
@@ -95,9 +95,9 @@ CREATE TABLE Motivo (
     Tipo NVARCHAR(20) NOT NULL
 );
 
--- Actos (registro de contactos, J37): un contacto es un Act con sus datos en XMLData, sus participaciones (paciente, usuario),
+-- Actos (registro de contactos): un contacto es un Act con sus datos en XMLData, sus participaciones (paciente, usuario),
 -- sus estados anteriores como actos relacionados en ActRelation, y un número de solicitud tomado de Counter.
--- En la historia clínica (J27-J31) ID numera los actos, y un acto modificado guarda su versión anterior como otro acto.
+-- En la historia clínica, ID numera los actos, y un acto modificado guarda su versión anterior como otro acto.
 CREATE TABLE Act (
     ID INT IDENTITY(1,1) NOT NULL,
     ActID NVARCHAR(50) NOT NULL,
@@ -142,7 +142,7 @@ CREATE TABLE Feriado (
     IDAgendable INT NULL
 );
 CREATE INDEX IX_Feriado_Fecha ON Feriado (Fecha);
--- Reclamos (J25, J26): la fila de cada cita en el data warehouse de citas, con la cobertura y el plan (EntityID), el afiliado,
+-- Reclamos: la fila de cada cita en el data warehouse de citas, con la cobertura y el plan (EntityID), el afiliado,
 -- el prestador (EntRoleID), el número de bono y las respuestas de autorización en XMLData; los bonos con sus prácticas,
 -- y los costos de copago de cada plan (EntRoleID) por práctica (o para todas, sin IDPrestacion).
 CREATE TABLE DWCitas (
@@ -163,7 +163,7 @@ CREATE TABLE Prestacion (
     Description NVARCHAR(200) NULL
 );
 
--- Agendas (J10): una sede, sus agendables, especialidades y prestaciones, vigente de DateFrom a DateTo; Web = se ofrece en el portal.
+-- Agendas: una sede, sus agendables, especialidades y prestaciones, vigente de DateFrom a DateTo; Web = se ofrece en el portal.
 CREATE TABLE Agenda (
     ID INT IDENTITY(1,1) PRIMARY KEY,
     SedeID INT NOT NULL,
@@ -203,7 +203,7 @@ CREATE TABLE EspacioFisico (
     IDRecepcion INT NULL
 );
 
--- Esquemas (J11): turnos de Frecuencia minutos entre HoraDesde y HoraHasta un día de la semana (1 domingo .. 7 sábado).
+-- Esquemas: turnos de Frecuencia minutos entre HoraDesde y HoraHasta un día de la semana (1 domingo .. 7 sábado).
 CREATE TABLE Esquema (
     ID INT IDENTITY(1,1) PRIMARY KEY,
     AgendaID INT NOT NULL,
@@ -220,7 +220,7 @@ CREATE TABLE Esquema (
 );
 CREATE INDEX IX_Esquema_AgendaID ON Esquema (AgendaID);
 
--- Recesos (J12): días y horario en que una agenda no da turnos.
+-- Recesos: días y horario en que una agenda no da turnos.
 CREATE TABLE Receso (
     IDReceso INT IDENTITY(1,1) PRIMARY KEY,
     AgendaID INT NOT NULL,
@@ -263,7 +263,7 @@ CREATE TABLE Cita (
 CREATE INDEX IX_Cita_AgendaID ON Cita (AgendaID, Fecha);
 CREATE INDEX IX_Cita_PacienteID ON Cita (PacienteID);
 
--- Citas (J18): sus prácticas (Prestacion.EntityID) y los mensajes de su seguimiento.
+-- Citas: sus prácticas (Prestacion.EntityID) y los mensajes de su seguimiento.
 CREATE TABLE CitaPrestacion (
     ID INT IDENTITY(1,1) PRIMARY KEY,
     IDCita INT NOT NULL,
@@ -299,7 +299,7 @@ CREATE TABLE LogTurnos (
     Oficina NVARCHAR(50) NULL
 );
 
--- Sala de espera (J20-J22): los números de la cola de cada sede (Letra y Numero por día), con su paciente, su cita, la recepción
+-- Sala de espera: los números de la cola de cada sede (Letra y Numero por día), con su paciente, su cita, la recepción
 -- (o el espacio físico, en la demanda espontánea) y el puesto o consultorio que lo llamó, y cada estado por el que pasó cada número.
 CREATE TABLE RecepcionCola (
     Id INT IDENTITY(1,1) PRIMARY KEY,
@@ -344,7 +344,7 @@ CREATE TABLE Sesion (
     Activa BIT NOT NULL DEFAULT 1
 );
 
--- Reglas de turnos (J13): de un tipo (Schema), para un efector, especialidad y sede (NULL = todos), vigentes de FechaDesde a FechaHasta.
+-- Reglas de turnos: de un tipo (Schema), para un efector, especialidad y sede (NULL = todos), vigentes de FechaDesde a FechaHasta.
 CREATE TABLE Regla (
     ID INT IDENTITY(1,1) PRIMARY KEY,
     [Schema] NVARCHAR(100) NOT NULL,
@@ -444,7 +444,7 @@ BEGIN
 END
 GO
 
--- Historia clínica (J27-J31). Los tipos de acto, con el XSD según el que se escriben sus actos (en SchemasPath).
+-- Historia clínica. Los tipos de acto, con el XSD según el que se escriben sus actos (en SchemasPath).
 CREATE TABLE ActType (
     ActTypeID INT NOT NULL PRIMARY KEY,
     ActTypeDesc NVARCHAR(200) NOT NULL,
@@ -521,7 +521,7 @@ CREATE TABLE Analisis (
 );
 INSERT INTO Analisis (Codigo, Descripcion) VALUES (N'HEM', N'Hemograma completo'), (N'GLU', N'Glucemia'), (N'COL', N'Colesterol total'), (N'ORI', N'Orina completa');
 
--- Adjuntos de las citas (J21): archivos que el profesional (por su matrícula) deja en la cita de un paciente.
+-- Adjuntos de las citas: archivos que el profesional (por su matrícula) deja en la cita de un paciente.
 CREATE TABLE CitaAdjunto (
     ID INT IDENTITY(1,1) PRIMARY KEY,
     IDCita INT NOT NULL,
@@ -538,7 +538,7 @@ CREATE TABLE CitaAdjunto (
 );
 CREATE INDEX IX_CitaAdjunto_IDCita ON CitaAdjunto (IDCita);
 
--- Actos de las citas (J23, J24): el consentimiento de videoconsulta y la atestación de asistencia de cada cita.
+-- Actos de las citas: el consentimiento de videoconsulta y la atestación de asistencia de cada cita.
 CREATE TABLE CitaAct (
     IDCita INT NOT NULL,
     ActID NVARCHAR(50) NOT NULL,

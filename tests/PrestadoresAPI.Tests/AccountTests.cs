@@ -12,7 +12,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J04: AccountController — users, web users and agendables registered anonymously, password change, the logged user.</summary>
+    /// <summary>AccountController — users, web users and agendables registered anonymously, password change, the logged user.</summary>
     [Collection("api")]
     public class AccountTests
     {

@@ -77,7 +77,7 @@ namespace PrestadoresAPI.Tests
         }
     }
 
-    /// <summary>J10 agendas and J11 schemes.</summary>
+    /// <summary>Agendas and schemes.</summary>
     [Collection("api")]
     public class AgendasTests
     {

@@ -12,7 +12,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J27-J31: acts, SOAP notes, files and attachments, the clinical summary and the clinical catalogues.</summary>
+    /// <summary>Acts, SOAP notes, files and attachments, the clinical summary and the clinical catalogues.</summary>
     [Collection("api")]
     public class ClinicalRecordTests
     {

@@ -9,7 +9,7 @@ using Zenmevo.Webfeel.Application;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J38: action executions of the digital consent provider (its stand-in's cases in stubs/Services/data/cid.json).</summary>
+    /// <summary>Action executions of the digital consent provider (its stand-in's cases in stubs/Services/data/cid.json).</summary>
     [Collection("api")]
     public class ConsentimientoDigitalTests
     {

@@ -10,7 +10,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J37: the patient contact log, with the catalogue of src/ContactosCatalog.json.</summary>
+    /// <summary>The patient contact log, with the catalogue of src/ContactosCatalog.json.</summary>
     [Collection("api")]
     public class ContactosTests
     {

@@ -14,7 +14,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J03: a trusted system launches a professional into a patient's documents (launch code, then a token).</summary>
+    /// <summary>A trusted system launches a professional into a patient's documents (launch code, then a token).</summary>
     [Collection("api")]
     public class ExternalAccessTests
     {

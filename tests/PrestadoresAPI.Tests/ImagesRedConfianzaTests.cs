@@ -12,7 +12,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J32 imaging studies, J33 Red de Confianza invitations, J34 doctors' self-registration.</summary>
+    /// <summary>Imaging studies, Red de Confianza invitations, doctors' self-registration.</summary>
     [Collection("api")]
     public class ImagesRedConfianzaTests
     {

@@ -10,7 +10,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J01: /Token for each client branch, and the bearer token on the first authorized lists.</summary>
+    /// <summary>/Token for each client branch, and the bearer token on the first authorized lists.</summary>
     [Collection("api")]
     public class LoginTests
     {

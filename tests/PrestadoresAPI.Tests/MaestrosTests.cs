@@ -10,7 +10,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J09 holidays, J14 agendables/professionals/relations, J15 sites and specialties, J16 practices, J17 coverages and plans.</summary>
+    /// <summary>Holidays, agendables/professionals/relations, sites and specialties, practices, coverages and plans.</summary>
     [Collection("api")]
     public class MaestrosTests
     {

@@ -11,7 +11,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J35-J36: medical orders and prescriptions (PDF, e-prescription API, Farmalink, mail).</summary>
+    /// <summary>Medical orders and prescriptions (PDF, e-prescription API, Farmalink, mail).</summary>
     [Collection("api")]
     public class OrdenesTests
     {

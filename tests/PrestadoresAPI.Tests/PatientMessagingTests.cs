@@ -11,7 +11,7 @@ using Zenmevo.PrestadoresAPI.Services;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J08 SMS, J39 push notification of a new document, J40 postcode lookup.</summary>
+    /// <summary>SMS, push notification of a new document, postcode lookup.</summary>
     [Collection("api")]
     public class PatientMessagingTests
     {

@@ -11,7 +11,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J06 patient master data and J07 latest declarations.</summary>
+    /// <summary>Patient master data and latest declarations.</summary>
     [Collection("api")]
     public class PatientTests
     {

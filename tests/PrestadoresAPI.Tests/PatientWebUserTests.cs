@@ -11,7 +11,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J05: patient-portal accounts (register, activate, reset and change the password, contact details).</summary>
+    /// <summary>Patient-portal accounts (register, activate, reset and change the password, contact details).</summary>
     [Collection("api")]
     public class PatientWebUserTests
     {

@@ -9,7 +9,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J12 breaks and J13 booking rules.</summary>
+    /// <summary>Breaks and booking rules.</summary>
     [Collection("api")]
     public class RecesosReglasTests
     {

@@ -12,7 +12,7 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J02: sign-in with Google, Microsoft or Yahoo through the sign-in stand-in, then a bearer token for the front end.</summary>
+    /// <summary>Sign-in with Google, Microsoft or Yahoo through the sign-in stand-in, then a bearer token for the front end.</summary>
     [Collection("api")]
     public class SocialLoginTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J41: the version, build date and last commit date stamped by the build.</summary>
+    /// <summary>The version, build date and last commit date stamped by the build.</summary>
     [Collection("api")]
     public class VersionTests
     {
