@@ -7,7 +7,6 @@ using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 using Owin;
-using Microsoft.Owin.Extensions;
 using Microsoft.Owin.Security.Cookies;
 using System;
 using System.Configuration;

@@ -285,9 +285,3 @@ namespace Microsoft.Owin
         private static string Decode(string s) => Uri.UnescapeDataString(s.Replace('+', ' '));
     }
 }
-
-namespace Microsoft.Owin.Extensions
-{
-    // Startup files import this namespace; nothing in it is called.
-    internal static class NamespaceMarker { }
-}

@@ -398,7 +398,7 @@ namespace Microsoft.Owin.Security.OpenIdConnect
 
         protected override async Task<(bool, ClaimsIdentity)> Authenticate(IOwinContext ctx, AuthenticationProperties properties)
         {
-            var message = new OpenIdConnectMessage((IEnumerable<KeyValuePair<string, string[]>>)ctx.Request.Query);
+            var message = new OpenIdConnectMessage(ctx.Request.Query);
             try
             {
                 if (!string.IsNullOrWhiteSpace(message.Error))

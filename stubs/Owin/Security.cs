@@ -30,7 +30,7 @@ namespace Microsoft.Owin.Security
         private string Read(string key) => Dictionary.TryGetValue(key, out var v) ? v : null;
         private void Write(string key, string value) { if (value == null) Dictionary.Remove(key); else Dictionary[key] = value; }
         private DateTimeOffset? ReadDate(string key) =>
-            DateTimeOffset.TryParse(Read(key), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : (DateTimeOffset?)null;
+            DateTimeOffset.TryParse(Read(key), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : null;
     }
 
     public class AuthenticationTicket

@@ -65,13 +65,13 @@ sealed class Database
         BigIds = set;
     }
 
-    const string Name1 = @"(?:\[[^\]]*\]|""[^""]*""|\w+)";
+    const string NamePart = @"(?:\[[^\]]*\]|""[^""]*""|\w+)";
     public static string ProcKey(string name) => name.Split('.').Last().Trim().Trim('[', ']', '"');
 
     /// <summary>CREATE PROCEDURE name [(] @p type [= default] [OUTPUT], ... [)] AS [BEGIN] body [END]: kept in memory.</summary>
     public void AddProc(Sql sql, string st)
     {
-        var m = Regex.Match(st, $@"^\s*(?:CREATE|ALTER)\s+PROC(?:EDURE)?\s+((?:{Name1}\s*\.\s*)*{Name1})", RegexOptions.IgnoreCase);
+        var m = Regex.Match(st, $@"^\s*(?:CREATE|ALTER)\s+PROC(?:EDURE)?\s+((?:{NamePart}\s*\.\s*)*{NamePart})", RegexOptions.IgnoreCase);
         string rest = st[m.Length..];
         int asPos = -1;
         foreach (Match a in Regex.Matches(rest, @"\bAS\b", RegexOptions.IgnoreCase))

@@ -11,7 +11,7 @@ using Zenmevo.Webfeel.Application;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J18 appointments and J19 booking desk views.</summary>
+    /// <summary>Appointments and booking desk views.</summary>
     [Collection("api")]
     public class CitasTests
     {
@@ -177,7 +177,7 @@ namespace PrestadoresAPI.Tests
         }
 
         [Fact]
-        public async Task ConfirmingWarnsOfElegibilityAndConnectivityWhenAskedTo()
+        public async Task ConfirmingWarnsOfEligibilityAndConnectivityWhenAskedTo()
         {
             var t = await new Turnos(api).Login();
             string entidad = Sql<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @Agendable", new { t.Agendable });

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J25 (claims through the HLServer stand-in, whose coverages are in stubs/Services/data/hlserver-coberturas.json) and J26 (vouchers, co-payments).</summary>
+    /// <summary>Claims through the HLServer stand-in (whose coverages are in stubs/Services/data/hlserver-coberturas.json), vouchers and co-payments.</summary>
     [Collection("api")]
     public class ClaimsTests
     {
@@ -238,7 +238,7 @@ namespace PrestadoresAPI.Tests
             async Task<int?> Prestador(int agendableID, int sedeID)
             {
                 var (status, body) = await Call(HttpMethod.Get, $"api/Authorization/GetPrestadorCita?coberturaID={cobertura.Cobertura.Id}&planID={cobertura.Plan.Id}&agendableID={agendableID}&sedeID={sedeID}", token);
-                return status == HttpStatusCode.OK && body is JObject p ? (int)p["EntRoleID"] : (int?)null;
+                return status == HttpStatusCode.OK && body is JObject p ? (int)p["EntRoleID"] : null;
             }
             Assert.Equal(delProfesional.Id, await Prestador(agendable.Id, sede.Id));
             Assert.Equal(deLaSede.Id, await Prestador(0, sede.Id));

@@ -10,11 +10,11 @@ using static PrestadoresAPI.Tests.Api;
 
 namespace PrestadoresAPI.Tests
 {
-    /// <summary>J20 reception queue, J21 appointment attachments, J22 patient portal, J23 video consultation, J24 attestation.</summary>
+    /// <summary>Reception queue, appointment attachments, patient portal, video consultation, attestation.</summary>
     [Collection("api")]
     public class RecepcionTests
     {
-        private const string R = "api/Recepcion/", M = "api/MiRecepcion/";
+        private const string Recepcion = "api/Recepcion/", MiRecepcion = "api/MiRecepcion/";
         private readonly Api api;
         private int sede, recepcion, puesto, consultorio, agenda;
 
@@ -47,7 +47,7 @@ namespace PrestadoresAPI.Tests
                     new { agenda, fecha = cuando.Date, hora = new TimeSpan(cuando.Hour, cuando.Minute, 0), paciente });
         }
 
-        private Task<JToken> Ticket(string token) => Post(token, M + "NuevoTurnoRecepcion", new { SedeId = sede, RecepcionId = recepcion, Servicio = "Admisión", MotivoConsultaDescrip = "Control" });
+        private Task<JToken> Ticket(string token) => Post(token, MiRecepcion + "NuevoTurnoRecepcion", new { SedeId = sede, RecepcionId = recepcion, Servicio = "Admisión", MotivoConsultaDescrip = "Control" });
 
         private Task<JToken> Post(string token, string path, object body = null) => api.Json(HttpMethod.Post, path, token, body);
 
@@ -61,7 +61,7 @@ namespace PrestadoresAPI.Tests
         }
 
         private async Task<int[]> EnCola(string token) =>
-            (await Get(token, $"{R}GetColaItems?sedeID={sede}&estados=EnCola&recepcionID=-1&desde={DateTime.Today:yyyy-MM-dd}&hasta={DateTime.Today.AddDays(1):yyyy-MM-dd}"))
+            (await Get(token, $"{Recepcion}GetColaItems?sedeID={sede}&estados=EnCola&recepcionID=-1&desde={DateTime.Today:yyyy-MM-dd}&hasta={DateTime.Today.AddDays(1):yyyy-MM-dd}"))
                 .Select(i => (int)i["Id"]).ToArray();
 
         [Fact]
@@ -74,16 +74,16 @@ namespace PrestadoresAPI.Tests
             int a = (int)uno["Id"], b = (int)dos["Id"], c = (int)tres["Id"];
             Assert.Equal(new[] { a, b, c }, await EnCola(staff));
 
-            await Post(staff, R + "Llamar", new { IDColaItem = a, IDPuesto = puesto });
+            await Post(staff, Recepcion + "Llamar", new { IDColaItem = a, IDPuesto = puesto });
             Assert.Equal(new[] { b, c }, await EnCola(staff));
-            Assert.Contains("no puede pasar a Llamado", await Refused(staff, R + "Llamar", new { IDColaItem = a, IDPuesto = puesto }));
-            Assert.Contains("puesto no es de la sede", await Refused(staff, R + "Llamar", new { IDColaItem = b, IDPuesto = consultorio }));
+            Assert.Contains("no puede pasar a Llamado", await Refused(staff, Recepcion + "Llamar", new { IDColaItem = a, IDPuesto = puesto }));
+            Assert.Contains("puesto no es de la sede", await Refused(staff, Recepcion + "Llamar", new { IDColaItem = b, IDPuesto = consultorio }));
 
-            Assert.Equal("EnAtencion", (string)(await Post(staff, R + "Atender?IDColaItem=" + a))["Estado"]);
-            var devuelto = await Post(staff, R + "DevolverALaCola?IDColaItem=" + a);
+            Assert.Equal("EnAtencion", (string)(await Post(staff, Recepcion + "Atender?IDColaItem=" + a))["Estado"]);
+            var devuelto = await Post(staff, Recepcion + "DevolverALaCola?IDColaItem=" + a);
             Assert.Equal(("EnCola", null), ((string)devuelto["Estado"], (int?)devuelto["IdPuesto"]));
             Assert.Equal(new[] { a, b, c }, await EnCola(staff));
-            Assert.Contains("no puede pasar a EnCola", await Refused(staff, R + "DevolverALaCola?IDColaItem=" + b));
+            Assert.Contains("no puede pasar a EnCola", await Refused(staff, Recepcion + "DevolverALaCola?IDColaItem=" + b));
         }
 
         [Fact]
@@ -104,29 +104,29 @@ namespace PrestadoresAPI.Tests
             string staff = await api.UserToken();
             var (paciente, token) = await Paciente();
             int cita = Cita(paciente, 10);
-            var recepciones = await Get(staff, $"{R}GetSedesRecepcionesPuestos?sedeID={sede}");
+            var recepciones = await Get(staff, $"{Recepcion}GetSedesRecepcionesPuestos?sedeID={sede}");
             Assert.Equal(new[] { puesto }, recepciones.Single()["Puestos"].Select(p => (int)p["ID"]));
 
-            var item = await Post(token, $"{M}DoCheckIn?IdCita={cita}&traeEstudios=true");
+            var item = await Post(token, $"{MiRecepcion}DoCheckIn?IdCita={cita}&traeEstudios=true");
             int id = (int)item["Id"];
             Assert.Equal(("T", "EnCola", cita), ((string)item["Letra"], (string)item["Estado"], (int)item["IdCita"]));
-            await Post(staff, R + "Llamar", new { IDColaItem = id, IDPuesto = puesto });
-            await Post(staff, R + "ConfirmarCita", new { Id = id });
-            var enEspera = (await Get(staff, R + "GetCitasEnEsperaHoy")).Single(c => (int)c["ID"] == cita);
+            await Post(staff, Recepcion + "Llamar", new { IDColaItem = id, IDPuesto = puesto });
+            await Post(staff, Recepcion + "ConfirmarCita", new { Id = id });
+            var enEspera = (await Get(staff, Recepcion + "GetCitasEnEsperaHoy")).Single(c => (int)c["ID"] == cita);
             Assert.Equal(paciente, (int)enEspera["Pacientes"][0]["EntRoleID"]);
-            Assert.Contains(cita, (await Get(staff, $"{R}GetCitasActivasHoy?idSede={sede}&estado=C")).Select(c => (int)c["ID"]));
+            Assert.Contains(cita, (await Get(staff, $"{Recepcion}GetCitasActivasHoy?idSede={sede}&estado=C")).Select(c => (int)c["ID"]));
 
-            await Post(staff, R + "FinalizarItemCola", new { Id = id, IdPuesto = puesto });
-            await Post(staff, R + "LlamarPorMedico", new { IDColaItem = id, IDPuesto = consultorio });
-            var llamador = await Get(null, $"{R}GetColaItemsLlamador?sedeID={sede}&recepcionID={recepcion}");
+            await Post(staff, Recepcion + "FinalizarItemCola", new { Id = id, IdPuesto = puesto });
+            await Post(staff, Recepcion + "LlamarPorMedico", new { IDColaItem = id, IDPuesto = consultorio });
+            var llamador = await Get(null, $"{Recepcion}GetColaItemsLlamador?sedeID={sede}&recepcionID={recepcion}");
             Assert.Equal(new[] { (id, consultorio) }, llamador.Select(i => ((int)i["Id"], (int)i["IdPuesto"])));
-            Assert.Equal("AtendidoPorMedico", (string)(await Post(staff, R + "RecibirPorMedico?IDColaItem=" + id))["Estado"]);
+            Assert.Equal("AtendidoPorMedico", (string)(await Post(staff, Recepcion + "RecibirPorMedico?IDColaItem=" + id))["Estado"]);
 
-            var actual = await Get(staff, R + "GetRecepcionColaFromCita?IdCita=" + cita);
+            var actual = await Get(staff, Recepcion + "GetRecepcionColaFromCita?IdCita=" + cita);
             Assert.Equal(("AtendidoPorMedico", "A"), ((string)actual["Estado"], (string)actual["Cita"]["Estado"]));
             Assert.Equal(new[] { "EnCola", "Llamado", "AtendidoOK", "LlamadoPorMedico", "AtendidoPorMedico" },
-                (await Get(staff, R + "GerRecepcionColaFromCitaHistorico?IdCita=" + cita)).Select(i => (string)i["Estado"]));
-            Assert.Equal(new[] { id }, (await Get(staff, R + "GetColaPacienteHoy?idPaciente=" + paciente)).Select(i => (int)i["Id"]));
+                (await Get(staff, Recepcion + "GerRecepcionColaFromCitaHistorico?IdCita=" + cita)).Select(i => (string)i["Estado"]));
+            Assert.Equal(new[] { id }, (await Get(staff, Recepcion + "GetColaPacienteHoy?idPaciente=" + paciente)).Select(i => (int)i["Id"]));
         }
 
         [Fact]
@@ -135,25 +135,25 @@ namespace PrestadoresAPI.Tests
             string staff = await api.UserToken();
             var (paciente, token) = await Paciente();
             int cita = Cita(paciente, 5);
-            int id = (int)(await Post(token, $"{M}DoCheckIn?IdCita={cita}"))["Id"];
+            int id = (int)(await Post(token, $"{MiRecepcion}DoCheckIn?IdCita={cita}"))["Id"];
             string motivo = Unique("R");
             Scalar<int>("INSERT INTO Motivo (Id, Descripcion, Tipo) VALUES (@motivo, 'Llegó tarde', 'Cita')", new { motivo });
-            await Post(staff, $"{R}CancelarCita?Comentario=Pidió otro día&IDMotivo={motivo}", new { Id = id });
+            await Post(staff, $"{Recepcion}CancelarCita?Comentario=Pidió otro día&IDMotivo={motivo}", new { Id = id });
             Scalar<int>("DELETE FROM Motivo WHERE Id = @motivo", new { motivo }); // other tests list the appointment reasons
             using (var db = api.Db())
                 Assert.Equal(("S", "Pidió otro día", motivo), db.QuerySingle<(string, string, string)>("SELECT Estado, Observacion, MotivoID FROM Cita WHERE ID = @cita", new { cita }));
-            Assert.Equal("Cancelado", (string)(await Get(staff, R + "GetRecepcionColaFromCita?IdCita=" + cita))["Estado"]);
+            Assert.Equal("Cancelado", (string)(await Get(staff, Recepcion + "GetRecepcionColaFromCita?IdCita=" + cita))["Estado"]);
 
             int otro = (int)(await Ticket(token))["Id"];
-            await Post(staff, R + "Llamar", new { IDColaItem = otro, IDPuesto = puesto });
-            await Post(staff, R + "Volver", new { Id = otro, IdPuesto = puesto });
-            var vuelto = (await Get(token, M + "ColaHoy")).Single(i => (int)i["Id"] == otro);
+            await Post(staff, Recepcion + "Llamar", new { IDColaItem = otro, IDPuesto = puesto });
+            await Post(staff, Recepcion + "Volver", new { Id = otro, IdPuesto = puesto });
+            var vuelto = (await Get(token, MiRecepcion + "ColaHoy")).Single(i => (int)i["Id"] == otro);
             Assert.Equal(("AtendidoOK", null), ((string)vuelto["Estado"], (int?)vuelto["IdPuesto"]));
 
             int cobertura = api.CreateRole(600), plan = api.CreateRole(601), prestador = api.CreateRole(610);
             string prestadorEID = Scalar<string>("SELECT EntityID FROM EntityRole WHERE EntRoleID = @prestador", new { prestador });
             var body = new { Cita = new { ID = cita, Prestaciones = new[] { new { Cobertura = new { EntRoleID = cobertura }, Plan = new { EntRoleID = plan } } } } };
-            Assert.Equal(HttpStatusCode.OK, (await api.Send(HttpMethod.Put, R + "UpdateCitaPrestacion?prestadorEID=" + prestadorEID, staff, body)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await api.Send(HttpMethod.Put, Recepcion + "UpdateCitaPrestacion?prestadorEID=" + prestadorEID, staff, body)).StatusCode);
             Assert.Equal(prestador, Scalar<int>(@"SELECT d.ProviderID FROM DWCitas d JOIN EntityRole c ON c.EntityID = d.IDClient AND c.EntRoleID = @cobertura
  JOIN EntityRole p ON p.EntityID = d.IDPlan AND p.EntRoleID = @plan WHERE d.IDCita = @cita", new { cita, cobertura, plan }));
         }
@@ -166,7 +166,7 @@ namespace PrestadoresAPI.Tests
             foreach (var (afiliado, practica) in new[] { ("AF-1", "P-1"), ("AF-2", "P-2") })
             {
                 var body = new { Cita = new { ID = cita, Prestaciones = new[] { new { Cobertura = new { EntRoleID = cobertura }, Plan = new { EntRoleID = plan }, NroAfiliado = afiliado, Prestacion = new { EntityID = practica } } } } };
-                Assert.Equal(HttpStatusCode.OK, (await api.Send(HttpMethod.Put, R + "UpdateCitaPrestacion", staff, body)).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await api.Send(HttpMethod.Put, Recepcion + "UpdateCitaPrestacion", staff, body)).StatusCode);
                 using (var db = api.Db())
                     Assert.Equal((afiliado, practica, afiliado), db.QuerySingle<(string, string, string)>("SELECT d.NroAfiliado, p.PrestacionID, p.NroAfiliado FROM DWCitas d LEFT JOIN CitaPrestacion p ON p.IDCita = d.IDCita WHERE d.IDCita = @cita", new { cita }));
             }
@@ -177,9 +177,9 @@ namespace PrestadoresAPI.Tests
         {
             var (paciente, token) = await Paciente();
             int antes = Cita(paciente, -90), ahora = Cita(paciente, 20), manana = Cita(paciente, 25 * 60), mananaMasTemprano = Cita(paciente, 23 * 60);
-            Assert.Equal(new[] { ahora }, (await Get(token, M + "CitasHoy?IdSede=" + sede)).Select(c => (int)c["ID"]));
+            Assert.Equal(new[] { ahora }, (await Get(token, MiRecepcion + "CitasHoy?IdSede=" + sede)).Select(c => (int)c["ID"]));
             Scalar<int>("UPDATE Cita SET Estado = 'C' WHERE AgendaID = @agenda", new { agenda });
-            Assert.Equal(new[] { antes, ahora }, (await Get(await api.UserToken(), $"{R}GetCitasActivasHoy?idSede={sede}&estado=C")).Select(c => (int)c["ID"]));
+            Assert.Equal(new[] { antes, ahora }, (await Get(await api.UserToken(), $"{Recepcion}GetCitasActivasHoy?idSede={sede}&estado=C")).Select(c => (int)c["ID"]));
         }
 
         [Fact]
@@ -196,16 +196,16 @@ namespace PrestadoresAPI.Tests
             int cita = Cita(paciente, 60);
             string staff = await api.UserToken();
             var file = new { FileName = "estudio.txt", FileDesc = "Estudio", ContentType = "text/plain", Data = Convert.ToBase64String(new byte[] { 104, 111, 108, 97 }) };
-            Assert.Contains("no es del paciente", await Refused(staff, R + "GuardarAdjuntos", new { citaID = cita, paciente = paciente + 1, Files = new[] { file } }));
+            Assert.Contains("no es del paciente", await Refused(staff, Recepcion + "GuardarAdjuntos", new { citaID = cita, paciente = paciente + 1, Files = new[] { file } }));
             var guardar = new { citaID = cita, paciente, NroMatricula = "1234", TipoMatricula = "MN", Files = new[] { file } };
-            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, R + "GuardarAdjuntos", null, guardar)).StatusCode);
-            await Post(staff, R + "GuardarAdjuntos", guardar);
-            var adjuntos = await Get(staff, R + "GetAdjuntosCita?idCita=" + cita);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, Recepcion + "GuardarAdjuntos", null, guardar)).StatusCode);
+            await Post(staff, Recepcion + "GuardarAdjuntos", guardar);
+            var adjuntos = await Get(staff, Recepcion + "GetAdjuntosCita?idCita=" + cita);
             Assert.Equal(("estudio.txt", file.Data), ((string)adjuntos.Single()["FileName"], (string)adjuntos.Single()["Data"]));
-            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Get(R + "GetAdjuntosCita?idCita=" + cita, null)).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, R + "EliminarAdjuntos?idCita=" + cita, null)).StatusCode);
-            await Post(staff, R + "EliminarAdjuntos?idCita=" + cita);
-            Assert.Empty(await Get(staff, R + "GetAdjuntosCita?idCita=" + cita));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Get(Recepcion + "GetAdjuntosCita?idCita=" + cita, null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, Recepcion + "EliminarAdjuntos?idCita=" + cita, null)).StatusCode);
+            await Post(staff, Recepcion + "EliminarAdjuntos?idCita=" + cita);
+            Assert.Empty(await Get(staff, Recepcion + "GetAdjuntosCita?idCita=" + cita));
         }
 
         [Fact]
@@ -213,29 +213,29 @@ namespace PrestadoresAPI.Tests
         {
             var (paciente, token) = await Paciente();
             int cita = Cita(paciente, 20), lejos = Cita(paciente, 200);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Get(M + "CitasHoy", await api.UserToken())).StatusCode);
-            Assert.Equal(new[] { cita, lejos }, (await Get(token, M + "CitasHoy?IdSede=" + sede)).Select(c => (int)c["ID"]));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.Get(MiRecepcion + "CitasHoy", await api.UserToken())).StatusCode);
+            Assert.Equal(new[] { cita, lejos }, (await Get(token, MiRecepcion + "CitasHoy?IdSede=" + sede)).Select(c => (int)c["ID"]));
 
-            var item = await Post(token, $"{M}DoCheckIn?IdCita={cita}&checkInType=Consultorio");
+            var item = await Post(token, $"{MiRecepcion}DoCheckIn?IdCita={cita}&checkInType=Consultorio");
             Assert.Equal("AtendidoOK", (string)item["Estado"]);
-            Assert.Equal((int)item["Id"], (int)(await Post(token, $"{M}DoCheckIn?IdCita={cita}"))["Id"]);
+            Assert.Equal((int)item["Id"], (int)(await Post(token, $"{MiRecepcion}DoCheckIn?IdCita={cita}"))["Id"]);
             Assert.Equal("C", Scalar<string>("SELECT Estado FROM Cita WHERE ID = @cita", new { cita }));
 
-            Assert.Contains(sede, (await Get(token, M + "Sedes")).Select(s => (int)s["EntRoleID"]));
-            Assert.Equal(new[] { recepcion }, (await Get(token, M + "Recepciones?idSede=" + sede)).Select(r => (int)r["ID"]));
+            Assert.Contains(sede, (await Get(token, MiRecepcion + "Sedes")).Select(s => (int)s["EntRoleID"]));
+            Assert.Equal(new[] { recepcion }, (await Get(token, MiRecepcion + "Recepciones?idSede=" + sede)).Select(r => (int)r["ID"]));
             var ticket = await Ticket(token);
             Assert.Equal(("C", "EnCola", paciente, recepcion), ((string)ticket["Letra"], (string)ticket["Estado"], (int)ticket["IdPaciente"], (int)ticket["IdRecepcion"]));
-            Assert.Contains("recepción no es de la sede", await Refused(token, M + "NuevoTurnoRecepcion", new { SedeId = sede, RecepcionId = puesto }));
-            Assert.Equal(new[] { (int)item["Id"], (int)ticket["Id"] }, (await Get(token, M + "ColaHoy")).Select(i => (int)i["Id"]));
+            Assert.Contains("recepción no es de la sede", await Refused(token, MiRecepcion + "NuevoTurnoRecepcion", new { SedeId = sede, RecepcionId = puesto }));
+            Assert.Equal(new[] { (int)item["Id"], (int)ticket["Id"] }, (await Get(token, MiRecepcion + "ColaHoy")).Select(i => (int)i["Id"]));
 
             int sesion = Scalar<int>(@"INSERT INTO Sesion (AgendaID, PacienteID, DiaSemana, Hora, VigenciaDesde, VigenciaHasta) OUTPUT INSERTED.IdSesion
  VALUES (@agenda, @paciente, @dia, '18:00', @desde, @hasta)", new { agenda, paciente, dia = (int)DateTime.Today.DayOfWeek + 1, desde = DateTime.Today.AddDays(-7), hasta = DateTime.Today.AddDays(30) });
-            var creada = await Post(token, M + "CrearCita", new { IdSesion = sesion });
+            var creada = await Post(token, MiRecepcion + "CrearCita", new { IdSesion = sesion });
             Assert.Equal((sesion, paciente, "18:00:00"), ((int)creada["IdSesion"], (int)creada["PacienteID"], (string)creada["Hora"]));
-            Assert.Equal((int)creada["ID"], (int)(await Post(token, M + "CrearCita", new { IdSesion = sesion }))["ID"]);
-            Assert.Contains("no tiene turno", await Refused(token, M + "CrearCita", new { IdSesion = sesion, fecha = DateTime.Today.AddDays(1) }));
+            Assert.Equal((int)creada["ID"], (int)(await Post(token, MiRecepcion + "CrearCita", new { IdSesion = sesion }))["ID"]);
+            Assert.Contains("no tiene turno", await Refused(token, MiRecepcion + "CrearCita", new { IdSesion = sesion, fecha = DateTime.Today.AddDays(1) }));
             foreach (string ajeno in new[] { (await Paciente()).Token, await api.UserToken() })
-                Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, M + "CrearCita", ajeno, new { IdSesion = sesion })).StatusCode);
+                Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send(HttpMethod.Post, MiRecepcion + "CrearCita", ajeno, new { IdSesion = sesion })).StatusCode);
         }
 
         [Fact]
