@@ -38,14 +38,18 @@ namespace Zenmevo.Webfeel.Application.Repositories
             dbContext.Connection.ExecuteScalar<T>(sql, param, dbContext.Transaction);
 
         /// <summary>Hace el trabajo en la transacción del DBContext; si no había una, la abre y la confirma al terminar o, ante un error, la deshace.</summary>
-        protected void InTransaction(Action work)
+        protected void InTransaction(Action work) => InTransaction(() => { work(); return true; });
+
+        /// <summary>Como InTransaction(Action), para un trabajo que devuelve un resultado.</summary>
+        protected T InTransaction<T>(Func<T> work)
         {
             bool propia = dbContext.Transaction == null;
             dbContext.BeginTransaction();
             try
             {
-                work();
+                T resultado = work();
                 if (propia) dbContext.CommitTransaction();
+                return resultado;
             }
             catch
             {

@@ -25,7 +25,7 @@ namespace Zenmevo.Webfeel.Application.Services
         {
             paciente.EntRoleID = 0;
             Validar(paciente);
-            Guardar(() => new PatientRepository(dbContext).Insert(paciente, usuarioEntRoleID));
+            InTransaction(() => new PatientRepository(dbContext).Insert(paciente, usuarioEntRoleID));
         }
 
         /// <summary>Actualiza persona y datos personales; documentos, coberturas y XML que no vienen quedan como estaban.</summary>
@@ -40,7 +40,7 @@ namespace Zenmevo.Webfeel.Application.Services
             paciente.Documentos = paciente.Documentos ?? actual.Documentos;
             paciente.Coberturas = paciente.Coberturas ?? actual.Coberturas;
             Validar(paciente);
-            Guardar(() => repository.Update(paciente, usuarioEntRoleID));
+            InTransaction(() => repository.Update(paciente, usuarioEntRoleID));
         }
 
         /// <summary>Documentos y coberturas sin repetir, documentos que no tenga otro paciente y, si la configuración lo pide, al menos una cobertura.</summary>
@@ -57,17 +57,6 @@ namespace Zenmevo.Webfeel.Application.Services
                 throw new BusinessException("CoberturaDuplicada");
             if (!coberturas.Any() && AppConfig.Instance.WebfeelSettings.ValidarCoberturaObligatoria)
                 throw new BusinessException("SeDebeEspecificarCobertura");
-        }
-
-        private void Guardar(Action guardar)
-        {
-            dbContext.BeginTransaction();
-            try
-            {
-                guardar();
-                dbContext.CommitTransaction();
-            }
-            catch { dbContext.RollbackTransaction(); throw; }
         }
 
         /// <summary>El último acto de ese tipo del paciente (declaración jurada, de salud ...), o null.</summary>

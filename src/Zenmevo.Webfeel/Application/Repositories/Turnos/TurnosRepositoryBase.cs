@@ -62,22 +62,7 @@ namespace Zenmevo.Webfeel.Application.Repositories.Turnos
         }
 
         /// <summary>Hace el trabajo en la transacción del DBContext; si la abrió, la confirma o, ante un error, la deshace.</summary>
-        protected T EnTransaccion<T>(Func<T> trabajo)
-        {
-            bool propia = dbContext.Transaction == null;
-            dbContext.BeginTransaction();
-            try
-            {
-                T resultado = trabajo();
-                if (propia) dbContext.CommitTransaction();
-                return resultado;
-            }
-            catch
-            {
-                if (propia) dbContext.RollbackTransaction();
-                throw;
-            }
-        }
+        protected T EnTransaccion<T>(Func<T> trabajo) => InTransaction(trabajo);
 
         /// <summary>Hace el trabajo en una transacción; un BusinessException vuelve como error.</summary>
         protected Resultado Operar(Action trabajo)

@@ -121,17 +121,14 @@ namespace Zenmevo.Webfeel.Application.Services.Contactos
             Set(xml, Paths.TareaPara, Texto(request.TareaPara));
             Set(xml, Paths.DocumentoDescripcion, Texto(request.DocumentoDescripcion));
 
-            dbContext.BeginTransaction();
-            string actID;
-            try
+            string actID = null;
+            InTransaction(() =>
             {
                 Set(xml, Paths.NumeroSolicitud, SiguienteNumero());
                 actID = InsertAct(xml, now);
                 Execute("INSERT INTO Participation (ActID, EntRoleID, ParticipationType) VALUES (@actID, @patient, @patientType), (@actID, @user, @userType)",
                     new { actID, patient = request.PatientEntRoleID, patientType = settings.PatientParticipationType, user = usuario.EntRoleID, userType = settings.UserParticipationType });
-                dbContext.CommitTransaction();
-            }
-            catch { dbContext.RollbackTransaction(); throw; }
+            });
             return Get(actID, request.PatientEntRoleID);
         }
 
@@ -153,8 +150,7 @@ namespace Zenmevo.Webfeel.Application.Services.Contactos
             var usuario = Usuario(userAlias);
             var now = DateTime.Now;
 
-            dbContext.BeginTransaction();
-            try
+            InTransaction(() =>
             {
                 var historico = InsertAct(xml, now);
                 Execute("INSERT INTO ActRelation (ActID, RelatedActID, RelationTypeID) VALUES (@actID, @historico, @relationType)",
@@ -167,9 +163,7 @@ namespace Zenmevo.Webfeel.Application.Services.Contactos
                 Set(xml, Paths.LocalRespuesta, local?.ID);
                 Execute("UPDATE Act SET XMLData = @xml, LastUpdateDT = @now WHERE ActID = @actID",
                     new { actID = row.ActID, now, xml = xml.ToString(SaveOptions.DisableFormatting) });
-                dbContext.CommitTransaction();
-            }
-            catch { dbContext.RollbackTransaction(); throw; }
+            });
             return Get(row.ActID, request.PatientEntRoleID);
         }
 

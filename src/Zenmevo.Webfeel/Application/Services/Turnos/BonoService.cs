@@ -34,10 +34,8 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
         public int GenerarBonoMulti(int idCita, string condIVA, string idControlFinanciador, string nroCola, string codServicio, int coberturaID, string prestacionID, string ivaPaciente, string cuitCuil) =>
             Generar(idCita, prestacionID, true, new { condIVA, idControlFinanciador, nroCola, codServicio, coberturaID = (int?)coberturaID, ivaPaciente, cuitCuil });
 
-        private int Generar(int idCita, string prestacionID, bool multi, object datos)
-        {
-            dbContext.BeginTransaction();
-            try
+        private int Generar(int idCita, string prestacionID, bool multi, object datos) =>
+            InTransaction(() =>
             {
                 var io = new DWCitasIO(dbContext.Connection, dbContext.Transaction);
                 var cita = io.Get(idCita).GetAwaiter().GetResult() ?? throw new BusinessException("La cita " + idCita + " no tiene cobertura registrada");
@@ -64,11 +62,8 @@ namespace Zenmevo.Webfeel.Application.Services.Turnos
                 autorizacion?.SetElementValue("NumeroBono", nroBono);
                 autorizacion?.SetElementValue("Copago", costo * cantidad);
                 io.Update(idCita, nroBono, null, xml);
-                dbContext.CommitTransaction();
                 return nroBono;
-            }
-            catch { dbContext.RollbackTransaction(); throw; }
-        }
+            });
 
         private const string Linea = @" FROM BonoPrestacion WHERE NroBono = @nroBono AND PrestacionCode = @prestacionCode AND NroBono IN (SELECT b.NroBono FROM Bono b
  WHERE b.IDCita = @citaID AND (@ticket IS NULL OR b.NroCola = @ticket) AND (@codServicio IS NULL OR b.CodServicio = @codServicio))";
