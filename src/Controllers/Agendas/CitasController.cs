@@ -185,18 +185,9 @@ namespace Zenmevo.PrestadoresAPI.Controllers.Agendas
             var citaService = new CitasService(dbContext);
             var conf = citaService.ConfirmarCita(cita, LoggedUserAlias);
           
-            if (conf.mensajes != null)
-            {
-                if (elegibilityMessage != null) conf.mensajes.Add(elegibilityMessage);
-                if (connectivityMessage != null) conf.mensajes.Add(connectivityMessage);
-            }
-            else
-            {
-                var mensajes = new List<string>();
-                if (elegibilityMessage != null) mensajes.Add(elegibilityMessage);
-                if (connectivityMessage != null) mensajes.Add(connectivityMessage);
-                conf.mensajes = mensajes;
-            }
+            conf.mensajes = conf.mensajes ?? new List<string>();
+            if (elegibilityMessage != null) conf.mensajes.Add(elegibilityMessage);
+            if (connectivityMessage != null) conf.mensajes.Add(connectivityMessage);
 
             try
             {
