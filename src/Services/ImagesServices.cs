@@ -842,9 +842,6 @@ namespace Zenmevo.PrestadoresAPI.Services
                 }
             };
 
-            if (string.IsNullOrWhiteSpace(baseUri))
-                throw new Exception("HLSERVER:URI no configurado.");
-
             var userNameDM = ConfigurationManager.AppSettings["HLSERVER:USERDM"];
             if (string.IsNullOrWhiteSpace(userNameDM))
                 throw new Exception("HLSERVER:USERDM no configurado.");
