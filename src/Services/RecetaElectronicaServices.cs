@@ -139,11 +139,11 @@ namespace Zenmevo.PrestadoresAPI.Services
             {
                 foreach (DatosMedicamentoDTO medicamentoReceta in recetaElectronica.Medications)
                 {
-                    IEnumerable<dynamic> farmaco = medicamentos.Where(m => m.EntityID == medicamentoReceta.EntityID);
-                    if (farmaco.Any())
+                    dynamic farmaco = medicamentos.FirstOrDefault(m => m.EntityID == medicamentoReceta.EntityID);
+                    if (farmaco != null)
                     {
-                        medicamentoReceta.ReasonCode = farmaco.FirstOrDefault().reasonCodeText;
-                        medicamentoReceta.codingAlfabeta = farmaco.FirstOrDefault().codingAlfabeta;
+                        medicamentoReceta.ReasonCode = farmaco.reasonCodeText;
+                        medicamentoReceta.codingAlfabeta = farmaco.codingAlfabeta;
                     }
                 }
                 
